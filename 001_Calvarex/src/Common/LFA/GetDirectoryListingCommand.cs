@@ -1,0 +1,19 @@
+using Calvarex.Common.DeviceAPI;
+
+namespace Calvarex.Common.LFA
+{
+    class GetDirectoryListingCommand : Command
+    {
+        public GetDirectoryListingCommand(DeviceConstants.Directory dir)
+        {
+            const byte CMD_CLASS = 0xCD;
+            const byte CMD_SUBCLASS = 0x00;
+            //Start with the header/footer, plus the cmd class, cmd subclass, and parameters (directory, reserved bytes)
+            int cmdLength = 8;
+            byte[] header = StartMsg(CMD_CLASS, CMD_SUBCLASS, cmdLength);
+            header[5] = (byte)dir;
+            FinishMsg(header);
+            this.Bytes = header;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using Calvarex.Common.DeviceAPI;
+
+namespace Calvarex.Common.NewSkyNode
+{
+    internal class RequestPhonebookDirectoryInfoCommand : Command
+    {
+        /// <summary>
+        /// Frame layout: bytes 5 and 6 hold the directory identifier, high byte first. The total
+        /// length of 9 leaves room for that two-byte identifier.
+        /// </summary>
+        public RequestPhonebookDirectoryInfoCommand(ushort identifier)
+        {
+            byte major = 0x56; // V
+            byte minor = 0x00;
+            int length  = 2 + 1 + 2 + 2 + 2; // 9
+
+            byte[] commandMsgBytes = StartMsg(major, minor, length, 7);
+
+            commandMsgBytes[5] = (byte)(identifier >> 8);
+            commandMsgBytes[6] = (byte)(identifier     );
+    
+            FinishMsg(commandMsgBytes);
+            
+            this.Bytes = commandMsgBytes;
+        }
+   	}
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Calvarex.Common.DeviceAPI;
+
+namespace Calvarex.Common.SkyNode
+{
+    /// <summary>
+    /// Reads phonebook slots from MCU EEPROM, one read per slot. Each slot is 38 bytes: a 20-byte
+    /// number then an 18-byte name, starting at 5120.
+    /// </summary>
+    public class ReadPhonebookConversation : ConversationBase
+    {
+        public List<PhonebookEntry> EntriesRead
+        {
+            get { return entriesRead; }
+        }
+
+        private List<int> slotsToRead;
+        private List<PhonebookEntry> entriesRead;
+
+        public ReadPhonebookConversation(List<int> slotsToRead)
+        {
+            this.slotsToRead = slotsToRead;
+            this.entriesRead = new List<PhonebookEntry>();
+        }
+
+        public ReadPhonebookConversation(List<PhonebookEntry> entriesToRead)
+        {
+            this.slotsToRead = entriesToRead.Select(entry => entry.Index).ToList();
+            this.entriesRead = new List<PhonebookEntry>();
+        }
+
+        protected override bool RunConversation()
+        {
+            foreach(int slot in slotsToRead)
+            {
+                EEPROMReadConversation readConversation = new EEPROMReadConversation(DeviceConstants.EEPROM.MCU);
+
+                // Slot address is 5120 + slot * 38, so slot 0 is at 5120 and slot 3 is at 5234.
+                int readAddress = 5120 + slot * (20 + 18);
+
+                readConversation.AddLocationToRead(readAddress, 20 + 18);
+
+                this.RunSubConversation(readConversation);
+
+                // A failed read stops the whole run, and entries read before it stay in
+                // EntriesRead.
+                if(!readConversation.ResponseStatus)
+                {
+                    return false;
+                }
+
+                byte[] bytes = readConversation.DataRead[readAddress];
+
+                // A short reply skips the slot without failing, so EntriesRead can hold fewer
+                // entries than slots requested.
+                if(bytes.Length >= (20 + 18))
+                {
+                    string number = Encoding.ASCII.GetString(bytes, 0, 20);
+                    // Trimming removes NUL padding at either end, so an empty slot gives an empty
+                    // number.
+                    number = number.Trim('\0');
+
+                    string name = Encoding.ASCII.GetString(bytes, 20, 18);
+                    name = name.Trim('\0');
+
+                    PhonebookEntry entry = new PhonebookEntry(slot, name, number, true);
+
+                    this.entriesRead.Add(entry);
+                }
+            }
+
+            return true;
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using Calvarex.Common.DeviceAPI;
+
+namespace Calvarex.Common.SkyNodePTT
+{
+    /// <summary>
+    /// Floor release with code 0x04. The group number sits at offset 5, which gives an 8-byte
+    /// message.
+    /// </summary>
+    internal class RequestPTTReleaseTalkGroupFloorCommand : Command
+    {
+        public RequestPTTReleaseTalkGroupFloorCommand(byte groupNumber)
+        {
+            byte typeByte = 0x68;
+            byte codeByte = 0x04;
+            int bufferSize = 8;
+
+            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, 7);
+            bytes[5] = groupNumber;
+
+            FinishMsg(bytes);
+            Bytes = bytes;
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using Calvarex.Common.DeviceAPI;
+
+namespace Calvarex.Common.SkyNodePTT
+{
+  class RequestPTTScanningStopResponse : Response
+  {
+    public RequestPTTScanningStopResponse ( byte[] bytes ) : base ( bytes )
+    {
+      // Only the first byte is read, and an empty payload throws.
+      ResponseStatus = Payload[0];
+    }
+
+    public byte ResponseStatus
+    {
+      get;
+      set;
+    }
+  }
+}
