@@ -35,10 +35,10 @@ namespace Calvarex.ObdeNo.Common
         {
             WebClient wc = new WebClient();
             wc.Credentials = new NetworkCredential(username, password);
-            String hostAddress = testServer ? "test" : "www";
-            // The test flag only swaps the host prefix; path and scheme stay the same for both
-            // servers.
-            String url = "https://" + hostAddress + ".fleetdata.example/rest-api/login_check/";
+            String hostAddress = Calvarex.Common.REST.RestApi.BaseUrl(testServer);
+            // The test flag only swaps the server address setting; the path stays the same for
+            // both servers.
+            String url = hostAddress + "login_check/";
 
             wc.DownloadStringCompleted += new DownloadStringCompletedEventHandler(wc_DownloadStringCompleted);
             try
