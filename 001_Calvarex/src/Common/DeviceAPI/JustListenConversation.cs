@@ -39,7 +39,7 @@ namespace Calvarex.Common.DeviceAPI
             {
                 try
                 {
-                    WaitForResponse(timeout, catchExceptions: true);
+                    WaitForResponse(timeout, ignoreTimeout: true);
                 }
                 catch (Exception e)
                 {

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Text;
-using Mono.Unix.Native;
 using Newtonsoft.Json;
 using Calvarex.Common.Utilities;
 
 using Calvarex.Common.DeviceAPI;
-using Calvarex.Common.DeviceAPI.Exceptions;
 
 
 namespace Calvarex.Common.SkyNode

@@ -7,8 +7,6 @@ using System.Diagnostics;
 using Calvarex.Common.SkyNode;
 using Calvarex.Common.ObdeNo;
 using Calvarex.Common.NewSkyNode;
-using Calvarex.Common.SkyNodePTT;
-using PC = Calvarex.Common.SkyNode.SkyNodeProtocolConstants;
 
 namespace Calvarex.Common.ViewModels
 {

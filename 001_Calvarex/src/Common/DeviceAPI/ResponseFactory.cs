@@ -1,0 +1,137 @@
+namespace Calvarex.Common.DeviceAPI
+{
+    using Calvarex.Common.LFA;
+    using Calvarex.Common.ObdeNo;
+    using System;
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// Finds frames in received bytes and turns them into responses and notifications by their
+    /// class and code bytes. Replies start with ACK or NAK; unsolicited notifications start with
+    /// ATTN or SKYNODE_ATTN. A device family adds its own types with Register and
+    /// RegisterNotification.
+    /// </summary>
+    public static class ResponseFactory
+    {
+        private static readonly Dictionary<int, Func<byte[], ushort, Response>> responses = new Dictionary<int, Func<byte[], ushort, Response>>();
+        private static readonly Dictionary<int, Func<byte[], ushort, Notification>> notifications = new Dictionary<int, Func<byte[], ushort, Notification>>();
+
+        static ResponseFactory()
+        {
+            Register(DeviceConstants.SHARED_COMMAND_HEX20, DeviceConstants.SH2_REQUEST_PROTOCOL_VERSION, (b, v) => new RequestProtocolVersionResponse(b));
+            Register(DeviceConstants.SHARED_COMMAND_HEX20, DeviceConstants.SH2_REQUEST_DEVICE_INFO, (b, v) => new RequestDeviceInformationResponse(b));
+            Register(DeviceConstants.SHARED_COMMAND_HEXC0, DeviceConstants.SHC_REBOOT, (b, v) => new SystemResetResponse(b));
+
+            Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_GET_TARGET_PARAM, (b, v) => new GetTargetParamResponse(b));
+            Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_BAUD_RATE, (b, v) => new BaudRateResponse(b));
+            Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_OPERATIONAL_MODE, (b, v) => new OperationalModeResponse(b));
+            Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_POWER_STATE, (b, v) => new GetPowerStateResponse(b));
+            Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_POWER_DOWN, (b, v) => new PowerDownResponse(b));
+
+            Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_GET_DIR, (b, v) => new GetDirectoryListingResponse(b));
+            Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_WRITE_FILE, (b, v) => new WriteFileResponse(b));
+            Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_READ_FILE, (b, v) => new ReadFileResponse(b));
+            Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_OPEN_FILE, (b, v) => new OpenFileResponse(b));
+            Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_CLOSE_FILE, (b, v) => new CloseFileResponse(b));
+            Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_DELETE_FILE, (b, v) => new DeleteFileResponse(b));
+            Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_DISK_STATUS, (b, v) => new DiskStatusResponse(b));
+            Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_SYNC, (b, v) => new SyncFileSystemResponse(b));
+            Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_REQ_CRC, (b, v) => new CalcFileCRCResponse(b));
+            Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_COMMIT, (b, v) => new CommitFileResponse(b));
+        }
+
+        /// <summary>
+        /// Sets the response type made for replies with this class and code.
+        /// </summary>
+        public static void Register(byte commandClass, byte commandCode, Func<byte[], ushort, Response> create)
+        {
+            lock (responses)
+            {
+                responses[Key(commandClass, commandCode)] = create;
+            }
+        }
+
+        /// <summary>
+        /// Sets the notification type made for unsolicited frames with this class and code.
+        /// </summary>
+        public static void RegisterNotification(byte commandClass, byte commandCode, Func<byte[], ushort, Notification> create)
+        {
+            lock (notifications)
+            {
+                notifications[Key(commandClass, commandCode)] = create;
+            }
+        }
+
+        /// <summary>
+        /// Looks for the first complete frame in the buffer. A frame needs at least its header; its
+        /// length is the big-endian payload length at offsets 3 and 4 plus header and CRC.
+        /// </summary>
+        public static bool ResponseExists(List<byte> buffer, out int start, out int count)
+        {
+            start = count = 0;
+            for (int i = 0; i + DeviceConstants.HEADER_LENGTH <= buffer.Count; i++)
+            {
+                byte type = buffer[i];
+                if (type == DeviceConstants.ACK || type == DeviceConstants.NAK ||
+                    type == DeviceConstants.ATTN || type == DeviceConstants.SKYNODE_ATTN)
+                {
+                    int length = (buffer[i + 3] << 8) + buffer[i + 4] + DeviceConstants.HEADER_LENGTH + DeviceConstants.CRC_LENGTH;
+                    if (buffer.Count >= i + length)
+                    {
+                        start = i;
+                        count = length;
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Makes the response for a reply frame: a NAKResponse for a NAK, a KeepAliveResponse for
+        /// the keep-alive class, the registered type for its class and code, else a plain Response.
+        /// Returns null for a frame that is not a reply.
+        /// </summary>
+        public static Response Create(byte[] bytes, ushort protocolVersion)
+        {
+            if (bytes[1] == DeviceConstants.KEEP_ALIVE)
+            {
+                return new KeepAliveResponse(bytes);
+            }
+            if (bytes[0] == DeviceConstants.NAK)
+            {
+                return new NAKResponse(bytes);
+            }
+            if (bytes[0] != DeviceConstants.ACK)
+            {
+                return null;
+            }
+
+            Func<byte[], ushort, Response> create;
+            lock (responses)
+            {
+                responses.TryGetValue(Key(bytes[1], bytes[2]), out create);
+            }
+            return create == null ? new Response(bytes) : create(bytes, protocolVersion);
+        }
+
+        /// <summary>
+        /// Makes the notification for an unsolicited frame, or returns null when its class and code
+        /// have no registered type.
+        /// </summary>
+        public static Notification CreateNotification(byte[] bytes, ushort protocolVersion)
+        {
+            Func<byte[], ushort, Notification> create;
+            lock (notifications)
+            {
+                notifications.TryGetValue(Key(bytes[1], bytes[2]), out create);
+            }
+            return create == null ? null : create(bytes, protocolVersion);
+        }
+
+        private static int Key(byte commandClass, byte commandCode)
+        {
+            return (commandClass << 8) | commandCode;
+        }
+    }
+}
