@@ -2,6 +2,7 @@ namespace Calvarex.Common.DeviceAPI
 {
     using Calvarex.Common.LFA;
     using Calvarex.Common.ObdeNo;
+    using Calvarex.Common.Utilities;
     using System;
     using System.Collections.Generic;
 
@@ -64,11 +65,14 @@ namespace Calvarex.Common.DeviceAPI
 
         /// <summary>
         /// Looks for the first complete frame in the buffer. A frame needs at least its header; its
-        /// length is the big-endian payload length at offsets 3 and 4 plus header and CRC.
+        /// length is the big-endian payload length at offsets 3 and 4 plus header and CRC. Behind
+        /// an incomplete frame, a later one is taken only if its CRC passes, so bytes inside a
+        /// frame still arriving are not mistaken for a frame of their own.
         /// </summary>
         public static bool ResponseExists(List<byte> buffer, out int start, out int count)
         {
             start = count = 0;
+            bool incompleteBefore = false;
             for (int i = 0; i + DeviceConstants.HEADER_LENGTH <= buffer.Count; i++)
             {
                 byte type = buffer[i];
@@ -76,7 +80,11 @@ namespace Calvarex.Common.DeviceAPI
                     type == DeviceConstants.ATTN || type == DeviceConstants.SKYNODE_ATTN)
                 {
                     int length = (buffer[i + 3] << 8) + buffer[i + 4] + DeviceConstants.HEADER_LENGTH + DeviceConstants.CRC_LENGTH;
-                    if (buffer.Count >= i + length)
+                    if (buffer.Count < i + length)
+                    {
+                        incompleteBefore = true;
+                    }
+                    else if (!incompleteBefore || Util.getCrc(buffer, i, i + length - 2) == (buffer[i + length - 2] << 8) + buffer[i + length - 1])
                     {
                         start = i;
                         count = length;
