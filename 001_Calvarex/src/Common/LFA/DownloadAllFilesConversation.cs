@@ -141,9 +141,8 @@ namespace Calvarex.Common.LFA
                 if (Connection.Cancel) { break; }
             }
 
-            // fileNumber starts at 1 and is incremented once per file, so after a full pass it
-            // equals Files.Count + 1. This makes the sum equal Files.Count only in specific cases.
-            if (fileNumber + mFilesWithReadErrors.Count == dlc.Files.Count)
+            // Every listed file was either downloaded (and queued for deletion) or failed to read.
+            if (deleteList.Count + mFilesWithReadErrors.Count == dlc.Files.Count)
             {
                 mAllDownloaded = true;
             }

@@ -226,7 +226,7 @@ namespace Calvarex.Common.LFA
 
                 if (fileResponse == null)
                 {
-                    Logger.Warn("Unexpected response type: " + typeof(Response).Name);
+                    Logger.Warn("Unexpected response type: " + (Response == null ? "none" : Response.GetType().Name));
                     dataRead = null;
                     mFailState = FailStates.READ_ERROR;
                     break;

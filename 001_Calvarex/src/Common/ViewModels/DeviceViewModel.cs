@@ -83,9 +83,7 @@ namespace Calvarex.Common.ViewModels
             // trigger all the bindings
             NotifyPropertyChanged("Serial");
             NotifyPropertyChanged("Hardware");
-            // The manager's "Firmware" change is forwarded as "Firmware"; this name differs from
-            // the Firmware property below.
-            NotifyPropertyChanged("FirmwareVersion");
+            NotifyPropertyChanged("Firmware");
         }
 
         public virtual ConnectionManager DeviceConnectionManager

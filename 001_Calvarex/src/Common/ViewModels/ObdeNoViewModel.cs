@@ -53,8 +53,7 @@ namespace Calvarex.Common.ViewModels
             set
             {
                 hardwareFeatureList = value;
-                // Raises "HardwareFeatures", which matches no property here.
-                NotifyPropertyChanged("HardwareFeatures");
+                NotifyPropertyChanged("HardwareFeatureString");
             }
         }
 

@@ -1,7 +1,12 @@
 namespace Calvarex.ObdeNo.DaldaTix
 {
 	using Calvarex.Common.REST;
-	using Calvarex.ObdeNo.DaldaTix.Comms;
+	using Calvarex.Common.DeviceAPI;
+	using Calvarex.Common.LFA;
+	using Calvarex.Common.ObdeNo;
+	using Calvarex.Common.Utilities;
+	using ObdeNoConstants = Calvarex.Common.DeviceAPI.DeviceConstants;
+	using ObdeNoConnectionMethod = Calvarex.Common.DeviceAPI.DeviceConstants.ConnectionMethod;
 	using Calvarex.ObdeNo.DaldaTix.MetaCache;
 	using Calvarex.ObdeNo.Common;
 	using Newtonsoft.Json;
@@ -337,7 +342,7 @@ namespace Calvarex.ObdeNo.DaldaTix
 			{
 				// A config file is always written as config.txt in the config directory; firmware
 				// keeps its own name in the image directory.
-				UploadFileConversation conversation = new UploadFileConversation(upload.Type == ObdeNoFile.FileType.Config ? ObdeNoConstants.Directory.Config : ObdeNoConstants.Directory.Image, upload.Type == ObdeNoFile.FileType.Config ? "config.txt" : upload.Filename, upload.Bytes);
+				UploadFileConversation conversation = new UploadFileConversation(upload.Type == ObdeNoFile.FileType.Config ? ObdeNoConstants.Directory.Config : ObdeNoConstants.Directory.Firmware, upload.Type == ObdeNoFile.FileType.Config ? "config.txt" : upload.Filename, upload.Bytes);
 			
 				conversation.ProgressChanged += ConversationProgressChanged;
 				conversation.Run(mConnection);
@@ -598,7 +603,7 @@ namespace Calvarex.ObdeNo.DaldaTix
 				if (!command.Equals(ObdeNoCommand.KeepAlive))
 				{
 					ConversationProgressChanged("Done", 0);
-					if(mConnection != null && mConnection.Method != ObdeNoConnectionMethod.None)
+					if(mConnection != null && mConnection.Method != ObdeNoConnectionMethod.NotConnected)
 						mDetails.StateLabel = CONNECTED_LABEL;
 				}
 			}
@@ -619,7 +624,7 @@ namespace Calvarex.ObdeNo.DaldaTix
 			mTracePath = path;
 		}
 
-		private void HandleFileDownloaded(object sender, ObdeNoFile file)
+		private void HandleFileDownloaded(object sender, DeviceFile file)
 		{
 			mLogFileUploader.AddLogFile(file);
 			if (FileDownloaded != null)
@@ -628,7 +633,7 @@ namespace Calvarex.ObdeNo.DaldaTix
 			}
 		}
 
-		private void HandleTraceFileDownloaded(object sender, ObdeNoFile file)
+		private void HandleTraceFileDownloaded(object sender, DeviceFile file)
 		{
 			if (TraceDownloaded != null)
 			{
@@ -658,7 +663,7 @@ namespace Calvarex.ObdeNo.DaldaTix
 				mDetails.TotalFileCount = listConv.Files.Count;
 				//Get the list of new (not previously downloaded) files.
 				List<string> newFileNames = new List<string>();
-				foreach(IONFile file in listConv.Files)
+				foreach(DirectoryListing file in listConv.Files)
 				{
 					newFileNames.Add(file.filename);
 				}
@@ -707,7 +712,7 @@ namespace Calvarex.ObdeNo.DaldaTix
 			}
 			else
 			{
-				mDetails.Method = mConnection == null || !mConnection.IsOpen ? ObdeNoConnectionMethod.None : mConnection.Method;
+				mDetails.Method = mConnection == null || !mConnection.IsOpen ? ObdeNoConnectionMethod.NotConnected : mConnection.Method;
 			}
 
 			mDetails.Busy = mBusy;

@@ -1,6 +1,6 @@
 namespace Calvarex.ObdeNo.DaldaTix
 {
-	using Calvarex.ObdeNo.DaldaTix.Comms;
+	using ObdeNoConnectionMethod = Calvarex.Common.DeviceAPI.DeviceConstants.ConnectionMethod;
 	using Newtonsoft.Json;
 	using System;
 	/// <summary>
