@@ -122,6 +122,30 @@ namespace Calvarex.Tests
         }
 
         [Fact]
+        public void RepeatedTasksRunUntilRemoved()
+        {
+            var connection = Identified(new ObdeNoTestStream());
+            var manager = new ObdeNoConnectionManager(connection);
+            int runs = 0;
+            var twice = new ManualResetEventSlim();
+            manager.AddToRepeatedTasks(new GetProtocolVersion(op =>
+            {
+                Assert.Equal(0x0106, ((GetProtocolVersion)op).ProtocolVersionConversation.ProtocolVersion);
+                if (Interlocked.Increment(ref runs) == 2)
+                    twice.Set();
+            }), 100);
+            manager.SetConnection(connection);
+
+            Assert.True(twice.Wait(5000));
+            manager.RemoveFromRepeatedTasks<GetProtocolVersion>();
+            Thread.Sleep(300);
+            int afterRemoval = runs;
+            Thread.Sleep(500);
+            manager.CloseConnection();
+            Assert.Equal(afterRemoval, runs);
+        }
+
+        [Fact]
         public void FramesAreFoundBehindNoiseAndOnlyWhenComplete()
         {
             var buffer = new List<byte> { 0x00, 0xFF };
