@@ -7,8 +7,6 @@ using System.Diagnostics;
 using Calvarex.Common.SkyNode;
 using Calvarex.Common.ObdeNo;
 using Calvarex.Common.NewSkyNode;
-using Calvarex.Common.SkyNodePTT;
-using PC = Calvarex.Common.SkyNode.SkyNodeProtocolConstants;
 
 namespace Calvarex.Common.ViewModels
 {
@@ -85,9 +83,7 @@ namespace Calvarex.Common.ViewModels
             // trigger all the bindings
             NotifyPropertyChanged("Serial");
             NotifyPropertyChanged("Hardware");
-            // The manager's "Firmware" change is forwarded as "Firmware"; this name differs from
-            // the Firmware property below.
-            NotifyPropertyChanged("FirmwareVersion");
+            NotifyPropertyChanged("Firmware");
         }
 
         public virtual ConnectionManager DeviceConnectionManager
