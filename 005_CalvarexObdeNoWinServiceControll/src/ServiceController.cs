@@ -134,7 +134,8 @@ namespace Calvarex.ObdeNo.Win.ServiceController
     {
         INFO,
         ERROR,
-		TEST
+		TEST,
+		DEBUG
     }
 
     // Use this interface to define what the service sends back to a callback
