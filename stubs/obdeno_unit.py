@@ -1,0 +1,264 @@
+#!/usr/bin/env python3
+"""Stand-in for an ObdeNo unit (a flight-data recorder: a device, which cannot be had here).
+
+It connects to the base station's WiFi port as a unit does (or sits on one end of a serial-port
+pair for the USB path) and answers the unit's frame protocol from its own folder:
+
+    FOLDER/unit.json   identity: serial, firmware, hardware, protocol, config_id, disk_kb
+    FOLDER/log/        log files, listed, read (downloaded) and deleted by the host
+    FOLDER/trace/      trace files, listed and read
+    FOLDER/config/     config files written by the host (config.txt sets the config identifier)
+    FOLDER/firmware/   firmware images written by the host
+
+Frames are [type][class][code][length hi][length lo][payload][CRC hi][CRC lo]; the host sends
+type 0x08, replies are ACK 0x06 (or NAK 0x15 + reason 4 for a command it does not know).
+Replies go out one frame at a time, a millisecond apart, in segments of 512 data bytes, so the
+host reads each frame whole (its frame search also takes 0x08 inside data for a frame start).
+ESC (0x1B) and other bytes between frames are skipped. Reset reconnects; power down
+disconnects and, with --wake N, comes back after N seconds.
+
+    python3 stubs/obdeno_unit.py FOLDER --port PORT        (WiFi: connects to 127.0.0.1:PORT)
+    python3 stubs/obdeno_unit.py FOLDER --serial PATH      (USB: a pty whose other end is PATH)
+"""
+import argparse, json, os, pty, socket, sys, time, tty
+
+ATTN, ACK, NAK = 0x08, 0x06, 0x15
+DIRS = {1: "log", 2: "config", 3: "firmware", 4: "trace"}
+SEGMENT = 512
+CLUSTER = 4096
+
+
+def crc16(data):
+    crc = 0xFFFF
+    for b in data:
+        for j in range(7, -1, -1):
+            bit = ((b >> j) & 1) ^ (crc >> 15)
+            crc = (crc << 1) & 0xFFFF
+            if bit:
+                crc ^= 0x1021
+    return crc
+
+
+def frame(cls, code, payload=b"", kind=ACK):
+    body = bytes([kind, cls, code, len(payload) >> 8, len(payload) & 0xFF]) + payload
+    c = crc16(body)
+    return body + bytes([c >> 8, c & 0xFF])
+
+
+def u32(n):
+    return n.to_bytes(4, "big")
+
+
+def cstr(data, offset):
+    end = data.index(0, offset)
+    return data[offset:end].decode("ascii", "replace"), end + 1
+
+
+class Unit:
+    def __init__(self, folder):
+        self.folder = folder
+        for d in DIRS.values():
+            os.makedirs(os.path.join(folder, d), exist_ok=True)
+        self.open_file = None          # [dir name, file name, writing, position, data]
+        self.maintenance_until = 0
+        self.speed = 0
+
+    def ident(self):
+        with open(os.path.join(self.folder, "unit.json")) as f:
+            return json.load(f)
+
+    def path(self, d, name):
+        return os.path.join(self.folder, DIRS[d], os.path.basename(name))
+
+    def files(self, d):
+        folder = os.path.join(self.folder, DIRS[d])
+        return sorted(n for n in os.listdir(folder) if not n.endswith(".part"))
+
+    def config_id(self):
+        path = os.path.join(self.folder, "config", "config.txt")
+        if os.path.exists(path):
+            with open(path, "rb") as f:
+                return crc16(f.read()) | 0x10000
+        return self.ident().get("config_id", 0)
+
+    def handle(self, cls, code, p):
+        """Returns the reply frames and what the unit does after sending them."""
+        key = (cls, code)
+        if key == (0x20, 0x01):
+            return [frame(cls, code, self.ident().get("protocol", 0x0106).to_bytes(2, "big"))], None
+        if key == (0xC0, 0x00):
+            u = self.ident()
+            text = b"".join(str(u.get(k, "")).encode() + b"\0" for k in ("serial", "firmware", "hardware", "mac", "mod", "features"))
+            return [frame(cls, code, text + u32(self.config_id()) + u32(u.get("svn", 0)))], None
+        if key == (0xC0, 0x01):
+            return [frame(cls, code)], "reset"
+        if key == (0xC0, 0x05):
+            mode, action, secs = p[0], p[1], int.from_bytes(p[2:6], "big")
+            if mode == 0 and action == 2:
+                self.maintenance_until = time.time() + secs
+            elif mode == 0 and action == 1:
+                self.maintenance_until = 0
+            left = max(0, int(self.maintenance_until - time.time()))
+            return [frame(cls, code, bytes([3 if left else 1]) + u32(left))], None
+        if key == (0xC0, 0x06):
+            self.speed = p[0]
+            return [frame(cls, code, bytes([p[0]]))], None
+        if key == (0xC0, 0x08):
+            return [frame(cls, code, bytes([self.ident().get("power_state", 1)]))], None
+        if key == (0xC0, 0x09):
+            return [frame(cls, code)], "power_down"
+        if key == (0xCD, 0x00):
+            return self.listing(p[0]), None
+        if key == (0xCD, 0x03):
+            name, _ = cstr(p, 6)
+            attribute, position = p[1], int.from_bytes(p[2:6], "big")
+            if attribute & 0x02:
+                self.open_file = [p[0], name, True, 0, b""]
+                return [frame(cls, code, b"\0")], None
+            if not os.path.exists(self.path(p[0], name)):
+                return [frame(cls, code, b"\3")], None
+            self.open_file = [p[0], name, False, position, b""]
+            return [frame(cls, code, b"\0")], None
+        if key == (0xCD, 0x02):
+            return self.read(int.from_bytes(p[0:4], "big")), None
+        if key == (0xCD, 0x01):
+            if not self.open_file or not self.open_file[2]:
+                return [frame(cls, code, b"\3")], None
+            self.open_file[4] += p[2:2 + int.from_bytes(p[0:2], "big")]
+            return [frame(cls, code, b"\0")], None
+        if key == (0xCD, 0x04):
+            if self.open_file and self.open_file[2]:
+                with open(self.path(self.open_file[0], self.open_file[1]) + ".part", "wb") as f:
+                    f.write(self.open_file[4])
+            self.open_file = None
+            return [frame(cls, code, b"\0")], None
+        if key == (0xCD, 0x05):
+            name, _ = cstr(p, 1)
+            path = self.path(p[0], name)
+            if p[0] != 1 or not os.path.exists(path):
+                return [frame(cls, code, b"\3")], None
+            os.remove(path)
+            return [frame(cls, code, b"\0")], None
+        if key == (0xCD, 0x07):
+            u = self.ident()
+            total = u.get("disk_kb", 65536) * 1024 // CLUSTER
+            used = sum(-(-os.path.getsize(self.path(d, n)) // CLUSTER) for d in DIRS for n in self.files(d))
+            return [frame(cls, code, b"\0" + u32(CLUSTER) + u32(total) + u32(max(0, total - used)))], None
+        if key == (0xCD, 0x08):
+            logs = self.files(1)
+            newest = max(logs, key=lambda n: (os.path.getmtime(self.path(1, n)), n)) if logs else ""
+            size = os.path.getsize(self.path(1, newest)) if newest else 0
+            return [frame(cls, code, u32(size) + newest.encode() + b"\0")], None
+        if key == (0xCD, 0x09):
+            name, _ = cstr(p, 1)
+            path = self.path(p[0], name)
+            path = path + ".part" if os.path.exists(path + ".part") else path
+            if not os.path.exists(path):
+                return [frame(cls, code, b"\3\0\0")], None
+            with open(path, "rb") as f:
+                return [frame(cls, code, b"\0" + crc16(f.read()).to_bytes(2, "big"))], None
+        if key == (0xCD, 0x0A):
+            name, _ = cstr(p, 1)
+            path = self.path(p[0], name)
+            if not os.path.exists(path + ".part"):
+                return [frame(cls, code, b"\3")], None
+            os.replace(path + ".part", path)
+            return [frame(cls, code, b"\0")], None
+        return [frame(cls, code, b"\4", NAK)], None
+
+    def listing(self, d):
+        entries = []
+        for name in self.files(d):
+            path = self.path(d, name)
+            t = time.gmtime(os.path.getmtime(path))
+            entries.append(name.encode() + b"\0" + u32(os.path.getsize(path)) + t.tm_year.to_bytes(2, "big")
+                           + bytes([t.tm_mon, t.tm_mday, t.tm_hour, t.tm_min, t.tm_sec]))
+        chunks = [entries[i:i + 20] for i in range(0, len(entries), 20)] or [[]]
+        return [frame(0xCD, 0x00, b"\0" + (0xFFFF if i == len(chunks) - 1 else i).to_bytes(2, "big") + b"".join(c))
+                for i, c in enumerate(chunks)]
+
+    def read(self, size):
+        if not self.open_file or self.open_file[2]:
+            return [frame(0xCD, 0x02, b"\3\xff\xff")]
+        d, name, _, position, _ = self.open_file
+        with open(self.path(d, name), "rb") as f:
+            f.seek(position)
+            data = f.read(size)
+        self.open_file[3] = position + len(data)
+        parts = [data[i:i + SEGMENT] for i in range(0, len(data), SEGMENT)] or [b""]
+        return [frame(0xCD, 0x02, b"\0" + (0xFFFF if i == len(parts) - 1 else i).to_bytes(2, "big") + part)
+                for i, part in enumerate(parts)]
+
+
+def serve(unit, read, write):
+    """Answers frames until the link closes; returns what ended it."""
+    buffer = b""
+    while True:
+        data = read()
+        if not data:
+            return "closed"
+        buffer += data
+        while True:
+            start = buffer.find(bytes([ATTN]))
+            if start < 0:
+                buffer = b""
+                break
+            buffer = buffer[start:]
+            if len(buffer) < 7:
+                break
+            total = 7 + ((buffer[3] << 8) | buffer[4])
+            if len(buffer) < total:
+                break
+            f, buffer = buffer[:total], buffer[total:]
+            if crc16(f[:-2]) != ((f[-2] << 8) | f[-1]):
+                write(frame(f[1], f[2], b"\2", NAK))
+                continue
+            replies, after = unit.handle(f[1], f[2], f[5:-2])
+            for r in replies:
+                write(r)
+                time.sleep(0.001)
+            if after:
+                return after
+
+
+def main():
+    parser = argparse.ArgumentParser(description="ObdeNo unit stand-in")
+    parser.add_argument("folder")
+    parser.add_argument("--port", type=int, help="base station WiFi port on 127.0.0.1")
+    parser.add_argument("--serial", help="path at which the other end of the serial-port pair appears")
+    parser.add_argument("--wake", type=float, default=0, help="seconds after a power down before it comes back")
+    args = parser.parse_args()
+    unit = Unit(args.folder)
+    if args.serial:
+        master, slave = pty.openpty()
+        tty.setraw(slave)
+        if os.path.lexists(args.serial):
+            os.remove(args.serial)
+        os.symlink(os.ttyname(slave), args.serial)
+        print("serial port:", args.serial, flush=True)
+        while True:
+            end = serve(unit, lambda: os.read(master, 65536), lambda b: os.write(master, b))
+            if end == "power_down" and not args.wake:
+                os.remove(args.serial)
+                return
+            time.sleep(args.wake or 1)
+    while True:
+        try:
+            sock = socket.create_connection(("127.0.0.1", args.port))
+        except OSError:
+            time.sleep(0.5)
+            continue
+        print("connected", flush=True)
+        with sock:
+            end = serve(unit, lambda: sock.recv(65536), sock.sendall)
+        print(end, flush=True)
+        if end == "power_down":
+            if not args.wake:
+                return
+            time.sleep(args.wake)
+        else:
+            time.sleep(1)
+
+
+if __name__ == "__main__":
+    main()
