@@ -315,6 +315,7 @@ namespace Calvarex.ObdeNo.Common
 	//==============================================================================================
 	public class IONGpsLog : ION100Log
 	{
+		public enum GPSFixType { none = 0, good = 2, fake = 3 }	// payload byte 24 of a GPS record
 		// From OBDENO
 		public double calbefen;		// in Decimal
 		public double longitude; 	// in Decimal

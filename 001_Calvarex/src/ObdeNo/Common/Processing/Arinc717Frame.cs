@@ -11,7 +11,8 @@ namespace Calvarex.ObdeNo.Common.Processing
         { //Byte order and stride size are intertwined; see how GetWordFromArray handles things.
             LOGICAL_ORDER,
             LINE_ORDER,
-            PW_FAST_ORDER
+            PW_FAST_ORDER,
+            LeastSignificantFirst = LOGICAL_ORDER, MostSignificantFirst = LINE_ORDER
         }
 
         private ARINC717ByteOrder mByteOrder;

@@ -87,5 +87,12 @@ namespace Calvarex.ObdeNo.Common.Utilities
         {
             throw new NotSupportedException();
         }
+
+        // Closing the fork closes the stream it writes through, as the writers close their stream.
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) originalStream.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

@@ -16,6 +16,7 @@ namespace Calvarex.ObdeNo.Common.Translations.Ports
         /// </summary>
         public const int BELL_212_214 = 0;
         public const int AS350B2 = 1;
+        public const int ARRODYNE_BELL_429 = BELL_212_214, ARRODYNE_AS350_B2 = AS350B2;
 
         [JsonIgnore]
         public string[] AircraftNames = new string[] { "Bell 212/214", "AS350B2" };

@@ -1,0 +1,55 @@
+namespace Calvarex.ObdeNo.Common
+{
+	/// <summary>
+	/// Record type ids: byte 1 of a raw 32-byte log record, and the Int16 before each record of a
+	/// .flight file. STARTUP, DEBUG, the accelerometer ids, ATTITUDE and ARINC429 are the unit's
+	/// documented ids; the others are assigned here, clear of 65 (ARINC 717 rev 2). The *_UPDATE
+	/// and MENU_RES_* names are the .flight names of the same records.
+	/// </summary>
+	public enum IONODEMESSAGES
+	{
+		STARTUP = 1,
+		DEBUG = 2,
+		GPS_UPDATE = 3,
+		RTC_UPDATE = 4,
+		DIGITAL_UPDATE = 5,
+		ACCEL_UPDATE_20HZ = 6,
+		ACCEL_UPDATE_BUMP = 7,
+		ACCEL_UPDATE_FREEFALL = 8,
+		ACCEL_UPDATE_10HZ = 9,
+		ACCEL_UPDATE_2HZ = 10,
+		STATE_CHANGE = 11,
+		ATTITUDE = 12,
+		ARINC429 = 13,
+		STATIC_PRESSURE = 14,
+		PITOT_PRESSURE = 15,
+		MAGNETOMETER = 16,
+		SYSTEM_STATUS = 17,
+		FINISH = 18,
+		GYROMETER = 19,
+		SENSOR_DATA20HZ = 52,
+		ANALOG_UPDATE = 53,
+		ARINC717 = 54,
+		ATTITUDE_START_FIRST = 55,
+		ATTITUDE_START_SECOND = 56,
+		PORT_A_INPUT = 57,
+		PORT_B_INPUT = 58,
+		PORT_C_INPUT = 59,
+		ARINC_429_CH_A = 60,
+		ARINC_429_CH_B = 61,
+		ADXL355 = 62,
+
+		IONSTARTUP_UPDATE = STARTUP,
+		ACCEL_UPDATE = ACCEL_UPDATE_20HZ,
+		ATTITUDE_UPDATE = ATTITUDE,
+		ARINCARINC429_UPDATE = ARINC429,
+		ARINCARINC717_UPDATE = ARINC717,
+		STATIC_UPDATE = STATIC_PRESSURE,
+		PITOT_UPDATE = PITOT_PRESSURE,
+		MAG_UPDATE = MAGNETOMETER,
+		SYSTEM_STATUS_UPDATE = SYSTEM_STATUS,
+		MENU_RES_IONIO_GET = PORT_A_INPUT,
+		MENU_RES_BLE_GET = PORT_B_INPUT,
+		MENU_RES_WIFI_GET = PORT_C_INPUT,
+	}
+}

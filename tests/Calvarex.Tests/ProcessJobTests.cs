@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Calvarex.ObdeNo.Common;
+using Calvarex.ObdeNo.Common.Loading;
+using Calvarex.ObdeNo.Common.REST;
+using Calvarex.ObdeNo.Common.Translations;
+using Calvarex.ObdeNo.Common.Utilities.LibraryManagement;
+using Xunit;
+
+namespace Calvarex.Tests
+{
+    public class ProcessJobTests
+    {
+        private const long T0 = 1700000000000;
+
+        // ANALOG1 = (1 + 2x) through the NCalc expression value*10; ALT is ARINC 429 label 203, 17 bits.
+        public const string TemplateJson = @"{""name"":""T"",""translations"":{
+            ""ANALOG1"":{""type"":""ANALOG"",""name"":""Oil"",""enabled"":true,""coeff_a"":1,""coeff_b"":2,""transformation"":""value*10""},
+            ""ALT"":{""type"":""ARINC429"",""name"":""Alt"",""enabled"":true,""label"":""203"",""bits"":17,""signed"":false,""channel"":1}}}";
+
+        public static List<ION100Log> Logs()
+        {
+            var logs = new List<ION100Log>();
+            for (int s = 0; s < 5; s++)
+            {
+                long t = T0 + s * 1000;
+                logs.Add(new IONGpsLog { time_tMs = t, calbefen = 47.5, longitude = 8.25, altitude = 500, speed = 100, hdop = 1 });
+                var analog = new AnalogUpdate { time_tMs = t + 100 };
+                analog.analogs[1] = 3;
+                logs.Add(analog);
+                uint word = 0x60000000u | (1234u << 11) | 0xC1;   // SSM normal, label 203 in transmission order
+                logs.Add(new Arinc429 { time_tMs = t + 200, channel = 1, payload = BitConverter.GetBytes(word).Reverse().Concat(new byte[] { 1 }).ToArray() });
+            }
+            return logs;
+        }
+
+        public static string Export(ExporterFactory.ExportFormat format, string dir)
+        {
+            var template = TranslationTemplate.Deserialize(TemplateJson);
+            TranslationTemplate.AddMissingDefaults(template);
+            var info = new ProcessingInfo { Template = template, Vehicle = new VehicleInfo { Name = "N1" } };
+            var job = new ObdeNoProcessJob(info, T0, T0 + 5000) { OutputFileStem = "out" };
+            job.SetLogs(Logs());
+            job.ExportToFile(format, dir, true);
+            return Directory.GetFiles(dir, "out.*").Single();
+        }
+
+        [Fact]
+        public void LogSetIsProcessedIntoCsvAndFlight3WithTheTemplatesValues()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+
+            string[] csv = File.ReadAllLines(Export(ExporterFactory.ExportFormat.CSV, dir), Encoding.GetEncoding("iso-8859-1"));
+            var header = csv.First(l => l.Contains("Oil")).Split(',').ToList();
+            var rows = csv.Select(l => l.Split(',')).ToList();
+            Assert.Contains(rows, r => r.Length > header.IndexOf("Oil") && r[header.IndexOf("Oil")] == "70");
+            Assert.Contains(rows, r => r.Length > header.IndexOf("Alt") && r[header.IndexOf("Alt")] == "1234");
+
+            File.Delete(Path.Combine(dir, "out.csv"));
+            byte[] flight3 = File.ReadAllBytes(Export(ExporterFactory.ExportFormat.FLIGHT3, dir));
+            Assert.Contains("\"ALT\"", Encoding.UTF8.GetString(flight3));
+            Assert.True(IndexOf(flight3, BitConverter.GetBytes(70f)) > 0);
+            Assert.True(IndexOf(flight3, BitConverter.GetBytes(1234f)) > 0);
+        }
+
+        private static int IndexOf(byte[] haystack, byte[] needle)
+        {
+            for (int i = 0; i + needle.Length <= haystack.Length; i++)
+                if (haystack.Skip(i).Take(needle.Length).SequenceEqual(needle)) return i;
+            return -1;
+        }
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Calvarex.ObdeNo.Common;
+using Calvarex.ObdeNo.Common.Reporting;
+using Calvarex.ObdeNo.Common.Reporting.Inspections;
+using Calvarex.ObdeNo.Common.Translations;
+using Xunit;
+
+namespace Calvarex.Tests
+{
+    public class ProcessingTests
+    {
+        // A raw 32-byte GPS record: type 3, 47.5 N 8.25 E, 500 m, good fix, last byte the checksum.
+        private static byte[] GpsRecord(int seconds)
+        {
+            var r = new byte[32];
+            r[1] = (byte)IONODEMESSAGES.GPS_UPDATE;
+            uint lat = 54000000 - 28500000, lon = 4950000;
+            byte[] p = { (byte)(lat >> 20), (byte)(lat >> 12), (byte)(lat >> 4), (byte)((lat << 4) | (lon >> 24)),
+                         (byte)(lon >> 16), (byte)(lon >> 8), (byte)lon, (500 + 304) >> 8, (500 + 304) & 0xFF, 20 };
+            Array.Copy(p, 0, r, 5, p.Length);
+            r[5 + 13] = (byte)(seconds >> 24); r[5 + 14] = (byte)(seconds >> 16); r[5 + 15] = (byte)(seconds >> 8); r[5 + 16] = (byte)seconds;
+            r[4 + 24] = ObdeNoParser.GOODGPS;
+            r[31] = (byte)r.Take(31).Sum(b => b);
+            return r;
+        }
+
+        [Fact]
+        public void RawLogIsParsedIntoRecordsAndItsReadoutReport()
+        {
+            byte[] bad = GpsRecord(1700000002);
+            bad[31]++;
+            byte[] raw = GpsRecord(1700000001).Concat(bad).Concat(GpsRecord(1700000003)).ToArray();
+
+            var parser = new ObdeNoParser();
+            List<ION100Log> logs = parser.ParseFile(raw);
+
+            Assert.Equal(1, parser.badchecksum);
+            var gps = logs.OfType<IONGpsLog>().ToList();
+            Assert.Equal(2, gps.Count);
+            Assert.Equal(47.5, gps[1].calbefen, 6);
+            Assert.Equal(8.25, gps[1].longitude, 6);
+            Assert.Equal(500, gps[1].altitude);
+
+            string report = new LastEntryReport("1234", logs).Report();
+            Assert.Contains("Serial: 70041234 (1234)", report);
+            Assert.Contains("Calbefen: 47.5", report);
+            Assert.Contains("Alt (m): 500", report);
+        }
+
+        [Fact]
+        public void SavedTemplateReloadsUnchangedAndABadOneIsRefused()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            var manager = new TemplateManager(dir);
+
+            var template = TranslationTemplate.Deserialize(ProcessJobTemplate);
+            TranslationTemplate.AddMissingDefaults(template);
+            string json = TranslationTemplate.Serialize(template);
+            manager.SaveTemplate(json);
+
+            var reloaded = TranslationTemplate.Deserialize(manager.LoadTemplates(new List<string> { "T" }).Single());
+            Assert.IsType<Arinc429Translation>(reloaded.Translations["ALT"]);
+            Assert.IsType<DigitalTranslation>(reloaded.Translations["DIGITAL1"]);
+            Assert.Equal(json, TranslationTemplate.Serialize(reloaded));
+
+            Assert.ThrowsAny<Exception>(() => manager.SaveTemplate(@"{""name"":""Bad"",""filters"":[{""filter_type"":""NO_SUCH_FILTER""}]}"));
+            Assert.Single(Directory.GetFiles(dir));
+        }
+
+        [Fact]
+        public void InspectionReportsALogSetWithoutAStartLog()
+        {
+            var issues = new List<QualityIssue>();
+            var inspection = new StartLogsInspection();
+            inspection.ReportQualityIssue += (sender, issue) => issues.Add(issue);
+
+            inspection.InspectLogs(new List<ION100Log> { new IONGpsLog { time_tMs = 1700000000000 } });
+
+            Assert.Equal(QualityIssue.QualityIssueTypes.NO_START_LOG, issues.Single().Type);
+        }
+
+        private const string ProcessJobTemplate = @"{""name"":""T"",""translations"":{
+            ""ANALOG1"":{""type"":""ANALOG"",""name"":""Oil"",""enabled"":true,""coeff_a"":1,""coeff_b"":2,""transformation"":""value*10""},
+            ""ALT"":{""type"":""ARINC429"",""name"":""Alt"",""enabled"":true,""label"":""203"",""bits"":17,""signed"":false,""channel"":1}}}";
+    }
+}
