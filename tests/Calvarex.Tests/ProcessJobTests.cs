@@ -57,7 +57,7 @@ namespace Calvarex.Tests
             string[] csv = File.ReadAllLines(Export(ExporterFactory.ExportFormat.CSV, dir), Encoding.GetEncoding("iso-8859-1"));
             var header = csv.First(l => l.Contains("Oil")).Split(',').ToList();
             var rows = csv.Select(l => l.Split(',')).ToList();
-            Assert.Contains(rows, r => r.Length > header.IndexOf("Oil") && r[header.IndexOf("Oil")] == "70");
+            Assert.Equal(5, rows.Count(r => r.Length > header.IndexOf("Oil") && r[header.IndexOf("Oil")] == "70"));
             Assert.Contains(rows, r => r.Length > header.IndexOf("Alt") && r[header.IndexOf("Alt")] == "1234");
 
             File.Delete(Path.Combine(dir, "out.csv"));
@@ -65,6 +65,49 @@ namespace Calvarex.Tests
             Assert.Contains("\"ALT\"", Encoding.UTF8.GetString(flight3));
             Assert.True(IndexOf(flight3, BitConverter.GetBytes(70f)) > 0);
             Assert.True(IndexOf(flight3, BitConverter.GetBytes(1234f)) > 0);
+        }
+
+        // Twelve 256-word subframes (two bytes a word, little-endian) of 14 Nov 2023 10:30, word 5 = 0x123.
+        private static byte[] Arinc717Bytes()
+        {
+            ushort[] sync = { 583, 1464, 2631, 3512 };
+            var bytes = new List<byte>();
+            for (int f = 0; f < 12; f++)
+            {
+                var words = new ushort[256];
+                int sf = f % 4;
+                words[0] = sync[sf];
+                words[4] = 0x123;
+                words[127] = (ushort)new[] { 14, 11, 2023, 0 }[sf];
+                words[255] = (ushort)new[] { 0, 10, 30, f }[sf];
+                bytes.AddRange(words.SelectMany(BitConverter.GetBytes));
+            }
+            return bytes.ToArray();
+        }
+
+        [Fact]
+        public void Arinc717FileIsProcessedIntoArinc717Output()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path.Combine(dir, "fdm.raw"), Arinc717Bytes());
+            FDMFile.BasePath = dir;
+
+            var template = TranslationTemplate.Deserialize(@"{""name"":""T3"",
+                ""arinc717_settings"":{""new_export_enabled"":true,""output_includes_input"":true,""input_subframe_size"":256},
+                ""translations"":{""W5"":{""type"":""ARINC717"",""enabled"":true,""samples"":[{""words"":[{""word_index"":5,""mask"":4095,""shift"":0}]}],
+                    ""arinc717_export_options"":{""enabled"":true,""words"":[{""sample_number"":1,""word_index"":10}]}}}}");
+            TranslationTemplate.AddMissingDefaults(template);
+            long start = (long)(new DateTime(2023, 11, 14, 10, 30, 0) - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            var info = new ProcessingInfo { Template = template, Vehicle = new VehicleInfo { Name = "N1" },
+                FDMFiles = new List<FDMFileInfo> { new FDMFileInfo { filename = "fdm.raw", relative_path = "fdm.raw" } } };
+            new ThirdPartyProcessJob(info, start, start + 12000) { OutputFileStem = "out" }.ExportToFile(ExporterFactory.ExportFormat.ARINC717, dir);
+
+            byte[] output = File.ReadAllBytes(Path.Combine(dir, "out.ar717"));
+            Assert.True(output.Length >= 480);
+            var frame = new Calvarex.ObdeNo.Common.Processing.Arinc717Frame(output.Take(480).ToArray());
+            Assert.Equal(0x123, frame.GetWord(5));
+            Assert.Equal(0x123, frame.GetWord(256 + 10));
         }
 
         private static int IndexOf(byte[] haystack, byte[] needle)

@@ -70,7 +70,7 @@ namespace Calvarex.ObdeNo.Common.Processing {
 
                 // Every group whose next sample matches moves forward together, so groups sharing
                 // a timestamp stay in step.
-                if (mTimingGroupPositions[i] + 1 < group.Timestamps.Count - 1
+                if (mTimingGroupPositions[i] + 1 < group.Timestamps.Count
                     && group.Timestamps[mTimingGroupPositions[i] + 1] + group.BaseTime == nextTimestamp) {
                     mTimingGroupPositions[i]++;
                 }
@@ -85,7 +85,7 @@ namespace Calvarex.ObdeNo.Common.Processing {
             long earliestTimestamp = Int64.MaxValue;
             for (int i = 0; i < mData.DataGroups.Count; ++i) {
                 TimingGroup group = mData.DataGroups[i];
-                if (mTimingGroupPositions[i] + 1 < group.Timestamps.Count - 1) {
+                if (mTimingGroupPositions[i] + 1 < group.Timestamps.Count) {
                     long groupTimestamp = group.Timestamps[mTimingGroupPositions[i] + 1] + group.BaseTime;
                     // Samples earlier than the current time are never chosen, so the cursor only
                     // moves forward.
