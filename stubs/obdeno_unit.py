@@ -9,6 +9,7 @@ pair for the USB path) and answers the unit's frame protocol from its own folder
     FOLDER/trace/      trace files, listed and read
     FOLDER/config/     config files written by the host (config.txt sets the config identifier)
     FOLDER/firmware/   firmware images written by the host
+    FOLDER/imu_calibration.json   the IMU calibration the host stored (see the IMU section)
 
 Frames are [type][class][code][length hi][length lo][payload][CRC hi][CRC lo]; the host sends
 type 0x08, replies are ACK 0x06 (or NAK 0x15 + reason 4 for a command it does not know).
@@ -20,7 +21,7 @@ disconnects and, with --wake N, comes back after N seconds.
     python3 stubs/obdeno_unit.py FOLDER --port PORT        (WiFi: connects to 127.0.0.1:PORT)
     python3 stubs/obdeno_unit.py FOLDER --serial PATH      (USB: a pty whose other end is PATH)
 """
-import argparse, json, os, pty, socket, sys, time, tty
+import argparse, json, math, os, pty, socket, struct, sys, threading, time, tty
 
 ATTN, ACK, NAK = 0x08, 0x06, 0x15
 DIRS = {1: "log", 2: "config", 3: "firmware", 4: "trace"}
@@ -221,6 +222,93 @@ def serve(unit, read, write):
                 return after
 
 
+# ---- The unit's IMU, for the magnetometer calibration (IMU command 0xC0/0x04) -------------------
+# Layout: see Calvarex.Common.ObdeNo.IMUCommand. unit.json "imu" gives its distortion:
+#   "soft_iron" 3x3 rows and "hard_iron" 3 values: the magnetometer reads soft_iron * b + hard_iron
+#   for the true field b, before the calibration in force (matrix * (reading - vector)) is applied;
+#   "field" [horizontal, vertical] earth field; "turn_deg_s" how fast it turns while streaming.
+# It is mounted square (identity rotation matrix) and turns level about z. INIT drops the
+# calibration in force (raw output) until SET stores one (kept in FOLDER/imu_calibration.json) or
+# SET without data leaves calibration mode, which puts the stored one back in force.
+class IMUUnit(Unit):
+    IDENTITY = [[1, 0, 0], [0, 1, 0], [0, 0, 1]]
+
+    def __init__(self, folder):
+        super().__init__(folder)
+        self.cal_path = os.path.join(folder, "imu_calibration.json")
+        self.cal = self.stored_cal()
+        self.calibration_mode = False
+        self.streaming = None
+        self.send = None
+
+    def stored_cal(self):
+        if os.path.exists(self.cal_path):
+            with open(self.cal_path) as f:
+                c = json.load(f)
+            return c["matrix"], c["vector"]
+        return self.IDENTITY, [0, 0, 0]
+
+    def link(self, write):
+        """Returns write, made safe for the sample thread too."""
+        lock = threading.Lock()
+
+        def locked(data):
+            with lock:
+                write(data)
+        self.streaming, self.send = None, locked
+        return locked
+
+    def handle(self, cls, code, p):
+        if (cls, code) == (0xC0, 0x05) and p[0] == 1:
+            if p[1]:
+                self.calibration_mode = p[1] == 2
+            return [frame(cls, code, bytes([1]) + u32(3600 if self.calibration_mode else 0))], None
+        if (cls, code) != (0xC0, 0x04):
+            return super().handle(cls, code, p)
+        sub, values = p[0], struct.unpack(">%df" % ((len(p) - 1) // 4), p[1:1 + (len(p) - 1) // 4 * 4])
+        if sub == 0x00:
+            self.cal = self.IDENTITY, [0, 0, 0]
+            return [frame(cls, code, b"\0" + floats(sum(self.IDENTITY, [])))], None
+        if sub == 0x01:
+            rate = int.from_bytes(p[1:3], "big")
+            if rate and not self.calibration_mode:
+                return [frame(cls, code, b"\4", NAK)], None
+            self.streaming = object() if rate else None
+            if rate:
+                threading.Thread(target=self.stream, args=(rate, self.streaming), daemon=True).start()
+            return [frame(cls, code, b"\1")], None
+        if sub == 0x03:
+            if values:
+                self.cal = [list(values[0:3]), list(values[3:6]), list(values[6:9])], list(values[9:12])
+                with open(self.cal_path, "w") as f:
+                    json.dump({"matrix": self.cal[0], "vector": self.cal[1]}, f)
+            else:
+                self.calibration_mode, self.cal = False, self.stored_cal()
+            return [frame(cls, code, b"\3")], None
+        return [frame(cls, code, b"\4", NAK)], None
+
+    def stream(self, rate, token):
+        imu = self.ident().get("imu", {})
+        soft, hard = imu.get("soft_iron", self.IDENTITY), imu.get("hard_iron", [0, 0, 0])
+        horizontal, vertical = imu.get("field", [0.5, 0.8])
+        turn = imu.get("turn_deg_s", 30.0)
+        start, n, send = time.time(), 0, self.send
+        while self.streaming is token:
+            yaw = turn * n / rate % 360
+            b = [horizontal * math.cos(math.radians(yaw)), -horizontal * math.sin(math.radians(yaw)), vertical]
+            reading = [sum(soft[i][j] * b[j] for j in range(3)) + hard[i] for i in range(3)]
+            matrix, vector = self.cal
+            mag = [sum(matrix[i][j] * (reading[j] - vector[j]) for j in range(3)) for i in range(3)]
+            sample = mag + [0, 0, -9.81] + [0, 0, math.radians(turn)] + [yaw, 0, 0]
+            send(frame(0xC0, 0x04, b"\2" + floats(sample)))
+            n += 1
+            time.sleep(max(0, start + n / rate - time.time()))
+
+
+def floats(values):
+    return struct.pack(">%df" % len(values), *values)
+
+
 def main():
     parser = argparse.ArgumentParser(description="ObdeNo unit stand-in")
     parser.add_argument("folder")
@@ -228,7 +316,7 @@ def main():
     parser.add_argument("--serial", help="path at which the other end of the serial-port pair appears")
     parser.add_argument("--wake", type=float, default=0, help="seconds after a power down before it comes back")
     args = parser.parse_args()
-    unit = Unit(args.folder)
+    unit = IMUUnit(args.folder)
     if args.serial:
         master, slave = pty.openpty()
         tty.setraw(slave)
@@ -237,7 +325,7 @@ def main():
         os.symlink(os.ttyname(slave), args.serial)
         print("serial port:", args.serial, flush=True)
         while True:
-            end = serve(unit, lambda: os.read(master, 65536), lambda b: os.write(master, b))
+            end = serve(unit, lambda: os.read(master, 65536), unit.link(lambda b: os.write(master, b)))
             if end == "power_down" and not args.wake:
                 os.remove(args.serial)
                 return
@@ -250,7 +338,7 @@ def main():
             continue
         print("connected", flush=True)
         with sock:
-            end = serve(unit, lambda: sock.recv(65536), sock.sendall)
+            end = serve(unit, lambda: sock.recv(65536), unit.link(sock.sendall))
         print(end, flush=True)
         if end == "power_down":
             if not args.wake:

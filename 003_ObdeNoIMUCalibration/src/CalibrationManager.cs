@@ -4,7 +4,11 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Calvarex.ObdeNo.DaldaTix;
-using Calvarex.ObdeNo.DaldaTix.Comms;
+using Calvarex.Common.LFA;
+using Calvarex.Common.ObdeNo;
+using Calvarex.Common.Utilities;
+using ObdeNoConstants = Calvarex.Common.DeviceAPI.DeviceConstants;
+using ObdeNoConnectionMethod = Calvarex.Common.DeviceAPI.DeviceConstants.ConnectionMethod;
 using Calvarex.ObdeNo.Common;
 
 namespace ObdeNo.IMUCalibration
@@ -155,14 +159,14 @@ namespace ObdeNo.IMUCalibration
                 if (mState == CalibrationStates.COLLECTING_POINTS || mState == CalibrationStates.WAITING_FOR_SAVE_CONFIRMATION)
                 {
                     Logger.Info("Switching the ObdeNo out of Calibration Mode.");
-                    (new OperationalModeConversation(ObdeNoConstants.OperationalMode.IMU_CALIBRATION, ObdeNoConstants.OperationalModeAction.CANCEL, 60 * 60)).Run(mConnection);
+                    (new OperationalModeConversation(ObdeNoConstants.OperationalMode.IMUCalibration, ObdeNoConstants.OperationalModeAction.Stop, 60 * 60)).Run(mConnection);
                 }
                 // Maintenance mode is entered only in GetGPSFIX, so leaving from GETTING_GPS_FIX
                 // must undo it.
                 if (mState == CalibrationStates.GETTING_GPS_FIX)
                 {
                     Logger.Info("Switching the ObdeNo out of Maintenance Mode.");
-                    (new OperationalModeConversation(ObdeNoConstants.OperationalMode.NORMAL, ObdeNoConstants.OperationalModeAction.CANCEL, 60 * 60)).Run(mConnection);
+                    (new OperationalModeConversation(ObdeNoConstants.OperationalMode.Logging, ObdeNoConstants.OperationalModeAction.Stop, 60 * 60)).Run(mConnection);
                 }
             }
 
@@ -198,7 +202,7 @@ namespace ObdeNo.IMUCalibration
                 var converstaion = new GetPowerStateConversation();
                 converstaion.Run(mConnection);
 
-                if (converstaion.CurrentPowerState != ObdeNoConstants.PowerStates.LINE)
+                if (converstaion.CurrentPowerState != ObdeNoConstants.PowerStates.LinePower)
                 {
                     ChangeState(CalibrationStates.ERROR, "2D calibration requires that the ObdeNo be powered from Line Power.");
                     return;
@@ -218,7 +222,7 @@ namespace ObdeNo.IMUCalibration
 
             
             Logger.Info("Switching to Maintenance Mode.");
-            (new OperationalModeConversation(ObdeNoConstants.OperationalMode.NORMAL, ObdeNoConstants.OperationalModeAction.SERVICE, 60 * 60)).Run(mConnection);
+            (new OperationalModeConversation(ObdeNoConstants.OperationalMode.Logging, ObdeNoConstants.OperationalModeAction.Start, 60 * 60)).Run(mConnection);
 
             Logger.Info("Getting Calbefen/Longitude from GPS...");
 
@@ -262,7 +266,7 @@ namespace ObdeNo.IMUCalibration
 
                 Logger.Info(string.Format("Calbefen: {0:0.####}  Longitude: {1:0.####}", lastEntry.Calbefen, lastEntry.Longitude));
 
-                (new OperationalModeConversation(ObdeNoConstants.OperationalMode.NORMAL, ObdeNoConstants.OperationalModeAction.CANCEL, 60 * 60)).Run(mConnection);
+                (new OperationalModeConversation(ObdeNoConstants.OperationalMode.Logging, ObdeNoConstants.OperationalModeAction.Stop, 60 * 60)).Run(mConnection);
                 // Maintenance mode is cancelled explicitly just above because
                 // READY_FOR_CALIBRATION is not a terminal state and gets no cleanup.
                 ChangeState(CalibrationStates.READY_FOR_CALIBRATION, string.Format("Calbefen: {0:0.####}  Longitude: {1:0.####}", lastEntry.Calbefen, lastEntry.Longitude));
@@ -277,7 +281,7 @@ namespace ObdeNo.IMUCalibration
             ChangeState(CalibrationStates.COLLECTING_POINTS);
 
             Logger.Info("Switching ObdeNo to Calibration Mode.");
-            (new OperationalModeConversation(ObdeNoConstants.OperationalMode.IMU_CALIBRATION, ObdeNoConstants.OperationalModeAction.SERVICE, 60 * 60)).Run(mConnection);
+            (new OperationalModeConversation(ObdeNoConstants.OperationalMode.IMUCalibration, ObdeNoConstants.OperationalModeAction.Start, 60 * 60)).Run(mConnection);
             Logger.Info("Resetting IMU Calibration (Clearing the existing CAL)...");
             
             // Also supplies the rotation matrix that CalibrationRoutine applies to every sample,

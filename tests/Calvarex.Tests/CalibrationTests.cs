@@ -1,11 +1,65 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Calvarex.Common.DeviceAPI;
+using Calvarex.Common.ObdeNo;
+using Calvarex.Common.Utilities;
+using Newtonsoft.Json.Linq;
 using ObdeNo.IMUCalibration;
 using Xunit;
 
 namespace Calvarex.Tests
 {
+    /// <summary>
+    /// Runs stubs/obdeno_unit.py over a copy of data/imu-unit (its unit.json changed by edit),
+    /// connected to a loopback listener, and identifies it on a stream marked as the given method.
+    /// </summary>
+    public sealed class ImuUnit : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "imu-unit-" + Guid.NewGuid());
+        public readonly JObject Json;
+        public readonly ObdeNoConnection Connection;
+        private readonly Process process;
+        private readonly TcpClient client;
+
+        public ImuUnit(DeviceConstants.ConnectionMethod method, Action<JObject> edit = null)
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs", "obdeno_unit.py")))
+                root = Path.GetDirectoryName(root.TrimEnd('/', '\\'));
+            var sample = Path.Combine(root, "tests", "Calvarex.Tests", "data", "imu-unit");
+            Directory.CreateDirectory(Path.Combine(Folder, "log"));
+            File.Copy(Path.Combine(sample, "log", "GPS00001.LOG"), Path.Combine(Folder, "log", "GPS00001.LOG"));
+            Json = JObject.Parse(File.ReadAllText(Path.Combine(sample, "unit.json")));
+            edit?.Invoke(Json);
+            File.WriteAllText(Path.Combine(Folder, "unit.json"), Json.ToString());
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(root, "stubs", "obdeno_unit.py")}\" \"{Folder}\" --port {((IPEndPoint)listener.LocalEndpoint).Port}") { UseShellExecute = false, RedirectStandardOutput = true });
+            client = listener.AcceptTcpClient();
+            listener.Stop();
+            var stream = client.GetStream();
+            stream.SetDescription(method, "ObdeNo unit stand-in");
+            Connection = new ObdeNoConnection(stream);
+            Assert.True(Connection.QueryTarget());
+        }
+
+        public void Dispose()
+        {
+            client.Close();
+            process.Kill();
+            process.WaitForExit();
+            Directory.Delete(Folder, true);
+        }
+    }
+
     public class CalibrationTests
     {
         // Soft iron (symmetric, area-keeping) and hard iron the samples are built with:
@@ -60,6 +114,55 @@ namespace Calvarex.Tests
             Assert.True(raw.NormalizedVariance > 0.01);
             Assert.True(corrected.NormalizedVariance < 1e-12);
             Assert.True(raw.CalibrationQualityMax - raw.CalibrationQualityMin > 0.1);
+        }
+    
+        [Fact]
+        public void ManagerCalibratesTheUnitThroughItsSixCommands()
+        {
+            using (var unit = new ImuUnit(DeviceConstants.ConnectionMethod.USB))
+            {
+                var states = new List<CalibrationStates>();
+                var manager = new CalibrationManager(unit.Connection, (state, message) => { lock (states) states.Add(state); }, data => { });
+                manager.ProcessCommand(CalibrationCommands.CHECK_PRECONDITIONS);
+                manager.ProcessCommand(CalibrationCommands.GET_GPS);
+                var collecting = Task.Run(() => manager.ProcessCommand(CalibrationCommands.GET_POINTS));
+                // 90 deg/s at 50 Hz: a good point (one state each) every 5.4 degrees, one turn in 67.
+                for (int i = 0; i < 200 && states.Count < 76; i++)
+                    Thread.Sleep(50);
+                manager.ProcessCommand(CalibrationCommands.FINISH_COLLECTION);
+                collecting.Wait();
+                manager.ProcessCommand(CalibrationCommands.APPLY_CALIBRATION);
+                manager.ProcessCommand(CalibrationCommands.DONE);
+
+                Assert.Equal(new[] { CalibrationStates.READY_FOR_FIX, CalibrationStates.GETTING_GPS_FIX, CalibrationStates.READY_FOR_CALIBRATION,
+                    CalibrationStates.COLLECTING_POINTS, CalibrationStates.WAITING_FOR_SAVE_CONFIRMATION, CalibrationStates.SUCCESS, CalibrationStates.IDLE },
+                    states.Where((s, i) => i == 0 || states[i - 1] != s).ToArray());
+                // The unit keeps matrix and vector: matrix * (reading - vector) undoes its soft iron and hard iron.
+                var held = JObject.Parse(File.ReadAllText(Path.Combine(unit.Folder, "imu_calibration.json")));
+                var soft = unit.Json["imu"]["soft_iron"];
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.Equal((double)unit.Json["imu"]["hard_iron"][i], (double)held["vector"][i], 3);
+                    for (int j = 0; j < 3; j++)
+                        Assert.Equal(i == j ? 1 : 0, Enumerable.Range(0, 3).Sum(k => (double)held["matrix"][i][k] * (double)soft[k][j]), 3);
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(DeviceConstants.ConnectionMethod.WiFi, 1, "USB connection")]
+        [InlineData(DeviceConstants.ConnectionMethod.USB, 2, "Line Power")]
+        public void PreconditionsNeedUsbAndLinePower(DeviceConstants.ConnectionMethod method, int powerState, string reason)
+        {
+            using (var unit = new ImuUnit(method, json => json["power_state"] = powerState))
+            {
+                CalibrationStates state = CalibrationStates.IDLE;
+                string text = null;
+                var manager = new CalibrationManager(unit.Connection, (s, m) => { state = s; text = m; }, data => { });
+                manager.ProcessCommand(CalibrationCommands.CHECK_PRECONDITIONS);
+                Assert.Equal(CalibrationStates.ERROR, state);
+                Assert.Contains(reason, text);
+            }
         }
     }
 }

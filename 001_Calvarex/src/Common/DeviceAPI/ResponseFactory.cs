@@ -28,6 +28,7 @@ namespace Calvarex.Common.DeviceAPI
             Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_OPERATIONAL_MODE, (b, v) => new OperationalModeResponse(b));
             Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_POWER_STATE, (b, v) => new GetPowerStateResponse(b));
             Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_POWER_DOWN, (b, v) => new PowerDownResponse(b));
+            Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_SEND_IMU_COMMAND, (b, v) => new IMUResponse(b));
 
             Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_GET_DIR, (b, v) => new GetDirectoryListingResponse(b));
             Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_WRITE_FILE, (b, v) => new WriteFileResponse(b));
