@@ -16,10 +16,13 @@ namespace Calvarex.Tests
     {
         private const long T0 = 1700000000000;
 
-        // ANALOG1 = (1 + 2x) through the NCalc expression value*10; ALT is ARINC 429 label 203, 17 bits.
+        // ANALOG1 = (1 + 2x) through the NCalc expression value*10; ALT is ARINC 429 label 203, 17 bits;
+        // TWICE is a Python script over ANALOG1.
         public const string TemplateJson = @"{""name"":""T"",""translations"":{
             ""ANALOG1"":{""type"":""ANALOG"",""name"":""Oil"",""enabled"":true,""coeff_a"":1,""coeff_b"":2,""transformation"":""value*10""},
-            ""ALT"":{""type"":""ARINC429"",""name"":""Alt"",""enabled"":true,""label"":""203"",""bits"":17,""signed"":false,""channel"":1}}}";
+            ""ALT"":{""type"":""ARINC429"",""name"":""Alt"",""enabled"":true,""label"":""203"",""bits"":17,""signed"":false,""channel"":1},
+            ""TWICE"":{""type"":""ANALOG"",""name"":""Twice"",""enabled"":true,
+                ""scripted_parameter_options"":{""input_parameters"":[{""key"":""ANALOG1"",""alias"":""a""}],""script"":""result = a * 2""}}}}";
 
         public static List<ION100Log> Logs()
         {
@@ -59,6 +62,7 @@ namespace Calvarex.Tests
             var rows = csv.Select(l => l.Split(',')).ToList();
             Assert.Equal(5, rows.Count(r => r.Length > header.IndexOf("Oil") && r[header.IndexOf("Oil")] == "70"));
             Assert.Contains(rows, r => r.Length > header.IndexOf("Alt") && r[header.IndexOf("Alt")] == "1234");
+            Assert.Contains(rows, r => r.Length > header.IndexOf("Twice") && r[header.IndexOf("Twice")] == "140");
 
             File.Delete(Path.Combine(dir, "out.csv"));
             byte[] flight3 = File.ReadAllBytes(Export(ExporterFactory.ExportFormat.FLIGHT3, dir));
