@@ -228,8 +228,9 @@ def serve(unit, read, write):
 #   for the true field b, before the calibration in force (matrix * (reading - vector)) is applied;
 #   "field" [horizontal, vertical] earth field; "turn_deg_s" how fast it turns while streaming.
 # It is mounted square (identity rotation matrix) and turns level about z. INIT drops the
-# calibration in force (raw output) until SET stores one (kept in FOLDER/imu_calibration.json) or
-# SET without data leaves calibration mode, which puts the stored one back in force.
+# calibration in force (raw output) until SET stores one (kept in FOLDER/imu_calibration.json);
+# leaving calibration mode (SET without data, or operational mode 1 stopped) puts the stored one
+# back in force.
 class IMUUnit(Unit):
     IDENTITY = [[1, 0, 0], [0, 1, 0], [0, 0, 1]]
 
@@ -262,6 +263,8 @@ class IMUUnit(Unit):
         if (cls, code) == (0xC0, 0x05) and p[0] == 1:
             if p[1]:
                 self.calibration_mode = p[1] == 2
+                if not self.calibration_mode:
+                    self.cal = self.stored_cal()
             return [frame(cls, code, bytes([1]) + u32(3600 if self.calibration_mode else 0))], None
         if (cls, code) != (0xC0, 0x04):
             return super().handle(cls, code, p)
