@@ -2,6 +2,7 @@ namespace Calvarex.Common.DeviceAPI
 {
     using Calvarex.Common.LFA;
     using Calvarex.Common.ObdeNo;
+    using Calvarex.Common.SkyNode;
     using Calvarex.Common.Utilities;
     using System;
     using System.Collections.Generic;
@@ -22,6 +23,34 @@ namespace Calvarex.Common.DeviceAPI
             Register(DeviceConstants.SHARED_COMMAND_HEX20, DeviceConstants.SH2_REQUEST_PROTOCOL_VERSION, (b, v) => new RequestProtocolVersionResponse(b));
             Register(DeviceConstants.SHARED_COMMAND_HEX20, DeviceConstants.SH2_REQUEST_DEVICE_INFO, (b, v) => new RequestDeviceInformationResponse(b));
             Register(DeviceConstants.SHARED_COMMAND_HEXC0, DeviceConstants.SHC_REBOOT, (b, v) => new SystemResetResponse(b));
+
+            Register(DeviceConstants.DATA_READ_COMMAND, DeviceConstants.DRC_GET_SYSTEM_INFO, (b, v) => new RequestSystemInformationResponse(b));
+            Register(DeviceConstants.DATA_READ_COMMAND, DeviceConstants.DRC_GET_SYSTEM_STATUS, (b, v) => new RequestSystemStatusResponse(b));
+            Register(DeviceConstants.DATA_READ_COMMAND, DeviceConstants.DRC_GET_SKYNODE_CAPABILITIES, (b, v) => new RequestCapabilitiesResponse(b));
+            Register(DeviceConstants.DATA_READ_COMMAND, DeviceConstants.DRC_GET_GPSDATA_12BYTE, (b, v) => new RequestGPSDataResponse(b));
+            Register(DeviceConstants.DATA_READ_COMMAND, DeviceConstants.DRC_READ_EEPROM_MCU, (b, v) => new EEPROMReadMCUResponse(b));
+            Register(DeviceConstants.DATA_WRITE_COMMAND, DeviceConstants.DWC_CHANGE_MESSAGE_INTERFACE_PARAMS, (b, v) => new RequestChangeMessagingParametersResponse(b));
+            Register(DeviceConstants.DATA_WRITE_COMMAND, DeviceConstants.DWC_REQUEST_PERFORM_COMMAND, (b, v) => new RequestToPerformCommandResponse(b));
+            for (byte code = DeviceConstants.DWC_WRITE_EEPROM_MCU; code <= DeviceConstants.DWC_WRITE_EEPROM_3; code++)
+            {
+                if (code != DeviceConstants.DRC_READ_EEPROM_MCU)
+                    Register(DeviceConstants.DATA_READ_COMMAND, code, (b, v) => new EEPROMReadExternalResponse(b));
+                Register(DeviceConstants.DATA_WRITE_COMMAND, code, (b, v) => new EEPROMWriteResponse(b));
+            }
+            for (byte code = DeviceConstants.SBD_ISSUE_PLAIN; code <= DeviceConstants.SBD_ISSUE_GPS_TIME_LOCATION_IOSTATUS; code++)
+            {
+                Register(DeviceConstants.SBD_COMMAND, code, (b, v) => new IssueSBDResponse(b));
+            }
+            Register(DeviceConstants.MESSAGE_COMMAND, DeviceConstants.MC_QUERY_MESSAGE_SEND_STATUS, (b, v) => new QueryMessageStatusResponse(b));
+            Register(DeviceConstants.MESSAGE_COMMAND, DeviceConstants.MC_QUERY_FOR_NEW_MESSAGES, (b, v) => new QueryForNewMessagesResponse(b));
+            Register(DeviceConstants.MESSAGE_COMMAND, DeviceConstants.MC_QUERY_FOR_NEXT_MESSAGE, (b, v) => new QueryForNextMessageResponse(b));
+            Register(DeviceConstants.VOICE_COMMAND, DeviceConstants.VC_CALL_INIT, (b, v) => new RequestVoiceCallResponse(b));
+            Register(DeviceConstants.VOICE_COMMAND, DeviceConstants.VC_CALL_TERMINATE, (b, v) => new TerminateVoiceCallResponse(b));
+            Register(DeviceConstants.VOICE_COMMAND, DeviceConstants.VC_DTMF_TONE, (b, v) => new RequestDTMFToneResponse(b));
+            Register(DeviceConstants.VOICE_COMMAND, DeviceConstants.VC_REQUEST_CALL_STATE, (b, v) => new RequestCallStateResponse(b));
+            Register(DeviceConstants.VOICE_COMMAND, DeviceConstants.VC_ADJUST_VOLUME, (b, v) => new RequestAdjustVolumeResponse(b));
+            RegisterNotification(DeviceConstants.MESSAGE_NOTIFICATION, DeviceConstants.MN_NEW_MESSAGE, (b, v) => new NewMessageNotification(b));
+            RegisterNotification(DeviceConstants.MESSAGE_NOTIFICATION, DeviceConstants.MN_TRANSMIT_COMPLETION, (b, v) => new MessageTransmitCompleteNotification(b));
 
             Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_GET_TARGET_PARAM, (b, v) => new GetTargetParamResponse(b));
             Register(DeviceConstants.SYSTEM_COMMAND, DeviceConstants.SC_BAUD_RATE, (b, v) => new BaudRateResponse(b));

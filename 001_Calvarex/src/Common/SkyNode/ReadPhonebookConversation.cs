@@ -52,7 +52,7 @@ namespace Calvarex.Common.SkyNode
                     return false;
                 }
 
-                byte[] bytes = readConversation.DataRead[readAddress];
+                byte[] bytes = readConversation.DataRead[0];
 
                 // A short reply skips the slot without failing, so EntriesRead can hold fewer
                 // entries than slots requested.

@@ -6,7 +6,6 @@ using System.IO;
 
 using Calvarex.Common.DeviceAPI;
 using Calvarex.Common.Utilities;
-using Calvarex.Common.DeviceAPI.Exceptions;
 
 
 namespace Calvarex.Common.SkyNode
@@ -144,13 +143,14 @@ namespace Calvarex.Common.SkyNode
 
                     RequestDeviceInformationConversation devInfoConv =
                         new RequestDeviceInformationConversation();
-                    devInfoConv.Run(this);
-
                     // On success the newer request's serial, firmware and hardware replace the
                     // values from the serial conversation.
-                    details.Serial = devInfoConv.Serial.ToString();
-                    details.Firmware = devInfoConv.FirmwareVersion;
-                    details.Hardware = devInfoConv.PartNumberString;
+                    if (devInfoConv.Run(this))
+                    {
+                        details.Serial = devInfoConv.Serial.ToString();
+                        details.Firmware = devInfoConv.FirmwareVersion;
+                        details.Hardware = devInfoConv.PartNumberString;
+                    }
                 }
                 catch (NotSupportedException)
                 {

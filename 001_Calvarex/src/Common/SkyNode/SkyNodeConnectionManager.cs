@@ -1,5 +1,4 @@
 using Calvarex.Common.DeviceAPI;
-using Calvarex.Common.DeviceAPI.Exceptions;
 using Calvarex.Common.Utilities;
 using System;
 using System.Collections.Concurrent;
