@@ -115,7 +115,6 @@ namespace Calvarex.Tests
             unit.Receive("inbound");
             Assert.Equal(1, Run(cb => new QueryForNewMessagesOperation(cb)).InboxCount);
             Assert.Equal("inbound", Run(cb => new QueryForNextMessageOperation(cb)).Message);
-            Thread.Sleep(300);
             Assert.Equal("inbound", notified);
         }
 
