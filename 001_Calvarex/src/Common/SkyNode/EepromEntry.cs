@@ -22,12 +22,11 @@ namespace Calvarex.Common.SkyNode
             BIG_ENDIAN
         }
 
-        public EepromEntry(int address, uint length, uint value, Model model)
+        private EepromEntry(int address, uint length, uint value)
         {
             Address = address;
             Length = length;
             Value = value;
-            HardwareModel = model;
             Mask = length >= 4 ? uint.MaxValue : (1u << (int)(8 * length)) - 1;
         }
 
@@ -35,15 +34,15 @@ namespace Calvarex.Common.SkyNode
         public uint Length { get; private set; }
         public uint Value { get; set; }
         public uint Mask { get; set; }
-        public Model HardwareModel { get; private set; }
 
         /// <summary>
         /// Makes the entry for a field as read: its length is that of data, its value data taken
         /// least significant byte first (ReadConfigOperation turns big-endian fields around first).
+        /// Fields are read the same way on both models.
         /// </summary>
         public static EepromEntry CreateEntry(int address, Model model, byte[] data)
         {
-            return new EepromEntry(address, (uint)data.Length, ToValue(data, ByteOrder.LITTLE_ENDIAN), model);
+            return new EepromEntry(address, (uint)data.Length, ToValue(data, ByteOrder.LITTLE_ENDIAN));
         }
 
         /// <summary>
