@@ -14,8 +14,10 @@ Frames are [type][class][code][length hi][length lo][payload][CRC hi][CRC lo]; t
 type 0x08, replies are ACK 0x06 (or NAK 0x15 + reason 4 for a command it does not know).
 Replies go out one frame at a time, a millisecond apart, in segments of 512 data bytes, so the
 host reads each frame whole (its frame search also takes 0x08 inside data for a frame start).
-ESC (0x1B) and other bytes between frames are skipped. Reset reconnects; power down
-disconnects and, with --wake N, comes back after N seconds.
+ESC (0x1B) and other bytes between frames are skipped. A reset reconnects after seven seconds
+(a restart takes longer than the host's 5-second keep-alive, which notices the dropped link), a
+link the host drops after three; power down disconnects and, with --wake N, comes back after
+N seconds.
 
     python3 stubs/obdeno_unit.py FOLDER --port PORT        (WiFi: connects to 127.0.0.1:PORT)
     python3 stubs/obdeno_unit.py FOLDER --serial PATH      (USB: a pty whose other end is PATH)
@@ -257,7 +259,7 @@ def main():
                 return
             time.sleep(args.wake)
         else:
-            time.sleep(1)
+            time.sleep(7 if end == "reset" else 3)
 
 
 if __name__ == "__main__":
