@@ -2,7 +2,8 @@
 """Stand-in for an ObdeNo unit (a flight-data recorder: a device, which cannot be had here).
 
 It connects to the base station's WiFi port as a unit does (or sits on one end of a serial-port
-pair for the USB path) and answers the unit's frame protocol from its own folder:
+pair for the USB path; Mono's SerialPort cannot open a pseudo-terminal, so the pair must be a
+real one) and answers the unit's frame protocol from its own folder:
 
     FOLDER/unit.json   identity: serial, firmware, hardware, protocol, config_id, disk_kb
     FOLDER/log/        log files, listed, read (downloaded) and deleted by the host
@@ -12,17 +13,17 @@ pair for the USB path) and answers the unit's frame protocol from its own folder
 
 Frames are [type][class][code][length hi][length lo][payload][CRC hi][CRC lo]; the host sends
 type 0x08, replies are ACK 0x06 (or NAK 0x15 + reason 4 for a command it does not know).
-Replies go out one frame at a time, a millisecond apart, in segments of 512 data bytes, so the
-host reads each frame whole (its frame search also takes 0x08 inside data for a frame start).
+Replies go out one frame at a time, a millisecond apart (file data in 512-byte segments), so a
+large file takes seconds to read, as on a unit's link.
 ESC (0x1B) and other bytes between frames are skipped. A reset reconnects after seven seconds
 (a restart takes longer than the host's 5-second keep-alive, which notices the dropped link), a
 link the host drops after three; power down disconnects and, with --wake N, comes back after
 N seconds.
 
     python3 stubs/obdeno_unit.py FOLDER --port PORT        (WiFi: connects to 127.0.0.1:PORT)
-    python3 stubs/obdeno_unit.py FOLDER --serial PATH      (USB: a pty whose other end is PATH)
+    python3 stubs/obdeno_unit.py FOLDER --serial PATH      (USB: PATH is its end of a serial-port pair)
 """
-import argparse, json, os, pty, socket, sys, time, tty
+import argparse, json, os, socket, time, tty
 
 ATTN, ACK, NAK = 0x08, 0x06, 0x15
 DIRS = {1: "log", 2: "config", 3: "firmware", 4: "trace"}
@@ -227,21 +228,18 @@ def main():
     parser = argparse.ArgumentParser(description="ObdeNo unit stand-in")
     parser.add_argument("folder")
     parser.add_argument("--port", type=int, help="base station WiFi port on 127.0.0.1")
-    parser.add_argument("--serial", help="path at which the other end of the serial-port pair appears")
+    parser.add_argument("--serial", help="the unit's end of a serial-port pair")
     parser.add_argument("--wake", type=float, default=0, help="seconds after a power down before it comes back")
     args = parser.parse_args()
     unit = Unit(args.folder)
     if args.serial:
-        master, slave = pty.openpty()
-        tty.setraw(slave)
-        if os.path.lexists(args.serial):
-            os.remove(args.serial)
-        os.symlink(os.ttyname(slave), args.serial)
+        # The unit's end of a serial-port pair (a null-modem cable, or tty0tty's /dev/tntN).
+        port = os.open(args.serial, os.O_RDWR | os.O_NOCTTY)
+        tty.setraw(port)
         print("serial port:", args.serial, flush=True)
         while True:
-            end = serve(unit, lambda: os.read(master, 65536), lambda b: os.write(master, b))
+            end = serve(unit, lambda: os.read(port, 65536), lambda b: os.write(port, b))
             if end == "power_down" and not args.wake:
-                os.remove(args.serial)
                 return
             time.sleep(args.wake or 1)
     while True:
