@@ -3,11 +3,12 @@
 libraries talk to), which cannot be had here. A small HTTP server on 127.0.0.1 that keeps
 accounts, units, vehicles and templates as JSON files in a data folder, checks HTTP basic
 logins against them, answers from what it holds and stores uploaded logs (raw_logs/) and
-quality issues (quality_issues.json) in that folder.
+quality issues (quality_issues.json) in that folder. An account with "all_units" (the
+processing account) sees every account's units and vehicles.
 
     python3 stubs/fleet_server.py PORT [DATA_FOLDER]      (default folder: stubs/fleet-data)
 """
-import base64, json, os, re, sys, threading, time
+import base64, gzip, json, os, re, sys, threading, time
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import unquote
@@ -33,6 +34,16 @@ def ms(text):
     return int(datetime.strptime(text, "%Y%m%d%H%M%S").replace(tzinfo=timezone.utc).timestamp() * 1000)
 
 
+def span(data, default):
+    """UTC ms of the first and last GPS (type 3) or RTC (type 4) record of a raw log: 32-byte records
+    whose seconds ObdeNoParser reads big-endian at byte 18 (GPS) or 8 (RTC's new time)."""
+    if data[:2] == b"\x1f\x8b":
+        data = gzip.decompress(data)
+    times = [(int.from_bytes(data[i + at:i + at + 4], "big") & 0x7FFFFFFF) * 1000
+             for i in range(0, len(data) - 31, 32) for kind, at in ((3, 18), (4, 8)) if data[i + 1] == kind]
+    return (min(times), max(times)) if times else (default, default)
+
+
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
 
@@ -55,11 +66,14 @@ class Handler(BaseHTTPRequestHandler):
                 return user, account
         return None, None
 
+    def sees(self, user, record):
+        return record["account"] == user or load("accounts.json", {})[user].get("all_units", False)
+
     def unit(self, user, esn):
-        return next((u for u in load("units.json", []) if u["esn"] == esn and u["account"] == user), None)
+        return next((u for u in load("units.json", []) if u["esn"] == esn and self.sees(user, u)), None)
 
     def vehicle(self, user, vehicle_id):
-        return next((v for v in load("vehicles.json", []) if v["id"] == vehicle_id and v["account"] == user), None)
+        return next((v for v in load("vehicles.json", []) if v["id"] == vehicle_id and self.sees(user, v)), None)
 
     def unit_json(self, user, unit):
         entity = {k: v for k, v in unit.items() if k not in ("account", "vehicle_id")}
@@ -91,12 +105,12 @@ class Handler(BaseHTTPRequestHandler):
         if method == "GET" and parts == ["bss_info"]:
             return self.reply(200, load("bss.json", {}))
         if method == "GET" and parts == ["obdeno"]:
-            return self.reply(200, [self.unit_json(user, u) for u in load("units.json", []) if u["account"] == user])
+            return self.reply(200, [self.unit_json(user, u) for u in load("units.json", []) if self.sees(user, u)])
         if len(parts) == 4 and parts[0] == "vehicle" and parts[2] == "processing_info":
             vehicle = self.vehicle(user, int(parts[1]))
             if vehicle is None:
                 return self.reply(404, {"error": "no such vehicle"})
-            units = [u for u in load("units.json", []) if u["account"] == user and u.get("vehicle_id") == vehicle["id"]]
+            units = [u for u in load("units.json", []) if self.sees(user, u) and u.get("vehicle_id") == vehicle["id"]]
             start, end = map(ms, parts[3].split("-"))
             return self.reply(200, self.processing_info(user, units, vehicle, start, end))
         unit = self.unit(user, parts[1]) if len(parts) > 1 and parts[0] == "obdeno" else None
@@ -117,6 +131,7 @@ class Handler(BaseHTTPRequestHandler):
             with open(os.path.join(folder, name), "wb") as f:
                 f.write(body)
             now = int(time.time() * 1000)
+            start, end = span(body, now)
             with LOCK:
                 logs = [l for l in load("raw_logs.json", []) if l["relative_path"] != unit["esn"] + "/" + name]
                 record = {"id": max([l["id"] for l in logs], default=0) + 1, "filename": name,
@@ -124,7 +139,7 @@ class Handler(BaseHTTPRequestHandler):
                           "uploaded_source": self.headers.get("ObdeNo-Base-Station") or "",
                           "uploaded_user_id": list(load("accounts.json")).index(user) + 1,
                           "esn": int(unit["esn"]) if unit["esn"].isdigit() else 0, "esn_text": unit["esn"],
-                          "device_id": unit["id"], "start_utc": now, "end_utc": now, "firmware_id": 0,
+                          "device_id": unit["id"], "start_utc": start, "end_utc": end, "firmware_id": 0,
                           "config_id": 0, "config_revision": 0}
                 save("raw_logs.json", logs + [record])
             return self.reply(200, record)

@@ -3,18 +3,24 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Calvarex.Common.REST;
 using Calvarex.ObdeNo.Common;
 using Calvarex.ObdeNo.Common.Loading;
 using Calvarex.ObdeNo.Common.REST;
 using Calvarex.ObdeNo.Common.Translations;
 using Calvarex.ObdeNo.Common.Utilities.LibraryManagement;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Calvarex.Tests
 {
-    public class ProcessJobTests
+    [Collection("FleetServer")]
+    public class ProcessJobTests : IClassFixture<FleetServer>
     {
         private const long T0 = 1700000000000;
+        private readonly FleetServer server;
+
+        public ProcessJobTests(FleetServer server) { this.server = server; }
 
         // ANALOG1 = (1 + 2x) through the NCalc expression value*10; ALT is ARINC 429 label 203, 17 bits;
         // TWICE is a Python script over ANALOG1.
@@ -69,6 +75,33 @@ namespace Calvarex.Tests
             Assert.Contains("\"ALT\"", Encoding.UTF8.GetString(flight3));
             Assert.True(IndexOf(flight3, BitConverter.GetBytes(70f)) > 0);
             Assert.True(IndexOf(flight3, BitConverter.GetBytes(1234f)) > 0);
+        }
+
+        [Fact]
+        public void FactoryJobExportsTheUploadedLogWithTheVehiclesTemplateAndPostsItsQualityIssue()
+        {
+            // Unit 41234's raw log (file 1234xxxx): GPS at T0, T0 + 1 s with a bad checksum, T0 + 2 s.
+            byte[] bad = ProcessingTests.GpsRecord(1700000001);
+            bad[31]++;
+            RestApi.Instance.SetCredentials("pilot", "secret", false);
+            RestApi.Instance.UploadLogFile("41234", "12340001.L01",
+                ProcessingTests.GpsRecord(1700000000).Concat(bad).Concat(ProcessingTests.GpsRecord(1700000002)).ToArray());
+            FDMFile.BasePath = Path.Combine(server.Data, "raw_logs");
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+
+            var job = (ObdeNoProcessJob)ProcessJobFactory.CreateProcessJob(7, T0, T0 + 5000);
+            job.PerformQualityChecks = true;
+            job.OutputFileStem = "out";
+            job.ExportToFile(ExporterFactory.ExportFormat.CSV, dir);
+
+            // Calbefen, longitude and GPS altitude (ft) of the two good records.
+            var rows = File.ReadAllLines(Path.Combine(dir, "out.csv")).Skip(1).Select(l => l.Split(',')).ToList();
+            Assert.Equal(2, rows.Count);
+            Assert.All(rows, r => Assert.Equal(new[] { "47.50000", "8.25000", "1640" }, r.Skip(1).Take(3)));
+            var issue = JArray.Parse(File.ReadAllText(Path.Combine(server.Data, "quality_issues.json"))).Single();
+            Assert.Equal(7, (int)issue["type"]);
+            Assert.Equal("41234", (string)issue["obdeno_serial"]);
         }
 
         // Twelve 256-word subframes (two bytes a word, little-endian) of 14 Nov 2023 10:30, word 5 = 0x123.

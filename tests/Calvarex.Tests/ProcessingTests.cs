@@ -13,7 +13,7 @@ namespace Calvarex.Tests
     public class ProcessingTests
     {
         // A raw 32-byte GPS record: type 3, 47.5 N 8.25 E, 500 m, good fix, last byte the checksum.
-        private static byte[] GpsRecord(int seconds)
+        internal static byte[] GpsRecord(int seconds)
         {
             var r = new byte[32];
             r[1] = (byte)IONODEMESSAGES.GPS_UPDATE;

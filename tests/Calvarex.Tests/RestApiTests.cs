@@ -8,8 +8,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Calvarex.Common.REST;
-using Calvarex.ObdeNo.Common.Reporting;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -61,6 +59,8 @@ namespace Calvarex.Tests
         }
     }
 
+    // One collection with ProcessJobTests: both point the shared RestApi at their own server.
+    [Collection("FleetServer")]
     public class RestApiTests : IClassFixture<FleetServer>
     {
         private readonly FleetServer server;
@@ -95,11 +95,11 @@ namespace Calvarex.Tests
         [Fact]
         public void UnitMetadataComesWithItsVehicle()
         {
-            var unit = api.GetDevice("1234");
+            var unit = api.GetDevice("41234");
             Assert.Equal("1.34", unit.Firmware);
             Assert.Equal("N172EX", unit.CurrentVehicle.Name);
             Assert.Equal("Cessna", unit.CurrentVehicle.Make);
-            Assert.Equal(new[] { "1234" }, api.GetDevices().Select(d => d.ESN));
+            Assert.Equal(new[] { "41234" }, api.GetDevices().Select(d => d.ESN));
         }
 
         [Fact]
@@ -118,33 +118,22 @@ namespace Calvarex.Tests
         public void UploadedLogIsHeldAndListedInProcessingInfoWithTheTemplate()
         {
             var log = new byte[] { 1, 2, 3, 0, 255 };
-            api.UploadLogFile("1234", "LOG0001.BIN", log);
-            Assert.Equal(log, File.ReadAllBytes(Path.Combine(server.Data, "raw_logs", "1234", "LOG0001.BIN")));
+            api.UploadLogFile("41234", "LOG0001.BIN", log);
+            Assert.Equal(log, File.ReadAllBytes(Path.Combine(server.Data, "raw_logs", "41234", "LOG0001.BIN")));
 
             // The URL form the processing-info and template calls of ObdeNoRestApiController use.
             var now = DateTime.UtcNow;
             var range = now.AddHours(-1).ToString("yyyyMMddHHmmss") + "-" + now.AddHours(1).ToString("yyyyMMddHHmmss");
-            var info = JObject.Parse(api.Get("obdeno/1234/processing_info/" + range, null).Response);
+            var info = JObject.Parse(api.Get("obdeno/41234/processing_info/" + range, null).Response);
             var file = info["raw_log_files"].Single();
             Assert.Equal("LOG0001.BIN", (string)file["filename"]);
             Assert.Equal("Hangar 2", (string)file["uploaded_source"]);
             Assert.Equal("C172 basic", (string)JObject.Parse((string)info["template_string"])["name"]);
             Assert.Equal("N172EX", (string)info["vehicle"]["name"]);
 
-            var template = api.Get("obdeno/1234/template", new Dictionary<string, string> { { "ObdeNo-Time", now.ToString("yyyyMMddHHmmss.fff") } });
+            var template = api.Get("obdeno/41234/template", new Dictionary<string, string> { { "ObdeNo-Time", now.ToString("yyyyMMddHHmmss.fff") } });
             Assert.Equal("N172EX", template.ResponseHeaders.Get("ObdeNo-Vehicle-Name"));
             Assert.Equal(info["template_string"].ToString(), template.Response);
-        }
-
-        [Fact]
-        public void QualityIssueIsStoredByTheServer()
-        {
-            var issue = new QualityIssue("LOG0001.BIN", QualityIssue.QualityIssueTypes.CRC_ERRORS, "3 bad records", "1234", DateTime.UtcNow);
-            api.Post("obdeno/1234/quality_issue", JsonConvert.SerializeObject(issue), null);
-
-            var stored = JArray.Parse(File.ReadAllText(Path.Combine(server.Data, "quality_issues.json"))).Single();
-            Assert.Equal("3 bad records", (string)stored["summary"]);
-            Assert.Equal(7, (int)stored["type"]);
         }
 
         [Fact]

@@ -191,6 +191,7 @@ namespace Calvarex.ObdeNo.Common.Utilities.LibraryManagement
                     // logs.
                     if(fileTask.Result is ObdeNoFile)
                     {
+                        mQualityInspector?.RunQualityChecks((ObdeNoFile)fileTask.Result);
                         mLogs.AddRange((fileTask.Result as ObdeNoFile).Logs);
                     }
                 }
