@@ -1,7 +1,10 @@
 namespace Calvarex.Common.DeviceAPI
 {
     using Calvarex.Common.LFA;
+    using Calvarex.Common.NewSkyNode;
     using Calvarex.Common.ObdeNo;
+    using Calvarex.Common.RC6000AS;
+    using Calvarex.Common.SkyNodePTT;
     using Calvarex.Common.Utilities;
     using System;
     using System.Collections.Generic;
@@ -39,6 +42,32 @@ namespace Calvarex.Common.DeviceAPI
             Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_SYNC, (b, v) => new SyncFileSystemResponse(b));
             Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_REQ_CRC, (b, v) => new CalcFileCRCResponse(b));
             Register(DeviceConstants.FILE_COMMAND, DeviceConstants.FC_COMMIT, (b, v) => new CommitFileResponse(b));
+
+            Register(DeviceConstants.CDU_COMMAND_HEX30, DeviceConstants.CDU_DISPLAY_UPDATE, (b, v) => new CDUDisplayUpdateResponse(b));
+            Register(DeviceConstants.CDU_COMMAND_HEX30, DeviceConstants.CDU_DISPLAY_CONFIG, (b, v) => new CDUDisplayConfigurationResponse(b));
+            Register(DeviceConstants.CDU_COMMAND_HEX30, DeviceConstants.CDU_KEY_EVENT, (b, v) => new CDUKeyEventResponse(b));
+            RegisterNotification(DeviceConstants.CDU_COMMAND_HEX30, DeviceConstants.CDU_KEY_EVENT, (b, v) => new CDUKeyNotification(b));
+
+            Register(DeviceConstants.PB_COMMAND, DeviceConstants.PB_DIRECTORY_INFO_GET, (b, v) => new RequestPhonebookDirectoryInfoResponse(b));
+            Register(DeviceConstants.PB_COMMAND, DeviceConstants.PB_DIRECTORY_ENTRY_GET, (b, v) => new RequestPhonebookEntryResponse(b));
+
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_DEVICE_MODE_SET, (b, v) => new RequestPTTDeviceModeSetResponse(b));
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_DEVICE_MODE_GET, (b, v) => new RequestPTTDeviceModeGetResponse(b));
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_GROUP_STATUS, (b, v) => new RequestPTTGroupStatusResponse(b));
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_REQUEST_TALK_GROUP_FLOOR, (b, v) => new RequestPTTRequestTalkGroupFloorResponse(b));
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_RELEASE_TALK_GROUP_FLOOR, (b, v) => new RequestPTTReleaseTalkGroupFloorResponse(b));
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_TALK_GROUP_LISTEN, (b, v) => new RequestPTTTalkGroupListenResponse(b));
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_TRANSCEIVER_NAME, (b, v) => new RequestPTTTransceiverNameResponse(b));
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_TALKER_POSITION, (b, v) => new RequestPTTTalkerPositionResponse(b));
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_REGISTRATION_FORCE, (b, v) => new RequestPTTRegistrationForceResponse(b));
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_SCANNING_START, (b, v) => new RequestPTTScanningStartResponse(b));
+            Register(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_SCANNING_STOP, (b, v) => new RequestPTTScanningStopResponse(b));
+            RegisterNotification(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_TALK_GROUP_FLOOR_ACCESS_CHANGE, (b, v) => new PTTTalkFloorChangeNotification(b));
+            RegisterNotification(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_GROUP_STATUS_CHANGE, (b, v) => new PTTGroupStatusChangeNotification(b));
+            RegisterNotification(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_TRANSCEIVER_NAME_CHANGE, (b, v) => new PTTTransceiverNameChangeNotification(b));
+            RegisterNotification(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_TALKER_POSITION_CHANGE, (b, v) => new PTTTalkerPositionChangeNotification(b));
+            RegisterNotification(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_GROUP_VOICE_START, (b, v) => new PTTGroupVoiceStartNotification(b));
+            RegisterNotification(DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_GROUP_VOICE_STOP, (b, v) => new PTTGroupVoiceStopNotification(b));
         }
 
         /// <summary>

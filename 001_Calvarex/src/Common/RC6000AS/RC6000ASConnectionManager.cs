@@ -42,6 +42,30 @@ namespace Calvarex.Common.RC6000AS
         }
 
         /// <summary>
+        /// Writes text on the display from the given row and column.
+        /// </summary>
+        public void UpdateDisplay(byte row, byte column, string text, Operation.OperationCompletedCallback callback = null)
+        {
+            QueueOperation(new CDUOperation(CDUCommand.DisplayUpdate(row, column, text), callback));
+        }
+
+        /// <summary>
+        /// Sets brightness and LEDs (0 keeps a value); the operation reports the configuration in force.
+        /// </summary>
+        public void ConfigureDisplay(byte brightness, DeviceConstants.CDU_LED_State right, DeviceConstants.CDU_LED_State left, Operation.OperationCompletedCallback callback = null)
+        {
+            QueueOperation(new CDUOperation(CDUCommand.DisplayConfiguration(brightness, right, left), callback));
+        }
+
+        /// <summary>
+        /// Turns the reporting of key presses (CDUKeyNotification) on or off.
+        /// </summary>
+        public void SetupKeyEvents(bool report, Operation.OperationCompletedCallback callback = null)
+        {
+            QueueOperation(new CDUOperation(CDUCommand.KeyEvents(report), callback));
+        }
+
+        /// <summary>
         /// Only one pump runs at a time: a caller that cannot take the mutex within 1 ms returns at
         /// once and does no work. Each pass runs one action per repeating command it just queued,
         /// plus one more, so a single pending one-off command still drains.

@@ -1,5 +1,4 @@
 using Calvarex.Common.DeviceAPI;
-using Calvarex.Common.DeviceType;
 
 namespace Calvarex.Common.SkyNodePTT
 {

@@ -138,12 +138,84 @@ namespace Calvarex.Common.Testing
             get { return Reply(CommandClass.FileIO, (byte)FileIOCommand.GetFileCRC, 0x00, 0x00, 0x00); }
         }
 
+        // The S200 units: the NewSkyNode is serial 2001, hardware S200-012, firmware 2.1.0; the PTT
+        // unit is serial 3001, hardware S200-012P, firmware 2.2.0; both speak protocol 0x0105.
+        public static byte[] GetNewSkyNodeDeviceInfoReply
+        {
+            get { return DeviceInfo(2001, "S200-012", "2.1.0"); }
+        }
+
+        public static byte[] GetPTTSkyNodeDeviceInfoReply
+        {
+            get { return DeviceInfo(3001, "S200-012P", "2.2.0"); }
+        }
+
+        /// <summary>
+        /// System information (RequestSystemInformationResponse): serial 2001, model byte 0x26
+        /// (S200-012), firmware S210/S211/S212, IMEI 300123456789012, modem firmware 7.
+        /// </summary>
+        public static byte[] GetNewSkyNodeInfoReply
+        {
+            get
+            {
+                return Reply(CommandClass.RCPCommand, (byte)RCPCommand.GetProductInfo, 0x07, 0xD1, 0x26,
+                    0x00, 0xD2, 0x00, 0xD3, 0x00, 0xD4,
+                    0x01, 0x2C, 0x04, 0xD2, 0x16, 0x2E, 0x23, 0x34,
+                    0x00, 0x07);
+            }
+        }
+
+        /// <summary>
+        /// Normal mode, valid GPS fix, volume 5 and 3 bars, registered, POTS idle, empty buffers,
+        /// DIN1 high.
+        /// </summary>
+        public static byte[] SystemStatusReply
+        {
+            get { return Reply(CommandClass.RCPCommand, (byte)RCPCommand.GetSystemStatus, 0x00, 0x02, 0x53, 0x02, 0x00, 0x01, 0x00, 0x00, 0x80); }
+        }
+
+        /// <summary>
+        /// Valid fix near 45N 90W, then the time stamp of 10 June 2024.
+        /// </summary>
+        public static byte[] GpsDataReply
+        {
+            get
+            {
+                return Reply(CommandClass.RCPCommand, (byte)RCPCommand.GetGPS, 0x01,
+                    0x40, 0x00, 0x00, 0xC0, 0x00, 0x00, 0x10, 0x00, 0x00, 0x00, 0x00, 0x03,
+                    0x60, 0x94, 0x00, 0x00);
+            }
+        }
+
+        // PTT replies; PTTSkyNodeTestStream fills in the status, group and name bytes.
+        public static byte[] PTTGetDeviceMode { get { return PTT(PTTCommand.GetDeviceMode, 1); } }
+        public static byte[] PTTSetDeviceMode { get { return PTT(PTTCommand.SetDeviceMode, 0); } }
+        /// <summary>Group number, 14-byte name, two flag bytes, talk time, priority.</summary>
+        public static byte[] PTTGetGroupStatus { get { return PTT(PTTCommand.GetTalkGroupStatus, 19); } }
+        public static byte[] PTTRequestTalkGroupFloor { get { return PTT(PTTCommand.RequestTalkGroupFloor, 1); } }
+        public static byte[] PTTReleaseTalkGroupFloor { get { return PTT(PTTCommand.ReleaseTalkGroupFloor, 0); } }
+        public static byte[] PTTTalkGroupListen { get { return PTT(PTTCommand.TalkGroupListen, 1); } }
+        public static byte[] PTTEnableTalkTrigger { get { return PTT(PTTCommand.EnableTalkTrigger, 0); } }
+        /// <summary>A 14-byte name field.</summary>
+        public static byte[] PTTGetTransceiverName { get { return PTT(PTTCommand.GetTransceiverName, 14); } }
+
         /// <summary>
         /// Eight bytes; DeviceTestStream.buildNAK fills in class, code, reason and CRC.
         /// </summary>
         public static byte[] NAK
         {
             get { return Frame(MessageType.Nak, 0, 0, new byte[] { (byte)DeviceConstants.NAKReasonCode.MessageUnrecognized }); }
+        }
+
+        private static byte[] DeviceInfo(int serial, string part, string firmware)
+        {
+            byte[] numbers = { (byte)(serial >> 24), (byte)(serial >> 16), (byte)(serial >> 8), (byte)serial, 0x01, 0x05 };
+            return Reply(CommandClass.RCPCommand, (byte)RCPCommand.GetDeviceInfo, numbers.Concat(Encoding.ASCII.GetBytes(part + "\0" + firmware + "\0")).ToArray());
+        }
+
+        private static byte[] PTT(PTTCommand code, int payloadLength)
+        {
+            return Reply(CommandClass.RadioControl, (byte)code, new byte[payloadLength]);
         }
 
         private static byte[] Reply(CommandClass commandClass, byte code, params byte[] payload)
