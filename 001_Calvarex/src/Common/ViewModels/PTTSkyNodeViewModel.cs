@@ -9,7 +9,6 @@ namespace Calvarex.Common.ViewModels
     using Calvarex.Common.LFA;
     using Calvarex.Common.NewSkyNode;
     using Calvarex.Common.SkyNode;
-    using Calvarex.Common.SkyNode.Response;
     using Calvarex.Common.SkyNodePTT;
     using Calvarex.Common.Utilities;
 
