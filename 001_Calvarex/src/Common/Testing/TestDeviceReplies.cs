@@ -171,7 +171,7 @@ namespace Calvarex.Common.Testing
         /// </summary>
         public static byte[] SystemStatusReply
         {
-            get { return Reply(CommandClass.RCPCommand, (byte)RCPCommand.GetSystemStatus, 0x00, 0x02, 0x53, 0x02, 0x00, 0x01, 0x00, 0x00, 0x80); }
+            get { return Reply(CommandClass.RCPCommand, (byte)RCPCommand.GetSystemStatus, 0x00, 0x02, 0x53, 0x02, 0x00, 0x01, 0x00, 0x00, 0x02); }
         }
 
         /// <summary>

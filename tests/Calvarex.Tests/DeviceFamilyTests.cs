@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Calvarex.Common.DeviceAPI;
+using Calvarex.Common.NewSkyNode;
+using Calvarex.Common.RC6000AS;
+using Calvarex.Common.SkyNodePTT;
+using Calvarex.Common.Testing;
+using Calvarex.Common.ViewModels;
+using Xunit;
+
+namespace Calvarex.Tests
+{
+    public class DeviceFamilyTests
+    {
+        private static void WaitFor(Func<bool> condition)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(10);
+            while (!condition() && DateTime.UtcNow < end)
+                Thread.Sleep(20);
+            Assert.True(condition());
+        }
+
+        // Identifies the unit on the stream through CalbefenDeviceConnectionFactory and returns
+        // the view model the factories pick for it.
+        private static DeviceViewModel Open(Stream stream)
+        {
+            ConnectionManager manager = ConnectionManagerFactory.GetConnectionManager(stream);
+            Assert.NotNull(manager);
+            return DeviceViewModelFactory.GetConnectionManagerViewModel(manager, "test");
+        }
+
+        [Theory]
+        [InlineData("ObdeNo", DeviceConstants.DeviceType.ObdeNo, "ObdeNoConnectionManager", "ObdeNoViewModel")]
+        [InlineData("NewSkyNode", DeviceConstants.DeviceType.NewSkyNode, "NewSkyNodeConnectionManager", "NewSkyNodeViewModel")]
+        [InlineData("PTT", DeviceConstants.DeviceType.PTTSkyNode, "PTTSkyNodeConnectionManager", "PTTSkyNodeViewModel")]
+        [InlineData("RC6000AS", DeviceConstants.DeviceType.RC6000AS, "RC6000ASConnectionManager", "RC6000ASViewModel")]
+        public void IdentifiesEachFamilyAndDisconnects(string unit, DeviceConstants.DeviceType type, string manager, string viewModel)
+        {
+            Stream stream = unit == "ObdeNo" ? new ObdeNoTestStream()
+                : unit == "NewSkyNode" ? new NewSkyNodeTestStream()
+                : unit == "PTT" ? new PTTSkyNodeTestStream()
+                : (Stream)new RC6000ASTestStream();
+            DeviceViewModel vm = Open(stream);
+            Assert.Equal(type, vm.DeviceConnectionManager.DeviceType);
+            Assert.Equal(manager, vm.DeviceConnectionManager.GetType().Name);
+            Assert.Equal(viewModel, vm.GetType().Name);
+
+            vm.DisconnectDevice();
+            Assert.False(vm.DeviceConnectionManager.Connection.IsOpen);
+        }
+
+        [Fact]
+        public void BrowsesTheNewSkyNodePhonebook()
+        {
+            var manager = (NewSkyNodeConnectionManager)Open(new NewSkyNodePhonebookTestStream()).DeviceConnectionManager;
+            var done = new ManualResetEventSlim();
+            manager.RequestPhonebook(op => done.Set());
+            Assert.True(done.Wait(5000));
+            Assert.Equal(new[] { "Dispatch", "Maintenance", "Denver Center" }, manager.GetPhonebookEntries().Select(e => e.Name));
+            Assert.Equal("+15559870000", manager.GetPhonebookEntries()[2].PhoneNumber);
+            manager.CloseConnection();
+        }
+
+        [Fact]
+        public void PollsNewSkyNodeStatus()
+        {
+            var vm = (NewSkyNodeViewModel)Open(new NewSkyNodeTestStream());
+            WaitFor(() => vm.GpsData != null && vm.IOStatus.Single(i => i.InputName == "DIN1").State == true);
+            Assert.True(vm.GpsOnline && vm.SatComOnline);
+            Assert.Equal("300123456789012", vm.IMEI);
+            Assert.Equal(3, vm.SatComSignalStrength);
+            vm.DisconnectDevice();
+        }
+
+        [Fact]
+        public void ChangesPTTModeTakesTheFloorAndReadsTheName()
+        {
+            var stream = new PTTSkyNodeTestStream();
+            var vm = (PTTSkyNodeViewModel)Open(stream);
+            var manager = (PTTSkyNodeConnectionManager)vm.DeviceConnectionManager;
+            vm.ChangeMode(null);
+            WaitFor(() => stream.DeviceMode == PTTDeviceMode.PushToTalk);
+            vm.RequestMode();
+            WaitFor(() => vm.Mode == PTTDeviceMode.PushToTalk && vm.TalkGroups.Count == 15);
+            Assert.Equal("Group 3", vm.TalkGroups[3].Name);
+
+            vm.RequestTalkGroupFloor();
+            WaitFor(() => vm.Talking);
+            vm.ReleaseTalkGroupFloor();
+            WaitFor(() => !vm.Talking);
+
+            manager.RequestTransceiverName();
+            WaitFor(() => manager.TransceiverName == "testSkyNodeTX");
+            vm.DisconnectDevice();
+        }
+
+        [Fact]
+        public void UpdatesTheRC6000ASDisplayAndReportsKeys()
+        {
+            var stream = new RC6000ASTestStream();
+            var vm = (RC6000ASViewModel)Open(stream);
+            vm.UpdateDisplay(1, 2, "HELLO");
+            WaitFor(() => stream.DisplayRow(1) == "  HELLO             ");
+
+            vm.ConfigureDisplay(12, DeviceConstants.CDU_LED_State.LED_ON, DeviceConstants.CDU_LED_State.LED_NO_CHANGE);
+            WaitFor(() => vm.Brightness == 12 && vm.LEDState[0] == DeviceConstants.CDU_LED_State.LED_ON);
+            Assert.Equal(DeviceConstants.CDU_LED_State.LED_OFF, vm.LEDState[1]);
+
+            stream.PressKey(DeviceConstants.CDUKeyTypes.KEYPAD_5);
+            WaitFor(() => vm.LastKey == DeviceConstants.CDUKeyTypes.KEYPAD_5);
+            vm.DisconnectDevice();
+        }
+
+        [Theory]
+        [InlineData("fw.txt", DeviceViewModel.FileValid.Error)]
+        [InlineData("fw-MODA.bin", DeviceViewModel.FileValid.Warning)]
+        [InlineData("fw-MODC.bin", DeviceViewModel.FileValid.Success)]
+        public void ValidatesFirmwareFilesBeforeUpload(string file, DeviceViewModel.FileValid expected)
+        {
+            DeviceViewModel vm = Open(new ObdeNoTestStream());
+            vm.FirmwareFilePath = file;
+            Assert.Equal(expected, vm.ValidateFirmwareFile(out string message));
+            vm.DisconnectDevice();
+        }
+    }
+}
