@@ -8,6 +8,7 @@ using Calvarex.Common.RC6000AS;
 using Calvarex.Common.SkyNodePTT;
 using Calvarex.Common.Testing;
 using Calvarex.Common.ViewModels;
+using Calvarex.Stubs;
 using Xunit;
 
 namespace Calvarex.Tests
@@ -32,13 +33,15 @@ namespace Calvarex.Tests
         }
 
         [Theory]
+        [InlineData("SkyNode", DeviceConstants.DeviceType.SkyNode, "SkyNodeConnectionManager", "SkyNodeViewModel")]
         [InlineData("ObdeNo", DeviceConstants.DeviceType.ObdeNo, "ObdeNoConnectionManager", "ObdeNoViewModel")]
         [InlineData("NewSkyNode", DeviceConstants.DeviceType.NewSkyNode, "NewSkyNodeConnectionManager", "NewSkyNodeViewModel")]
         [InlineData("PTT", DeviceConstants.DeviceType.PTTSkyNode, "PTTSkyNodeConnectionManager", "PTTSkyNodeViewModel")]
         [InlineData("RC6000AS", DeviceConstants.DeviceType.RC6000AS, "RC6000ASConnectionManager", "RC6000ASViewModel")]
         public void IdentifiesEachFamilyAndDisconnects(string unit, DeviceConstants.DeviceType type, string manager, string viewModel)
         {
-            Stream stream = unit == "ObdeNo" ? new ObdeNoTestStream()
+            Stream stream = unit == "SkyNode" ? new SkyNodeTestStream()
+                : unit == "ObdeNo" ? new ObdeNoTestStream()
                 : unit == "NewSkyNode" ? new NewSkyNodeTestStream()
                 : unit == "PTT" ? new PTTSkyNodeTestStream()
                 : (Stream)new RC6000ASTestStream();
@@ -110,6 +113,25 @@ namespace Calvarex.Tests
 
             stream.PressKey(DeviceConstants.CDUKeyTypes.KEYPAD_5);
             WaitFor(() => vm.LastKey == DeviceConstants.CDUKeyTypes.KEYPAD_5);
+            vm.DisconnectDevice();
+        }
+
+        [Fact]
+        public void PhoneServiceDialsAnswersAndHangsUp()
+        {
+            var unit = new SkyNodeTestStream();
+            var vm = (SkyNodeViewModel)Open(unit);
+            vm.PhoneService.DialNumber("5551234");
+            WaitFor(() => unit.CallState == DeviceConstants.CallState.CONNECTED && !vm.Phone.UIBusy);
+            Assert.Equal("+5551234", unit.LastDialled);
+            Assert.Equal("+5551234", vm.Phone.DialedPhoneNumber);
+
+            vm.PhoneService.HangupPhone();
+            WaitFor(() => unit.CallState == DeviceConstants.CallState.IDLE && vm.Phone.DialedPhoneNumber == "");
+
+            unit.CallState = DeviceConstants.CallState.RINGING;
+            vm.PhoneService.AnswerCall();
+            WaitFor(() => unit.CallState == DeviceConstants.CallState.CONNECTED && !vm.Phone.UIBusy);
             vm.DisconnectDevice();
         }
 
