@@ -5,7 +5,9 @@ using System.Threading;
 using Calvarex.Common.DeviceAPI;
 using Calvarex.Common.NewSkyNode;
 using Calvarex.Common.RC6000AS;
+using Calvarex.Common.SkyNode;
 using Calvarex.Common.SkyNodePTT;
+using Calvarex.Common.Utilities.Streams;
 using Calvarex.Common.Testing;
 using Calvarex.Common.ViewModels;
 using Calvarex.Stubs;
@@ -52,6 +54,19 @@ namespace Calvarex.Tests
 
             vm.DisconnectDevice();
             Assert.False(vm.DeviceConnectionManager.Connection.IsOpen);
+        }
+
+        [Fact]
+        public void NegotiatesASkyNodeDownToItsSlowSpeed()
+        {
+            var speeds = new System.Collections.Generic.List<DeviceConstants.USBSpeed>();
+            var methods = new ConnectionMethods(speed => { speeds.Add(speed); return new SkyNodeTestStream(); }, permanently => { });
+            // A stream that answers nothing until it gets ESC, as a unit at another speed would.
+            ConnectionManager manager = ConnectionManagerFactory.GetConnectionManager(new ObdeNoTestStream(), methods);
+            Assert.IsType<SkyNodeConnectionManager>(manager);
+            Assert.Equal("SkyNodeSlow", string.Join(",", speeds.ToArray()));
+            Assert.Same(methods, manager.Connection.StreamMethods);
+            manager.CloseConnection();
         }
 
         [Fact]
