@@ -114,6 +114,27 @@ namespace Calvarex.Tests
             vm.DisconnectDevice();
         }
 
+        // A PTT unit that announces a voice call on group 2 ahead of its floor reply.
+        private class AnnouncingPTT : PTTSkyNodeTestStream
+        {
+            protected override byte[] selectReply(byte[] command)
+            {
+                if (command[1] == DeviceConstants.PTT_COMMAND && command[2] == DeviceConstants.PTT_REQUEST_TALK_GROUP_FLOOR)
+                    replyQueue.Enqueue(AddCRC(AddLength(new byte[] { DeviceConstants.SKYNODE_ATTN, DeviceConstants.PTT_COMMAND, DeviceConstants.PTT_GROUP_VOICE_START, 0, 0, 2, (byte)'G', 0, 0 })));
+                return base.selectReply(command);
+            }
+        }
+
+        [Fact]
+        public void PTTNotificationsReachTheViewModel()
+        {
+            var vm = (PTTSkyNodeViewModel)Open(new AnnouncingPTT());
+            Assert.False(vm.TalkGroupActive);
+            vm.RequestTalkGroupFloor();
+            WaitFor(() => vm.TalkGroupActive);
+            vm.DisconnectDevice();
+        }
+
         [Fact]
         public void UpdatesTheRC6000ASDisplayAndReportsKeys()
         {
