@@ -35,6 +35,7 @@ namespace Calvarex.Common
             {
                 dc.StreamMethods = speedNegotiationMethods;
                 success = negotiateSpeed(ref dc, ref stream, speedNegotiationMethods);
+                dc.StreamMethods = speedNegotiationMethods;
             }
             else
             {
@@ -48,6 +49,7 @@ namespace Calvarex.Common
 
             // See if this is an RC6000 instance
             dc = new RC6000ASConnection(stream);
+            dc.StreamMethods = speedNegotiationMethods;
             // A constructor never yields null, so this check always passes; the QueryTarget result
             // decides.
             if (dc != null)

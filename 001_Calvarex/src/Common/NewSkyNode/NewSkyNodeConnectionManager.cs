@@ -85,6 +85,19 @@ namespace Calvarex.Common.NewSkyNode
 
             // Store the IMEI within the connection object
             IMEI = (connection as NewSkyNodeConnection).IMEI;
+            RequestPhonebook();
+        }
+
+        /// <summary>
+        /// Queues a walk of the unit's phonebook tree, which then stands in for the phonebook.
+        /// </summary>
+        public void RequestPhonebook(Operation.OperationCompletedCallback callback = null)
+        {
+            QueueOperation(new PhonebookListOperation(0, op =>
+            {
+                phonebook = ((PhonebookListOperation)op).Phonebook;
+                callback?.Invoke(op);
+            }));
         }
 
         /// <summary>

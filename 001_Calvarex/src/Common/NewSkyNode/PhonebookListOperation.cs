@@ -13,6 +13,12 @@ namespace Calvarex.Common.NewSkyNode
         const byte nestMult = 4;
 
         private ushort Identifier { get; set; }
+
+        /// <summary>
+        /// The tree read by the listing.
+        /// </summary>
+        public NewSkyNodePhonebook Phonebook { get; } = new NewSkyNodePhonebook();
+        private int entryCount;
             
         /// <summary>
         /// Default Constructor required for LFA and MessageConversation
@@ -35,7 +41,7 @@ namespace Calvarex.Common.NewSkyNode
         /// nestMult, so the third level is indented 8 spaces. Any failed request or unexpected
         /// identifier stops this branch only; the caller carries on with its siblings.
         /// </summary>
-        protected void PhonebookListNest(ushort Identifier, byte nest) {
+        protected void PhonebookListNest(ushort Identifier, byte nest, ushort parent = 0, string name = null) {
             RequestPhonebookDirectoryInfoConversation messageDir =
                 new RequestPhonebookDirectoryInfoConversation(Identifier);
             if (! messageDir.Run(connection)) {
@@ -44,6 +50,8 @@ namespace Calvarex.Common.NewSkyNode
                 }
 
             PhonebookDirInfo info = messageDir.DirInfo;
+            if (name != null && (info.NodeType == 1 || info.NodeType == 2))
+                Phonebook.AddDirectory(parent, new PhonebookDir(Identifier, name, info.NodeType == 1 ? PhonebookNode.NodeType.ContainsDirectories : PhonebookNode.NodeType.ContainsEntries));
             switch (info.NodeType) {
                 // Node type 1 is a directory of subdirectories. Each child must carry a nonzero
                 // identifier, which is then recursed into.
@@ -65,7 +73,7 @@ namespace Calvarex.Common.NewSkyNode
                            }
                         // n spaces of indentation
                         Console.WriteLine(new String(' ', nest) + "Subdir: |" + entry.Name + "|");
-                        PhonebookListNest(entry.Identifier, (byte) (nest + nestMult));
+                        PhonebookListNest(entry.Identifier, (byte) (nest + nestMult), Identifier, entry.Name);
                         }
                     break;
                 // Node type 2 holds leaf entries. Each of these must report identifier 0.
@@ -87,6 +95,7 @@ namespace Calvarex.Common.NewSkyNode
                            }
                         // n spaces of indentation
                         Console.WriteLine(new String(' ', nest) + "Entry: |" + entry.Name + "|, Number: |" + entry.Number + "|, Priority: |" + entry.Priority.ToString() + "|, Airport: |" + entry.AirportCode + "|");
+                        Phonebook.AddEntry(Identifier, new PhonebookEntry(entryCount++, entry.Name, entry.Number, true));
                         }
                     break;
                 default:

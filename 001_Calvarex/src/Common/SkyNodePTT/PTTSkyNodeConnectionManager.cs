@@ -23,6 +23,38 @@ namespace Calvarex.Common.SkyNodePTT
             : base(connection)
         {
             phonebook = new NewSkyNodePhonebook();
+            RegisterForNotifications(typeof(PTTGroupStatusChangeNotification), n =>
+            {
+                PTTGroupInfo info = ((PTTGroupStatusChangeNotification)n).GroupInfo;
+                if (info.Number < TalkGroups.Count)
+                {
+                    TalkGroups[info.Number] = info;
+                    NotifyPropertyChanged("TalkGroups");
+                }
+            });
+            RegisterForNotifications(typeof(PTTTalkFloorChangeNotification), n => Talking = ((PTTTalkFloorChangeNotification)n).ResponseStatus == (byte)PTTRequestTalkGroupFloorResult.Sucess);
+            RegisterForNotifications(typeof(PTTGroupVoiceStartNotification), n => TalkGroupActive = true);
+            RegisterForNotifications(typeof(PTTGroupVoiceStopNotification), n => TalkGroupActive = false);
+            RegisterForNotifications(typeof(PTTTransceiverNameChangeNotification), n => TransceiverName = ((PTTTransceiverNameChangeNotification)n).TransceiverName);
+        }
+
+        private string transceiverName;
+        /// <summary>
+        /// The unit's transceiver name, as last read or announced.
+        /// </summary>
+        public string TransceiverName
+        {
+            get { return transceiverName; }
+            private set { SetField(ref transceiverName, value, "TransceiverName"); }
+        }
+
+        public void RequestTransceiverName()
+        {
+            QueueOperation(new RequestPTTTransceiverNameOperation(o =>
+            {
+                if (o.Result)
+                    TransceiverName = ((RequestPTTTransceiverNameOperation)o).TransceiverName;
+            }));
         }
 
         public override void SetConnection(DeviceConnection connection)
