@@ -1,5 +1,4 @@
 using Calvarex.Common.DeviceAPI;
-using SC = Calvarex.Common.SkyNode.SkyNodeConstants;
 using Calvarex.Common.SkyNode;
 using Calvarex.Common.Utilities;
 using Newtonsoft.Json;
