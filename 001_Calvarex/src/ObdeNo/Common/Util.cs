@@ -63,6 +63,12 @@ namespace Calvarex.ObdeNo.Common
 			return bytes.Reverse().ToArray();
 		}
 
+		public static byte[] Resize(byte[] buffer, int size)
+		{
+			Array.Resize(ref buffer, size);
+			return buffer;
+		}
+
 		public static int getCrc(byte[] buffer, int len)
 		{
 			return CommonUtil.getCrc(buffer, len);
