@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 
 using Calvarex.Common.DeviceAPI;
-using Calvarex.Common.Exceptions;
 using Calvarex.Common.SkyNode;
 using Calvarex.Common.SkyNodePTT;
 using Calvarex.Common.Utilities;

@@ -4,12 +4,9 @@ using Calvarex.Common.LFA;
 using Calvarex.Common.NewSkyNode;
 using Calvarex.Common.Utilities;
 using Calvarex.Common.SkyNode;
-using Calvarex.WinCommon.ObdeNo;
-using Calvarex.WinCommon.SkyNode;
-using Calvarex.WinCommon.NewSkyNode;
 using System;
 using Calvarex.Common.SkyNodePTT;
-using Calvarex.WinCommon.SkyNodePTT;
+using Calvarex.Common.RC6000AS;
 
 namespace Calvarex.Common.ViewModels
 {
@@ -46,6 +43,10 @@ namespace Calvarex.Common.ViewModels
             if (connectionManager is PTTSkyNodeConnectionManager)
             {
                 deviceVM = new PTTSkyNodeViewModel(connectionName);
+            }
+            if (connectionManager is RC6000ASConnectionManager)
+            {
+                deviceVM = new RC6000ASViewModel(connectionName);
             }
 
             // give the view model the connection manager, and register notifications

@@ -10,7 +10,6 @@ using Calvarex.Common.DeviceAPI;
 using Calvarex.Common.NewSkyNode;
 using Calvarex.Common.SkyNode;
 using Calvarex.Common.Utilities;
-using Calvarex.Common.SkyNode.Response;
 using Calvarex.Common.LFA;
 
 namespace Calvarex.Common.ViewModels

@@ -816,8 +816,7 @@ namespace Calvarex.Common.ViewModels
             // build the Transmit operation
             if (CurrentSkyNodeConnectionManager != null)
             {
-                Operation sbdOp = CurrentSkyNodeConnectionManager.QueueSBDOperation(newSBD, BuildSBDCallback(newSBD));
-                sbdOp.Start();
+                CurrentSkyNodeConnectionManager.QueueSBDOperation(newSBD, BuildSBDCallback(newSBD)).Wait();
             }
         }
 
