@@ -76,7 +76,7 @@ namespace Calvarex.Common.ViewModels
         private bool enabledHigh;
         #endregion
         #region Constructor
-        public InputIndicator(string name, int pin, bool? state, bool enabledHigh)
+        public InputIndicator(string name, int pin, bool? state = null, bool enabledHigh = false)
         {
             this.inputName = name;
             this.state = state;
