@@ -9,7 +9,9 @@ using Calvarex.ObdeNo.Win.Serial;
 using Calvarex.ObdeNo.Win.Settings;
 using Calvarex.ObdeNo.Common;
 using Calvarex.ObdeNo.DaldaTix;
-using Calvarex.ObdeNo.DaldaTix.Comms;
+using ObdeNoConnection = Calvarex.Common.ObdeNo.ObdeNoConnection;
+using ObdeNoUSBSpeed = Calvarex.Common.DeviceAPI.DeviceConstants.USBSpeed;
+using SetBaudRateConversation = Calvarex.Common.LFA.SetBaudRateConversation;
 using System.ServiceModel;
 using System.Diagnostics;
 using Calvarex.ObdeNo.WinService.Controller;
@@ -341,7 +343,7 @@ namespace Calvarex.ObdeNo.WinService
 			}
 		}
 
-		void ObdeNo_FileDownloaded(object sender, ObdeNoFile file)
+		void ObdeNo_FileDownloaded(object sender, Calvarex.Common.DeviceAPI.DeviceFile file)
 		{
 			// Back up, if applicable
 
@@ -369,7 +371,7 @@ namespace Calvarex.ObdeNo.WinService
 		/// mTracePath is set by DownloadTraceLogs. If it is still null, Path.Combine throws, and
 		/// the catch logs the error.
 		/// </summary>
-		void ObdeNo_TraceDownloaded(object sender, ObdeNoFile file)
+		void ObdeNo_TraceDownloaded(object sender, Calvarex.Common.DeviceAPI.DeviceFile file)
 		{
 			try
 			{
@@ -478,7 +480,7 @@ namespace Calvarex.ObdeNo.WinService
 				cm.QueueFileUpload(new ObdeNoFile(filename, bytes, type.Value));
 			}
 			
-			Controller.Dispatcher.Instance.ObdeNoDetails(details);
+			SendObdeNoDetails(serial);
 		}
 
 		internal void DeleteAllLogs(string serial)
@@ -487,7 +489,7 @@ namespace Calvarex.ObdeNo.WinService
 			ObdeNoConnectionManager cm = GetConnectionManager(serial);
 			if (cm != null)
 			{
-				cm.QueueCommand(ObdeNoConnectionManager.ObdeNoCommand.DeleteBIN);
+				cm.QueueCommand(ObdeNoConnectionManager.ObdeNoCommand.RemoveAllLogs);
 			}
 		}
 
@@ -497,10 +499,10 @@ namespace Calvarex.ObdeNo.WinService
 			ObdeNoConnectionManager cm = GetConnectionManager(serial);
 			if (cm != null)
 			{
-				// Order is list, IMU download, then list again.
-				cm.QueueCommand(ObdeNoConnectionManager.ObdeNoCommand.ListBIN);
-				cm.QueueCommand(ObdeNoConnectionManager.ObdeNoCommand.DownloadIMU);
-				cm.QueueCommand(ObdeNoConnectionManager.ObdeNoCommand.ListBIN);
+				// Order is list, log download, then list again.
+				cm.QueueCommand(ObdeNoConnectionManager.ObdeNoCommand.GetDiskUsage);
+				cm.QueueCommand(ObdeNoConnectionManager.ObdeNoCommand.DownloadAllLogs);
+				cm.QueueCommand(ObdeNoConnectionManager.ObdeNoCommand.GetDiskUsage);
 			}
 		}
 
@@ -514,7 +516,7 @@ namespace Calvarex.ObdeNo.WinService
 			if (cm != null)
 			{
 				cm.SetTracePath(path);
-				cm.QueueCommand(ObdeNoConnectionManager.ObdeNoCommand.ListTRC);
+				cm.QueueCommand(ObdeNoConnectionManager.ObdeNoCommand.DownloadTraceLogs);
 			}
 		}
 
@@ -537,7 +539,7 @@ namespace Calvarex.ObdeNo.WinService
 			ObdeNoConnectionManager cm = GetConnectionManager(serial);
 			if (cm != null)
 			{
-				cm.QueueCommand(enabled ? ObdeNoConnectionManager.ObdeNoCommand.EnterMaintenceMode : ObdeNoConnectionManager.ObdeNoCommand.ExitMaintenanceMode);
+				cm.QueueCommand(enabled ? ObdeNoConnectionManager.ObdeNoCommand.EnableMaintenanceMode : ObdeNoConnectionManager.ObdeNoCommand.DisableMaintenanceMode);
 			}
 		}
 

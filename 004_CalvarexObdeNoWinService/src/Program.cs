@@ -9,6 +9,7 @@ namespace Calvarex.ObdeNo.WinService
         /// </summary>
         static void Main()
         {
+            Logger.SetImplementation(new Calvarex.ObdeNo.Win.FileLogger());
             // Hands the single service to the service control manager; this blocks until the
             // service stops.
             ServiceBase.Run(new ServiceBase[]

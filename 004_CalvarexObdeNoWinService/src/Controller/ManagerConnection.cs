@@ -365,7 +365,7 @@ namespace Calvarex.ObdeNo.WinService.Controller
             {
                 // Calibration operations only queue a command for the node identified by serial.
                 // Results come back later through the service rather than from this call.
-                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.checkPreconditions);
+                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.CHECK_PRECONDITIONS);
             }
             catch (Exception e)
             {
@@ -378,7 +378,7 @@ namespace Calvarex.ObdeNo.WinService.Controller
         {
             try
             {
-                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.getGPSFix);
+                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.GET_GPS);
             }
             catch (Exception e)
             {
@@ -391,7 +391,7 @@ namespace Calvarex.ObdeNo.WinService.Controller
         {
             try
             {
-                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.getCalibrationPoints);
+                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.GET_POINTS);
             }
             catch (Exception e)
             {
@@ -404,7 +404,7 @@ namespace Calvarex.ObdeNo.WinService.Controller
         {
             try
             {
-                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.finishCalibrationCollection);
+                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.FINISH_COLLECTION);
             }
             catch (Exception e)
             {
@@ -420,7 +420,7 @@ namespace Calvarex.ObdeNo.WinService.Controller
                 // Applying calibration is queued like the other steps. This handler does not check
                 // that collection was finished first; any ordering between steps is left to the
                 // service and the node.
-                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.applyCalibration);
+                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.APPLY_CALIBRATION);
             }
             catch (Exception e)
             {
@@ -433,7 +433,7 @@ namespace Calvarex.ObdeNo.WinService.Controller
         {
             try
             {
-                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.doneCalibration);
+                BaseStationService.QueueCalibrationCommand(serial, CalibrationCommands.DONE);
             }
             catch (Exception e)
             {
