@@ -5,11 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
-using System.Threading.Tasks;
 using Calvarex.Common.DeviceAPI;
 using Calvarex.Common.ObdeNo;
 using Calvarex.Common.Utilities;
+using Calvarex.ObdeNo.DaldaTix.MetaCache;
+using Calvarex.ObdeNo.Win;
 using Newtonsoft.Json.Linq;
 using ObdeNo.IMUCalibration;
 using Xunit;
@@ -117,22 +117,26 @@ namespace Calvarex.Tests
         }
     
         [Fact]
-        public void ManagerCalibratesTheUnitThroughItsSixCommands()
+        public void ServiceManagerCalibratesTheUnitThroughTheSixCommands()
         {
             using (var unit = new ImuUnit(DeviceConstants.ConnectionMethod.USB))
             {
                 var states = new List<CalibrationStates>();
-                var manager = new CalibrationManager(unit.Connection, (state, message) => { lock (states) states.Add(state); }, data => { });
-                manager.ProcessCommand(CalibrationCommands.CHECK_PRECONDITIONS);
-                manager.ProcessCommand(CalibrationCommands.GET_GPS);
-                var collecting = Task.Run(() => manager.ProcessCommand(CalibrationCommands.GET_POINTS));
+                var manager = new WinObdeNoConnectionManager((string)unit.Json["serial"], new MetaDataStore(Path.Combine(unit.Folder, "meta")), null);
+                manager.CalibrationStateChange += (sender, e) => { lock (states) states.Add(e.State); };
+                Func<CalibrationStates, bool> seen = state => { lock (states) return states.Contains(state); };
+                manager.SetConnection(unit.Connection);
+                manager.QueueCalibrationCommand(CalibrationCommands.CHECK_PRECONDITIONS);
+                manager.QueueCalibrationCommand(CalibrationCommands.GET_GPS);
+                manager.QueueCalibrationCommand(CalibrationCommands.GET_POINTS);
                 // 90 deg/s at 50 Hz: a good point (one state each) every 5.4 degrees, one turn in 67.
-                for (int i = 0; i < 200 && states.Count < 76; i++)
-                    Thread.Sleep(50);
-                manager.ProcessCommand(CalibrationCommands.FINISH_COLLECTION);
-                collecting.Wait();
-                manager.ProcessCommand(CalibrationCommands.APPLY_CALIBRATION);
-                manager.ProcessCommand(CalibrationCommands.DONE);
+                BaseStation.Until(() => states.Count >= 76);
+                manager.QueueCalibrationCommand(CalibrationCommands.FINISH_COLLECTION);
+                BaseStation.Until(() => seen(CalibrationStates.WAITING_FOR_SAVE_CONFIRMATION));
+                manager.QueueCalibrationCommand(CalibrationCommands.APPLY_CALIBRATION);
+                manager.QueueCalibrationCommand(CalibrationCommands.DONE);
+                BaseStation.Until(() => seen(CalibrationStates.IDLE));
+                manager.Disconnect();
 
                 Assert.Equal(new[] { CalibrationStates.READY_FOR_FIX, CalibrationStates.GETTING_GPS_FIX, CalibrationStates.READY_FOR_CALIBRATION,
                     CalibrationStates.COLLECTING_POINTS, CalibrationStates.WAITING_FOR_SAVE_CONFIRMATION, CalibrationStates.SUCCESS, CalibrationStates.IDLE },
@@ -149,19 +153,17 @@ namespace Calvarex.Tests
             }
         }
 
-        [Theory]
-        [InlineData(DeviceConstants.ConnectionMethod.WiFi, 1, "USB connection")]
-        [InlineData(DeviceConstants.ConnectionMethod.USB, 2, "Line Power")]
-        public void PreconditionsNeedUsbAndLinePower(DeviceConstants.ConnectionMethod method, int powerState, string reason)
+        [Fact]
+        public void PreconditionsNeedLinePower()
         {
-            using (var unit = new ImuUnit(method, json => json["power_state"] = powerState))
+            using (var unit = new ImuUnit(DeviceConstants.ConnectionMethod.USB, json => json["power_state"] = 2))
             {
                 CalibrationStates state = CalibrationStates.IDLE;
                 string text = null;
                 var manager = new CalibrationManager(unit.Connection, (s, m) => { state = s; text = m; }, data => { });
                 manager.ProcessCommand(CalibrationCommands.CHECK_PRECONDITIONS);
                 Assert.Equal(CalibrationStates.ERROR, state);
-                Assert.Contains(reason, text);
+                Assert.Contains("Line Power", text);
             }
         }
     }

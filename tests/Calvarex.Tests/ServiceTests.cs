@@ -344,5 +344,15 @@ namespace Calvarex.Tests
             service.DisconnectObdeNo(SERIAL);
             station.Details(d => (int)d["method"] == 0);
         }
+
+        [Fact]
+        public void CalibrationOfAWifiUnitFailsItsPreconditions()
+        {
+            station.Idle();
+            service.CheckCalibrationPreconditions(SERIAL);
+            var change = station.Wait("CalibrationStateChange", a => (string)a[0] == SERIAL);
+            Assert.Equal(CalibrationStates.ERROR, change[1]);
+            Assert.Contains("USB connection", (string)change[2]);
+        }
     }
 }

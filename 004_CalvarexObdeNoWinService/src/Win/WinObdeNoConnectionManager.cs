@@ -1,4 +1,5 @@
 using System;
+using ObdeNoConnection = Calvarex.Common.ObdeNo.ObdeNoConnection;
 using Calvarex.ObdeNo.DaldaTix;
 using Calvarex.ObdeNo.DaldaTix.MetaCache;
 using ObdeNo.IMUCalibration;
@@ -7,13 +8,14 @@ namespace Calvarex.ObdeNo.Win
 {
 	/// <summary>
 	/// The service's connection manager: the base manager plus the unit's magnetometer
-	/// calibration commands, run on the same worker after uploads and device commands. The
-	/// calibration state machine (003 CalibrationManager) does not compile yet, so each command is
-	/// answered with an ERROR state instead of reaching the unit.
+	/// calibration, whose state machine (003 CalibrationManager) runs each command on the same
+	/// worker after uploads and device commands, and reports its states through
+	/// CalibrationStateChange.
 	/// </summary>
 	public class WinObdeNoConnectionManager : ObdeNoConnectionManager
 	{
 		private readonly ActionQueue<CalibrationCommands> mCalibrationQueue;
+		private CalibrationManager mCalibration;
 
 		public event EventHandler<CalibrationStateChangeEventArgs> CalibrationStateChange;
 
@@ -24,19 +26,49 @@ namespace Calvarex.ObdeNo.Win
 			AddQueue(mCalibrationQueue);
 		}
 
+		public override void SetConnection(ObdeNoConnection connection)
+		{
+			if (mCalibration == null)
+			{
+				mCalibration = new CalibrationManager(connection,
+					(state, message) => CalibrationStateChange?.Invoke(this, new CalibrationStateChangeEventArgs(state, message)),
+					data => Logger.Info("Calibration data of ObdeNo {0}:\n{1}", connection.Serial, data));
+			}
+			mCalibration.SetConnection(connection);
+			base.SetConnection(connection);
+		}
+
+		/// <summary>
+		/// GET_POINTS holds the worker until the collection ends, so the command that ends it is
+		/// handed over at once instead of queued behind it.
+		/// </summary>
 		public void QueueCalibrationCommand(CalibrationCommands command)
 		{
+			if (command == CalibrationCommands.FINISH_COLLECTION && mCalibration != null)
+			{
+				mCalibration.ProcessCommand(command);
+				return;
+			}
 			mCalibrationQueue.Enqueue(command);
 		}
 
 		private void RunCalibrationCommand(CalibrationCommands command)
 		{
-			CalibrationStateChange?.Invoke(this, new CalibrationStateChangeEventArgs(CalibrationStates.ERROR, "Calibration is not available in this build: " + command));
+			try
+			{
+				mCalibration.ProcessCommand(command);
+			}
+			catch (Exception e)
+			{
+				Logger.ErrorEx("Calibration command {0} failed for ObdeNo {1}.", e, command, Serial);
+				mCalibration.Error(e);
+			}
 		}
 
 		public override void Cancel()
 		{
 			mCalibrationQueue.Clear();
+			mCalibration?.Cancel(Busy);
 			base.Cancel();
 		}
 	}
