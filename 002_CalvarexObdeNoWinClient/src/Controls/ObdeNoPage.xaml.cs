@@ -12,7 +12,6 @@ using Ookii.Dialogs.Wpf;
 
 using ObdeNo.IMUCalibration;
 using Calvarex.ObdeNo.WinClient.Service;
-using CalibrationWizardVM = ObdeNo.IMUCalibration.CalibrationWizardVM;
 
 namespace Calvarex.ObdeNo.WinClient.Controls
 {
@@ -203,7 +202,7 @@ namespace Calvarex.ObdeNo.WinClient.Controls
             var vm = DataContext as ObdeNoVM;
             // Dequeue handlers assume a node is selected. The assert only fires in debug builds.
             System.Diagnostics.Debug.Assert(vm != null);
-            vm.DequeueFirmwareOrConfig(ObdeNoFile.FileType.Configuration);
+            vm.DequeueFirmwareOrConfig(ObdeNoFile.FileType.Config);
         }
 
         private void btnDequeueFirmware_Click(object sender, RoutedEventArgs e)
@@ -224,7 +223,7 @@ namespace Calvarex.ObdeNo.WinClient.Controls
 
             (Application.Current as App).CalibrationDialog.DataContext = vm.CalibrationWizardVM;
             //Cancel current calibration operation then reset
-            if (vm.CalibrationWizardVM.CurrentState != CalibrationStates.Normal)
+            if (vm.CalibrationWizardVM.CurrentState != CalibrationStates.IDLE)
                     ControlInterface.Instance.Cancel(vm.Serial);
             // Setting Active last makes sure the dialog already has the right wizard and the
             // earlier operation is cancelled.

@@ -1,6 +1,10 @@
 using Calvarex.Common.REST;
-using Calvarex.ObdeNo.WinClient.Models;
+using Calvarex.ObdeNo.DaldaTix;
+using Calvarex.ObdeNo.Win.ServiceController;
+using Calvarex.ObdeNo.Win.Settings;
+using ObdeNo.IMUCalibration;
 using System;
+using System.Collections.Generic;
 
 namespace Calvarex.ObdeNo.WinClient.Service
 {
@@ -22,9 +26,9 @@ namespace Calvarex.ObdeNo.WinClient.Service
     /// </summary>
     public class ServiceStateEventArgs : EventArgs
     {
-        public Constants.ServiceState State { get; }
+        public BaseStationState State { get; }
 
-        public ServiceStateEventArgs(Constants.ServiceState newState)
+        public ServiceStateEventArgs(BaseStationState newState)
         {
             this.State = newState;
         }
@@ -32,9 +36,9 @@ namespace Calvarex.ObdeNo.WinClient.Service
 
     public class ServiceSettingsEventArgs : EventArgs
     {
-        public AppSettingsModel Settings { get; }
+        public BaseStationSettings Settings { get; }
 
-        public ServiceSettingsEventArgs(AppSettingsModel newSettings)
+        public ServiceSettingsEventArgs(BaseStationSettings newSettings)
         {
             this.Settings = newSettings;
         }
@@ -48,17 +52,21 @@ namespace Calvarex.ObdeNo.WinClient.Service
     {
         public int RadarId { get; set; }
         public int Speed { get; set; }
+        public string Serial { get; set; }
+        public string Readout { get; set; }
     }
 
     public class CalibrationStateChangedEventArgs : EventArgs
     {
-        public string ObdeNoId { get; }
-        public Constants.CalibrationState State { get; }
+        public string Serial { get; }
+        public CalibrationStates State { get; }
+        public string Message { get; }
 
-        public CalibrationStateChangedEventArgs(string ionid, Constants.CalibrationState state)
+        public CalibrationStateChangedEventArgs(string ionid, CalibrationStates state, string message)
         {
-            this.ObdeNoId = ionid;
+            this.Serial = ionid;
             this.State = state;
+            this.Message = message;
         }
     }
 
@@ -84,11 +92,11 @@ namespace Calvarex.ObdeNo.WinClient.Service
 
     public class ObdeNoDetailsEventArgs : EventArgs
     {
-        public ObdeNoModel ObdeNoDetails { get; }
+        public IEnumerable<ObdeNoDetails> Details { get; }
 
-        public ObdeNoDetailsEventArgs(ObdeNoModel obdenoDetails)
+        public ObdeNoDetailsEventArgs(IEnumerable<ObdeNoDetails> obdenoDetails)
         {
-            this.ObdeNoDetails = obdenoDetails;
+            this.Details = obdenoDetails;
         }
     }
 
@@ -98,10 +106,10 @@ namespace Calvarex.ObdeNo.WinClient.Service
         /// The initializer is always overwritten by the constructor, so Normal applies only if that
         /// assignment were removed.
         /// </summary>
-        public MessageSeverity Severity { get; } = MessageSeverity.Normal;
+        public MessageType Severity { get; } = MessageType.INFO;
         public string Message { get; }
 
-        public MessageEventArgs(MessageSeverity severity, string message)
+        public MessageEventArgs(MessageType severity, string message)
         {
             Severity = severity;
             Message = message;

@@ -71,20 +71,20 @@ namespace Calvarex.ObdeNo.WinClient.ViewModels
 		private void InitializeActions ()
 		{
 			mActions = new Dictionary<CalibrationStates, SendCalibrationCommand> ();
-			mActions.Add (CalibrationStates.Default, ControlInterface.Instance.CheckCalibrationPreconditions);
-			mActions.Add (CalibrationStates.PreCheckFailed, ControlInterface.Instance.GetGPSFix);
-			mActions.Add (CalibrationStates.ValidPosition, ControlInterface.Instance.GetCalibrationPoints);
-			mActions.Add (CalibrationStates.Collecting, ControlInterface.Instance.FinishCalibrationCollection);
-			mActions.Add (CalibrationStates.Finalizing, ControlInterface.Instance.ApplyCalibration);
-			mActions.Add (CalibrationStates.Success, ControlInterface.Instance.DoneCalibration);
-			mActions.Add (CalibrationStates.Error, ControlInterface.Instance.DoneCalibration);
+			mActions.Add (CalibrationStates.IDLE, ControlInterface.Instance.CheckCalibrationPreconditions);
+			mActions.Add (CalibrationStates.READY_FOR_FIX, ControlInterface.Instance.GetGPSFix);
+			mActions.Add (CalibrationStates.READY_FOR_CALIBRATION, ControlInterface.Instance.GetCalibrationPoints);
+			mActions.Add (CalibrationStates.COLLECTING_POINTS, ControlInterface.Instance.FinishCalibrationCollection);
+			mActions.Add (CalibrationStates.WAITING_FOR_SAVE_CONFIRMATION, ControlInterface.Instance.ApplyCalibration);
+			mActions.Add (CalibrationStates.SUCCESS, ControlInterface.Instance.DoneCalibration);
+			mActions.Add (CalibrationStates.ERROR, ControlInterface.Instance.DoneCalibration);
 		}
 
 		public void OnNextButtonClick (object sender, EventArgs ea)
 		{
 			// Read before the command runs, because the command can raise a state change
 			// synchronously and move mCurrentState on.
-			Boolean isLastPage = mCurrentState == CalibrationStates.Error || mCurrentState == CalibrationStates.Success;
+			Boolean isLastPage = mCurrentState == CalibrationStates.ERROR || mCurrentState == CalibrationStates.SUCCESS;
 			mActions[mCurrentState].Invoke (this.mSerial);
 			if (isLastPage)
 				this.Active = false;
@@ -127,23 +127,23 @@ namespace Calvarex.ObdeNo.WinClient.ViewModels
 			mCurrentState = state;
 			switch (state)
 			{
-				case CalibrationStates.Default:
+				case CalibrationStates.IDLE:
 					SetDefaults ();
 					SetPageProperties ("ObdeNo Calibration Wizard", "WARNING: This process will OVERWRITE the ObdeNo's current calibration. If the calibration fails or is canceled, old data CANNOT be restored. Please ensure that this is what you want to do before continuing.", "Click \"Next\" to check the calibration prerequisites.", -1);
 					break;
 
-				case CalibrationStates.PreCheckFailed:
+				case CalibrationStates.READY_FOR_FIX:
 					SetPageProperties ("GPS Location required", null, "Please ensure that the vehicle with the ObdeNo GPS Antenna has a clear view of the sky so it can obtain a fix.\n\nClick \"Next\" to get the current GPS Location.", 1);
 					break;
 
-				case CalibrationStates.WaitingForFix:
+				case CalibrationStates.GETTING_GPS_FIX:
 					// Next stays off while waiting for a fix, since this state has no entry in
 					// mActions.
 					SetPageProperties ("Waiting for GPS Location...", null, "Please wait while the ObdeNo attempts to capture the GPS location. This may take a minute or two." + (message != null ? "\n\n" + message : ""), 2);
 					EnableNextButton = false;
 					break;
 
-				case CalibrationStates.ValidPosition:
+				case CalibrationStates.READY_FOR_CALIBRATION:
 					// SetDefaults must run first, because a fix can follow the WaitingForFix page,
 					// which turned Next off.
 					SetDefaults ();
@@ -151,7 +151,7 @@ namespace Calvarex.ObdeNo.WinClient.ViewModels
 					this.PageIndex = 3;
 					break;
 
-				case CalibrationStates.Collecting:
+				case CalibrationStates.COLLECTING_POINTS:
 					// Next turns on only once the status text reports a normalized variance, which
 					// marks that enough points have been collected. The match ignores case.
 					Boolean showNext = message != null && message.ToLower ().Contains ("normalized variance");
@@ -165,13 +165,13 @@ namespace Calvarex.ObdeNo.WinClient.ViewModels
 						EnableNextButton = true;
 					break;
 
-				case CalibrationStates.Finalizing:
+				case CalibrationStates.WAITING_FOR_SAVE_CONFIRMATION:
 					SetDefaults ();
 					SetPageProperties ("Confirm Calibration Save", null, "The collected data is valid and ready to be saved to the IMU.\n\n" + (message != null ? message + "\n" : "") + "Click \"Save\" to apply the new calibration.", 5);
 					NextButtonText = "Save";
 					break;
 
-				case CalibrationStates.Success:
+				case CalibrationStates.SUCCESS:
 					SetPageProperties ("Calibration Successful", null, "The calibration was successful!\n\n" + (message != null ? message + "\n\n" : "") + "Click \"Finish\" to close this wizard.", 6);
 					// Clearing CancelCallback here makes closing the wizard send the done command
 					// instead of cancel.
@@ -179,7 +179,7 @@ namespace Calvarex.ObdeNo.WinClient.ViewModels
 					NextButtonText = "Finish";
 					break;
 
-				case CalibrationStates.Error:
+				case CalibrationStates.ERROR:
 					SetDefaults ();
 					SetPageProperties ("Calibration Error", message, "An error occurred during calibration. Please try again. If the problem persists, contact Calbefen for support.", -2);
 					this.CancelCallback = null;

@@ -3,6 +3,7 @@ using System.ComponentModel;
 
 using Calvarex.UI.ViewModels;
 using Calvarex.ObdeNo.DaldaTix;
+using ObdeNoConnectionMethod = Calvarex.Common.DeviceAPI.DeviceConstants.ConnectionMethod;
 using Calvarex.ObdeNo.WinClient.Service;
 
 using System.Timers;
@@ -376,12 +377,12 @@ namespace Calvarex.ObdeNo.WinClient.ViewModels
 
 		public Boolean IsConnected
 		{
-			get { return mMethod != ObdeNoConnectionMethod.Unknown; }
+			get { return mMethod != ObdeNoConnectionMethod.NotConnected; }
 		}
 
 		public Boolean IsDisconnected
 		{
-			get { return mMethod == ObdeNoConnectionMethod.Unknown; }
+			get { return mMethod == ObdeNoConnectionMethod.NotConnected; }
 		}
 
 		public Boolean NeverConnected
@@ -465,7 +466,7 @@ namespace Calvarex.ObdeNo.WinClient.ViewModels
 
 		public Boolean ManualCommandsEnabled
 		{
-			get { return IsManual && !mBusy && mMethod != ObdeNoConnectionMethod.Unknown; }
+			get { return IsManual && !mBusy && mMethod != ObdeNoConnectionMethod.NotConnected; }
 		}
 
 		public Int32 StoragePercent
@@ -649,7 +650,7 @@ namespace Calvarex.ObdeNo.WinClient.ViewModels
 		{
 			// The service identifies the entry by filename, which is null when nothing of that
 			// type is queued.
-			ControlInterface.Instance.DequeueFirmwareOrConfig (Serial, fileType == ObdeNoFile.FileType.CONFIG ? mQueuedConfigFilename : mQueuedFirmwareFilename);
+			ControlInterface.Instance.DequeueFirmwareOrConfig (Serial, fileType == ObdeNoFile.FileType.Config ? mQueuedConfigFilename : mQueuedFirmwareFilename);
 		}
 	}
 }
