@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Configuration;
 using System.Timers;
 using Calvarex.ObdeNo.Win.ServiceController;
 using Newtonsoft.Json;
@@ -36,7 +38,12 @@ namespace Calvarex.ObdeNo.WinClient.Service
         /// <summary>Opens the session; the service sends unit details from then on.</summary>
         public void Connect(string endpointName = "ObdeNoBaseStation")
         {
-            var factory = new DuplexChannelFactory<IControllerDuplex>(new InstanceContext(new Callback(this)), endpointName);
+            // The endpoint is read from the App.config here rather than by name in the factory: Mono
+            // resolves a configured contract by loading every type of every loaded assembly.
+            var client = (ClientSection)ConfigurationManager.GetSection("system.serviceModel/client");
+            var endpoint = client.Endpoints.Cast<ChannelEndpointElement>().First(e => e.Name == endpointName);
+            var factory = new DuplexChannelFactory<IControllerDuplex>(new InstanceContext(new Callback(this)),
+                new NetTcpBinding(endpoint.BindingConfiguration), new EndpointAddress(endpoint.Address));
             mChannel = factory.CreateChannel();
             ((ICommunicationObject)mChannel).Open();
             mKeepAlive.Start();
