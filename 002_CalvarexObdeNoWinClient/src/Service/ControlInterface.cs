@@ -38,10 +38,12 @@ namespace Calvarex.ObdeNo.WinClient.Service
         /// <summary>Opens the session; the service sends unit details from then on.</summary>
         public void Connect(string endpointName = "ObdeNoBaseStation")
         {
-            // The endpoint is read from the App.config here rather than by name in the factory: Mono
-            // resolves a configured contract by loading every type of every loaded assembly.
-            var client = (ClientSection)ConfigurationManager.GetSection("system.serviceModel/client");
-            var endpoint = client.Endpoints.Cast<ChannelEndpointElement>().First(e => e.Name == endpointName);
+            // The endpoint is read from the .config file itself at each connect, rather than by name
+            // in the factory: Mono resolves a configured contract by loading every type of every
+            // loaded assembly.
+            var file = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+            var config = ServiceModelSectionGroup.GetSectionGroup(ConfigurationManager.OpenMappedExeConfiguration(file, ConfigurationUserLevel.None));
+            var endpoint = config.Client.Endpoints.Cast<ChannelEndpointElement>().First(e => e.Name == endpointName);
             var factory = new DuplexChannelFactory<IControllerDuplex>(new InstanceContext(new Callback(this)),
                 new NetTcpBinding(endpoint.BindingConfiguration), new EndpointAddress(endpoint.Address));
             mChannel = factory.CreateChannel();
