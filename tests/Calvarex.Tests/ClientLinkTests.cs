@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Text.RegularExpressions;
+using Calvarex.ObdeNo.DaldaTix;
+using Calvarex.ObdeNo.WinClient.Service;
+using Xunit;
+
+namespace Calvarex.Tests
+{
+    /// <summary>The client's link: ControlInterface on the running service, as the main window joins it.</summary>
+    [Collection("service")]
+    public class ClientLinkTests : IClassFixture<BaseStation>
+    {
+        private readonly BaseStation station;
+
+        public ClientLinkTests(BaseStation station)
+        {
+            this.station = station;
+        }
+
+        [Fact]
+        public void ClientSeesTheUnitAndItsReadoutAndSwitchesItsMaintenanceMode()
+        {
+            station.Idle();
+            // The client's endpoint is moved to the port this station's service opened.
+            var service = File.ReadAllText(Path.Combine(station.Temp, "service", "CalvarexObdeNoWinService.exe.config"));
+            var config = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "net\\.tcp://[^\"]+", Regex.Match(service, "net\\.tcp://[^\"]+").Value));
+
+            var details = new BlockingCollection<ObdeNoDetails>();
+            var readouts = new BlockingCollection<ReadoutEventArgs>();
+            var client = ControlInterface.Instance;
+            client.ObdeNoDetails += (sender, e) => { foreach (var unit in e.Details) details.Add(unit); };
+            client.ObdeNoReadoutReceived += (sender, e) => readouts.Add(e);
+            client.Connect();
+
+            client.GetAllObdeNoDetails();
+            Next(details, d => d.Serial == BaseStation.SERIAL && d.Method == Common.DeviceAPI.DeviceConstants.ConnectionMethod.WiFi && d.Firmware == "1.0.30");
+
+            station.Write(Path.Combine(station.Unit, "log"), "12340201.L00", 640);
+            client.GetReadout(BaseStation.SERIAL);
+            var readout = Next(readouts, r => r.Serial == BaseStation.SERIAL);
+            Assert.Contains("Serial", readout.Readout);
+
+            client.SetMaintenanceMode(BaseStation.SERIAL, true);
+            Next(details, d => d.Serial == BaseStation.SERIAL && d.LoggingEnabled && d.LoggingExpiresAt > DateTime.UtcNow);
+            client.SetMaintenanceMode(BaseStation.SERIAL, false);
+            Next(details, d => d.Serial == BaseStation.SERIAL && !d.LoggingEnabled);
+        }
+
+        private static T Next<T>(BlockingCollection<T> arrived, Func<T, bool> match)
+        {
+            T item;
+            do Assert.True(arrived.TryTake(out item, 60000), "nothing arrived"); while (!match(item));
+            return item;
+        }
+    }
+}
