@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using Calvarex.Common.REST;
@@ -27,17 +29,17 @@ namespace Calvarex.Tests
         public readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Harbor Instruments", "ObdeNoBaseStation_r2");
         public readonly IControllerDuplex Service;
         private readonly List<Process> processes = new List<Process>();
+        private readonly TcpListener turn;
         private readonly List<KeyValuePair<string, object[]>> calls = new List<KeyValuePair<string, object[]>>();
 
         public BaseStation()
         {
-            // The project root is one per machine, so runs of these tests take turns.
-            var turn = Path.Combine(Path.GetTempPath(), "obdeno-base-station-tests.lock");
-            while (true)
+            // The project root is one per machine, so runs of these tests take turns, holding a
+            // loopback port that the system frees if a run dies.
+            for (turn = new TcpListener(IPAddress.Loopback, 47831); ; Thread.Sleep(1000))
             {
-                try { File.Open(turn, FileMode.CreateNew).Dispose(); break; }
-                catch (IOException) when (File.GetLastWriteTimeUtc(turn) > DateTime.UtcNow.AddMinutes(-10)) { Thread.Sleep(1000); }
-                catch (IOException) { File.Delete(turn); }
+                try { turn.Start(); break; }
+                catch (SocketException) { }
             }
             Unit = Directory.CreateDirectory(Path.Combine(Temp, "unit")).FullName;
             Backup = Directory.CreateDirectory(Path.Combine(Temp, "backup")).FullName;
@@ -159,7 +161,7 @@ namespace Calvarex.Tests
             foreach (var process in processes) { process.Kill(); process.WaitForExit(); }
             Fleet.Dispose();
             Directory.Delete(Temp, true);
-            File.Delete(Path.Combine(Path.GetTempPath(), "obdeno-base-station-tests.lock"));
+            turn.Stop();
         }
     }
 
@@ -265,6 +267,17 @@ namespace Calvarex.Tests
             service.GetReadout(SERIAL);
             var readout = (string)station.Wait("ROSEUpdate", a => (string)a[0] == SERIAL)[1];
             Assert.Contains("Serial", readout);
+        }
+
+        [Fact]
+        public void RoseModeSendsAReadoutAndMenuModeAnswersWithoutTheUnit()
+        {
+            station.Idle();
+            station.Write(Path.Combine(station.Unit, "log"), "12340202.L00", 320);
+            service.SetROSEMode(SERIAL, true);
+            station.Wait("ROSEUpdate", a => (string)a[0] == SERIAL);
+            service.SendMenuModeMessage(SERIAL, "1");
+            station.Wait("MenuModeMessages", a => (string)a[0] == SERIAL);
         }
 
         [Fact]

@@ -1,7 +1,3 @@
-using System;
-using Calvarex.ObdeNo.Win.ServiceController;
-using Calvarex.ObdeNo.Common;
-
 namespace Calvarex.ObdeNo.WinService.Controller
 {
     /// <summary>
