@@ -103,7 +103,7 @@ namespace Calvarex.ObdeNo.WinClient.Service
     public class MessageEventArgs : EventArgs
     {
         /// <summary>
-        /// The initializer is always overwritten by the constructor, so Normal applies only if that
+        /// The initializer is always overwritten by the constructor, so INFO applies only if that
         /// assignment were removed.
         /// </summary>
         public MessageType Severity { get; } = MessageType.INFO;
