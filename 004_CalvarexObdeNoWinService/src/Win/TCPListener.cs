@@ -67,7 +67,7 @@ namespace Calvarex.ObdeNo.Win
 				// Stopped.
 				return;
 			}
-			ThreadPool.QueueUserWorkItem(o => Identify(client));
+			new Thread(() => Identify(client)) { IsBackground = true }.Start();
 		}
 
 		private void Identify(TcpClient client)
