@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
+using Calvarex.Common.Utilities;
 using Calvarex.Common.REST;
 using Calvarex.ObdeNo.Common;
 using Calvarex.ObdeNo.Common.Loading;
@@ -20,7 +23,17 @@ namespace Calvarex.Tests
         private const long T0 = 1700000000000;
         private readonly FleetServer server;
 
-        public ProcessJobTests(FleetServer server) { this.server = server; }
+        // What the library logs in this test process: the first implementation set is the one kept.
+        private class LogLines : ILogger
+        {
+            public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+            public void Write(Logger.Level level, string message) { Lines.Enqueue(message); }
+            public void SetSpecialProject(string project, bool addUniqueSuffix, bool suppressLoggingToFile) { }
+            public void Close(bool rename) { }
+        }
+        private static readonly LogLines Log = new LogLines();
+
+        public ProcessJobTests(FleetServer server) { this.server = server; Logger.SetImplementation(Log); }
 
         // ANALOG1 = (1 + 2x) through the NCalc expression value*10; ALT is ARINC 429 label 203, 17 bits;
         // TWICE is a Python script over ANALOG1.
@@ -69,6 +82,10 @@ namespace Calvarex.Tests
             Assert.Equal(5, rows.Count(r => r.Length > header.IndexOf("Oil") && r[header.IndexOf("Oil")] == "70"));
             Assert.Contains(rows, r => r.Length > header.IndexOf("Alt") && r[header.IndexOf("Alt")] == "1234");
             Assert.Contains(rows, r => r.Length > header.IndexOf("Twice") && r[header.IndexOf("Twice")] == "140");
+            // Progress is the share of the job's span that the blocks written so far cover.
+            var progress = Log.Lines.Select(l => Regex.Match(l, @"^Processing: (\d+)")).Where(m => m.Success).ToList();
+            Assert.NotEmpty(progress);
+            Assert.All(progress, m => Assert.InRange(int.Parse(m.Groups[1].Value), 0, 100));
 
             File.Delete(Path.Combine(dir, "out.csv"));
             byte[] flight3 = File.ReadAllBytes(Export(ExporterFactory.ExportFormat.FLIGHT3, dir));
@@ -78,7 +95,7 @@ namespace Calvarex.Tests
         }
 
         [Fact]
-        public void FactoryJobExportsTheUploadedLogWithTheVehiclesTemplateAndPostsItsQualityIssue()
+        public void FactoryJobExportsTheUploadedLogWithTheVehiclesTemplateAndPostsItsQualityIssues()
         {
             // Unit 41234's raw log (file 1234xxxx): GPS at T0, T0 + 1 s with a bad checksum, T0 + 2 s.
             byte[] bad = ProcessingTests.GpsRecord(1700000001);
@@ -99,9 +116,10 @@ namespace Calvarex.Tests
             var rows = File.ReadAllLines(Path.Combine(dir, "out.csv")).Skip(1).Select(l => l.Split(',')).ToList();
             Assert.Equal(2, rows.Count);
             Assert.All(rows, r => Assert.Equal(new[] { "47.50000", "8.25000", "1640" }, r.Skip(1).Take(3)));
-            var issue = JArray.Parse(File.ReadAllText(Path.Combine(server.Data, "quality_issues.json"))).Single();
-            Assert.Equal(7, (int)issue["type"]);
-            Assert.Equal("41234", (string)issue["obdeno_serial"]);
+            // The file's checksum errors, then the data's missing startup record, each with its type id.
+            var issues = JArray.Parse(File.ReadAllText(Path.Combine(server.Data, "quality_issues.json")));
+            Assert.Equal(new[] { 7, 4 }, issues.Select(i => (int)i["quality_issue_type_id"]).Take(2));
+            Assert.All(issues, i => Assert.Equal("41234", (string)i["obdeno_serial"]));
         }
 
         // Twelve 256-word subframes (two bytes a word, little-endian) of 14 Nov 2023 10:30, word 5 = 0x123.

@@ -51,6 +51,24 @@ namespace Calvarex.Tests
         }
 
         [Fact]
+        public void ReadoutOfALogTimedByRtcRecordsShowsTheRtcsDate()
+        {
+            // Two raw RTC records (old and new seconds, most significant byte first) and no GPS.
+            byte[] raw = new[] { 1650000000, 1650000004 }.SelectMany(t =>
+            {
+                var r = new byte[32];
+                r[1] = (byte)IONODEMESSAGES.RTC_UPDATE;
+                for (int i = 0; i < 8; i++) r[4 + i] = (byte)(t >> (24 - 8 * (i % 4)));
+                r[31] = (byte)r.Take(31).Sum(b => b);
+                return r;
+            }).ToArray();
+
+            string report = new LastEntryReport("1234", new ObdeNoParser().ParseFile(raw)).Report();
+
+            Assert.Contains("Time: 2022-04-15 05:20:04", report);
+        }
+
+        [Fact]
         public void SavedTemplateReloadsUnchangedAndABadOneIsRefused()
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());

@@ -253,7 +253,7 @@ namespace Calvarex.ObdeNo.Common
 					// new_time_t is in seconds and is converted to milliseconds. Entries after an
 					// RTC entry inherit its time until the next RTC entry; entries before the
 					// first one get 0.
-					previousTime = (ioLog as RealTimeClock).new_time_t * 1000;
+					previousTime = (ioLog as RealTimeClock).new_time_t * 1000L;
 					iodata_[i].time_tMs = previousTime;
 				}
 				else

@@ -47,7 +47,7 @@ namespace Calvarex.ObdeNo.Common.Reporting
         /// <summary>
         /// Filled from Type just before posting.
         /// </summary>
-        [JsonProperty("uality_issue_type_id")]
+        [JsonProperty("quality_issue_type_id")]
         public int TypeId;
 
         [JsonProperty("summary")]

@@ -145,6 +145,11 @@ namespace Calvarex.ObdeNo.Common.Utilities.LibraryManagement
             return new ObdeNoFlightProcessor(LoadObdeNoData(exporter), ProcessingInfo.Template, ProcessingInfo.Vehicle) { ExternalStart = StartUTC, ExternalEnd = EndUTC };
         }
 
+        protected override void InspectBlock(FlightData2 data)
+        {
+            mQualityInspector?.RunQualityChecks(data);
+        }
+
         public void SetLogs(List<ION100Log> logs)
         {
             mLogs = logs;

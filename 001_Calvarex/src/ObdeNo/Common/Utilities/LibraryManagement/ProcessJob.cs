@@ -145,6 +145,7 @@ namespace Calvarex.ObdeNo.Common.Utilities.LibraryManagement
             while (processor.DataRemains)
             {
                 FlightData2 data = processor.NextFlightData();
+                InspectBlock(data);
 
                 if (SampleRate != null)
                     data.ResampleAll(SampleRate.Value);
@@ -158,7 +159,7 @@ namespace Calvarex.ObdeNo.Common.Utilities.LibraryManagement
                 // Fraction of the span covered so far. For example, start 0, end 1000 and a block
                 // ending at 250 gives 0.25. It is logged only after a rise of at least 10 points
                 // since the last report.
-                double progress = (double)(data.EndTime - StartUTC)/(EndUTC - StartUTC);
+                double progress = (double)(data.ExternalEndTime - StartUTC)/(EndUTC - StartUTC);
 
                 if (progress - reportCheck >= 0.1)
                 {
@@ -193,6 +194,11 @@ namespace Calvarex.ObdeNo.Common.Utilities.LibraryManagement
         #endregion
 
         protected abstract FlightProcessor2 GetEncoder(WriterBase exporter);
+
+        /// <summary>
+        /// Runs the job's data-level checks on each processed block; the base job has none.
+        /// </summary>
+        protected virtual void InspectBlock(FlightData2 data) { }
 
         #region Asynchronous Methods
 
