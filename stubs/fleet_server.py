@@ -117,8 +117,6 @@ class Handler(BaseHTTPRequestHandler):
         if unit is None:
             return self.reply(404, {"error": "no such unit"})
         vehicle = self.vehicle(user, unit.get("vehicle_id"))
-        if method == "GET" and len(parts) == 2:
-            return self.reply(200, self.unit_json(user, unit))
         if method == "GET" and parts[2:3] == ["template"] and vehicle:
             return self.reply(200, self.template(vehicle).encode(), {"ObdeNo-Vehicle-Name": vehicle["name"]})
         if method == "GET" and len(parts) == 4 and parts[2] == "processing_info":

@@ -480,7 +480,7 @@ namespace Calvarex.ObdeNo.WinService
 				cm.QueueFileUpload(new ObdeNoFile(filename, bytes, type.Value));
 			}
 			
-			SendObdeNoDetails(serial);
+			Controller.Dispatcher.Instance.ObdeNoDetails(details);
 		}
 
 		internal void DeleteAllLogs(string serial)

@@ -1,5 +1,6 @@
 // Device library example: opens a stream to a unit (a stand-in), identifies it through
-// CalbefenDeviceConnectionFactory, gets its manager and view model, and prints what it reads.
+// CalbefenDeviceConnectionFactory, gets its manager and view model (the display unit: its manager
+// alone), and prints what it reads.
 // Usage: mono DeviceExample.exe [newskynode|ptt|rc6000as]
 using System;
 using System.IO;
@@ -7,6 +8,7 @@ using System.Threading;
 using Calvarex.Common;
 using Calvarex.Common.DeviceAPI;
 using Calvarex.Common.NewSkyNode;
+using Calvarex.Common.RC6000AS;
 using Calvarex.Common.Testing;
 using Calvarex.Common.ViewModels;
 
@@ -31,6 +33,20 @@ namespace DeviceExample
 
             ConnectionManager manager = ConnectionManagerFactory.GetConnectionManager(connection);
             manager.SetConnection(connection);
+            if (manager is RC6000ASConnectionManager display)
+            {
+                // The display unit gets no view model: its manager's own calls read it.
+                var configured = new ManualResetEvent(false);
+                display.ConfigureDisplay(0, DeviceConstants.CDU_LED_State.LED_NO_CHANGE, DeviceConstants.CDU_LED_State.LED_NO_CHANGE, o =>
+                {
+                    var configuration = (CDUOperation)o;
+                    Console.WriteLine("Display brightness: {0}; LEDs: {1}", configuration.Brightness, string.Join(", ", configuration.LEDState));
+                    configured.Set();
+                });
+                configured.WaitOne(5000);
+                display.CloseConnection();
+                return 0;
+            }
             DeviceViewModel viewModel = DeviceViewModelFactory.GetConnectionManagerViewModel(manager, unit);
             Console.WriteLine("Manager {0}, view model {1}", manager.GetType().Name, viewModel.GetType().Name);
 
@@ -39,8 +55,6 @@ namespace DeviceExample
                 Console.WriteLine("Mode: {0}; GPS: {1}; satcom: {2}", newSkyNode.OpMode, newSkyNode.GpsStatus, newSkyNode.SatComStatus);
             if (viewModel is PTTSkyNodeViewModel ptt)
                 Console.WriteLine("PTT mode: {0}; GPS: {1}; satcom: {2}", ptt.Mode, ptt.GpsStatus, ptt.SatComStatus);
-            if (viewModel is RC6000ASViewModel display)
-                Console.WriteLine("Display brightness: {0}; LEDs: {1}", display.Brightness, string.Join(", ", display.LEDState));
             if (manager is NewSkyNodeConnectionManager phoneBookHolder)
                 foreach (var entry in phoneBookHolder.GetPhonebookEntries())
                     Console.WriteLine("Phonebook entry: {0}, {1}", entry.Name, entry.PhoneNumber);

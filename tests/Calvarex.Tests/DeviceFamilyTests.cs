@@ -39,14 +39,12 @@ namespace Calvarex.Tests
         [InlineData("ObdeNo", DeviceConstants.DeviceType.ObdeNo, "ObdeNoConnectionManager", "ObdeNoViewModel")]
         [InlineData("NewSkyNode", DeviceConstants.DeviceType.NewSkyNode, "NewSkyNodeConnectionManager", "NewSkyNodeViewModel")]
         [InlineData("PTT", DeviceConstants.DeviceType.PTTSkyNode, "PTTSkyNodeConnectionManager", "PTTSkyNodeViewModel")]
-        [InlineData("RC6000AS", DeviceConstants.DeviceType.RC6000AS, "RC6000ASConnectionManager", "RC6000ASViewModel")]
         public void IdentifiesEachFamilyAndDisconnects(string unit, DeviceConstants.DeviceType type, string manager, string viewModel)
         {
             Stream stream = unit == "SkyNode" ? new SkyNodeTestStream()
                 : unit == "ObdeNo" ? new ObdeNoTestStream()
                 : unit == "NewSkyNode" ? new NewSkyNodeTestStream()
-                : unit == "PTT" ? new PTTSkyNodeTestStream()
-                : (Stream)new RC6000ASTestStream();
+                : (Stream)new PTTSkyNodeTestStream();
             DeviceViewModel vm = Open(stream);
             Assert.Equal(type, vm.DeviceConnectionManager.DeviceType);
             Assert.Equal(manager, vm.DeviceConnectionManager.GetType().Name);
@@ -93,11 +91,10 @@ namespace Calvarex.Tests
         }
 
         [Fact]
-        public void ChangesPTTModeTakesTheFloorAndReadsTheName()
+        public void ChangesPTTModeAndTakesTheFloor()
         {
             var stream = new PTTSkyNodeTestStream();
             var vm = (PTTSkyNodeViewModel)Open(stream);
-            var manager = (PTTSkyNodeConnectionManager)vm.DeviceConnectionManager;
             vm.ChangeMode(null);
             WaitFor(() => stream.DeviceMode == PTTDeviceMode.PushToTalk);
             vm.RequestMode();
@@ -108,9 +105,6 @@ namespace Calvarex.Tests
             WaitFor(() => vm.Talking);
             vm.ReleaseTalkGroupFloor();
             WaitFor(() => !vm.Talking);
-
-            manager.RequestTransceiverName();
-            WaitFor(() => manager.TransceiverName == "testSkyNodeTX");
             vm.DisconnectDevice();
         }
 
@@ -138,18 +132,25 @@ namespace Calvarex.Tests
         [Fact]
         public void UpdatesTheRC6000ASDisplayAndReportsKeys()
         {
+            // The display unit has no view model: its manager is driven directly.
             var stream = new RC6000ASTestStream();
-            var vm = (RC6000ASViewModel)Open(stream);
-            vm.UpdateDisplay(1, 2, "HELLO");
+            var manager = (RC6000ASConnectionManager)ConnectionManagerFactory.GetConnectionManager(stream);
+            Assert.Equal(DeviceConstants.DeviceType.RC6000AS, manager.DeviceType);
+            DeviceConstants.CDUKeyTypes? key = null;
+            CDUOperation configuration = null;
+            manager.RegisterForNotifications(typeof(CDUKeyNotification), n => key = ((CDUKeyNotification)n).Key);
+            manager.SetupKeyEvents(true);
+            manager.UpdateDisplay(1, 2, "HELLO");
             WaitFor(() => stream.DisplayRow(1) == "  HELLO             ");
 
-            vm.ConfigureDisplay(12, DeviceConstants.CDU_LED_State.LED_ON, DeviceConstants.CDU_LED_State.LED_NO_CHANGE);
-            WaitFor(() => vm.Brightness == 12 && vm.LEDState[0] == DeviceConstants.CDU_LED_State.LED_ON);
-            Assert.Equal(DeviceConstants.CDU_LED_State.LED_OFF, vm.LEDState[1]);
-
+            // A key press is reported ahead of the unit's next reply.
             stream.PressKey(DeviceConstants.CDUKeyTypes.KEYPAD_5);
-            WaitFor(() => vm.LastKey == DeviceConstants.CDUKeyTypes.KEYPAD_5);
-            vm.DisconnectDevice();
+            manager.ConfigureDisplay(12, DeviceConstants.CDU_LED_State.LED_ON, DeviceConstants.CDU_LED_State.LED_NO_CHANGE, o => configuration = (CDUOperation)o);
+            WaitFor(() => configuration != null && key == DeviceConstants.CDUKeyTypes.KEYPAD_5);
+            Assert.Equal(12, configuration.Brightness);
+            Assert.Equal(new[] { DeviceConstants.CDU_LED_State.LED_ON, DeviceConstants.CDU_LED_State.LED_OFF }, configuration.LEDState);
+            manager.CloseConnection();
+            Assert.False(manager.Connection.IsOpen);
         }
 
         [Fact]

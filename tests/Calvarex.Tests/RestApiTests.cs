@@ -95,11 +95,11 @@ namespace Calvarex.Tests
         [Fact]
         public void UnitMetadataComesWithItsVehicle()
         {
-            var unit = api.GetDevice("41234");
+            var unit = api.GetDevices().Single();
+            Assert.Equal("41234", unit.ESN);
             Assert.Equal("1.34", unit.Firmware);
             Assert.Equal("N172EX", unit.CurrentVehicle.Name);
             Assert.Equal("Cessna", unit.CurrentVehicle.Make);
-            Assert.Equal(new[] { "41234" }, api.GetDevices().Select(d => d.ESN));
         }
 
         [Fact]

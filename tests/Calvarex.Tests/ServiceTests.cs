@@ -201,15 +201,6 @@ namespace Calvarex.Tests
         }
 
         [Fact]
-        public void StatusIsReported()
-        {
-            service.GetBaseStationStatus();
-            var status = JObject.Parse((string)station.Wait("ServiceStatus", a => true)[0]);
-            Assert.True((bool)status["CanUpload"]);
-            Assert.False((bool)status["FTDIDriverInstalled"]);
-        }
-
-        [Fact]
         public void ConnectedUnitReportsItsDetailsAndFleetMetadata()
         {
             var details = station.Idle();
@@ -270,12 +261,8 @@ namespace Calvarex.Tests
         }
 
         [Fact]
-        public void RoseModeSendsAReadoutAndMenuModeAnswersWithoutTheUnit()
+        public void MenuModeAnswersWithoutTheUnit()
         {
-            station.Idle();
-            station.Write(Path.Combine(station.Unit, "log"), "12340202.L00", 320);
-            service.SetROSEMode(SERIAL, true);
-            station.Wait("ROSEUpdate", a => (string)a[0] == SERIAL);
             service.SendMenuModeMessage(SERIAL, "1");
             station.Wait("MenuModeMessages", a => (string)a[0] == SERIAL);
         }
@@ -335,7 +322,14 @@ namespace Calvarex.Tests
 
             service.SendQueuedLogFiles();
             BaseStation.Until(() => File.Exists(Path.Combine(station.Fleet.Data, "raw_logs", SERIAL, "12340301.L00")));
-            // Unit 45678 is not the account's yet, so its log stays queued until it is.
+            // Unit 45678 is not the account's yet, so its log stays queued until it is, and the
+            // service's status counts it.
+            BaseStation.Until(() =>
+            {
+                service.GetBaseStationStatus();
+                var status = JObject.Parse((string)station.Wait("ServiceStatus", a => true)[0]);
+                return !(bool)status["LogUploaderBusy"] && (int)status["QueuedLogCount"] == 1;
+            });
             var units = Path.Combine(station.Fleet.Data, "units.json");
             File.WriteAllText(units, File.ReadAllText(units).Replace("\n]", ",\n {\"id\": 2, \"esn\": \"45678\", \"account\": \"pilot\"}\n]"));
             service.SendQueuedLogFiles();

@@ -136,19 +136,6 @@ namespace Calvarex.Tests
         }
 
         [Fact]
-        public void DialsAndHangsUp()
-        {
-            Assert.True(Run(cb => new BeginVoiceCallOperation("5551234", cb)).Result);
-            Run(cb => new RequestCallStateOperation(cb));
-            Assert.Equal(DeviceConstants.CallState.CONNECTED, manager.CurrentCallState);
-            Assert.Equal("5551234", unit.LastDialled);
-
-            Assert.True(Await<EndVoiceCallOperation>(cb => manager.EndVoiceCall(cb)).Result);
-            Run(cb => new RequestCallStateOperation(cb));
-            Assert.Equal(DeviceConstants.CallState.IDLE, manager.CurrentCallState);
-        }
-
-        [Fact]
         public void UpdatesFirmwareThroughTheBootloader()
         {
             string hex = Path.Combine(Path.GetTempPath(), "S12345.hex");

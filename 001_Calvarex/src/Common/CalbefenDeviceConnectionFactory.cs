@@ -49,7 +49,6 @@ namespace Calvarex.Common
 
             // See if this is an RC6000 instance
             dc = new RC6000ASConnection(stream);
-            dc.StreamMethods = speedNegotiationMethods;
             // A constructor never yields null, so this check always passes; the QueryTarget result
             // decides.
             if (dc != null)

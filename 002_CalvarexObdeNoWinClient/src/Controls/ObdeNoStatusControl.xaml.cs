@@ -1,5 +1,4 @@
 using Calvarex.UI;
-using Calvarex.UI.Controls;
 using Calvarex.ObdeNo.WinClient.ViewModels;
 using System.Windows;
 using System.Windows.Controls;

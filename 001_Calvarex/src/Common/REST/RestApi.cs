@@ -13,16 +13,16 @@ namespace Calvarex.Common.REST
   /// Client of the fleet server's REST API, shared through Instance. The login check is the one
   /// WebServices makes (same event and arguments); every other call sends the account by HTTP
   /// basic authentication. The server's address is a setting: appSettings FleetServerUrl, or
-  /// FleetTestServerUrl when the test server is chosen.
+  /// FleetTestServerUrl when the test server is chosen; unset, the fleet server's own www or test
+  /// host.
   /// </summary>
   public class RestApi : WebServices
   {
     private const string API_KEY_HEADER = "X-Calbefen-API-Key";
     private const string BASE_STATION_HEADER = "ObdeNo-Base-Station";
-    private const string DEFAULT_URL = "http://127.0.0.1:8750/";
 
-    public static string ServerUrl = ConfigurationManager.AppSettings [ "FleetServerUrl" ] ?? DEFAULT_URL;
-    public static string TestServerUrl = ConfigurationManager.AppSettings [ "FleetTestServerUrl" ] ?? DEFAULT_URL;
+    public static string ServerUrl = ConfigurationManager.AppSettings [ "FleetServerUrl" ] ?? "https://www.fleetdata.example/rest-api/";
+    public static string TestServerUrl = ConfigurationManager.AppSettings [ "FleetTestServerUrl" ] ?? "https://test.fleetdata.example/rest-api/";
 
     public static RestApi Instance { get; } = new RestApi ();
 
@@ -83,11 +83,6 @@ namespace Calvarex.Common.REST
     public List<DeviceDBEntity> GetDevices()
     {
       return JsonConvert.DeserializeObject<List<DeviceDBEntity>> ( Get ( "obdeno/", null ).Response );
-    }
-
-    public DeviceDBEntity GetDevice( string serial )
-    {
-      return JsonConvert.DeserializeObject<DeviceDBEntity> ( Get ( "obdeno/" + serial, null ).Response );
     }
 
     /// <summary>

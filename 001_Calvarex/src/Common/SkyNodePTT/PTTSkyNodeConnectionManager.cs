@@ -35,26 +35,6 @@ namespace Calvarex.Common.SkyNodePTT
             RegisterForNotifications(typeof(PTTTalkFloorChangeNotification), n => Talking = ((PTTTalkFloorChangeNotification)n).ResponseStatus == (byte)PTTRequestTalkGroupFloorResult.Sucess);
             RegisterForNotifications(typeof(PTTGroupVoiceStartNotification), n => TalkGroupActive = true);
             RegisterForNotifications(typeof(PTTGroupVoiceStopNotification), n => TalkGroupActive = false);
-            RegisterForNotifications(typeof(PTTTransceiverNameChangeNotification), n => TransceiverName = ((PTTTransceiverNameChangeNotification)n).TransceiverName);
-        }
-
-        private string transceiverName;
-        /// <summary>
-        /// The unit's transceiver name, as last read or announced.
-        /// </summary>
-        public string TransceiverName
-        {
-            get { return transceiverName; }
-            private set { SetField(ref transceiverName, value, "TransceiverName"); }
-        }
-
-        public void RequestTransceiverName()
-        {
-            QueueOperation(new RequestPTTTransceiverNameOperation(o =>
-            {
-                if (o.Result)
-                    TransceiverName = ((RequestPTTTransceiverNameOperation)o).TransceiverName;
-            }));
         }
 
         public override void SetConnection(DeviceConnection connection)

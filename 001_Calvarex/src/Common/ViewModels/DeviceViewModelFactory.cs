@@ -6,7 +6,6 @@ using Calvarex.Common.Utilities;
 using Calvarex.Common.SkyNode;
 using System;
 using Calvarex.Common.SkyNodePTT;
-using Calvarex.Common.RC6000AS;
 
 namespace Calvarex.Common.ViewModels
 {
@@ -43,10 +42,6 @@ namespace Calvarex.Common.ViewModels
             if (connectionManager is PTTSkyNodeConnectionManager)
             {
                 deviceVM = new PTTSkyNodeViewModel(connectionName);
-            }
-            if (connectionManager is RC6000ASConnectionManager)
-            {
-                deviceVM = new RC6000ASViewModel(connectionName);
             }
 
             // give the view model the connection manager, and register notifications

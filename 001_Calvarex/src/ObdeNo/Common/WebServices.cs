@@ -36,8 +36,8 @@ namespace Calvarex.ObdeNo.Common
             WebClient wc = new WebClient();
             wc.Credentials = new NetworkCredential(username, password);
             String hostAddress = Calvarex.Common.REST.RestApi.BaseUrl(testServer);
-            // The test flag only swaps the server address setting; the path stays the same for
-            // both servers.
+            // The test flag only swaps the host (www or test, unless the settings name others);
+            // path and scheme stay the same for both servers.
             String url = hostAddress + "login_check/";
 
             wc.DownloadStringCompleted += new DownloadStringCompletedEventHandler(wc_DownloadStringCompleted);
