@@ -29,6 +29,7 @@ namespace Calvarex.ObdeNo.WinClient
             ControlInterface.Instance.ObdeNoDetails += Instance_ObdeNoDetails;
             ControlInterface.Instance.Connect();
             ControlInterface.Instance.GetAllObdeNoDetails();
+            ControlInterface.Instance.GetServiceSettings();
         }
 
         /// <summary>A unit seen for the first time gets its view model, which follows it from then on.</summary>

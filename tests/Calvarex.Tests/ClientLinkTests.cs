@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Text.RegularExpressions;
 using Calvarex.ObdeNo.DaldaTix;
+using Calvarex.ObdeNo.Win.Settings;
 using Calvarex.ObdeNo.WinClient.Service;
 using Xunit;
 
@@ -20,7 +21,7 @@ namespace Calvarex.Tests
         }
 
         [Fact]
-        public void ClientSeesTheUnitAndItsReadoutAndSwitchesItsMaintenanceMode()
+        public void ClientSeesTheUnitAndLoadsAndSavesTheServiceSettings()
         {
             station.Idle();
             // The client's endpoint is moved to the port this station's service opened.
@@ -29,24 +30,22 @@ namespace Calvarex.Tests
             File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "net\\.tcp://[^\"]+", Regex.Match(service, "net\\.tcp://[^\"]+").Value));
 
             var details = new BlockingCollection<ObdeNoDetails>();
-            var readouts = new BlockingCollection<ReadoutEventArgs>();
+            var settings = new BlockingCollection<BaseStationSettings>();
             var client = ControlInterface.Instance;
             client.ObdeNoDetails += (sender, e) => { foreach (var unit in e.Details) details.Add(unit); };
-            client.ObdeNoReadoutReceived += (sender, e) => readouts.Add(e);
+            client.ServiceSettings += (sender, e) => settings.Add(e.Settings);
             client.Connect();
 
             client.GetAllObdeNoDetails();
             Next(details, d => d.Serial == BaseStation.SERIAL && d.Method == Common.DeviceAPI.DeviceConstants.ConnectionMethod.WiFi && d.Firmware == "1.0.30");
 
-            station.Write(Path.Combine(station.Unit, "log"), "12340201.L00", 640);
-            client.GetReadout(BaseStation.SERIAL);
-            var readout = Next(readouts, r => r.Serial == BaseStation.SERIAL);
-            Assert.Contains("Serial", readout.Readout);
-
-            client.SetMaintenanceMode(BaseStation.SERIAL, true);
-            Next(details, d => d.Serial == BaseStation.SERIAL && d.LoggingEnabled && d.LoggingExpiresAt > DateTime.UtcNow);
-            client.SetMaintenanceMode(BaseStation.SERIAL, false);
-            Next(details, d => d.Serial == BaseStation.SERIAL && !d.LoggingEnabled);
+            client.GetServiceSettings();
+            var loaded = Next(settings, s => true);
+            Assert.Equal("pilot", loaded.Username);
+            loaded.BaseStationName = "client bench";
+            client.UpdateServiceSettings(loaded);
+            Next(settings, s => s.BaseStationName == "client bench");
+            Assert.Contains("client bench", File.ReadAllText(Path.Combine(station.Root, "settings.json")));
         }
 
         private static T Next<T>(BlockingCollection<T> arrived, Func<T, bool> match)

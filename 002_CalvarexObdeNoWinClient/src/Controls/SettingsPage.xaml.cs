@@ -163,6 +163,14 @@ namespace Calvarex.ObdeNo.WinClient.Controls
                 vm.LocalHotspot.Stop();
         }
 
+        private void btnSave_Click(object sender, RoutedEventArgs e)
+        {
+            var vm = DataContext as SettingsVM;
+
+            if (vm != null)
+                vm.Save();
+        }
+
         private void btnSetupHotspot_Click(object sender, RoutedEventArgs e)
         {
             var vm = DataContext as SettingsVM;

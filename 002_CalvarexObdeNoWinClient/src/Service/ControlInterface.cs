@@ -6,6 +6,7 @@ using System.ServiceModel;
 using System.ServiceModel.Configuration;
 using System.Timers;
 using Calvarex.ObdeNo.Win.ServiceController;
+using Calvarex.ObdeNo.Win.Settings;
 using Newtonsoft.Json;
 using ObdeNo.IMUCalibration;
 using UnitDetails = Calvarex.ObdeNo.DaldaTix.ObdeNoDetails;
@@ -25,6 +26,7 @@ namespace Calvarex.ObdeNo.WinClient.Service
         public event ObdeNoDetailsEventHandler ObdeNoDetails;
         public event ReadoutReceivedEventHandler ObdeNoReadoutReceived;
         public event CalibrationStateChangedEventHandler CalibrationStateChanged;
+        public event ServiceSettingsEventHandler ServiceSettings;
 
         private IControllerDuplex mChannel;
         // The service keeps a session only while it is used.
@@ -51,6 +53,8 @@ namespace Calvarex.ObdeNo.WinClient.Service
             mKeepAlive.Start();
         }
 
+        public void GetServiceSettings() { mChannel.GetServiceSettings(); }
+        public void UpdateServiceSettings(BaseStationSettings settings) { mChannel.UpdateServiceSettings(BaseStationSettings.Serialize(settings)); }
         public void GetAllObdeNoDetails() { mChannel.GetAllObdeNoDetails(); }
         public void SetAutoMode(string serial, bool enabled) { mChannel.SetAutoMode(serial, enabled); }
         public void SetMaintenanceMode(string serial, bool enabled) { mChannel.SetMaintenanceMode(serial, enabled); }
@@ -99,9 +103,13 @@ namespace Calvarex.ObdeNo.WinClient.Service
                 mOwner.CalibrationStateChanged?.Invoke(mOwner, new CalibrationStateChangedEventArgs(serial, state, message));
             }
 
+            public void ServiceSettings(string settings)
+            {
+                mOwner.ServiceSettings?.Invoke(mOwner, new ServiceSettingsEventArgs(BaseStationSettings.Deserialize(settings)));
+            }
+
             // Nothing in the client reads these.
             public void Message(MessageType msgType, string message) { }
-            public void ServiceSettings(string settings) { }
             public void ServiceStatus(string Status) { }
             public void ProgressUpdate(string taskKey, string TaskLabel, int currentProgress, int maxProgress) { }
             public void MenuModeMessages(string serial, string messages) { }
