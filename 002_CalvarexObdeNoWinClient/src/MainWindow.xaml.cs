@@ -11,17 +11,21 @@ namespace Calvarex.ObdeNo.WinClient
 {
     /// <summary>
     /// The client's one window: the units the service knows (one ObdeNoVM each, in their own
-    /// order), the selected unit's page, the settings and about pages.
+    /// order), the selected unit's page, the settings and about pages, and the state of the
+    /// Windows service.
     /// </summary>
     public partial class MainWindow : CalvarexWindow
     {
         private readonly ObservableCollection<ObdeNoVM> mUnits = new ObservableCollection<ObdeNoVM>();
+        private readonly ObdeNoServiceController mServiceController = new ObdeNoServiceController();
 
         public MainWindow()
         {
             InitializeComponent();
             lbUnits.ItemsSource = mUnits;
             settingsPage.DataContext = new SettingsVM();
+            lblServiceStatus.Text = mServiceController.Status;
+            mServiceController.ServiceStatusChanged += ServiceController_ServiceStatusChanged;
         }
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
@@ -30,6 +34,26 @@ namespace Calvarex.ObdeNo.WinClient
             ControlInterface.Instance.Connect();
             ControlInterface.Instance.GetAllObdeNoDetails();
             ControlInterface.Instance.GetServiceSettings();
+        }
+
+        private void MainWindow_Closed(object sender, EventArgs e)
+        {
+            mServiceController.Dispose();
+        }
+
+        private void ServiceController_ServiceStatusChanged(object sender, EventArgs e)
+        {
+            Dispatcher.Invoke(new Action(() => lblServiceStatus.Text = mServiceController.Status));
+        }
+
+        private void btnStartService_Click(object sender, RoutedEventArgs e)
+        {
+            mServiceController.Start();
+        }
+
+        private void btnStopService_Click(object sender, RoutedEventArgs e)
+        {
+            mServiceController.Stop();
         }
 
         /// <summary>A unit seen for the first time gets its view model, which follows it from then on.</summary>
