@@ -127,10 +127,10 @@ namespace Calvarex.Common.LFA
                     failState = DownloadFile(file);
                 }
                 while ((failState == DownloadFileConversation.FailStates.CRC_ERRROR || failState == DownloadFileConversation.FailStates.NOT_READY));
-                if (failState == DownloadFileConversation.FailStates.OK)
+                if (failState == DownloadFileConversation.FailStates.OK && !Connection.Cancel)
                 {
-                    // Only files downloaded OK are queued for deletion, so failed or partial files
-                    // stay on the device.
+                    // Only files downloaded OK are queued for deletion, so failed, partial or
+                    // cancelled files stay on the device.
                     deleteList.Add(file.filename);
                 }
                 if (failState == DownloadFileConversation.FailStates.READ_ERROR)
