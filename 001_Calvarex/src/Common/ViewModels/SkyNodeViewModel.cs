@@ -929,8 +929,8 @@ namespace Calvarex.Common.ViewModels
 
         /// <summary>
         /// Builds the payloads and wraps each one in an SBD message with a single shared timestamp.
-        /// The wrapped messages are only logged here; they are neither queued nor added to
-        /// Messages.
+        /// Each message is sent as SendNewMessage sends its own: shown as Pending in Messages and
+        /// queued, one after the other so the payloads keep their order.
         /// </summary>
         public async void SendFormData(FormMessageTemplate template, Dictionary<int, object> data, UInt16 peripheralID)
         {
@@ -950,7 +950,9 @@ namespace Calvarex.Common.ViewModels
                 String hexRepresentation = BitConverter.ToString(sbdMessage.messageBytes).Replace("-", "");
                 Logger.Debug("Form Message SBD created: " + hexRepresentation);
 
-              
+                sbdMessage.Status = SBDMessage.StatusCode.Pending;
+                AddNewMessage(sbdMessage);
+                await Task.Factory.StartNew(() => { QueueNewMessage(sbdMessage); }, TaskCreationOptions.LongRunning);
             }
         }
 
