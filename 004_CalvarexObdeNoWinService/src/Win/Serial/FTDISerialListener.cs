@@ -76,7 +76,7 @@ namespace Calvarex.ObdeNo.Win.Serial
 				foreach (string port in ports)
 				{
 					FTDIIONodeConnection existing;
-					if ((mConnections.TryGetValue(port, out existing) && existing.IsOpen) || mManuallyDisconnected.Contains(port))
+					if ((mConnections.TryGetValue(port, out existing) && existing.IsOpen && existing.Stream.CanRead) || mManuallyDisconnected.Contains(port))
 					{
 						continue;
 					}
