@@ -11,6 +11,7 @@ real one) and answers the unit's frame protocol from its own folder:
     FOLDER/config/     config files written by the host (config.txt sets the config identifier)
     FOLDER/firmware/   firmware images written by the host
     FOLDER/imu_calibration.json   the IMU calibration the host stored (see the IMU section)
+    FOLDER/messages/   payloads of the new-message frames (0x11/0xE0) the host sent, 0.bin, 1.bin, ...
 
 Frames are [type][class][code][length hi][length lo][payload][CRC hi][CRC lo]; the host sends
 type 0x08, replies are ACK 0x06 (or NAK 0x15 + reason 4 for a command it does not know).
@@ -94,6 +95,16 @@ class Unit:
             u = self.ident()
             text = b"".join(str(u.get(k, "")).encode() + b"\0" for k in ("serial", "firmware", "hardware", "mac", "mod", "features"))
             return [frame(cls, code, text + u32(self.config_id()) + u32(u.get("svn", 0)))], None
+        if key == (0x20, 0x17):
+            u = self.ident()
+            text = b"".join(str(u.get(k, "")).encode() + b"\0" for k in ("hardware", "firmware"))
+            return [frame(cls, code, u32(int(u["serial"])) + u.get("protocol", 0x0106).to_bytes(2, "big") + text)], None
+        if key == (0x11, 0xE0):
+            inbox = os.path.join(self.folder, "messages")
+            os.makedirs(inbox, exist_ok=True)
+            with open(os.path.join(inbox, "%d.bin" % len(os.listdir(inbox))), "wb") as f:
+                f.write(p)
+            return [frame(cls, code)], None
         if key == (0xC0, 0x01):
             return [frame(cls, code)], "reset"
         if key == (0xC0, 0x05):
@@ -119,7 +130,7 @@ class Unit:
             if attribute & 0x02:
                 self.open_file = [p[0], name, True, 0, b""]
                 return [frame(cls, code, b"\0")], None
-            if not os.path.exists(self.path(p[0], name)):
+            if not os.path.isfile(self.path(p[0], name)):
                 return [frame(cls, code, b"\3")], None
             self.open_file = [p[0], name, False, position, b""]
             return [frame(cls, code, b"\0")], None
@@ -139,7 +150,7 @@ class Unit:
         if key == (0xCD, 0x05):
             name, _ = cstr(p, 1)
             path = self.path(p[0], name)
-            if p[0] != 1 or not os.path.exists(path):
+            if p[0] != 1 or not os.path.isfile(path):
                 return [frame(cls, code, b"\3")], None
             os.remove(path)
             return [frame(cls, code, b"\0")], None
@@ -157,7 +168,7 @@ class Unit:
             name, _ = cstr(p, 1)
             path = self.path(p[0], name)
             path = path + ".part" if os.path.exists(path + ".part") else path
-            if not os.path.exists(path):
+            if not os.path.isfile(path):
                 return [frame(cls, code, b"\3\0\0")], None
             with open(path, "rb") as f:
                 return [frame(cls, code, b"\0" + crc16(f.read()).to_bytes(2, "big"))], None
