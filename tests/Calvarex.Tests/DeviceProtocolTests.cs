@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using Calvarex.Common;
 using Calvarex.Common.DeviceAPI;
 using Calvarex.Common.LFA;
 using Calvarex.Common.ObdeNo;
 using Calvarex.Common.Testing;
 using Calvarex.Common.Utilities;
+using Calvarex.Common.ViewModels;
+using Calvarex.ObdeNo.DaldaTix.MetaCache;
+using Calvarex.ObdeNo.Win;
 using Xunit;
 
 namespace Calvarex.Tests
@@ -93,6 +98,44 @@ namespace Calvarex.Tests
             Assert.False(manager.FirmwareUpdateInProgress);
             if (size > 0)
                 Assert.Equal(100, progress.Max());
+        }
+
+        [Fact]
+        public void DeviceApiTestAndNewMessagePassOnTheUnit()
+        {
+            using (var unit = new ImuUnit(DeviceConstants.ConnectionMethod.WiFi))
+            {
+                var manager = new ObdeNoConnectionManager(unit.Connection);
+                manager.SetConnection(unit.Connection);
+                var vm = DeviceViewModelFactory.GetConnectionManagerViewModel(manager, "test");
+                vm.TestDeviceAPI();
+                BaseStation.Until(() => vm.APITestResults.Count == 1, 10);
+                Assert.EndsWith("GetDeviceInformationOperation success.", vm.APITestResults[0]);
+
+                var sent = new ManualResetEventSlim();
+                manager.QueueOperation(new NotifyNewMessageOperation(new byte[] { 1, 2, 3 }, op => { if (op.Result) sent.Set(); }));
+                Assert.True(sent.Wait(5000));
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(unit.Folder, "messages", "0.bin")));
+                manager.CloseConnection();
+            }
+        }
+
+        [Fact]
+        public void CancelledDownloadIsNotDeletedFromTheUnit()
+        {
+            using (var unit = new ImuUnit(DeviceConstants.ConnectionMethod.WiFi, json => json["firmware"] = "1.0.30"))
+            {
+                var log = Path.Combine(unit.Folder, "log", "47110401.L00");
+                File.WriteAllBytes(log, new byte[2000000]);
+                var manager = new WinObdeNoConnectionManager((string)unit.Json["serial"], new MetaDataStore(Path.Combine(unit.Folder, "meta")), null) { DeleteFilesAfterDownload = true };
+                manager.SetConnection(unit.Connection);
+                manager.QueueCommand(WinObdeNoConnectionManager.ObdeNoCommand.DownloadAllLogs);
+                BaseStation.Until(() => manager.GetDetails().ProgressLabel.Contains("47110401.L00"), 10);
+                manager.Cancel();
+                BaseStation.Until(() => !manager.GetDetails().Busy, 10);
+                manager.Disconnect();
+                Assert.True(File.Exists(log));
+            }
         }
 
         [Fact]

@@ -263,6 +263,10 @@ namespace Calvarex.Tests
         public void ReadoutOfTheNewestLogIsSent()
         {
             station.Idle();
+            foreach (var log in Directory.GetFiles(Path.Combine(station.Unit, "log"))) File.Delete(log);
+            service.GetReadout(SERIAL);
+            station.Wait("ROSEUpdate", a => (string)a[0] == SERIAL && ((string)a[1]).StartsWith("No data received during readout."));
+            // The unit stays connected and answers the next readout.
             station.Write(Path.Combine(station.Unit, "log"), "12340201.L00", 640);
             service.GetReadout(SERIAL);
             var readout = (string)station.Wait("ROSEUpdate", a => (string)a[0] == SERIAL)[1];

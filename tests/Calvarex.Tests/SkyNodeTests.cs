@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using Calvarex.Common.DeviceAPI;
+using Calvarex.Common.REST;
 using Calvarex.Common.SkyNode;
 using Calvarex.Common.Utilities.Streams;
+using Calvarex.Common.ViewModels;
 using Calvarex.Stubs;
 using Xunit;
 
@@ -105,6 +108,20 @@ namespace Calvarex.Tests
             Assert.Equal("Message is queued for transmission", status());
             unit.Transmitted.Add(issue.MessageID.Value);
             Assert.Equal("Message was successfully transmitted", status());
+        }
+
+        [Fact]
+        public void SendsFormDataAsSbdMessagesInOrder()
+        {
+            var vm = (SkyNodeViewModel)DeviceViewModelFactory.GetConnectionManagerViewModel(manager, "test");
+            var fields = new List<FormMessageTemplateField> { new FormMessageTemplateField { IndexNumber = 1, FieldTypeId = 7 }, new FormMessageTemplateField { IndexNumber = 2, FieldTypeId = 7 } };
+            var template = new FormMessageTemplate { Id = 9, CurrentRevision = new FormMessageTemplateRevision { RevisionNumber = 2, Fields = fields } };
+            vm.SendFormData(template, new Dictionary<int, object> { { 1, new string('a', 300) }, { 2, new string('b', 300) } }, 3);
+
+            BaseStation.Until(() => vm.Messages.Count == 2 && vm.Messages.All(m => m.MessageID != null), 10);
+            Assert.True(vm.Messages[0].MessageID < vm.Messages[1].MessageID);
+            Assert.EndsWith("\u0001" + new string('a', 300), Encoding.ASCII.GetString(unit.Outbox[vm.Messages[0].MessageID.Value]));
+            Assert.EndsWith("\u0002" + new string('b', 300), Encoding.ASCII.GetString(unit.Outbox[vm.Messages[1].MessageID.Value]));
         }
 
         [Fact]
