@@ -59,7 +59,6 @@ namespace Calvarex.Tests
             File.WriteAllText(Path.Combine(Root, "settings.json"), $"{{\"Username\": \"pilot\", \"Password\": \"secret\", \"BaseStationName\": \"bench\", \"WiFiPort\": {wifi}, \"USBEnabled\": false, \"BackupEnabled\": true, \"BackupPath\": \"{Backup}\"}}");
 
             Start("mono-service", $"--no-daemon -l:\"{Temp}/lock\" -d:\"{bin}\" \"{bin}/CalvarexObdeNoWinService.exe\"");
-            Start("python3", $"\"{Stub("obdeno_unit.py")}\" \"{Unit}\" --port {wifi} --wake 7");
             var factory = new DuplexChannelFactory<IControllerDuplex>(new InstanceContext(this),
                 new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 1 << 26 }, "net.tcp://127.0.0.1:" + endpoint + "/ObdeNoBaseStation");
             for (int i = 0; Service == null; i++)
@@ -67,6 +66,10 @@ namespace Calvarex.Tests
                 try { Service = factory.CreateChannel(); ((ICommunicationObject)Service).Open(); }
                 catch (Exception) when (i < 60) { Service = null; Thread.Sleep(500); }
             }
+            // The unit starts once the first fleet sync has listed it, so that sync's meta update
+            // cannot overwrite the details of the unit's first connection.
+            Details(d => true);
+            Start("python3", $"\"{Stub("obdeno_unit.py")}\" \"{Unit}\" --port {wifi} --wake 7");
         }
 
         private static string Stub(string name)
@@ -212,6 +215,7 @@ namespace Calvarex.Tests
         [Fact]
         public void MetadataSyncBringsFleetChanges()
         {
+            station.Idle();
             var vehicles = Path.Combine(station.Fleet.Data, "vehicles.json");
             File.WriteAllText(vehicles, File.ReadAllText(vehicles).Replace("\"N172EX\"", "\"N9SYNC\""));
             service.SynchroniseMetaData();
