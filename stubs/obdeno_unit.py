@@ -352,7 +352,10 @@ def main():
             continue
         print("connected", flush=True)
         with sock:
-            end = serve(unit, lambda: sock.recv(65536), unit.link(sock.sendall))
+            try:
+                end = serve(unit, lambda: sock.recv(65536), unit.link(sock.sendall))
+            except OSError:
+                end = "closed"
         print(end, flush=True)
         if end == "power_down":
             if not args.wake:

@@ -73,7 +73,18 @@ namespace Calvarex.ObdeNo.DaldaTix.MetaCache
 			{
 				VehicleMetaData meta = GetVehicleMetaForSerial(serial);
 				change(meta);
-				File.WriteAllText(Path.Combine(UnitFolder(serial), META_FILE), JsonConvert.SerializeObject(meta, Formatting.Indented));
+				// Written beside meta.json and then put in place: the manager aborts its worker
+				// wherever it is, and a half-written meta.json would lock the unit out.
+				string path = Path.Combine(UnitFolder(serial), META_FILE);
+				File.WriteAllText(path + ".new", JsonConvert.SerializeObject(meta, Formatting.Indented));
+				if (File.Exists(path))
+				{
+					File.Replace(path + ".new", path, null);
+				}
+				else
+				{
+					File.Move(path + ".new", path);
+				}
 			}
 		}
 
