@@ -140,6 +140,7 @@ namespace Calvarex.Common.DeviceAPI
 		#region Private Methods
 		private async Task BlockReadingBytes(CancellationToken cancelToken)
 		{
+			this.notificationReceived = false;
 			//While no data is available on the stream, stay in a tight loop and wait
 			while (this.responseQueue.Count == 0 && !cancelToken.IsCancellationRequested)
 			{
