@@ -118,6 +118,10 @@ namespace Calvarex.Common.DeviceAPI
                 WaitForResponse(10000);
 
                 RequestSystemInformationResponse response = Response as RequestSystemInformationResponse;
+                if (response == null)
+                {
+                    return false;
+                }
                 // Only serial, firmware and hardware are taken for this device type.
                 Serial = response.SerialNumber;
                 Firmware = response.Firmware;
