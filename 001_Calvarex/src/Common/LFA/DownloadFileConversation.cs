@@ -94,6 +94,7 @@ namespace Calvarex.Common.LFA
             // Resets per run so that the 1.0.21 special case in CalculateBlockSize applies again
             // to the first block.
             mFirstBlockComplete = false;
+            mFailState = FailStates.OK;
             bool fileDone = false;
             int progress = mOffset;
             List<byte> mFileBytes = mExistingBytes == null ? new List<byte>() : new List<byte>(mExistingBytes);
@@ -279,8 +280,8 @@ namespace Calvarex.Common.LFA
             {
                 Logger.Debug("Block Completed: {0:0.}kbit/s", (readSize * 8) / (1024.0 * ((DateTime.UtcNow - beg).TotalSeconds)));
             }
-            // mFailState is never reset to OK, so once a block fails, every later block in this
-            // run also returns null.
+            // mFailState is reset to OK only at the start of a run, so once a block fails, every
+            // later block in this run also returns null.
             if (mFailState != FailStates.OK) { return null; }
             return dataRead;
         }
