@@ -107,7 +107,7 @@ namespace Calvarex.Common.NewSkyNode
             StreamMethods.CloseStream(false);
             // If the device does not answer at the higher rate, fall back to the slow speed and
             // try again. Throws IOException only when both attempts fail.
-            stream = StreamMethods.OpenStream(USBSpeed.Slow);
+            stream = StreamMethods.OpenStream(USBSpeed.SkyNodeSlow);
             if (QueryTarget()) { return true; }
 
             // Failure
