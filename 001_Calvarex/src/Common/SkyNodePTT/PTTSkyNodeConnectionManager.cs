@@ -163,14 +163,15 @@ namespace Calvarex.Common.SkyNodePTT
         }
 
         /// <summary>
-        /// CurrentTalkGroup becomes the last group flagged as listening. TalkGroupActive is only
-        /// set to true here and never cleared, so it stays true after a group goes inactive.
+        /// CurrentTalkGroup becomes the last group flagged as listening. TalkGroupActive is set
+        /// to whether any group is flagged as active.
         /// </summary>
         public void UpdateTalkGroups(Operation o)
         {
             if(o is RequestPTTGroupStatusOperation)
             {
                 TalkGroups = (o as RequestPTTGroupStatusOperation).GroupInfos;
+                bool anyActive = false;
                 for(int i = 0; i < TalkGroups.Count; i++)
                 {
                     if(TalkGroups[i].Listening)
@@ -179,9 +180,10 @@ namespace Calvarex.Common.SkyNodePTT
                     }
                     if(TalkGroups[i].Active)
                     {
-                        TalkGroupActive = true;
+                        anyActive = true;
                     }
                 }
+                TalkGroupActive = anyActive;
             }
         }
 
