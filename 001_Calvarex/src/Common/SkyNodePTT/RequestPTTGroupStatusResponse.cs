@@ -38,9 +38,8 @@ namespace Calvarex.Common.SkyNodePTT
 
       newInfo.Number = bytes[i++];
       newInfo.Name = Encoding.ASCII.GetString (bytes, i, MAX_NAME_LENGTH);
-      // IndexOf returns -1 when the 14 bytes hold no null, and Substring then throws, so the name
-      // field must contain at least one null byte.
-      newInfo.Name = newInfo.Name.Substring ( 0, newInfo.Name.IndexOf ( '\0' ) ).Trim ( (char)0x20 );
+      // Cut at the first null, if any; a name that fills all 14 bytes is kept whole.
+      newInfo.Name = newInfo.Name.Split ( '\0' )[0].Trim ( (char)0x20 );
       i += MAX_NAME_LENGTH;
 
       UInt16 twoBytes;
