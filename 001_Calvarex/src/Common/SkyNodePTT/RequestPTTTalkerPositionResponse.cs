@@ -41,7 +41,7 @@ namespace Calvarex.Common.SkyNodePTT
 
       position.Number = bytes[i++];
       position.Name = Encoding.ASCII.GetString ( bytes, i, MAX_NAME_LENGTH );
-      position.Name = position.Name.Substring ( 0, position.Name.IndexOf ( '\0' ) ).Trim ( (char)0x20 );
+      position.Name = position.Name.Split ( '\0' )[0].Trim ( (char)0x20 );
       i += MAX_NAME_LENGTH;
 
       // The bytes are written in reverse so BitConverter, which reads little-endian on usual
