@@ -15,9 +15,9 @@ namespace Calvarex.Common.SkyNodePTT
       }
 
       TransceiverName = Encoding.ASCII.GetString ( Payload, 0, Payload.Length );
-      // Cut at the first null, then spaces trimmed; a name with no null byte makes Substring
-      // throw.
-      TransceiverName = TransceiverName.Substring(0, TransceiverName.IndexOf ( '\0' ) ).Trim ( (char)0x20 );
+      // Cut at the first null, if any, then spaces trimmed; a name with no null byte is kept
+      // whole.
+      TransceiverName = TransceiverName.Split ( '\0' )[0].Trim ( (char)0x20 );
     }
 
     public string TransceiverName
