@@ -88,11 +88,13 @@ namespace Calvarex.Common.Utilities.Streams
                 }
             }
 
-            // Each callback gets the whole buffer on a pool thread, not just the bytes read. The
-            // caller may overwrite the buffer while callbacks are still running.
+            // Each callback gets a copy of just the bytes read, on a pool thread, so the caller
+            // may reuse the buffer while callbacks are still running.
+            var data = new byte[retVal];
+            Array.Copy(buffer, offset, data, 0, retVal);
             foreach (var rc in mReadCallbacks)
             {
-                Task.Run(() => rc(buffer));
+                Task.Run(() => rc(data));
             }
 
             return retVal;
