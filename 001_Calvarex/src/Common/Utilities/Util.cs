@@ -576,10 +576,10 @@ namespace Calvarex.Common.Utilities
         }
 
         /// <summary>
-        /// Async void: the TimeoutException cannot be caught by the caller and goes to the
-        /// synchronization context.
+        /// The TimeoutException, or the task's own exception, is delivered through the returned
+        /// task.
         /// </summary>
-        public static async void WithTimeout(this Task task, int timeout)
+        public static async Task WithTimeout(this Task task, int timeout)
         {
             if (await Task.WhenAny(task, Task.Delay(timeout)) == task)
             {
