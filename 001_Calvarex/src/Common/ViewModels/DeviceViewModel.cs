@@ -151,9 +151,10 @@ namespace Calvarex.Common.ViewModels
         /// </summary>
         public void TestDeviceAPI()
         {
-            // The collection is replaced rather than cleared, so a bound view sees the new one
-            // only if it reads APITestResults again; no change is raised for it.
+            // The collection is replaced rather than cleared; a change is raised so a bound view
+            // reads APITestResults again and sees the new one.
             apiTestResults = new ObservableCollection<string>();
+            NotifyPropertyChanged("APITestResults");
             // Only the device information operation runs; TestCallback appends one line for it.
             DeviceConnectionManager.QueueOperation(new GetDeviceInformationOperation(TestCallback));
         }
