@@ -556,9 +556,9 @@ namespace Calvarex.Common.ViewModels
                 catch(FormatException e)
                 {
                     ErrorMessage = "Could not download the phone book.\n" + e.Message;
+                    return;
                 }
-                // This line runs even after a FormatException, so the success text is set
-                // alongside the error.
+                // This line runs only when the phonebook was written.
                 FeedbackMessage = "Phonebook successfully written to " + Path.GetFileName(filePath);
             };
 
@@ -747,18 +747,17 @@ namespace Calvarex.Common.ViewModels
                     operation.GetType().ToString());
                 return;
             }
-            // The count is updated only when it is above zero, so the unread count never drops
-            // back to 0 here.
+            // The count is updated whenever it changes, including back to 0.
             int msgCount = op.InboxCount;
             if (msgCount > 0)
             {
                 Logger.Info("Found {0} new messages.", msgCount);
+            }
 
-                if(msgCount != unreadMessagesCount)
-                {
-                    unreadMessagesCount = msgCount;
-                    NotifyPropertyChanged("UnreadMessagesCount");
-                }
+            if(msgCount != unreadMessagesCount)
+            {
+                unreadMessagesCount = msgCount;
+                NotifyPropertyChanged("UnreadMessagesCount");
             }
         }
 
@@ -868,8 +867,8 @@ namespace Calvarex.Common.ViewModels
             }
 
 
-            // Matches outgoing messages by MessageID and stamps the local send time. Status is not
-            // changed here.
+            // Matches outgoing messages by MessageID, stamps the local send time and marks them
+            // Sent.
             if (Messages != null)
             {
                 foreach (SBDMessage msg in Messages)
@@ -881,6 +880,7 @@ namespace Calvarex.Common.ViewModels
                             if ((int?)msg.MessageID == mtcNote.MessageID)
                             {
                                 msg.Time = DateTime.Now;
+                                msg.Status = SBDMessage.StatusCode.Sent;
                                 Logger.Info("Message ID {0} successfully sent at {1}: {2}", mtcNote.MessageID, msg.Time?.ToShortTimeString(), msg.Text);
                             }
                         }
