@@ -30,9 +30,9 @@ namespace Calvarex.ObdeNo.Common
         /// <returns> displayable debug - GUI interface could change</returns>
         internal string ParseSome717(List<ION100Log> arinc)
         {
+	        frames_.Clear();
 	        GetSomeFrames(arinc);
-	        // frames_ is never cleared, so a second call on the same parser also decodes the
-	        // frames from earlier calls.
+	        // frames_ is cleared first, so only the frames from this call are decoded.
 	        foreach (Frame frame in frames_)
 	        {
 		        frame.words = Util.Get573Frame(frame.rawBytes);
