@@ -82,6 +82,7 @@ namespace Calvarex.ObdeNo.Common
                 return null;
             }
 
+            bool completed = false;
             FileStream fs = null;
 			BinaryWriter writer = null;
 
@@ -112,6 +113,7 @@ namespace Calvarex.ObdeNo.Common
                     start = stop;
                     stop = FindNextSecond(start, logs);
                 }
+                completed = true;
             }
             catch (Exception ex)
             {
@@ -125,11 +127,16 @@ namespace Calvarex.ObdeNo.Common
                     fs.Close();
 
 				Logger.Info("WriteFile(" + filepath + ") file is closed.");
-                // This runs even after an exception, so a partly written temp file still replaces
-                // the target. If File.Open failed and no temp file exists, Move throws from the
-                // finally block.
-                File.Move(filepath + ".tmp", filepath);
+                // The temp file replaces the target only when every second was written; otherwise
+                // any partly written temp file is removed.
+                if (completed)
+                    File.Move(filepath + ".tmp", filepath);
+                else if (File.Exists(filepath + ".tmp"))
+                    File.Delete(filepath + ".tmp");
             }
+
+            if (!completed)
+                return null;
 			
 			// Avoid having zero length files in ION100 backroom
 			FileInfo fi = new FileInfo(filepath);
@@ -420,10 +427,9 @@ namespace Calvarex.ObdeNo.Common
             {
                 double analogdata = analog.raw[i];
                 Byte[] analog_in_bytes;
-                // The cast to uint happens before the sign is applied, so a negative reading
-                // depends on how the cast converts it. Values are encoded as whole units over 16
-                // bits.
-                analog_in_bytes = GetEncoded((uint)analogdata, 16, (analogdata < 0), (byte)(ANALOG_1_LABEL + i - 1));
+                // The magnitude is cast to uint and the sign is passed separately. Values are
+                // encoded as whole units over 16 bits.
+                analog_in_bytes = GetEncoded((uint)Math.Abs(analogdata), 16, (analogdata < 0), (byte)(ANALOG_1_LABEL + i - 1));
             
                 QA("analog", analog_in_bytes, analogdata, 16, 1, analog.time_tMs);
                 writer.Write(analog_in_bytes);                
