@@ -59,8 +59,8 @@ namespace Calvarex.ObdeNo.Common
 
         /// <summary>
         /// Groups consecutive Rev2 logs that share a subframe number into one frame. Logs with
-        /// subframe 0 are skipped. The last group is never emitted, because a frame is only built
-        /// when the subframe number changes.
+        /// subframe 0 are skipped. A frame is built when the subframe number changes, and the last
+        /// group is built after the loop.
         /// </summary>
         private List<Arinc717Frame> GetFramesFW2(List<ION100Log> logs)
         {
@@ -83,6 +83,11 @@ namespace Calvarex.ObdeNo.Common
                     currentSubframe = aLog.Subframe;
                 }
                 subframeLogs.Add(aLog);
+            }
+            if (subframeLogs.Count > 0)
+            {
+                var lastFrame = GetFrame(subframeLogs);
+                if (lastFrame != null) frames.Add(lastFrame);
             }
             return frames;
         }
@@ -152,9 +157,9 @@ namespace Calvarex.ObdeNo.Common
                     if (!frameSizeCounts.ContainsKey(frame.WordsPerSubframe)) frameSizeCounts.Add(frame.WordsPerSubframe, 0);
                     frameSizeCounts[frame.WordsPerSubframe]++;
                 }
-                // Searches from after the last log consumed by GetFullFrame, so frames never
-                // overlap.
-                currentLog = nextAr717Start(logs, indx + 1, ref indx);
+                // Searches from the last log examined by GetFullFrame, which is never the current
+                // start log, so frames never overlap.
+                currentLog = nextAr717Start(logs, indx, ref indx);
             }
 
             int frameSize = 0;
