@@ -65,7 +65,7 @@ namespace Calvarex.ObdeNo.Common
             if (!debug && !gps && !system && !state) return;
 
             if (system)
-                Util.ExportAppend("System,Date,Time,Serial No.,\r\n");
+                Util.ExportAppend("System,Date,Time,ms,Serial No.,\r\n");
 
             if (system)
             {
@@ -84,7 +84,7 @@ namespace Calvarex.ObdeNo.Common
 
             if (state)
             {
-                Util.ExportAppend("\r\nState,Date,Time, FSM Type ID, Last Branch, FSM CRC High, FSM CRC Low, Base Address, Previous Branch, Next Branch, Trigger 1, Trigger Mod 1, Joiner 1, Trigger 2, Trigger Mod 2, Joiner 2, Trigger 3, Trigger Mod 3, Action 1, Action Mod 1, Action 2, Action Mod 2, Action 3, Action Mod 3,\r\n");
+                Util.ExportAppend("\r\nState,Date,Time,ms, FSM Type ID, Last Branch, FSM CRC High, FSM CRC Low, Base Address, Previous Branch, Next Branch, Trigger 1, Trigger Mod 1, Joiner 1, Trigger 2, Trigger Mod 2, Joiner 2, Trigger 3, Trigger Mod 3, Action 1, Action Mod 1, Action 2, Action Mod 2, Action 3, Action Mod 3,\r\n");
             }
 
             if (state)
@@ -104,7 +104,7 @@ namespace Calvarex.ObdeNo.Common
 
             if (gps)
             {
-                Util.ExportAppend("\r\nGPS,Date,Time,Calbefen,Longitude,Altitude,Speed,Heading,HDOP\r\n");
+                Util.ExportAppend("\r\nGPS,Date,Time,ms,Calbefen,Longitude,Altitude,Speed,Heading,HDOP\r\n");
             }
 
             if (gps)
@@ -126,7 +126,7 @@ namespace Calvarex.ObdeNo.Common
 
             if (debug)
             {
-                Util.ExportAppend("\r\nDebug,Date,Time,Text,\r\n");
+                Util.ExportAppend("\r\nDebug,Date,Time,ms,Text,\r\n");
             }
 
             if (debug)
@@ -151,7 +151,7 @@ namespace Calvarex.ObdeNo.Common
             // Values are written with a trailing comma, which adds an empty final column compared
             // with the header.
             StringBuilder line = new StringBuilder();
-            Util.ExportAppend("\r\nEvent,Date,Time,Xfil,Yfil,Zfil,Xraw,Yraw,Zraw");
+            Util.ExportAppend("\r\nEvent,Date,Time,ms,Xfil,Yfil,Zfil,Xraw,Yraw,Zraw");
             Util.ExportAppend(line.ToString() + "\r\n");
             line = new StringBuilder();
             for (int i = 0; i < iodata.Count; i++)
@@ -206,7 +206,7 @@ namespace Calvarex.ObdeNo.Common
         /// </summary>
         public void ExportDigital(List<ION100Log> iodata, FieldNames names)
         {
-            Util.ExportAppend("\r\nEvent,Date (UTC),Time,Input 1, Input 2, Input 3, Input 4, Input 5, Input 6, Input 7, Input 8\r\n");
+            Util.ExportAppend("\r\nEvent,Date (UTC),Time,ms,Input 1, Input 2, Input 3, Input 4, Input 5, Input 6, Input 7, Input 8\r\n");
 
             for (int i = 0; i < iodata.Count; i++)
             {
