@@ -242,6 +242,7 @@ namespace Calvarex.ObdeNo.Common
 		public AnalogUpdate(){}
 		public AnalogUpdate(System.IO.BinaryReader reader) : base(reader)
 		{
+			logType = IONODEMESSAGES.ANALOG_UPDATE;
 			for(int i=0; i<raw.Length; ++i)
 				raw[i] = reader.ReadUInt16();
 			for(int i=0; i<analogs.Length; ++i)
@@ -298,6 +299,7 @@ namespace Calvarex.ObdeNo.Common
 		public AccelUpdate(){}
 		public AccelUpdate(System.IO.BinaryReader reader) : base(reader)
 		{
+			logType = IONODEMESSAGES.ACCEL_UPDATE;
 			hertz = (HzEnum)reader.ReadByte();
 			for(int i=0; i<values.Length; ++i)
 				values[i] = reader.ReadInt16();
@@ -416,6 +418,7 @@ namespace Calvarex.ObdeNo.Common
 
 		public IONStartLog(System.IO.BinaryReader reader, byte version) : base(reader)
 		{
+			logType = IONODEMESSAGES.IONSTARTUP_UPDATE;
 			serial = reader.ReadUInt16();
 			serial += (ushort)(serial < 40000 ? 40000 : 0);	// legacy
 			
