@@ -95,9 +95,17 @@ namespace Calvarex.ObdeNo.Common.Loading
             // Undoes the final increment so offset is the index of the anchor frame. If the loop
             // never breaks, offset ends at the last frame's index.
             offset--;
-            // Throws if no subframe 1 to 4 set was ever seen, because the zero month and day are
-            // not valid for DateTime.
-            DateTime lastTime = timestamp.AsDateTime;
+            // If no subframe 1 to 4 set was ever seen, the zero month and day are not valid for
+            // DateTime, so the frames keep their existing timestamps.
+            DateTime lastTime;
+            try
+            {
+                lastTime = timestamp.AsDateTime;
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                return;
+            }
 
             //Go backwards from the first complete timestamp
             for (int x = offset; x > -1; x--)
