@@ -71,14 +71,14 @@ namespace Calvarex.ObdeNo.Common.Loading
 			Regex r = new Regex(@"([0-9a-zA-Z \-]*)\.*([0-9a-fA-F]{4})?\.+([0-9A-Za-z]{3,5})(\.gz)?");
 			var match = r.Match(Path.GetFileName(path));
 
-			// The CRC is computed from the bytes before decompression when the name holds no CRC.
-			mCRC = GetCRC(path, match, bytes);
-
 			//Extract out the gzip bytes from the flight file
 			if (match.Groups[4].Success || (mBytes.Length > 1 && mBytes[0] == 0x1f && mBytes[1] == 0x8b))
 			{
 				mBytes = Util.Decompress(mBytes);
 			}
+
+			// The CRC is computed from the bytes after decompression when the name holds no CRC.
+			mCRC = GetCRC(path, match, mBytes);
 
 			//Grab the last modified date of the file
 			if (File.Exists(path)) {
@@ -97,7 +97,7 @@ namespace Calvarex.ObdeNo.Common.Loading
 			}
 			else
 			{
-				// The checksum covers every byte passed in, including the compressed form.
+				// The checksum covers every byte passed in.
 				return Util.getCrc(bytes, bytes.Length);
 			}
 		}
