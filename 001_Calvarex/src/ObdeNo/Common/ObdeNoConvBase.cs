@@ -22,9 +22,14 @@ namespace Calvarex.ObdeNo.Common
         {
             if (bytes == null) { return; }
 
-            // The buffer grows by only 10 KB per call. If one call brings more bytes than that,
+            // The buffer grows in 10 KB steps until the bytes fit. If it cannot grow far enough,
             // the copy loop overruns it, and the catch logs the error.
-            if (inBuffer_.Length < end_ + bytes.Length) { ResizeBuffer(); }
+            while (inBuffer_.Length < end_ + bytes.Length)
+            {
+                int oldLength = inBuffer_.Length;
+                ResizeBuffer();
+                if (inBuffer_.Length <= oldLength) { break; }
+            }
 
             try
             {
