@@ -66,8 +66,8 @@ namespace Calvarex.ObdeNo.Common
         public List<ION100Log> ParseFile(byte[] inputBytes, string filename = "None")
         {
             // Reset runs before the try, so even a failed parse clears the previous results.
-            // mStartLog, oldObdeNo_, mFW25OrGreater, the firmware string, the debug text and the
-            // bad-checksum count are not reset, so they carry over between calls.
+            // The debug text and the bad-checksum count are not reset, so they carry over
+            // between calls.
             Reset();
             try
             {
@@ -190,6 +190,10 @@ namespace Calvarex.ObdeNo.Common
             statistics_ = new IONStats();
             unrecognzied_ = new List<int>();
             _build = 0;
+            mStartLog = null;
+            oldObdeNo_ = false;
+            mFW25OrGreater = false;
+            mFirmware = "Unknown";
             digital_inputs_mask = new BitArray(8);
             digital_outputs_mask = new BitArray(8);
 
@@ -551,7 +555,7 @@ namespace Calvarex.ObdeNo.Common
             rtc2.new_time_t = time_t;
             rtc2.time_tMs = time_t * 1000L;
             #region  Sanity check timestamp, because these values get used in computing the rest of the timestamps continuously, they need to be good.
-            if (time_t > 1370044800 && time_t < 1685577600) //2013 - 06/01/2013 through 2023 - 06/01/2023
+            if (time_t > 1370044800 && time_t < MaxValidTime_t()) //2013 - 06/01/2013 through one day past the current time
                 Logs.Add(rtc2);
             #endregion
 
@@ -580,11 +584,16 @@ namespace Calvarex.ObdeNo.Common
             // An RTC log is kept only when the new time falls inside the accepted window, but the
             // decoded seconds are returned either way, so a caller such as GetTimestamp can still
             // receive an out-of-range value.
-            if (rtc.new_time_t > 1356998400 && rtc.new_time_t < 1685577600) //2013 - 01/01/2013 through 2023 - 06/01/2023
+            if (rtc.new_time_t > 1356998400 && rtc.new_time_t < MaxValidTime_t()) //2013 - 01/01/2013 through one day past the current time
                 Logs.Add(rtc);
             #endregion
 
             return rtc.new_time_t;
+        }
+
+        private static long MaxValidTime_t()
+        {
+            return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds + 86400;
         }
 
         public string DebugString { get { return DebugBuilder.ToString(); } }
@@ -1114,8 +1123,8 @@ namespace Calvarex.ObdeNo.Common
                 Logs.Add(start);
 
                 mStartLog = start;
-                // Only the raw firmware word marks an old device. Once set, this flag is never
-                // cleared, even across Reset.
+                // Only the raw firmware word marks an old device. Once set, this flag stays set
+                // until Reset.
                 if (start.firmware > 10000)
                     oldObdeNo_ = true;
 
@@ -1154,6 +1163,7 @@ namespace Calvarex.ObdeNo.Common
                     flog.crc = (ushort)Get2Bytes(payload, 6);
                     flog.crcPresent = true;
                 }
+                Logs.Add(flog);
             }
             catch (Exception ex)
             {
