@@ -167,11 +167,11 @@ namespace Calvarex.ObdeNo.Common.Output
             // Picks the source bits out of the raw value and moves them down to bit 0.
             ushort sourceValue = (ushort)((uint)((int)value & word.SourceMask) >> word.SourceShift);
             // The mask covers DestinationBitCount bits starting at DestinationLSB (counted from
-            // 1); 4 bits at LSB 5 gives 0x0F0. The source bits are not shifted up to that
+            // 1); 4 bits at LSB 5 gives 0x0F0. The source bits are shifted up to that
             // position.
             ushort destMask = (ushort)(0xFFF >> 12 - word.DestinationBitCount << word.DestinationLSB - 1);
             // Bits outside the mask keep their value, so parameters can share a word.
-            return (ushort)((sourceValue & destMask) | (existing & ~destMask));
+            return (ushort)(((sourceValue << word.DestinationLSB - 1) & destMask) | (existing & ~destMask));
         }
 
         public double GetEncoded(Arinc717ExportParameterOptions options, double value)
