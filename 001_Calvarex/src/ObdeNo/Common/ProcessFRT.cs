@@ -103,9 +103,8 @@ namespace Calvarex.ObdeNo.Common
 							long deltaFrtCompact = (acompact.normFrt - acompact.timestamps[j]) * 10;
 							acompact.timestamps_ms[j] = acompact.time_tMs - deltaFrtCompact;
 					}
-					// Unlike other entries, a compact message also becomes the reference for the
-					// entries that follow it.
-					lastGoodTimeFrt = iodata_[i].normFrt;
+					// Like other entries, a compact message leaves the last GPS entry as the
+					// reference for the entries that follow it.
 				}
 			}
 			return true;
@@ -218,10 +217,15 @@ namespace Calvarex.ObdeNo.Common
 		{
 			FillRtcAndTimes();
 			long frt = iodata_[rtcIndex].normFrt;
-			// Entries after the RTC entry add their tick distance to the RTC-based time from
-			// FillRtcAndTimes, not to the rtcIndex time. The last entry is skipped.
+			// Entries after the RTC entry add their tick distance from the latest RTC entry to the
+			// RTC-based time from FillRtcAndTimes. The last entry is skipped.
 			for (int i = rtcIndex + 1; i < iodata_.Count - 1; i++)
 			{
+				if (iodata_[i].GetType() == typeof(RealTimeClock))
+				{
+					frt = iodata_[i].normFrt;
+					continue;
+				}
 				long deltaTime = (iodata_[i].normFrt - frt) * 10;
 				iodata_[i].time_tMs += deltaTime;					
 			}
@@ -294,10 +298,9 @@ namespace Calvarex.ObdeNo.Common
 		{
 			for ( ; i < iodata_.Count; i ++)
 			{
-				// Adds 65536 + end to all later entries. This is more than a plain 65536 rollover
-				// would need, so a later entry's distance from the entry before the wrap grows by
-				// end as well.
-				iodata_[i].normFrt += 65536 + end;
+				// Adds 65536 to all later entries, so a later entry's distance from the entry
+				// before the wrap counts the ticks across the rollover.
+				iodata_[i].normFrt += 65536;
 				// same as above ^, but for ARINC 429 compact messages
 				if (iodata_[i].GetType() == typeof (Arinc429Compact))
 				{
@@ -308,7 +311,7 @@ namespace Calvarex.ObdeNo.Common
 						// stamp at or below the new value is shifted too.
 						if (acompact.timestamps[j] <= iodata_[i].normFrt) 
 						{
-							acompact.timestamps[j] += 65536 + end;
+							acompact.timestamps[j] += 65536;
 						}
 					}
 				}
