@@ -132,8 +132,8 @@ namespace Calvarex.ObdeNo.Common.Processing
         {
             if(byteOrder == ARINC717ByteOrder.PW_FAST_ORDER)
             {
-                // Fast order reads the first two bytes little-endian and ignores index.
-                return (ushort)(bytes[0] | (ushort)(bytes[1] << 8));
+                // Fast order reads two bytes little-endian starting at index.
+                return (ushort)(bytes[index] | (ushort)(bytes[index + 1] << 8));
             } 
             else
             {
