@@ -158,7 +158,7 @@ namespace Calvarex.ObdeNo.Common.Processing
                     }
                     // After 24 rotations the buffer is shifted by 24 bits overall, so three bytes
                     // are taken out to keep the rotated data consistent with the loss.
-                    mBytes.RemoveRange(mBytes.Count - 4, 3);
+                    mBytes.RemoveRange(0, 3);
                     continue;
                 }
                 // With no sync nearby, one whole 3-byte word pair is skipped, keeping the 12-bit
@@ -273,10 +273,11 @@ namespace Calvarex.ObdeNo.Common.Processing
 
         private void AddBytes(Arinc717 log)
         {
-            // The timestamp is keyed by the buffer length before the log's bytes are appended, so
-            // each key marks where that log's data starts.
-            mTimestampLookup.Add(mBytes.Count, log.time_tMs);
-            mTimestampKeys.Add(mBytes.Count);
+            // The timestamp is keyed by the total byte count received before the log's bytes are
+            // appended, so each key marks where that log's data starts.
+            int start = mBytes.Count;
+            mTimestampLookup.Add(mMaxBytes, log.time_tMs);
+            mTimestampKeys.Add(mMaxBytes);
             // An end-of-frame message carries only the leftover bytes for the frame size, taken
             // from FRAME_REMAINDERS; any frame size other than 64, 128 or 256 throws a
             // KeyNotFoundException here.
@@ -288,7 +289,7 @@ namespace Calvarex.ObdeNo.Common.Processing
             }
             else
                 mBytes.AddRange(log.data);
-            mMaxBytes = mBytes.Count;
+            mMaxBytes += mBytes.Count - start;
             mTimestamps.Add(log.time_tMs);
         }
 
@@ -298,17 +299,17 @@ namespace Calvarex.ObdeNo.Common.Processing
             // which would throw in mTimestampLookup.Add.
             if (log.Data.Length == 0)
                 return;
-            mTimestampLookup.Add(mBytes.Count, log.time_tMs);
-            mTimestampKeys.Add(mBytes.Count);
+            mTimestampLookup.Add(mMaxBytes, log.time_tMs);
+            mTimestampKeys.Add(mMaxBytes);
             mBytes.AddRange(log.Data);
-            mMaxBytes = mBytes.Count;
+            mMaxBytes += log.Data.Length;
             mTimestamps.Add(log.time_tMs);
         }
 
         private void AddBytes(byte[] data)
         {
             mBytes.AddRange(data);
-            mMaxBytes = mBytes.Count;
+            mMaxBytes += data.Length;
         }
 
         /// <summary>
