@@ -110,9 +110,9 @@ namespace Calvarex.ObdeNo.Common.Processing {
                 foreach (var wordindex in mTranslation.Words) {
                     long timestamp = frame.Timestamp + 1000 / mTranslation.Words.Count * mTranslation.Words.IndexOf(wordindex);
                     var rawVal = frame.GetWord(wordindex);
-                    // The mask adds 2^(StartBit-1)-1 to 2^StopBit-1; for StartBit 1 and StopBit 12
+                    // The mask subtracts 2^(StartBit-1)-1 from 2^StopBit-1; for StartBit 1 and StopBit 12
                     // it comes to 0xFFF.
-                    var mask = (ushort)(Math.Pow(2, mTranslation.StartBit - 1) - 1 + (Math.Pow(2, mTranslation.StopBit) - 1));
+                    var mask = (ushort)((Math.Pow(2, mTranslation.StopBit) - 1) - (Math.Pow(2, mTranslation.StartBit - 1) - 1));
 
                     rawVal = (ushort)((rawVal & mask) >> (mTranslation.StartBit - 1));
 
