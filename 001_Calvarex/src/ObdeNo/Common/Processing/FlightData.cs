@@ -260,7 +260,8 @@ namespace Calvarex.ObdeNo.Common.Processing
             {
                 Values[kvp.Key] = Resample(kvp.Key, rateHz);
             }
-            Timestamps = GetTimestamps(rateHz, BaseTime, BaseTime + Timestamps[Timestamps.Count - 1]);
+            var first = Timestamps[0];
+            Timestamps = GetTimestamps(rateHz, BaseTime + first, BaseTime + Timestamps[Timestamps.Count - 1]).Select(t => t + first).ToList();
         }
 
         public List<int> GetTimestamps(int rateHz, long start, long end)
@@ -296,7 +297,7 @@ namespace Calvarex.ObdeNo.Common.Processing
             {
                 // i stops at the first stored timestamp at or past the target, or at the last
                 // index.
-                while (Timestamps[i] < (int)(timestamp - start) && i < Timestamps.Count - 1)
+                while (Timestamps[i] < (int)(timestamp - mBaseTime) && i < Timestamps.Count - 1)
                     i++;
 
                 var samples = Values[key];
@@ -309,7 +310,7 @@ namespace Calvarex.ObdeNo.Common.Processing
                     sample = samples[i-1];
 
                 if (!sample.HasValue && i > 0 && i < samples.Count)
-                    sample = Interpolate((int)(timestamp - start), Timestamps[i-1], samples[i-1], Timestamps[i], samples[i]);
+                    sample = Interpolate((int)(timestamp - mBaseTime), Timestamps[i-1], samples[i-1], Timestamps[i], samples[i]);
 
                 // Past the end of the values the last sample is held.
                 if (i >= samples.Count)
