@@ -310,7 +310,7 @@ namespace Calvarex.ObdeNo.Common.Processing
                     AddValue("adxl355", "IMU_ACCEL_Y", timestamp, isGForce ? attitude.accel_y : attitude.accel_y * 9.80665);
                     AddValue("adxl355", "IMU_ACCEL_Z", timestamp, isGForce ? attitude.accel_z : attitude.accel_z * 9.80665);
 
-                    mGFilter.Accumulate(timestamp, attitude.accel_z / -9.80665);
+                    mGFilter.Accumulate(timestamp, attitude.accel_z);
                     AddValue("adxl355", "IMU_G", timestamp, mGFilter.AveragedValue);
                 }
             }
