@@ -173,7 +173,7 @@ namespace Calvarex.ObdeNo.Common.Processing
                 }
             }
 
-            if (mTemplate.CalculatedParameters.StaticPressure || mTemplate.CalculatedParameters.EAS || mTemplate.CalculatedParameters.TAS) {
+            if (mTemplate.CalculatedParameters.PitotPressure || mTemplate.CalculatedParameters.StaticPressure || mTemplate.CalculatedParameters.EAS || mTemplate.CalculatedParameters.TAS) {
                 if (mTemplate.KeyParameters.ContainsKey("PressureAltitude")) {
                     pressureAltitude = data.Resample(mTemplate.KeyParameters["PressureAltitude"], rateHz);
                 }
