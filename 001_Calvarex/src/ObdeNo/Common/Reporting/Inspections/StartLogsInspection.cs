@@ -11,9 +11,9 @@ namespace Calvarex.ObdeNo.Common.Reporting.Inspections
         public override void InspectLogs(List<ION100Log> logs)
         {
             var startLogs = 0;
-            // Throws on an empty list, since the first entry's time stamps every issue reported
-            // here.
-            var firstTimeStamp = logs[0].time_tMs;
+            // The first entry's time stamps every issue reported here; an empty list uses the
+            // epoch.
+            var firstTimeStamp = logs.Count > 0 ? logs[0].time_tMs : 0;
 
             foreach (var log in logs)
             {
