@@ -60,8 +60,12 @@ namespace Calvarex.ObdeNo.Common
                 timer_.Enabled = true;
                 return; // try again.
             }
-            // After the last attempt fails, the id stays in ids_, so the same id can never be
+            // After the last attempt fails, the id is removed from ids_, so the same id can be
             // queued again.
+            lock (ids_)
+            {
+                ids_.Remove(id_);
+            }
             Logger.Error("Quit trying to reprocess item: " + id_);
         }
     }
