@@ -495,6 +495,8 @@ namespace Calvarex.ObdeNo.Common.Translations
                 }
             }
 
+            AddMissingDefaults(template);
+
             UpdateDataSources(template);
 
             UpdateArinc429GlobalOptions(template);
@@ -545,9 +547,9 @@ namespace Calvarex.ObdeNo.Common.Translations
 
                     var wordDescription = new Arinc717WordDescription();
                     wordDescription.WordIndex = word;
-                    // Built from StartBit and StopBit; with StartBit 1 and StopBit 12 it gives 0 +
-                    // 4095 = 0x0FFF.
-                    wordDescription.Mask = (ushort)((int)System.Math.Pow(2, arinc717.StartBit - 1) - 1 + ((int)System.Math.Pow(2, arinc717.StopBit) - 1));
+                    // Built from StartBit and StopBit; with StartBit 1 and StopBit 12 it gives
+                    // 4095 - 0 = 0x0FFF.
+                    wordDescription.Mask = (ushort)(((int)System.Math.Pow(2, arinc717.StopBit) - 1) - ((int)System.Math.Pow(2, arinc717.StartBit - 1) - 1));
                     // Shift is minus (StartBit - 1), so StartBit 1 gives a shift of 0.
                     wordDescription.Shift = (short)-(arinc717.StartBit - 1);
                     description.Words.Add(wordDescription);
