@@ -167,7 +167,7 @@ namespace Calvarex.ObdeNo.Common.Utilities
 
             // FW2 execution cycle = 1 ms
             // FW3 execution cycle = 0.1 ms
-            return logs[timeSource].time_tMs + (tgtFrt * (this.mFW2 ? 1 : 10));
+            return logs[timeSource].time_tMs + (this.mFW2 ? tgtFrt : tgtFrt / 10);
         }
     }
 }
