@@ -169,10 +169,13 @@ namespace Calvarex.ObdeNo.DaldaTix
 				QueueAutoCommands();
 			}
 
-			// A new worker is started on every call while any earlier one is left running.
-			mThread = new Thread(new ParameterizedThreadStart(Run));
-			mThread.IsBackground = true;
-			mThread.Start();
+			// A new worker is started unless this call comes from the running worker itself.
+			if (Thread.CurrentThread != mThread)
+			{
+				mThread = new Thread(new ParameterizedThreadStart(Run));
+				mThread.IsBackground = true;
+				mThread.Start();
+			}
 			Logger.Info("ObdeNo Connection Opened {0}, {1}", mDetails.Serial, mConnection.Method.ToString());
 		}
 
@@ -274,7 +277,8 @@ namespace Calvarex.ObdeNo.DaldaTix
 		{
 
 			DateTime lastKeepAlive = DateTime.UtcNow;
-			while (mConnection != null && mConnection.IsOpen)
+			ObdeNoConnection connection;
+			while ((connection = mConnection) != null && connection.IsOpen)
 			{
 				bool fatal = false;
 
@@ -299,7 +303,7 @@ namespace Calvarex.ObdeNo.DaldaTix
 
 							// The cancel flag is reset before every action, so a Cancel only
 							// affects the action in progress.
-							mConnection.Cancel = false;
+							connection.Cancel = false;
 							q.PerformNextAction();
 
 							if(q.MarkAsBusy)
@@ -366,7 +370,7 @@ namespace Calvarex.ObdeNo.DaldaTix
 
 					// Over USB the progress bar fills in 30 steps of one second, about 3.3% each,
 					// while the unit reboots. If the unit answers afterwards, SetConnection runs
-					// again from this worker thread and starts another worker.
+					// again from this worker thread, which keeps serving the queues.
 					if (mConnection.Method == ObdeNoConnectionMethod.USB)
 					{
 						int step = 0;
