@@ -71,13 +71,20 @@ namespace Calvarex.ObdeNo.WinClient.Service
 
         string GetStatus()
         {
-            service_.Refresh();
+            try
+            {
+                service_.Refresh();
 
-            // Only the two pending states are renamed; other states keep their enum names, e.g.
-            // "Running".
-            return service_.Status.ToString()
-                .Replace("StartPending", "Starting")
-                .Replace("StopPending", "Stopping");
+                // Only the two pending states are renamed; other states keep their enum names, e.g.
+                // "Running".
+                return service_.Status.ToString()
+                    .Replace("StartPending", "Starting")
+                    .Replace("StopPending", "Stopping");
+            }
+            catch (InvalidOperationException)
+            {
+                return "Not Installed";
+            }
         }
 
         /// <summary>
