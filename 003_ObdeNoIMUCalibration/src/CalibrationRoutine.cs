@@ -173,7 +173,7 @@ namespace ObdeNo.IMUCalibration
             // delta-theta state for the next call.
             bool goodMeasurement = HardSoftIronCalibration.Hsi2DDataCollection(mag, ypr, mGoodPointCount, ref mGravityVector, ref mDeltaTheta, rate);
 
-            if (goodMeasurement)
+            if (goodMeasurement && mGoodPointCount < MAX_MEASUREMENTS)
             {
                 mGoodPoints.AddRange(meas);
                 // Only mag[0..2] are stored here; the rest of this 9-value array holds accel and
