@@ -90,7 +90,7 @@ namespace Calvarex.UI.Dialogs
             else if (e.PropertyName == "Active" && viewModel.Active)
             {
                 // Shows modally, so this call blocks until the wizard is hidden or closed.
-                this.ShowDialog();
+                if (!this.IsVisible) this.ShowDialog();
             }
         }
     }
