@@ -31,6 +31,7 @@ namespace Calvarex.ObdeNo.Common
         public StaticPressure(BinaryReader reader)
             : base(reader)
         {
+            this.logType = IONODEMESSAGES.STATIC_UPDATE;
             this.filtered = reader.ReadInt16();
             this.instantaneous = reader.ReadInt16();
             this.temperature = reader.ReadInt16();
