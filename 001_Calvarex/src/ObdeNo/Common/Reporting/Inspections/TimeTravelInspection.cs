@@ -13,7 +13,7 @@ namespace Calvarex.ObdeNo.Common.Reporting.Inspections
 
         public override void InspectLogs(List<ION100Log> logs)
         {
-            var currentTime = logs[0].time_tMs;
+            var currentTime = logs.Count > 0 ? logs[0].time_tMs : 0;
             var explicitTimestamp = currentTime;
             var count = 0;
 
