@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Calvarex.ObdeNo.Common;
+using Calvarex.ObdeNo.Common.Loading;
 using Calvarex.ObdeNo.Common.Reporting;
 using Calvarex.ObdeNo.Common.Reporting.Inspections;
 using Calvarex.ObdeNo.Common.Translations;
@@ -50,22 +51,71 @@ namespace Calvarex.Tests
             Assert.Contains("Alt (m): 500", report);
         }
 
+        // A raw RTC record: old and new seconds, most significant byte first.
+        private static byte[] RtcRecord(int t)
+        {
+            var r = new byte[32];
+            r[1] = (byte)IONODEMESSAGES.RTC_UPDATE;
+            for (int i = 0; i < 8; i++) r[4 + i] = (byte)(t >> (24 - 8 * (i % 4)));
+            r[31] = (byte)r.Take(31).Sum(b => b);
+            return r;
+        }
+
+        // The record with its running-clock ticks (bytes 2 and 3) set and its checksum redone.
+        private static byte[] AtTicks(byte[] r, ushort ticks)
+        {
+            r[2] = (byte)ticks;
+            r[3] = (byte)(ticks >> 8);
+            r[31] = (byte)r.Take(31).Sum(b => b);
+            return r;
+        }
+
         [Fact]
         public void ReadoutOfALogTimedByRtcRecordsShowsTheRtcsDate()
         {
-            // Two raw RTC records (old and new seconds, most significant byte first) and no GPS.
-            byte[] raw = new[] { 1650000000, 1650000004 }.SelectMany(t =>
+            // Two RTC records and no GPS, from 2022 and from a clock set after mid-2023.
+            foreach (var (t, shown) in new[] { (1650000000, "2022-04-15 05:20:04"), (1750000000, "2025-06-15 15:06:44") })
             {
-                var r = new byte[32];
-                r[1] = (byte)IONODEMESSAGES.RTC_UPDATE;
-                for (int i = 0; i < 8; i++) r[4 + i] = (byte)(t >> (24 - 8 * (i % 4)));
-                r[31] = (byte)r.Take(31).Sum(b => b);
-                return r;
-            }).ToArray();
+                byte[] raw = RtcRecord(t).Concat(RtcRecord(t + 4)).ToArray();
 
-            string report = new LastEntryReport("1234", new ObdeNoParser().ParseFile(raw)).Report();
+                string report = new LastEntryReport("1234", new ObdeNoParser().ParseFile(raw)).Report();
 
-            Assert.Contains("Time: 2022-04-15 05:20:04", report);
+                Assert.Contains("Time: " + shown, report);
+            }
+        }
+
+        [Fact]
+        public void RecordsAfterAClockWrapAreTimedByTheTicksThatPassed()
+        {
+            // A fix at 65000 ticks, an RTC record 636 ticks later at 100 after the wrap, then a
+            // second fix; older firmware counts 10 ms a tick.
+            byte[] raw = AtTicks(GpsRecord(1700000000), 65000).Concat(AtTicks(RtcRecord(1650000000), 100))
+                .Concat(AtTicks(GpsRecord(1700000008), 200)).ToArray();
+
+            List<ION100Log> logs = new ObdeNoParser().ParseFile(raw);
+
+            Assert.Equal(1700000000000 + 6360, logs.OfType<RealTimeClock>().Single().time_tMs);
+        }
+
+        [Fact]
+        public void FinishRecordsCrcIsCheckedAgainstTheLogBeforeIt()
+        {
+            // A GPS record, then a finish record (type 18) whose payload carries a CRC flag and CRC.
+            byte[] gps = GpsRecord(1700000000);
+            int crc = Util.getCrc(gps, gps.Length);
+            foreach (var (sent, error) in new[] { (crc, false), (crc ^ 1, true) })
+            {
+                var finish = new byte[32];
+                finish[1] = (byte)IONODEMESSAGES.FINISH;
+                finish[4 + 5] = 1;
+                finish[4 + 6] = (byte)sent;
+                finish[4 + 7] = (byte)(sent >> 8);
+                finish[31] = (byte)finish.Take(31).Sum(b => b);
+
+                var file = new ObdeNoFile("12340001.L01", gps.Concat(finish).ToArray());
+
+                Assert.Equal(error, file.CRCError);
+            }
         }
 
         [Fact]
@@ -97,8 +147,11 @@ namespace Calvarex.Tests
             inspection.ReportQualityIssue += (sender, issue) => issues.Add(issue);
 
             inspection.InspectLogs(new List<ION100Log> { new IONGpsLog { time_tMs = 1700000000000 } });
+            // An empty log set is reported the same way, and the time-travel check finds nothing.
+            inspection.InspectLogs(new List<ION100Log>());
+            new TimeTravelInspection().InspectLogs(new List<ION100Log>());
 
-            Assert.Equal(QualityIssue.QualityIssueTypes.NO_START_LOG, issues.Single().Type);
+            Assert.Equal(new[] { QualityIssue.QualityIssueTypes.NO_START_LOG, QualityIssue.QualityIssueTypes.NO_START_LOG }, issues.Select(i => i.Type).ToArray());
         }
 
         private const string ProcessJobTemplate = @"{""name"":""T"",""translations"":{
