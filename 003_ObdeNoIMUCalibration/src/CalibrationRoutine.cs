@@ -70,9 +70,7 @@ namespace ObdeNo.IMUCalibration
         }
 
         /// <summary>
-        /// Input layout is ypr, accel, rates, mag, three values each. The overload's parameters are
-        /// named ypr then magnetic but receive mag first, so its "ypr" holds magnetic values and
-        /// its "magnetic" the angles.
+        /// Input layout is mag, accel, rates, ypr, three values each.
         /// </summary>
         public void AddMeasurement(double[] meas, int rate)
         {
@@ -81,12 +79,12 @@ namespace ObdeNo.IMUCalibration
             double[] accel = new double[3];
             double[] rates = new double[3];
 
-            Array.Copy(meas, 0, ypr, 0, 3);
+            Array.Copy(meas, 0, mag, 0, 3);
             Array.Copy(meas, 3, accel, 0, 3);
             Array.Copy(meas, 6, rates, 0, 3);
-            Array.Copy(meas, 9, mag, 0, 3);
+            Array.Copy(meas, 9, ypr, 0, 3);
 
-            AddMeasurement(mag, ypr, accel, rates, rate);
+            AddMeasurement(ypr, mag, accel, rates, rate);
         }
 
         public void AddMeasurement(double[] ypr, double[] magnetic, double[] accel, double[] rates_rad, int rate)
