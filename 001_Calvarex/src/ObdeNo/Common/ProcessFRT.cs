@@ -281,10 +281,7 @@ namespace Calvarex.ObdeNo.Common
 					// A drop from a value well below the 16-bit top is logged, because a real wrap
 					// should occur close to 65536.
 					if (iodata_[i - 1].normFrt < 55000) { Logger.Warn("Possible firmware bug - FRT wrapping at " + iodata_[i - 1].debugfrt); }                       
-					// endTime is the number of ticks that were left before the counter rolled
-					// over. For example, 65500 gives 36.
-					long endTime = 65536 - iodata_[i - 1].normFrt;
-					FixWrapping(i, endTime);      
+					FixWrapping(i);      
 				}
 			}
 		}
@@ -293,8 +290,7 @@ namespace Calvarex.ObdeNo.Common
 		/// Adjusts timestamps, due to clock wrapping
 		/// </summary>
 		/// <param name="i">Location of wrapping in log entries</param>
-		/// <param name="end">Number of firmware ticks required for wrapping</param>
-		private void FixWrapping(int i, long end)
+		private void FixWrapping(int i)
 		{
 			for ( ; i < iodata_.Count; i ++)
 			{
