@@ -299,10 +299,10 @@ namespace Calvarex.ObdeNo.Common
             for (int i = 0; (i + MESSAGE_SIZE) < data.Length && (timestamp == 0); i += MESSAGE_SIZE)
             {
                 byte[] bytes = Util.GetBytes(data, i, i + MESSAGE_SIZE);
-                if (bytes[1] == (byte)IONODEMESSAGES.GPS_UPDATE)
+                if (bytes[MESSAGE_TYPE_INDEX] == (byte)IONODEMESSAGES.GPS_UPDATE)
                     timestamp = ProcessGPS(bytes, 0);
 
-                if (bytes[1] == (byte)IONODEMESSAGES.RTC_UPDATE)
+                if (bytes[MESSAGE_TYPE_INDEX] == (byte)IONODEMESSAGES.RTC_UPDATE)
                     timestamp = ProcessRTC(bytes, 0);
             }
 
@@ -387,32 +387,32 @@ namespace Calvarex.ObdeNo.Common
 
             // The running-clock value is bytes 2 and 3, in platform byte order, ahead of the
             // payload at byte 4.
-            ushort trt = BitConverter.ToUInt16(msg, 2);
+            ushort frt = BitConverter.ToUInt16(msg, 2);
 
             // A record whose first byte is the ARINC 717 id and whose type is 20 to 51 is routed
             // here before the type switch, so those type values never reach their cases below.
-            if (msg[0] == ARINC717MESSAGEID && msg[1] >= 20 && msg[1] <= 51)
+            if (msg[MESSAGE_ID_INDEX] == ARINC717MESSAGEID && msg[MESSAGE_TYPE_INDEX] >= 20 && msg[MESSAGE_TYPE_INDEX] <= 51)
             {
-                ProcessArinc717(msg, trt);
+                ProcessArinc717(msg, frt);
 
                 return true;
             }
 
-            switch (msg[1])
+            switch (msg[MESSAGE_TYPE_INDEX])
             {
                 case (byte)IONODEMESSAGES.GPS_UPDATE:
-                    ProcessGPS(msg, trt);
+                    ProcessGPS(msg, frt);
                     break;
                 case (byte)IONODEMESSAGES.RTC_UPDATE:
-                    ProcessRTC(msg, trt);
+                    ProcessRTC(msg, frt);
                     break;
                 case (byte)IONODEMESSAGES.GYROMETER:
                     break;
                 case (byte)IONODEMESSAGES.STATIC_PRESSURE:
-                    ProcessStaticPressure(msg, trt);
+                    ProcessStaticPressure(msg, frt);
                     break;
                 case (byte)IONODEMESSAGES.PITOT_PRESSURE:
-                    ProcessPitotPressure(msg, trt);
+                    ProcessPitotPressure(msg, frt);
                     break;
                 /*  Log ID for debug information on BSSLOG.TXT/BSSLOG_B.TXT is 2. */
                 case (byte)IONODEMESSAGES.DEBUG: // This message can also be interpreted as a fault message.
@@ -421,30 +421,30 @@ namespace Calvarex.ObdeNo.Common
                     break;
                 /*  Log ID for startup information on BSSLOG.TXT/BSSLOG_B.TXT is 1. */
                 case (byte)IONODEMESSAGES.STARTUP:
-                    ProcessStartup(msg, trt);
+                    ProcessStartup(msg, frt);
                     break;
                 case (byte)IONODEMESSAGES.ATTITUDE_START_FIRST:
                 case (byte)IONODEMESSAGES.ATTITUDE_START_SECOND:
                     ProcessAttitudeStart(msg);
                     break;
                 case (byte)IONODEMESSAGES.FINISH:
-                    ProcessFinish(msg, trt);
+                    ProcessFinish(msg, frt);
                     break;
                 case (byte)IONODEMESSAGES.SYSTEM_STATUS:
-                    ProcessSystemStatus(msg, trt);
+                    ProcessSystemStatus(msg, frt);
                     break;
                 case (byte)IONODEMESSAGES.DIGITAL_UPDATE:
-                    ProcessIOUpdate(msg, trt);
+                    ProcessIOUpdate(msg, frt);
                     break;
                 case (byte)IONODEMESSAGES.STATE_CHANGE:
-                    ProcessStateChange(msg, trt);
+                    ProcessStateChange(msg, frt);
                     break;
                 case (byte)IONODEMESSAGES.SENSOR_DATA20HZ:
                     statistics_.garbage_++;
                     break;
                 /* Log ID for accelerometer reading on BSSLOG.TXT/BSSLOG_B.TXT log is 6. */
                 case (byte)IONODEMESSAGES.ACCEL_UPDATE_20HZ:
-                    ProcessAccel(msg, trt, AccelUpdate.HzEnum.a20hz);
+                    ProcessAccel(msg, frt, AccelUpdate.HzEnum.a20hz);
                     break;
                 /*  Log ID for bump on BSSLOG.TXT/BSSLOG_B.TXT log is 7. */
                 case (byte)IONODEMESSAGES.ACCEL_UPDATE_BUMP:
@@ -456,40 +456,40 @@ namespace Calvarex.ObdeNo.Common
                     break;
                 /*  Log ID for 10 hz acclerometer reading on BSSLOG.TXT/BSSLOG_B.TXT log is 9. */
                 case (byte)IONODEMESSAGES.ACCEL_UPDATE_10HZ:
-                    ProcessAccel(msg, trt, AccelUpdate.HzEnum.a10hz);
+                    ProcessAccel(msg, frt, AccelUpdate.HzEnum.a10hz);
                     statistics_.accel10hz++;
                     break;
                 /*  Log ID for 2 hz acclerometer reading on BSSLOG.TXT/BSSLOG_B.TXT log is 10. */
                 case (byte)IONODEMESSAGES.ACCEL_UPDATE_2HZ:
-                    ProcessAccel(msg, trt, AccelUpdate.HzEnum.a2hz);
+                    ProcessAccel(msg, frt, AccelUpdate.HzEnum.a2hz);
                     statistics_.accel2hz++;
                     break;
                 /*  Log ID for attitude data on BSSLOG.TXT/BSSLOG_B.TXT log is 12. */
                 case (byte)IONODEMESSAGES.ATTITUDE:
-                    ProcessAttitude(msg, trt);
+                    ProcessAttitude(msg, frt);
                     break;
                 /*  Log ID for the ARINC429 interface on BSSLOG.TXT/BSSLOG_B.TXT is 13. */
                 case (byte)IONODEMESSAGES.ARINC429:
                     statistics_.arc429tot++;
-                    ProcessArinc429(msg, trt);
+                    ProcessArinc429(msg, frt);
                     break;
                 case (byte)IONODEMESSAGES.MAGNETOMETER:
-                    ProcessMagnetometer(msg, trt);
+                    ProcessMagnetometer(msg, frt);
                     break;
                 case (byte)IONODEMESSAGES.PORT_A_INPUT:
-                    ProcessPort(msg, trt, IONODEMESSAGES.PORT_A_INPUT);
+                    ProcessPort(msg, frt, IONODEMESSAGES.PORT_A_INPUT);
                     break;
                 case (byte)IONODEMESSAGES.PORT_B_INPUT:
-                    ProcessPort(msg, trt, IONODEMESSAGES.PORT_B_INPUT);
+                    ProcessPort(msg, frt, IONODEMESSAGES.PORT_B_INPUT);
                     break;
                 case (byte)IONODEMESSAGES.PORT_C_INPUT:
-                    ProcessPort(msg, trt, IONODEMESSAGES.PORT_C_INPUT);
+                    ProcessPort(msg, frt, IONODEMESSAGES.PORT_C_INPUT);
                     break;
                 case (byte)IONODEMESSAGES.ARINC_429_CH_A:
-                    ProcessArinc429Compact(msg, trt, IONODEMESSAGES.ARINC_429_CH_A);
+                    ProcessArinc429Compact(msg, frt, IONODEMESSAGES.ARINC_429_CH_A);
                     break;
                 case (byte)IONODEMESSAGES.ARINC_429_CH_B:
-                    ProcessArinc429Compact(msg, trt, IONODEMESSAGES.ARINC_429_CH_B);
+                    ProcessArinc429Compact(msg, frt, IONODEMESSAGES.ARINC_429_CH_B);
                     break;
                 // Type 65 is decoded only on firmware 2.x or 1.x build 37 and later. It needs the
                 // startup record to have come earlier in the stream. Otherwise it is silently
@@ -498,11 +498,11 @@ namespace Calvarex.ObdeNo.Common
                     if ((mStartLog != null) && ((mStartLog.major == 2
                         ) || ((mStartLog.major == 1) && (mStartLog.build >= 37))))
                     {
-                        ProcessArinc717Rev2(msg, trt, (IONODEMESSAGES)msg[1]);
+                        ProcessArinc717Rev2(msg, frt, (IONODEMESSAGES)msg[MESSAGE_TYPE_INDEX]);
                     }
                     break;
                 case (byte)IONODEMESSAGES.ADXL355:
-                    ProcessADXL355(msg, trt);
+                    ProcessADXL355(msg, frt);
                     break;
                 /* Default case, if a log ID is not recognized then number of garbage logs is incremented. */
                 default:
@@ -680,7 +680,7 @@ namespace Calvarex.ObdeNo.Common
             staticp.temperature = SwapInt16((payload[4] << 8) + payload[5]);
             staticp.raw = SwapInt16((payload[6] << 8) + payload[7]);
 
-            if (mStartLog != null && (mStartLog.major >= 2 || (mStartLog.major == 1 && mStartLog.build > 23)))
+            if (mStartLog != null && (mStartLog.major >= 2 || (mStartLog.major == 1 && mStartLog.build > FW1_MILLI_PSI_SUPPORT)))
             {
                 // New version w/ milliPSI
                 staticp.filtered_mPsi = SwapInt16((payload[8] << 8) + payload[9]);
@@ -1034,7 +1034,7 @@ namespace Calvarex.ObdeNo.Common
 
         void ProcessADXL355(byte[] msg, ushort freeRunningTime)
         {
-            int payloadStart = 4;
+            int payloadStart = PAYLOAD_START;
             #region Adding data logs from the decimation filter logs
             for (int i = 0; i < 3; i++)
             {
@@ -1251,7 +1251,7 @@ namespace Calvarex.ObdeNo.Common
                 byte[] payload = GetPayload(msg);
                 byte[] withoutAge = GetBytes(payload, 1, 17);
                 int age;
-                int ageMicroSeconds = 0;
+                int altitudeSubMetre = 0;
 
                 // The age encoding depends on the firmware string, which is only set after a
                 // startup record has been parsed. Until then it is "Unknown", and the older 16-bit
@@ -1259,7 +1259,7 @@ namespace Calvarex.ObdeNo.Common
                 if (mFirmware.StartsWith("2"))
                 {
                     age = payload[18] * 1000;
-                    ageMicroSeconds = (payload[19] & 0x0F);//drop the higher order 4bit.
+                    altitudeSubMetre = (payload[19] & 0x0F);//drop the higher order 4bit.
                 }
                 else
                 {
@@ -1269,19 +1269,19 @@ namespace Calvarex.ObdeNo.Common
                 int gpsLocationUpdateTimestamp = (payload[23] << 24) + (payload[22] << 16) + (payload[21] << 8) + (payload[20]); //Used for GPS updates.
                 IONGpsLog loc = new IONGpsLog();
                 loc.age = age;
-                loc.altitudeSubMetre = ageMicroSeconds;
+                loc.altitudeSubMetre = altitudeSubMetre;
                 loc.logType = IONODEMESSAGES.GPS_UPDATE;
                 // The GPS seconds value sits at payload bytes 14 to 17 (withoutAge starts at
                 // payload byte 1), big-endian with bit 31 masked off, the same layout as the RTC
                 // values.
                 int new_time_t = ((127 & withoutAge[13]) << 24) + (withoutAge[14] << 16) + (withoutAge[15] << 8) + (withoutAge[16]);
-                int ageMicroSeconds2 = 10 * payload[25];
+                int subSecondMs = 10 * payload[25];
                 loc.normFrt = frt;
                 // For firmware 1.25 and later, the milliseconds come from payload byte 25 times 10
                 // rather than from the age. Example: byte 25 = 37 adds 370 ms.
                 if (mFW25OrGreater)
                 {
-                    loc.time_tMs = (new_time_t * 1000L) + ageMicroSeconds2;
+                    loc.time_tMs = (new_time_t * 1000L) + subSecondMs;
                 }
                 else
                 {
