@@ -106,8 +106,8 @@ namespace Calvarex.ObdeNo.Common
                     // Determine drift so we can record it
                     long sec2 = logs[stop].time_tMs / 1000;
                     long sec1 = logs[start].time_tMs / 1000;
-                    long drift_ms = sec2 - sec1;
-                    counter_ += drift_ms;
+                    long driftSeconds = sec2 - sec1;
+                    counter_ += driftSeconds;
 
                     // Increment our pointers
                     start = stop;
@@ -326,11 +326,11 @@ namespace Calvarex.ObdeNo.Common
             }
 
             // Frequency of update: Word Set 1: 50/sec
-            double imu_roll = applyResolution(Math.Round(imu.yaw, 2), IMU_RESOLUTION);
-            Byte[] imu_roll_bytes;
-            imu_roll_bytes = GetEncoded(imu_roll, IMU_BITS, (imu_roll < 0), (byte)IMU_YAW);
-            writer.Write(imu_roll_bytes);
-            QA("yaw", imu_roll_bytes, Math.Round(imu.yaw, 2), IMU_BITS, IMU_RESOLUTION, imu.time_tMs);
+            double imu_yaw = applyResolution(Math.Round(imu.yaw, 2), IMU_RESOLUTION);
+            Byte[] imu_yaw_bytes;
+            imu_yaw_bytes = GetEncoded(imu_yaw, IMU_BITS, (imu_yaw < 0), (byte)IMU_YAW);
+            writer.Write(imu_yaw_bytes);
+            QA("yaw", imu_yaw_bytes, Math.Round(imu.yaw, 2), IMU_BITS, IMU_RESOLUTION, imu.time_tMs);
 
             double imu_pitch = applyResolution(Math.Round(imu.pitch, 2), IMU_RESOLUTION);
             Byte[] imu_pitch_bytes;
@@ -338,11 +338,11 @@ namespace Calvarex.ObdeNo.Common
             writer.Write(imu_pitch_bytes);
             QA("pitch", imu_pitch_bytes, Math.Round(imu.pitch, 2), IMU_BITS, IMU_RESOLUTION, imu.time_tMs);
 
-            double imu_yaw = applyResolution(Math.Round(imu.roll, 2), IMU_RESOLUTION);
-            Byte[] imu_yaw_bytes;
-            imu_yaw_bytes = GetEncoded(imu_yaw, IMU_BITS, (imu_yaw < 0), (byte)IMU_ROLL);
-            writer.Write(imu_yaw_bytes);
-            QA("roll", imu_yaw_bytes, Math.Round(imu.roll, 2), IMU_BITS, IMU_RESOLUTION, imu.time_tMs);
+            double imu_roll = applyResolution(Math.Round(imu.roll, 2), IMU_RESOLUTION);
+            Byte[] imu_roll_bytes;
+            imu_roll_bytes = GetEncoded(imu_roll, IMU_BITS, (imu_roll < 0), (byte)IMU_ROLL);
+            writer.Write(imu_roll_bytes);
+            QA("roll", imu_roll_bytes, Math.Round(imu.roll, 2), IMU_BITS, IMU_RESOLUTION, imu.time_tMs);
 
             // Frequency of update: Word Set 2: 50/sec
             double accel_x = applyResolution(imu.accel_x / 9.80655, ACCEL_RESOLUTION);
