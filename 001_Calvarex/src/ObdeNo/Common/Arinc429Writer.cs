@@ -292,7 +292,7 @@ namespace Calvarex.ObdeNo.Common
         void WriteHeader(BinaryWriter writer, int counter, int ch)
         {
             // See ICD 5.1.9.2.4.2
-            byte[] c = GetEncoded((uint)counter, ANALOG_1_LABEL, false, (byte)ch);
+            byte[] c = GetEncoded((uint)counter, 18, false, (byte)ch);
             writer.Write(c);
         }
 
@@ -310,11 +310,10 @@ namespace Calvarex.ObdeNo.Common
         void Write(BinaryWriter writer, StaticPressure sp)
         {
             double baro_pressure = StaticPressure.StaticAltitude(sp.filtered);
-            // DIGITAL_OUT_LABEL (17) is used here as the bit width. The value is encoded in whole
-            // units with no resolution scaling.
-            byte[] baro_bytes = GetEncoded(baro_pressure, DIGITAL_OUT_LABEL, (baro_pressure < 0), (byte)STATIC_LABEL);
+            // The value is encoded in whole units over 17 bits, with no resolution scaling.
+            byte[] baro_bytes = GetEncoded(baro_pressure, 17, (baro_pressure < 0), (byte)STATIC_LABEL);
             writer.Write(baro_bytes);
-            QA("static pressure", baro_bytes, baro_pressure, DIGITAL_OUT_LABEL, 1, sp.time_tMs);
+            QA("static pressure", baro_bytes, baro_pressure, 17, 1, sp.time_tMs);
         }
 
         /* Write attitude per ICD 5.1.9.2.9.1, 5.1.9.2.9.2, and 5.1.9.2.9.3 */

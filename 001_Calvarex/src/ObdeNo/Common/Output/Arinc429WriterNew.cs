@@ -92,10 +92,9 @@ namespace Calvarex.ObdeNo.Common.Output
             while (nextSecond > startIndex)
             {
                 Store1SecOfData(BinaryWriter, data.Logs, (int)mCounter, startIndex, nextSecond);
-                // Despite the name this is whole seconds: with starts at 5400 ms and 8100 ms it
-                // gives 8 - 5 = 3.
-                long millisCovered = data.Logs[nextSecond].time_tMs / 1000 - data.Logs[startIndex].time_tMs / 1000;
-                mCounter += millisCovered;
+                // Whole seconds: with starts at 5400 ms and 8100 ms it gives 8 - 5 = 3.
+                long secondsCovered = data.Logs[nextSecond].time_tMs / 1000 - data.Logs[startIndex].time_tMs / 1000;
+                mCounter += secondsCovered;
                 startIndex = nextSecond;
                 nextSecond = FindNextSecond(startIndex, data.Logs);
             }
@@ -268,8 +267,8 @@ namespace Calvarex.ObdeNo.Common.Output
         {
             double feet = StaticPressure.StaticAltitude(sp.filtered);
             // Static altitude is encoded in whole feet with no resolution scaling, using a 17-bit
-            // field (DIGITAL_OUT_LABEL is used here as a bit length).
-            byte[] buff = GetEncoded(feet, DIGITAL_OUT_LABEL, (feet < 0 ? true : false), Convert.ToByte(STATIC_LABEL));
+            // field.
+            byte[] buff = GetEncoded(feet, 17, (feet < 0 ? true : false), Convert.ToByte(STATIC_LABEL));
             writer.Write(buff);
         }
 
@@ -283,29 +282,29 @@ namespace Calvarex.ObdeNo.Common.Output
 
             // Angles are rounded to 0.01 before scaling; 10.0 becomes 10.0 / 0.011, which rounds
             // to 909.
-            double feet = applyResolution(Math.Round(imu.yaw, 2), IMU_RESOLUTION);
-            byte[] buff = GetEncoded(feet, IMU_BITS, (feet < 0 ? true : false), Convert.ToByte(IMU_YAW));
+            double scaled = applyResolution(Math.Round(imu.yaw, 2), IMU_RESOLUTION);
+            byte[] buff = GetEncoded(scaled, IMU_BITS, (scaled < 0 ? true : false), Convert.ToByte(IMU_YAW));
             writer.Write(buff);
 
-            feet = applyResolution(Math.Round(imu.pitch, 2), IMU_RESOLUTION);
-            buff = GetEncoded(feet, IMU_BITS, (feet < 0 ? true : false), Convert.ToByte(IMU_PITCH));
+            scaled = applyResolution(Math.Round(imu.pitch, 2), IMU_RESOLUTION);
+            buff = GetEncoded(scaled, IMU_BITS, (scaled < 0 ? true : false), Convert.ToByte(IMU_PITCH));
             writer.Write(buff);
 
-            feet = applyResolution(Math.Round(imu.roll, 2), IMU_RESOLUTION);
-            buff = GetEncoded(feet, IMU_BITS, (feet < 0 ? true : false), Convert.ToByte(IMU_ROLL));
+            scaled = applyResolution(Math.Round(imu.roll, 2), IMU_RESOLUTION);
+            buff = GetEncoded(scaled, IMU_BITS, (scaled < 0 ? true : false), Convert.ToByte(IMU_ROLL));
             writer.Write(buff);
 
             // Acceleration is divided by 9.80655 to get g before scaling to 0.002 g steps.
-            feet = applyResolution(imu.accel_x / 9.80655, ACCEL_RESOLUTION);
-            buff = GetEncoded(feet, ACCEL_BITS, (feet < 0 ? true : false), Convert.ToByte(ACCEL_X));
+            scaled = applyResolution(imu.accel_x / 9.80655, ACCEL_RESOLUTION);
+            buff = GetEncoded(scaled, ACCEL_BITS, (scaled < 0 ? true : false), Convert.ToByte(ACCEL_X));
             writer.Write(buff);
 
-            feet = applyResolution(imu.accel_y / 9.80655, ACCEL_RESOLUTION);
-            buff = GetEncoded(feet, ACCEL_BITS, (feet < 0 ? true : false), Convert.ToByte(ACCEL_Y));
+            scaled = applyResolution(imu.accel_y / 9.80655, ACCEL_RESOLUTION);
+            buff = GetEncoded(scaled, ACCEL_BITS, (scaled < 0 ? true : false), Convert.ToByte(ACCEL_Y));
             writer.Write(buff);
 
-            feet = applyResolution(imu.accel_z / 9.80655, ACCEL_RESOLUTION);
-            buff = GetEncoded(feet, ACCEL_BITS, (feet < 0 ? true : false), Convert.ToByte(ACCEL_Z));
+            scaled = applyResolution(imu.accel_z / 9.80655, ACCEL_RESOLUTION);
+            buff = GetEncoded(scaled, ACCEL_BITS, (scaled < 0 ? true : false), Convert.ToByte(ACCEL_Z));
             writer.Write(buff);
         }
 
@@ -318,20 +317,20 @@ namespace Calvarex.ObdeNo.Common.Output
             //Write out 0 for the NaN values
             if (!float.IsNaN(magnetometer.gyroscope_x))
             {
-                double feet = applyResolution(Magnetometer.degreesSec(magnetometer.gyroscope_x), GYRO_RESOLUTION);
-                byte[] buff = GetEncoded(feet, GYRO_BITS, (feet < 0 ? true : false), Convert.ToByte(GYRO_ROLL));
+                double scaled = applyResolution(Magnetometer.degreesSec(magnetometer.gyroscope_x), GYRO_RESOLUTION);
+                byte[] buff = GetEncoded(scaled, GYRO_BITS, (scaled < 0 ? true : false), Convert.ToByte(GYRO_ROLL));
                 writer.Write(buff);
             }
             if (!float.IsNaN(magnetometer.gyroscope_y))
             {
-                double feet = applyResolution(Magnetometer.degreesSec(magnetometer.gyroscope_y), GYRO_RESOLUTION);
-                byte[] buff = GetEncoded(feet, GYRO_BITS, (feet < 0 ? true : false), Convert.ToByte(GYRO_PITCH));
+                double scaled = applyResolution(Magnetometer.degreesSec(magnetometer.gyroscope_y), GYRO_RESOLUTION);
+                byte[] buff = GetEncoded(scaled, GYRO_BITS, (scaled < 0 ? true : false), Convert.ToByte(GYRO_PITCH));
                 writer.Write(buff);
             }
             if (!float.IsNaN(magnetometer.gyroscope_z))
             {
-                double feet = applyResolution(Magnetometer.degreesSec(magnetometer.gyroscope_z), GYRO_RESOLUTION);
-                byte[] buff = GetEncoded(feet, GYRO_BITS, (feet < 0 ? true : false), Convert.ToByte(GYRO_YAW));
+                double scaled = applyResolution(Magnetometer.degreesSec(magnetometer.gyroscope_z), GYRO_RESOLUTION);
+                byte[] buff = GetEncoded(scaled, GYRO_BITS, (scaled < 0 ? true : false), Convert.ToByte(GYRO_YAW));
                 writer.Write(buff);
             }
         }
@@ -349,10 +348,9 @@ namespace Calvarex.ObdeNo.Common.Output
             // Index 0 is skipped, so raw[1] goes under label 18, raw[2] under 19 and so on.
             for (int i = 1; i < analog.raw.Length; i++) //Skipping main bus voltage per spec
             {
-                ushort voltage = Convert.ToUInt16(analog.raw[i]);
-                // The value is written unscaled in a 16-bit field (DIGITAL_IN_LABEL used as a bit
-                // length); the ushort conversion throws on values outside 0..65535.
-                byte[] buff = GetEncoded((uint)voltage, DIGITAL_IN_LABEL, (voltage < 0 ? true : false), Convert.ToByte(ANALOG_1_LABEL + i - 1));
+                ushort rawValue = analog.raw[i];
+                // The value is written unscaled in a 16-bit field.
+                byte[] buff = GetEncoded((uint)rawValue, 16, (rawValue < 0 ? true : false), Convert.ToByte(ANALOG_1_LABEL + i - 1));
                 writer.Write(buff);
             }
         }
