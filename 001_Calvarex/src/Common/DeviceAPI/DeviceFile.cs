@@ -132,20 +132,20 @@ namespace Calvarex.Common.DeviceAPI
             }
             else
             {
-                bool village1db = filename1.Substring(9, 3).StartsWith("L", StringComparison.OrdinalIgnoreCase);
-                bool village2db = filename2.Substring(9, 3).StartsWith("L", StringComparison.OrdinalIgnoreCase);
-                if (!village1db && !village2db)
+                bool isLogExtension1 = filename1.Substring(9, 3).StartsWith("L", StringComparison.OrdinalIgnoreCase);
+                bool isLogExtension2 = filename2.Substring(9, 3).StartsWith("L", StringComparison.OrdinalIgnoreCase);
+                if (!isLogExtension1 && !isLogExtension2)
                 {
                     // For example, "1A2" parses to 418.
                     uint ver1 = Convert.ToUInt32(filename1.Substring(9, 3), 16);
                     uint ver2 = Convert.ToUInt32(filename2.Substring(9, 3), 16);
                     return ver1.CompareTo(ver2);
                 }
-                else if (village1db && !village2db)
+                else if (isLogExtension1 && !isLogExtension2)
                 {
                     return 1;
                 }
-                else if (!village1db && village2db)
+                else if (!isLogExtension1 && isLogExtension2)
                 {
                     return -1;
                 }
