@@ -86,16 +86,15 @@ namespace Calvarex.Common.NewSkyNode
                 return true;
             }
 
-            // Version 0x0107 and later try 1200000 baud; 0x0104 to 0x0106 try 921600. The number
-            // is cast straight to USBSpeed, so the enum values must equal the baud figures.
-            int max_speed = ProtocolVersion >= 0x0107 ? 1200000 : 921600;
-            USBSpeed usbSpeed    = (USBSpeed) max_speed;
+            // Version 0x0107 and later try USBSpeed.Super (1200000 baud); 0x0104 to 0x0106 try
+            // USBSpeed.High (921600).
+            USBSpeed usbSpeed = ProtocolVersion >= 0x0107 ? USBSpeed.Super : USBSpeed.High;
 
 
-            SetBaudRateConversation nu = new SetBaudRateConversation(usbSpeed);
-            nu.Run(this);
+            SetBaudRateConversation setBaudRate = new SetBaudRateConversation(usbSpeed);
+            setBaudRate.Run(this);
 
-            // nu the new way for the NewSkyNode
+            // Now the new way for the NewSkyNode
             StreamMethods.CloseStream(false);
             // The port has to be reopened at the new speed before QueryTarget can check that the
             // device still answers.
@@ -145,13 +144,13 @@ namespace Calvarex.Common.NewSkyNode
                     return false;
                 }
 
-                GetSerialConversation nuc = new GetSerialConversation();
-                if (!nuc.Run(this))
+                GetSerialConversation serialConversation = new GetSerialConversation();
+                if (!serialConversation.Run(this))
                 {
                     return false;
                 }
 
-                imei = nuc.ModemIMEI;
+                imei = serialConversation.ModemIMEI;
 
                 Logger.Info("Connection from NewSkyNode {0}, with Firmware {1}, Hardware {2}, Protocol {3}.",
                     DeviceDetails.Serial,
