@@ -12,7 +12,7 @@ namespace Calvarex.Common.LFA
             const byte CMD_SUBCLASS = 0x05;
             //Start with the header/footer, plus the cmd class, cmd subclass, dir, filename and null terminator
             int cmdLength = 7 + filename.Length + 1 + 1;
-            byte[] header = StartMsg(CMD_CLASS, CMD_SUBCLASS, cmdLength, 8);
+            byte[] header = StartMsg(CMD_CLASS, CMD_SUBCLASS, cmdLength, DeviceConstants.ATTN);
             // The check runs after StartMsg, so a non-Log directory throws before Bytes is ever
             // assigned.
             if (dir != DeviceConstants.Directory.Log)

@@ -16,19 +16,19 @@ namespace Calvarex.Common.SkyNode
     internal class RequestCallStateCommand : Command
     {
         /// <summary>
-        /// Builds a fixed seven-byte request with no data; the response ID passed to StartMsg is 8.
+        /// Builds a fixed seven-byte request with no data; the frame type passed to StartMsg is ATTN (8).
         /// </summary>
         public RequestCallStateCommand()
             : base()
         {
-            byte msgID = 85;
-            byte msgSubID = 32;
+            byte msgID = DeviceConstants.VOICE_COMMAND;
+            byte msgSubID = DeviceConstants.VC_REQUEST_CALL_STATE;
             // Seven bytes means a five-byte header and a two-byte footer with nothing between
             // them, so FinishMsg has no payload to cover.
             int length = 7; // [len]|ID|SUBID|CKSUM
             
             // Create the payload
-            byte[] bytes = base.StartMsg(msgID, msgSubID, length, 8); // no data
+            byte[] bytes = base.StartMsg(msgID, msgSubID, length, DeviceConstants.ATTN); // no data
             // FinishMsg runs only after every data byte is in place, so whatever it appends is
             // computed over the final contents.
             base.FinishMsg(bytes);
@@ -46,11 +46,11 @@ namespace Calvarex.Common.SkyNode
         public RequestCapabilitiesCommand()
             : base()
         {
-            byte msgID = 32;
-            byte msgSubID = 4;
+            byte msgID = DeviceConstants.DATA_READ_COMMAND;
+            byte msgSubID = DeviceConstants.DRC_GET_SKYNODE_CAPABILITIES;
             int length = 7; // [len]|ID|SUBID|CKSUM - no data
             
-            byte[] bytes = base.StartMsg(msgID, msgSubID, length, 8);
+            byte[] bytes = base.StartMsg(msgID, msgSubID, length, DeviceConstants.ATTN);
             base.FinishMsg(bytes);
 
             Bytes = bytes;
@@ -66,14 +66,15 @@ namespace Calvarex.Common.SkyNode
             // 10 parameter bytes give 5 + 10 + 2 = 17.
             byte[] paramBytes = parameters.ToByteArray();
 
-            byte msgID = 64;
-            byte msgSubID = 16;
+            byte msgID = DeviceConstants.DATA_WRITE_COMMAND;
+            byte msgSubID = DeviceConstants.DWC_CHANGE_MESSAGE_INTERFACE_PARAMS;
             int msgLength = 5 + paramBytes.Length + 2; // header + param byte length + footer
-            // Unlike the query commands, which pass 8, this request passes 7 as the response ID.
-            int respID = 7;
+            // Unlike the query commands, which pass ATTN (8), this request passes SKYNODE_ATTN (7)
+            // as the frame type.
+            int frameType = DeviceConstants.SKYNODE_ATTN;
 
             // Create the payload
-            byte[] bytes = base.StartMsg(msgID, msgSubID, msgLength, respID);
+            byte[] bytes = base.StartMsg(msgID, msgSubID, msgLength, frameType);
 
             // Move the message data in
             Array.Copy(paramBytes, 0, bytes, 5, paramBytes.Length);
@@ -90,14 +91,14 @@ namespace Calvarex.Common.SkyNode
         public RequestDTMFToneCommand(char tone)
             : base()
         {
-            byte msgID = 85;
-            byte msgSubID = 18;
+            byte msgID = DeviceConstants.VOICE_COMMAND;
+            byte msgSubID = DeviceConstants.VC_DTMF_TONE;
             // Eight bytes is the five-byte header, one tone byte at offset 5, and the two-byte
             // footer.
             int length = 8; // one data byte
 
             // Create the payload
-            byte[] bytes = base.StartMsg(msgID, msgSubID, length, 8);
+            byte[] bytes = base.StartMsg(msgID, msgSubID, length, DeviceConstants.ATTN);
             // The tone char is cast straight to one byte, so only chars below 256 survive the cast
             // unchanged.
             bytes[5] = (byte)tone;
@@ -114,11 +115,11 @@ namespace Calvarex.Common.SkyNode
         public RequestGPSDataCommand()
             : base()
         {
-            byte msgID = 32;
-            byte msgSubID = 16;
+            byte msgID = DeviceConstants.DATA_READ_COMMAND;
+            byte msgSubID = DeviceConstants.DRC_GET_GPSDATA_12BYTE;
             int length = 7; // [len]|ID|SUBID|CKSUM - no data
             
-            byte[] bytes = base.StartMsg(msgID, msgSubID, length, 8);
+            byte[] bytes = base.StartMsg(msgID, msgSubID, length, DeviceConstants.ATTN);
             base.FinishMsg(bytes);
 
             Bytes = bytes;
@@ -130,11 +131,11 @@ namespace Calvarex.Common.SkyNode
         public RequestSystemInformationCommand()
             : base()
         {
-            byte msgID = 32;
-            byte msgSubID = 2;
+            byte msgID = DeviceConstants.DATA_READ_COMMAND;
+            byte msgSubID = DeviceConstants.DRC_GET_SYSTEM_INFO;
             int length = 7; // [len]|ID|SUBID|CKSUM - no data
             
-            byte[] bytes = base.StartMsg(msgID, msgSubID, length, 8); // no data
+            byte[] bytes = base.StartMsg(msgID, msgSubID, length, DeviceConstants.ATTN); // no data
             base.FinishMsg(bytes);
 
             Bytes = bytes;
@@ -146,11 +147,11 @@ namespace Calvarex.Common.SkyNode
         public RequestSystemStatusCommand()
             : base()
         {
-            byte msgID = 32;
-            byte msgSubID = 3;
+            byte msgID = DeviceConstants.DATA_READ_COMMAND;
+            byte msgSubID = DeviceConstants.DRC_GET_SYSTEM_STATUS;
             int length = 7; // [len]|ID|SUBID|CKSUM - no data
             
-            byte[] bytes = base.StartMsg(msgID, msgSubID, length, 8); // no data
+            byte[] bytes = base.StartMsg(msgID, msgSubID, length, DeviceConstants.ATTN); // no data
             base.FinishMsg(bytes);
 
             Bytes = bytes;
@@ -222,13 +223,13 @@ namespace Calvarex.Common.SkyNode
 
         private byte[] GetBytes(byte[] payload)
         {
-            byte msgID = 64;
-            byte msgSubID = 23;
+            byte msgID = DeviceConstants.DATA_WRITE_COMMAND;
+            byte msgSubID = DeviceConstants.DWC_REQUEST_PERFORM_COMMAND;
             // Frame length is 7 plus the payload, e.g. 7 + 4 = 11 for the flag form.
             int length = 7 + payload.Length;
 
             // Create the payload
-            byte[] bytes = base.StartMsg(msgID, msgSubID, length, 7);
+            byte[] bytes = base.StartMsg(msgID, msgSubID, length, DeviceConstants.SKYNODE_ATTN);
 
             // Move the payload in
             Array.Copy(payload, 0, bytes, 5, payload.Length);
@@ -242,11 +243,11 @@ namespace Calvarex.Common.SkyNode
         public RequestVoiceCallCommand()
             : base()
         {
-            byte msgID = 85;
-            byte msgSubID = 16;
+            byte msgID = DeviceConstants.VOICE_COMMAND;
+            byte msgSubID = DeviceConstants.VC_CALL_INIT;
             int length = 7; // [len]|ID|SUBID|CKSUM - no data
             
-            byte[] bytes = base.StartMsg(msgID, msgSubID, length, 8); // no data
+            byte[] bytes = base.StartMsg(msgID, msgSubID, length, DeviceConstants.ATTN); // no data
             base.FinishMsg(bytes);
 
             Bytes = bytes;
@@ -259,16 +260,16 @@ namespace Calvarex.Common.SkyNode
         public RequestVoiceCallCommand(string phoneNumber)
         {
             byte[] numberBytes = Encoding.UTF8.GetBytes(phoneNumber);
-            byte msgID = 85;
-            byte msgSubID = 16;
+            byte msgID = DeviceConstants.VOICE_COMMAND;
+            byte msgSubID = DeviceConstants.VC_CALL_INIT;
             // For example an 11-digit number gives 5 + 11 + 2 = 18 bytes.
             int msgLength = 5 + numberBytes.Length + 2; // header + number + footer
-            int respID = 8;
+            int frameType = DeviceConstants.ATTN;
 
             // This log line writes the dialled number in full at debug level.
             Logger.Debug("RequestVoiceCallCommand Instantiated: ID {0} SUBID {1} NUMBER {2}", msgID, msgSubID, phoneNumber);
             // Create the payload
-            byte[] bytes = base.StartMsg(msgID, msgSubID, msgLength, respID);
+            byte[] bytes = base.StartMsg(msgID, msgSubID, msgLength, frameType);
 
             // Move the phone number in
             Array.Copy(numberBytes, 0, bytes, 5, numberBytes.Length);
@@ -284,11 +285,11 @@ namespace Calvarex.Common.SkyNode
         public TerminateVoiceCallCommand()
             : base()
         {
-            byte msgID = 85;
-            byte msgSubID = 17;
+            byte msgID = DeviceConstants.VOICE_COMMAND;
+            byte msgSubID = DeviceConstants.VC_CALL_TERMINATE;
             int length = 7; // [len]|ID|SUBID|CKSUM - no data
             
-            byte[] bytes = base.StartMsg(msgID, msgSubID, length, 8); // no data
+            byte[] bytes = base.StartMsg(msgID, msgSubID, length, DeviceConstants.ATTN); // no data
             base.FinishMsg(bytes);
 
             Bytes = bytes;

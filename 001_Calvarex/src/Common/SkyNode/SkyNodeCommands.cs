@@ -14,7 +14,7 @@ namespace Calvarex.Common.SkyNode
     {
         public EEPROMReadCommand(DeviceConstants.EEPROM source, List<int> addresses, List<int> lengths)
         {
-            byte[] bytes = base.StartMsg(DeviceConstants.DATA_READ_COMMAND, (byte)source, 7 + 3 * addresses.Count, 8);
+            byte[] bytes = base.StartMsg(DeviceConstants.DATA_READ_COMMAND, (byte)source, 7 + 3 * addresses.Count, DeviceConstants.ATTN);
             for (int i = 0; i < addresses.Count; i++)
             {
                 bytes[5 + 3 * i] = (byte)(addresses[i] >> 8);
@@ -39,7 +39,7 @@ namespace Calvarex.Common.SkyNode
             {
                 length += 3 + segment.Length;
             }
-            byte[] bytes = base.StartMsg(DeviceConstants.DATA_WRITE_COMMAND, (byte)target, length, 7);
+            byte[] bytes = base.StartMsg(DeviceConstants.DATA_WRITE_COMMAND, (byte)target, length, DeviceConstants.SKYNODE_ATTN);
             int offset = 5;
             for (int i = 0; i < addresses.Count; i++)
             {
@@ -61,7 +61,7 @@ namespace Calvarex.Common.SkyNode
     {
         public IssueSBDCommand(byte[] payload, DeviceConstants.SBDExtraInfo extraInfo)
         {
-            byte[] bytes = base.StartMsg(DeviceConstants.SBD_COMMAND, (byte)extraInfo, 7 + payload.Length, 7);
+            byte[] bytes = base.StartMsg(DeviceConstants.SBD_COMMAND, (byte)extraInfo, 7 + payload.Length, DeviceConstants.SKYNODE_ATTN);
             Array.Copy(payload, 0, bytes, 5, payload.Length);
             base.FinishMsg(bytes);
             Bytes = bytes;
@@ -72,7 +72,7 @@ namespace Calvarex.Common.SkyNode
     {
         public QueryForNewMessagesCommand()
         {
-            byte[] bytes = base.StartMsg(DeviceConstants.MESSAGE_COMMAND, DeviceConstants.MC_QUERY_FOR_NEW_MESSAGES, 7, 8); // no data
+            byte[] bytes = base.StartMsg(DeviceConstants.MESSAGE_COMMAND, DeviceConstants.MC_QUERY_FOR_NEW_MESSAGES, 7, DeviceConstants.ATTN); // no data
             base.FinishMsg(bytes);
             Bytes = bytes;
         }
@@ -82,7 +82,7 @@ namespace Calvarex.Common.SkyNode
     {
         public QueryForNextMessageCommand()
         {
-            byte[] bytes = base.StartMsg(DeviceConstants.MESSAGE_COMMAND, DeviceConstants.MC_QUERY_FOR_NEXT_MESSAGE, 7, 8); // no data
+            byte[] bytes = base.StartMsg(DeviceConstants.MESSAGE_COMMAND, DeviceConstants.MC_QUERY_FOR_NEXT_MESSAGE, 7, DeviceConstants.ATTN); // no data
             base.FinishMsg(bytes);
             Bytes = bytes;
         }
@@ -95,7 +95,7 @@ namespace Calvarex.Common.SkyNode
     {
         public QueryMessageStatusCommand(ushort messageID)
         {
-            byte[] bytes = base.StartMsg(DeviceConstants.MESSAGE_COMMAND, DeviceConstants.MC_QUERY_MESSAGE_SEND_STATUS, 9, 8);
+            byte[] bytes = base.StartMsg(DeviceConstants.MESSAGE_COMMAND, DeviceConstants.MC_QUERY_MESSAGE_SEND_STATUS, 9, DeviceConstants.ATTN);
             bytes[5] = (byte)(messageID >> 8);
             bytes[6] = (byte)messageID;
             base.FinishMsg(bytes);
@@ -110,7 +110,7 @@ namespace Calvarex.Common.SkyNode
     {
         public RequestAdjustVolumeCommand(byte level)
         {
-            byte[] bytes = base.StartMsg(DeviceConstants.VOICE_COMMAND, DeviceConstants.VC_ADJUST_VOLUME, 8, 8);
+            byte[] bytes = base.StartMsg(DeviceConstants.VOICE_COMMAND, DeviceConstants.VC_ADJUST_VOLUME, 8, DeviceConstants.ATTN);
             bytes[5] = level;
             base.FinishMsg(bytes);
             Bytes = bytes;
