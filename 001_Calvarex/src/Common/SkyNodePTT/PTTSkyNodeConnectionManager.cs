@@ -221,7 +221,7 @@ namespace Calvarex.Common.SkyNodePTT
             }
         }
 
-        public void RequestTalkGroupFloor(int floor)
+        public void RequestTalkGroupFloor(int groupNumber)
         {
 
             Operation.OperationCompletedCallback o = (op) =>
@@ -236,10 +236,10 @@ namespace Calvarex.Common.SkyNodePTT
                     }
                 }
             };
-            QueueOperation(new RequestPTTRequestTalkGroupFloorOperation((byte)floor, o));
+            QueueOperation(new RequestPTTRequestTalkGroupFloorOperation((byte)groupNumber, o));
         }
 
-        public void ReleaseTalkGroupFloor(int floor)
+        public void ReleaseTalkGroupFloor(int groupNumber)
         {
             Operation.OperationCompletedCallback o = (op) =>
             {
@@ -250,7 +250,7 @@ namespace Calvarex.Common.SkyNodePTT
                     Talking = false;
                 }
             };
-            QueueOperation(new RequestPTTReleaseTalkGroupFloorOperation((byte)floor, o));
+            QueueOperation(new RequestPTTReleaseTalkGroupFloorOperation((byte)groupNumber, o));
         }
     }
 }
