@@ -55,8 +55,8 @@ namespace Calvarex.Common.NewSkyNode
 		/// API for adding an entry to the phonebook.
 		/// </summary>
 		/// <param name="parent">Index of desired parent directory.</param>
-		/// <param name="dir">Entry to be added to the phonebook.</param>
-		public void AddEntry(int parent, PhonebookEntry dir)
+		/// <param name="entry">Entry to be added to the phonebook.</param>
+		public void AddEntry(int parent, PhonebookEntry entry)
 		{
 			// An unknown parent index fails here the same way, with NullReferenceException.
 			PhonebookDir parentDir = FindDirectoryByIndex(parent);
@@ -65,7 +65,7 @@ namespace Calvarex.Common.NewSkyNode
 				throw new InvalidOperationException("Can't add entry to directory containing directories.");
 			}
 
-			parentDir.addNode(dir);
+			parentDir.addNode(entry);
 		}
 
 		/// <summary>
@@ -139,11 +139,11 @@ namespace Calvarex.Common.NewSkyNode
 			// We've hit the leaf nodes, look for our match!
 			if (currentDir.Type == PhonebookNode.NodeType.ContainsEntries)
 			{
-				foreach (PhonebookEntry dir in currentDir.Content)
+				foreach (PhonebookEntry entry in currentDir.Content)
 				{
-					if (dir.Index == index)
+					if (entry.Index == index)
 					{
-						return dir;
+						return entry;
 					}
 				}
 			}
