@@ -1,4 +1,4 @@
-using JsonList = Newtonsoft.Json.JsonPropertyAttribute;
+using Newtonsoft.Json;
 
 namespace Calvarex.Common.REST
 {
@@ -7,7 +7,7 @@ namespace Calvarex.Common.REST
   /// </summary>
   class AccountInfo
   {
-    [JsonList ( "organization_name" )]
+    [JsonProperty ( "organization_name" )]
     public string OrganizationName;
   }
 }

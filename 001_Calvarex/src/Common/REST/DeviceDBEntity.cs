@@ -1,5 +1,5 @@
 using System;
-using JsonList = Newtonsoft.Json.JsonPropertyAttribute;
+using Newtonsoft.Json;
 
 namespace Calvarex.Common.REST
 {
@@ -8,47 +8,47 @@ namespace Calvarex.Common.REST
     /// <summary>
     /// Field names map the server's JSON keys; changing a key string breaks deserialization.
     /// </summary>
-    [JsonList("id")]
+    [JsonProperty("id")]
     public Int32 Id;
-    [JsonList ( "esn" )]
+    [JsonProperty ( "esn" )]
     public string ESN;
-    [JsonList ( "sn" )]
+    [JsonProperty ( "sn" )]
     public string SN;
-    [JsonList ( "imei" )]
+    [JsonProperty ( "imei" )]
     public string IMEI;
-    [JsonList ( "type" )]
+    [JsonProperty ( "type" )]
     public string Type;
-    [JsonList ( "device_type_model_id" )]
+    [JsonProperty ( "device_type_model_id" )]
     public Int32 DeviceTypeModelId;
-    [JsonList ( "firmware" )]
+    [JsonProperty ( "firmware" )]
     public string Firmware;
-    [JsonList ( "hardware" )]
+    [JsonProperty ( "hardware" )]
     public string Hardware;
-    [JsonList ( "msisdn" )]
+    [JsonProperty ( "msisdn" )]
     public string MSISDN;
-    [JsonList ( "plus_one_number" )]
+    [JsonProperty ( "plus_one_number" )]
     public string PlusOneNumber;
-    [JsonList ( "work_order" )]
+    [JsonProperty ( "work_order" )]
     public string WorkOrder;
-    [JsonList ( "sim" )]
+    [JsonProperty ( "sim" )]
     public string Sim;
-    [JsonList ( "voice" )]
+    [JsonProperty ( "voice" )]
     public bool Voice;
-    [JsonList ( "data" )]
+    [JsonProperty ( "data" )]
     public bool Data;
-    [JsonList ( "state" )]
+    [JsonProperty ( "state" )]
     public string State;
-    [JsonList ( "messaging" )]
+    [JsonProperty ( "messaging" )]
     public string Messaging;
-    [JsonList ( "provider" )]
+    [JsonProperty ( "provider" )]
     public string Provider;
-    [JsonList ( "provisioned_utc" )]
+    [JsonProperty ( "provisioned_utc" )]
     public long ProvisionedUTC;
-    [JsonList("device_firmware_version_id")]
+    [JsonProperty("device_firmware_version_id")]
     public int InmarsatFirmwareVersionId;
-    [JsonList("configuration")]
+    [JsonProperty("configuration")]
     public string DeviceConfig;
-    [JsonList("current_vehicle")]
+    [JsonProperty("current_vehicle")]
     public VehicleDBEntity CurrentVehicle;
   }
 }

@@ -1,5 +1,3 @@
-using JsonList = Newtonsoft.Json.JsonPropertyAttribute;
-
 namespace Calvarex.Common.REST
 {
   /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using JsonList = Newtonsoft.Json.JsonPropertyAttribute;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Calvarex.Common.Utilities;
@@ -16,35 +15,35 @@ namespace Calvarex.Common.REST
     /// Unique identifier for the form template.
     /// </summary>
     /// <value>The identifier.</value>
-    [JsonList ( "id" )]
+    [JsonProperty ( "id" )]
     public uint? Id { get; set; }
 
     /// <summary>
     /// Name of the form.
     /// </summary>
     /// <value>The name.</value>
-    [JsonList ( "name" )]
+    [JsonProperty ( "name" )]
     public string Name { get; set; }
 
     /// <summary>
     /// Description of the form.
     /// </summary>
     /// <value>The description.</value>
-    [JsonList ( "description" )]
+    [JsonProperty ( "description" )]
     public string Description { get; set; }
 
     /// <summary>
     /// Unique identifier for the organization that owns the form.
     /// </summary>
     /// <value>The organization identifier.</value>
-    [JsonList ( "organization_id" )]
+    [JsonProperty ( "organization_id" )]
     public ulong? OrganizationId { get; set; }
 
     /// <summary>
     /// Current Revision (JSON encoded FormMessageTemplateRevision)
     /// </summary>
     /// <value>The current revision.</value>
-    [JsonList ( "current_revision" )]
+    [JsonProperty ( "current_revision" )]
     public FormMessageTemplateRevision CurrentRevision { get; set; }
   }
 
@@ -57,42 +56,42 @@ namespace Calvarex.Common.REST
     /// Unique identifier for this field.
     /// </summary>
     /// <value>The identifier.</value>
-    [JsonList ( "id" )]
+    [JsonProperty ( "id" )]
     public ulong? Id { get; set; }
 
     /// <summary>
     /// Revision number of this template revision.
     /// </summary>
     /// <value>The revision number.</value>
-    [JsonList ( "revision_number" )]
+    [JsonProperty ( "revision_number" )]
     public ushort RevisionNumber { get; set; }
 
     /// <summary>
     /// Unique identifier for the FormMessageTemplate this revision belongs to.
     /// </summary>
     /// <value>The template identifier.</value>
-    [JsonList ( "template_id" )]
+    [JsonProperty ( "template_id" )]
     public int TemplateId { get; set; }
 
     /// <summary>
     /// Gets or sets the protocol version number.
     /// </summary>
     /// <value>The protocol version.</value>
-    [JsonList ( "protocol_version_number" )]
+    [JsonProperty ( "protocol_version_number" )]
     public int ProtocolVersionNumber { get; set; }
 
     /// <summary>
     /// Create time of this template revision
     /// </summary>
     /// <value>The created UTC.</value>
-    [JsonList ( "created_utc" )]
+    [JsonProperty ( "created_utc" )]
     public long CreatedUTCTimestamp { get; set; }
 
     /// <summary>
     /// Ordered list of defined template fields
     /// </summary>
     /// <value>The fields.</value>
-    [JsonList ( "fields" )]
+    [JsonProperty ( "fields" )]
     public List<FormMessageTemplateField> Fields { get; set; }
 
     /// <summary>
@@ -143,56 +142,56 @@ namespace Calvarex.Common.REST
     /// Unique identifier for this form field.
     /// </summary>
     /// <value>The identifier.</value>
-    [JsonList ( "id" )]
+    [JsonProperty ( "id" )]
     public ulong? Id { get; set; }
 
     /// <summary>
     /// Order of this form in a size ordered list.
     /// </summary>
     /// <value>The index number.</value>
-    [JsonList ( "index_number" )]
+    [JsonProperty ( "index_number" )]
     public int IndexNumber { get; set; }
 
     /// <summary>
     /// Pilot display name for this field.
     /// </summary>
     /// <value>The display name.</value>
-    [JsonList ( "display_name" )]
+    [JsonProperty ( "display_name" )]
     public string DisplayName { get; set; }
 
     /// <summary>
     /// Gets or sets the type of the field.
     /// </summary>
     /// <value>The type of the field.</value>
-    [JsonList ( "field_type_id" )]
+    [JsonProperty ( "field_type_id" )]
     public int FieldTypeId { get; set; }
 
     /// <summary>
     /// JSON document describing the type-specific default value of this field
     /// </summary>
     /// <value>The default value.</value>
-    [JsonList ( "default_value_json" )]
+    [JsonProperty ( "default_value_json" )]
     public string DefaultValueJson { get; set; }
 
     /// <summary>
     /// JSON document defining addition type-specific configuration for this field
     /// </summary>
     /// <value>The meta data.</value>
-    [JsonList ( "field_metadata_json" )]
+    [JsonProperty ( "field_metadata_json" )]
     public string MetaDataJson { get; set; }
 
     /// <summary>
     /// Max bytes needed to encode the contents of this field to send to the form service.
     /// </summary>
     /// <value>The max size bytes.</value>
-    [JsonList ( "max_size_bytes" )]
+    [JsonProperty ( "max_size_bytes" )]
     public int MaxSizeBytes { get; set; }
 
     /// <summary>
     /// FormMessageTemplateRevision this field belongs to
     /// </summary>
     /// <value>The template revision.</value>
-    [JsonList ( "template_revision_id" )]
+    [JsonProperty ( "template_revision_id" )]
     public int TemplateRevisionId { get; set; }
 
     /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using JsonList = Newtonsoft.Json.JsonPropertyAttribute;
+using Newtonsoft.Json;
 
 namespace Calvarex.Common.REST
 {
@@ -8,15 +8,15 @@ namespace Calvarex.Common.REST
   /// </summary>
   public class VehicleDBEntity
   {
-    [JsonList ( "id" )]
+    [JsonProperty ( "id" )]
     public Int32 Id;
-    [JsonList ( "name" )]
+    [JsonProperty ( "name" )]
     public string Name;
-    [JsonList ( "make" )]
+    [JsonProperty ( "make" )]
     public string Make;
-    [JsonList ( "model" )]
+    [JsonProperty ( "model" )]
     public string Model;
-    [JsonList ( "icon_svg_path" )]
+    [JsonProperty ( "icon_svg_path" )]
     public string IconSVGPath;
   }
 }
