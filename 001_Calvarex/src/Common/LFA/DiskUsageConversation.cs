@@ -41,7 +41,7 @@ namespace Calvarex.Common.LFA
                     // Cluster size is divided by 1024 in integer math before multiplying, so sizes
                     // below 1 KB yield 0 and other sizes are rounded down. For example, 4096-byte
                     // clusters times 1000 clusters gives 4000 KB.
-                    mTotalKB = (dsr.ClusterSize / 1024) * (long)(dsr.TotalClusters);
+                    mTotalKB = (dsr.ClusterSize / 1024) * dsr.TotalClusters;
                     mUsedKB = mTotalKB - ((dsr.ClusterSize / 1024) * dsr.FreeClusters);
                     mClusterSize = dsr.ClusterSize;
                     mResponseOK = true;

@@ -121,7 +121,7 @@ namespace Calvarex.Common.SkyNode
             {
                 // POTS status is a big-endian 16-bit code from bytes 4 and 5. 0xFFFF marks it as
                 // not applicable.
-                int status = (int)((Payload[4] << 8) + Payload[5]);
+                int status = (Payload[4] << 8) + Payload[5];
                 potsStatus = getPotsStatus(status);
             }
 

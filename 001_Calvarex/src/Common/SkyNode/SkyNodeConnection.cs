@@ -59,7 +59,7 @@ namespace Calvarex.Common.SkyNode
             get
             {
                 // Null when no details are set or they are not SkyNodeDetails.
-                return (this.DeviceDetails as SkyNodeDetails)?.IMEI as string;
+                return (this.DeviceDetails as SkyNodeDetails)?.IMEI;
             }
         }
 
@@ -68,7 +68,7 @@ namespace Calvarex.Common.SkyNode
         {
             get
             {
-                return (this.DeviceDetails as SkyNodeDetails)?.FirmwarePOTS as string;
+                return (this.DeviceDetails as SkyNodeDetails)?.FirmwarePOTS;
             }
         }
 

@@ -118,7 +118,7 @@ namespace Calvarex.Common.Testing
             bool hasColon = true;
             bool isEof = false;
             ReplyString += "\x13";
-            replyQueue.Enqueue(new byte[1] { (byte)XOFF });
+            replyQueue.Enqueue(new byte[1] { XOFF });
             // Records starting with ';' are accepted and skip the checksum test below.
             if (command[0] != (byte)':' && command[0] != (byte)';')
             {
@@ -144,13 +144,13 @@ namespace Calvarex.Common.Testing
             {
                 ReplyString += okReply;
                 replyQueue.Enqueue(Encoding.UTF8.GetBytes(okReply));
-                replyQueue.Enqueue(new byte[1] { (byte)XON });
+                replyQueue.Enqueue(new byte[1] { XON });
                 isEof = true;
             }
             ReplyString += Encoding.UTF8.GetString(command) + "\x11";
             FileString += Encoding.UTF8.GetString(command);
             replyQueue.Enqueue(command);
-            replyQueue.Enqueue(new byte[1] { (byte)XON });
+            replyQueue.Enqueue(new byte[1] { XON });
             if (hasColon == false)
                 return new replyDelegate(waitForInput);
 

@@ -113,7 +113,7 @@ namespace Calvarex.Common.Testing
                         TalkGroupInfo info = talkGroups[command[5]];
 
                         reply = TestDeviceReplies.PTTGetGroupStatus;
-                        reply[5] = (byte)command[5];
+                        reply[5] = command[5];
                         
                         // The name is padded to 13 characters, and only the first 13 bytes are
                         // copied, so longer names are cut.
@@ -125,8 +125,8 @@ namespace Calvarex.Common.Testing
                         // Status bits go big-endian into two bytes; higher bits are dropped.
                         reply[20] = (byte)(info.statusBits >> 8);
                         reply[21] = (byte)(info.statusBits);
-                        reply[22] = (byte)(info.accessTime);
-                        reply[23] = (byte)(info.priority);
+                        reply[22] = info.accessTime;
+                        reply[23] = info.priority;
 
                         return AddCRC(reply);
                     }

@@ -475,7 +475,7 @@ namespace Calvarex.Common.Utilities
             Int32 value = 0;
             for (Int32 i = 0; i < len; i++)
             {
-                Int32 byteidx = (Int32)(bitidx / 8);
+                Int32 byteidx = bitidx / 8;
                 Int32 bitmask = bitidx % 8;
 
                 Int32 b = (bytes[byteidx] & MASK[bitmask]) >> SHIFT[bitmask];
