@@ -235,9 +235,8 @@ namespace Calvarex.Common.DeviceAPI
 					StringBuilder sb = new StringBuilder();
 					for (int i = 0; i < startIndex; i++)
 						sb.Append(this.inputBuffer[i].ToString("X2") + " ");
-					string temp = sb.ToString();
 
-					Logger.Debug("Discarding bytes: " + temp);
+					Logger.Debug("Discarding bytes: " + sb.ToString());
 				}
 
 				//Clean Up the Payload

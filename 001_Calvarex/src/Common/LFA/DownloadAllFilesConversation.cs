@@ -87,9 +87,8 @@ namespace Calvarex.Common.LFA
                 Logger.Info("Synching ObdeNo filesystem.");
                 this.IssueCommand(new SyncFileSystemCommand());
                 this.WaitForResponse(READ_TIMEOUT);
-                // The response is read but not checked, so a failed sync does not stop the
+                // The response is waited for but not checked, so a failed sync does not stop the
                 // download.
-                object res = Response;
             }
 
             DirectoryListingConversation dlc = new DirectoryListingConversation(mDirectory);

@@ -154,7 +154,6 @@ namespace Calvarex.Common.LFA
             // checked.
             this.IssueCommand(new CloseFileCommand());
             this.WaitForResponse(10000);
-            object r = Response;
 
             if (fileDone)
             {

@@ -35,9 +35,7 @@ namespace Calvarex.Common.SkyNode
         {
             this.sbdConversation = new IssueSBDConversation(this.message.messageBytes, this.message.ExtraInfo);
 
-            bool success = this.sbdConversation.Run(this.connection);
-
-            return success;
+            return this.sbdConversation.Run(this.connection);
         }
 
         private SBDMessage message;
