@@ -9,8 +9,8 @@ namespace Calvarex.Common.LFA
 		/// <param name="speed">Baud rate to be set.</param>
 		public BaudRateCommand(USBSpeed speed)
 		{
-			byte major = 0xC0;
-			byte minor = 0x06;
+			byte major = SYSTEM_COMMAND;
+			byte minor = SC_BAUD_RATE;
 			int  length = 2 + 1 + 2 + 2 + 1; 	// 8
 
 	    	byte[] commandMsgBytes = StartMsg(major, minor, length);

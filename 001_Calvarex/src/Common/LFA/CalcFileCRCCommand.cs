@@ -7,8 +7,8 @@ namespace Calvarex.Common.LFA
     {
         public CalcFileCRCCommand(DeviceConstants.Directory dir, string filename)
         {
-            byte major = 0xCD;
-            byte minor = 0x09;
+            byte major = DeviceConstants.FILE_COMMAND;
+            byte minor = DeviceConstants.FC_REQ_CRC;
             // The length adds the filename plus one byte for its NUL terminator, so an 8-character
             // name gives 17. Length counts characters, so it assumes one byte per character.
             int length = 2 + 1 + 2 + 2 + filename.Length + 1 + 1;

@@ -6,8 +6,8 @@ namespace Calvarex.Common.LFA
 	{
 		public CloseFileCommand()
 		{
-			byte major = 0xCD;
-			byte minor = 0x04;
+			byte major = DeviceConstants.FILE_COMMAND;
+			byte minor = DeviceConstants.FC_CLOSE_FILE;
 			// Header and checksum only; this command carries no payload.
 			int length = 2 + 1 + 2 + 2;
 

@@ -8,8 +8,8 @@ namespace Calvarex.Common.LFA
     {
         public CommitFileCommand(DeviceConstants.Directory dir, string filename)
         {
-            byte major = 0xCD;
-            byte minor = 0x0A;
+            byte major = DeviceConstants.FILE_COMMAND;
+            byte minor = DeviceConstants.FC_COMMIT;
             int length = 2 + 1 + 2 + 2 + filename.Length + 1 + 1;
 
 	        byte[] commandMsgBytes = StartMsg(major, minor, length);

@@ -8,8 +8,8 @@ namespace Calvarex.Common.LFA
 
         public DeleteFileCommand(DeviceConstants.Directory dir, string filename)
         {
-            const byte CMD_CLASS = 0xCD;
-            const byte CMD_SUBCLASS = 0x05;
+            const byte CMD_CLASS = DeviceConstants.FILE_COMMAND;
+            const byte CMD_SUBCLASS = DeviceConstants.FC_DELETE_FILE;
             //Start with the header/footer, plus the cmd class, cmd subclass, dir, filename and null terminator
             int cmdLength = 7 + filename.Length + 1 + 1;
             byte[] header = StartMsg(CMD_CLASS, CMD_SUBCLASS, cmdLength, DeviceConstants.ATTN);

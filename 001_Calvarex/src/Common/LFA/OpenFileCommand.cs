@@ -22,8 +22,8 @@ namespace Calvarex.Common.LFA
 
         public OpenFileCommand(DeviceConstants.Directory dir, OpenAttribute attribute, int filePosition, string filename)
         {
-            const byte CMD_CLASS = 0xCD;
-            const byte CMD_SUBCLASS = 0x03;
+            const byte CMD_CLASS = DeviceConstants.FILE_COMMAND;
+            const byte CMD_SUBCLASS = DeviceConstants.FC_OPEN_FILE;
             //Start with the header/footer, plus the cmd class, cmd subclass, and parameters < dir, attribute, filePosition, filename, nullterm >
             int cmdLength = 7 + filename.Length + 1 + 1 + 4 + 1;
             byte[] header = StartMsg(CMD_CLASS, CMD_SUBCLASS, cmdLength);
@@ -46,8 +46,8 @@ namespace Calvarex.Common.LFA
         /// </summary>
         public OpenFileCommand(DeviceConstants.Directory dir, OpenAttribute attribute, int filePosition, int phonebook)
         {
-            const byte CMD_CLASS = 0xCD;
-            const byte CMD_SUBCLASS = 0x03;
+            const byte CMD_CLASS = DeviceConstants.FILE_COMMAND;
+            const byte CMD_SUBCLASS = DeviceConstants.FC_OPEN_FILE;
             int cmdLength = 14;
             byte[] header = StartMsg(CMD_CLASS, CMD_SUBCLASS, cmdLength);
             // The OR is truncated to a byte, so any bits of phonebook above the low 8 are lost.

@@ -7,8 +7,8 @@ namespace Calvarex.Common.LFA
     {
         public ReadFileCommand(uint readSize)
         {
-            const byte CMD_CLASS = 0xCD;
-            const byte CMD_SUBCLASS = 0x02;
+            const byte CMD_CLASS = DeviceConstants.FILE_COMMAND;
+            const byte CMD_SUBCLASS = DeviceConstants.FC_READ_FILE;
             //Start with the header/footer, plus the cmd class, cmd subclass, and parameters < read size(4 bytes)>
             int cmdLength = 7 + 4;
             byte[] header = StartMsg(CMD_CLASS, CMD_SUBCLASS, cmdLength);

@@ -7,8 +7,8 @@ namespace Calvarex.Common.LFA
 
         public SyncFileSystemCommand()
         {
-            byte CMD_CLASS = 0xCD;
-            byte CMD_SUBCLASS = 0x08;
+            byte CMD_CLASS = DeviceConstants.FILE_COMMAND;
+            byte CMD_SUBCLASS = DeviceConstants.FC_SYNC;
             //Start with the header/footer +cmd class + subclass
             int cmdLength = 7;
             byte[] header = StartMsg(CMD_CLASS, CMD_SUBCLASS, cmdLength);

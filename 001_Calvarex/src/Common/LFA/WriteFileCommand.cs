@@ -8,8 +8,8 @@ namespace Calvarex.Common.LFA
 
         public WriteFileCommand(byte[] payload)
         {
-            const byte CMD_CLASS = 0xCD;
-            const byte CMD_SUBCLASS = 0x01;
+            const byte CMD_CLASS = DeviceConstants.FILE_COMMAND;
+            const byte CMD_SUBCLASS = DeviceConstants.FC_WRITE_FILE;
             //Start with the header/footer, plus the cmd class, cmd subclass, and parameters (2 bytes size + payload length)
             int cmdLength = 7 + payload.Length + 2;
             byte[] header = StartMsg(CMD_CLASS, CMD_SUBCLASS, cmdLength);
