@@ -9,11 +9,11 @@ namespace Calvarex.Common.SkyNodePTT
     {
         public RequestPTTDeviceModeGetCommand()
         {
-            byte typeByte = 0x68;
-            byte codeByte = 0x01;
+            byte typeByte = DeviceConstants.PTT_COMMAND;
+            byte codeByte = DeviceConstants.PTT_DEVICE_MODE_GET;
             int bufferSize = 7;
 
-            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, 7);
+            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, DeviceConstants.SKYNODE_ATTN);
 
             FinishMsg(bytes);
             Bytes = bytes;

@@ -9,10 +9,10 @@ namespace Calvarex.Common.SkyNodePTT
     {
         public RequestPTTDeviceModeSetCommand(PTTDeviceMode newMode)
         {
-            byte typeByte = 0x68;
-            byte codeByte = 0x00;
+            byte typeByte = DeviceConstants.PTT_COMMAND;
+            byte codeByte = DeviceConstants.PTT_DEVICE_MODE_SET;
             int bufferSize = 8;
-            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, 7);
+            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, DeviceConstants.SKYNODE_ATTN);
             bytes[5] = (byte)newMode;
             FinishMsg(bytes);
             Bytes = bytes;

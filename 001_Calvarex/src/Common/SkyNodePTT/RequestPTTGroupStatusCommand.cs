@@ -9,11 +9,11 @@ namespace Calvarex.Common.SkyNodePTT
     {
         public RequestPTTGroupStatusCommand(byte groupNumber)
         {
-            byte typeByte = 0x68;
-            byte codeByte = 0x02;
+            byte typeByte = DeviceConstants.PTT_COMMAND;
+            byte codeByte = DeviceConstants.PTT_GROUP_STATUS;
             int bufferSize = 8;
 
-            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, 7);
+            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, DeviceConstants.SKYNODE_ATTN);
             bytes[5] = groupNumber;
 
             FinishMsg(bytes);

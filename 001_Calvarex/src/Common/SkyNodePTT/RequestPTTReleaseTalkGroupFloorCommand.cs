@@ -10,11 +10,11 @@ namespace Calvarex.Common.SkyNodePTT
     {
         public RequestPTTReleaseTalkGroupFloorCommand(byte groupNumber)
         {
-            byte typeByte = 0x68;
-            byte codeByte = 0x04;
+            byte typeByte = DeviceConstants.PTT_COMMAND;
+            byte codeByte = DeviceConstants.PTT_RELEASE_TALK_GROUP_FLOOR;
             int bufferSize = 8;
 
-            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, 7);
+            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, DeviceConstants.SKYNODE_ATTN);
             bytes[5] = groupNumber;
 
             FinishMsg(bytes);

@@ -10,11 +10,11 @@ namespace Calvarex.Common.SkyNodePTT
     {
         public RequestPTTScanningStartCommand(ushort groupMask)
         {
-            byte typeByte = 0x68;
-            byte codeByte = 0x0E;
+            byte typeByte = DeviceConstants.PTT_COMMAND;
+            byte codeByte = DeviceConstants.PTT_SCANNING_START;
             int bufferSize = 9;
 
-            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, 7);
+            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, DeviceConstants.SKYNODE_ATTN);
             bytes[5] = (byte)(groupMask >> 8);
             bytes[6] = (byte)(groupMask & (byte)0xFF);
 

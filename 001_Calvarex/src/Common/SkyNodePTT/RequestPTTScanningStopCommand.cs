@@ -9,11 +9,11 @@ namespace Calvarex.Common.SkyNodePTT
     {
         public RequestPTTScanningStopCommand()
         {
-            byte typeByte = 0x68;
-            byte codeByte = 0x0F;
+            byte typeByte = DeviceConstants.PTT_COMMAND;
+            byte codeByte = DeviceConstants.PTT_SCANNING_STOP;
             int bufferSize = 7;
 
-            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, 7);
+            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, DeviceConstants.SKYNODE_ATTN);
 
             FinishMsg(bytes);
             Bytes = bytes;

@@ -9,11 +9,11 @@ namespace Calvarex.Common.SkyNodePTT
     {
         public RequestPTTTalkerPositionCommand()
         {
-            byte typeByte = 0x68;
-            byte codeByte = 0x0B;
+            byte typeByte = DeviceConstants.PTT_COMMAND;
+            byte codeByte = DeviceConstants.PTT_TALKER_POSITION;
             int bufferSize = 7;
 
-            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, 7);
+            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, DeviceConstants.SKYNODE_ATTN);
 
             FinishMsg(bytes);
             Bytes = bytes;

@@ -9,11 +9,11 @@ namespace Calvarex.Common.SkyNodePTT
     {
         public RequestPTTTransceiverNameCommand()
         {
-            byte typeByte = 0x68;
-            byte codeByte = 0x09;
+            byte typeByte = DeviceConstants.PTT_COMMAND;
+            byte codeByte = DeviceConstants.PTT_TRANSCEIVER_NAME;
             int bufferSize = 7;
 
-            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, 7);
+            byte[] bytes = StartMsg(typeByte, codeByte, bufferSize, DeviceConstants.SKYNODE_ATTN);
             FinishMsg(bytes);
             Bytes = bytes;
         }
