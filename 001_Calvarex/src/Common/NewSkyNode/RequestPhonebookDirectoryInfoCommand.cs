@@ -10,11 +10,11 @@ namespace Calvarex.Common.NewSkyNode
         /// </summary>
         public RequestPhonebookDirectoryInfoCommand(ushort identifier)
         {
-            byte major = 0x56; // V
-            byte minor = 0x00;
+            byte major = DeviceConstants.PB_COMMAND; // V
+            byte minor = DeviceConstants.PB_DIRECTORY_INFO_GET;
             int length  = 2 + 1 + 2 + 2 + 2; // 9
 
-            byte[] commandMsgBytes = StartMsg(major, minor, length, 7);
+            byte[] commandMsgBytes = StartMsg(major, minor, length, DeviceConstants.SKYNODE_ATTN);
 
             commandMsgBytes[5] = (byte)(identifier >> 8);
             commandMsgBytes[6] = (byte)(identifier     );

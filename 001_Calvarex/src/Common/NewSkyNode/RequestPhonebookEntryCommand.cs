@@ -10,11 +10,11 @@ namespace Calvarex.Common.NewSkyNode
         /// </summary>
         public RequestPhonebookEntryCommand(ushort identifier, byte index)
         {
-            byte major = 0x56; // V
-            byte minor = 0x01;
+            byte major = DeviceConstants.PB_COMMAND; // V
+            byte minor = DeviceConstants.PB_DIRECTORY_ENTRY_GET;
             int length  = 2 + 1 + 2 + 2 + 2 + 1; // 10
 
-            byte[] commandMsgBytes = StartMsg(major, minor, length, 7);
+            byte[] commandMsgBytes = StartMsg(major, minor, length, DeviceConstants.SKYNODE_ATTN);
 
             commandMsgBytes[5] = (byte)(identifier >> 8);
             commandMsgBytes[6] = (byte)(identifier     );
