@@ -32,7 +32,7 @@ namespace Calvarex.Common.DeviceAPI
         public ReadPhonebookOperation(OperationCompletedCallback callback) : base(callback)
         {
             // Slots 0 through 19, matching the range checked in the single-slot constructor.
-            this.slotsToRead = Enumerable.Range(0, 20).ToList();
+            this.slotsToRead = Enumerable.Range(0, DeviceConstants.PHONEBOOK_SIZE).ToList();
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace Calvarex.Common.DeviceAPI
         public ReadPhonebookOperation(int slot, OperationCompletedCallback callback) : base(callback)
         {
             // Rejects a bad slot at construction rather than when the conversation runs.
-            if (slot < 0 || slot > 19)
+            if (slot < 0 || slot >= DeviceConstants.PHONEBOOK_SIZE)
             {
                 throw new ArgumentException("SkyNode has 20 phonebook slots");
             }

@@ -39,9 +39,9 @@ namespace Calvarex.Common.SkyNode
                 EEPROMReadConversation readConversation = new EEPROMReadConversation(DeviceConstants.EEPROM.MCU);
 
                 // Slot address is 5120 + slot * 38, so slot 0 is at 5120 and slot 3 is at 5234.
-                int readAddress = 5120 + slot * (20 + 18);
+                int readAddress = DeviceConstants.PHONEBOOK_START_ADDR + slot * DeviceConstants.PHONEBOOK_SLOT_LENGTH;
 
-                readConversation.AddLocationToRead(readAddress, 20 + 18);
+                readConversation.AddLocationToRead(readAddress, DeviceConstants.PHONEBOOK_SLOT_LENGTH);
 
                 this.RunSubConversation(readConversation);
 
@@ -56,14 +56,14 @@ namespace Calvarex.Common.SkyNode
 
                 // A short reply skips the slot without failing, so EntriesRead can hold fewer
                 // entries than slots requested.
-                if(bytes.Length >= (20 + 18))
+                if(bytes.Length >= DeviceConstants.PHONEBOOK_SLOT_LENGTH)
                 {
-                    string number = Encoding.ASCII.GetString(bytes, 0, 20);
+                    string number = Encoding.ASCII.GetString(bytes, 0, DeviceConstants.PHONEBOOK_NUMBER_LENGTH);
                     // Trimming removes NUL padding at either end, so an empty slot gives an empty
                     // number.
                     number = number.Trim('\0');
 
-                    string name = Encoding.ASCII.GetString(bytes, 20, 18);
+                    string name = Encoding.ASCII.GetString(bytes, DeviceConstants.PHONEBOOK_NUMBER_LENGTH, DeviceConstants.PHONEBOOK_NAME_LENGTH);
                     name = name.Trim('\0');
 
                     PhonebookEntry entry = new PhonebookEntry(slot, name, number, true);

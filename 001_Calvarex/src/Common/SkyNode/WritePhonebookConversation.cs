@@ -35,23 +35,23 @@ namespace Calvarex.Common.SkyNode
                 List<int> addresses = new List<int>();
                 List<byte[]> writeBuffers = new List<byte[]>();
 
-                int thisAddress = 5120 + entry.Index * (20 + 18);
+                int thisAddress = DeviceConstants.PHONEBOOK_START_ADDR + entry.Index * DeviceConstants.PHONEBOOK_SLOT_LENGTH;
 
                 // The fresh buffer is zero-filled, so shorter values are NUL-padded and the old
                 // contents of the slot are overwritten.
-                byte[] writeBuffer = new byte[20 + 18];
+                byte[] writeBuffer = new byte[DeviceConstants.PHONEBOOK_SLOT_LENGTH];
 
                 byte[] phoneBytes = Encoding.ASCII.GetBytes(entry.PhoneNumber);
                 // Longer numbers are cut to 20 bytes and longer names to 18 bytes, with no
                 // terminating NUL.
-                int length = Math.Min(phoneBytes.Length, 20);
+                int length = Math.Min(phoneBytes.Length, DeviceConstants.PHONEBOOK_NUMBER_LENGTH);
 
                 Array.Copy(phoneBytes, writeBuffer, length);
 
                 byte[] nameBytes = Encoding.ASCII.GetBytes(entry.Name);
-                length = Math.Min(nameBytes.Length, 18);
+                length = Math.Min(nameBytes.Length, DeviceConstants.PHONEBOOK_NAME_LENGTH);
 
-                Array.Copy(nameBytes, 0, writeBuffer, 20, length);
+                Array.Copy(nameBytes, 0, writeBuffer, DeviceConstants.PHONEBOOK_NUMBER_LENGTH, length);
 
                 addresses.Add(thisAddress);
                 writeBuffers.Add(writeBuffer);
