@@ -51,20 +51,20 @@ namespace Calvarex.ObdeNo.Common.Processing
 
         void UpdateTimeBounds()
         {
-            // The names are swapped: this keeps the latest last timestamp (EndTime) and the
-            // earliest first one (StartTime). An empty group throws on its Timestamps index.
-            long latestFirstTimestamp = 0;
-            long earliestLastTimestamp = long.MaxValue;
+            // This keeps the latest last timestamp (EndTime) and the earliest first one
+            // (StartTime). An empty group throws on its Timestamps index.
+            long latestLastTimestamp = 0;
+            long earliestFirstTimestamp = long.MaxValue;
             foreach (var kvp in DataGroups)
             {
-                if (latestFirstTimestamp < kvp.BaseTime + kvp.Timestamps[kvp.Timestamps.Count - 1])
-                    latestFirstTimestamp = kvp.BaseTime + kvp.Timestamps[kvp.Timestamps.Count - 1];
-                if (earliestLastTimestamp > kvp.BaseTime + kvp.Timestamps[0])
-                    earliestLastTimestamp = kvp.BaseTime + kvp.Timestamps[0];
+                if (latestLastTimestamp < kvp.BaseTime + kvp.Timestamps[kvp.Timestamps.Count - 1])
+                    latestLastTimestamp = kvp.BaseTime + kvp.Timestamps[kvp.Timestamps.Count - 1];
+                if (earliestFirstTimestamp > kvp.BaseTime + kvp.Timestamps[0])
+                    earliestFirstTimestamp = kvp.BaseTime + kvp.Timestamps[0];
             }
 
-            EndTime = latestFirstTimestamp;
-            StartTime = earliestLastTimestamp;
+            EndTime = latestLastTimestamp;
+            StartTime = earliestFirstTimestamp;
         }
 
         public List<double?> Resample(string key, int rateHz)
