@@ -239,13 +239,13 @@ namespace Calvarex.ObdeNo.Common.Processing
 
         private void ProcessStatic(StaticPressure pressure, long timestamp)
         {
-            const double CENTI_INCHES_PER_MERCURY = 0.001;
+            const double PSI_PER_MILLI_PSI = 0.001;
             // Raw milli-units are scaled by 0.001. For example, 14696 becomes 14.696.
-            AddValue("static", "STATIC_FILTERED", timestamp, pressure.filtered_mPsi * CENTI_INCHES_PER_MERCURY);
-            AddValue("static", "STATIC_MOMENTARY", timestamp, pressure.instantaneous_mPsi * CENTI_INCHES_PER_MERCURY);
+            AddValue("static", "STATIC_FILTERED", timestamp, pressure.filtered_mPsi * PSI_PER_MILLI_PSI);
+            AddValue("static", "STATIC_MOMENTARY", timestamp, pressure.instantaneous_mPsi * PSI_PER_MILLI_PSI);
 
             // Convery static switch measurement to feet of altitude
-            double altitude = AviationCalculations.StaticPressureToFeet(pressure.filtered_mPsi * CENTI_INCHES_PER_MERCURY);
+            double altitude = AviationCalculations.StaticPressureToFeet(pressure.filtered_mPsi * PSI_PER_MILLI_PSI);
             // Altitude is taken from the filtered pressure, not the instantaneous reading.
             AddValue("static", "STATIC_ALTITUDE", timestamp, altitude);
 
@@ -256,12 +256,12 @@ namespace Calvarex.ObdeNo.Common.Processing
 
         private void ProcessPitot(PitotPressure pressure, long timestamp)
         {
-            const double CENTI_INCHES_PER_MERCURY = 0.001;
-            AddValue("pitot", "PITOT_FILTERED", timestamp, pressure.filtered_mPsi * CENTI_INCHES_PER_MERCURY);
-            AddValue("pitot", "PITOT_MOMENTARY", timestamp, pressure.instantaneous_mPsi * CENTI_INCHES_PER_MERCURY);
+            const double PSI_PER_MILLI_PSI = 0.001;
+            AddValue("pitot", "PITOT_FILTERED", timestamp, pressure.filtered_mPsi * PSI_PER_MILLI_PSI);
+            AddValue("pitot", "PITOT_MOMENTARY", timestamp, pressure.instantaneous_mPsi * PSI_PER_MILLI_PSI);
 
             // Convert pitot switch measurement to airspeed
-            AddValue("pitot", "PITOT_AIRSPEED", timestamp, AviationCalculations.PitotPressureToKnots(pressure.filtered_mPsi * CENTI_INCHES_PER_MERCURY));
+            AddValue("pitot", "PITOT_AIRSPEED", timestamp, AviationCalculations.PitotPressureToKnots(pressure.filtered_mPsi * PSI_PER_MILLI_PSI));
         }
 
         private void ProcessAttitude(Attitude attitude, long timestamp)
@@ -322,14 +322,14 @@ namespace Calvarex.ObdeNo.Common.Processing
                 return;
 
             #region Validating Template
-            TranslationBase accel = null;
-            Template.Translations.TryGetValue("IMU_MAG_X", out accel);
-            bool processAccel = accel != null && accel.Enabled;
+            TranslationBase translation = null;
+            Template.Translations.TryGetValue("IMU_MAG_X", out translation);
+            bool processMagnetometer = translation != null && translation.Enabled;
 
             // The gyro rates are controlled by the IMU_PITCH_RATE translation alone, while
             // IMU_MAG_X controls the magnetometer block.
-            Template.Translations.TryGetValue("IMU_PITCH_RATE", out accel);
-            if (accel != null && accel.Enabled)
+            Template.Translations.TryGetValue("IMU_PITCH_RATE", out translation);
+            if (translation != null && translation.Enabled)
             {
                 AddValue("magnetometer", "IMU_PITCH_RATE", timestamp, Magnetometer.degrees(magnetometer.gyroscope_x));   // Convert to degrees/second
                 AddValue("magnetometer", "IMU_ROLL_RATE", timestamp, Magnetometer.degrees(magnetometer.gyroscope_y));   // Convert to degrees/second
@@ -337,7 +337,7 @@ namespace Calvarex.ObdeNo.Common.Processing
             }
             #endregion
 
-            if (processAccel)
+            if (processMagnetometer)
             {
                 AddValue("magnetometer", "IMU_MAG_X", timestamp, magnetometer.magnetometer_x);
                 AddValue("magnetometer", "IMU_MAG_Y", timestamp, magnetometer.magnetometer_y);
