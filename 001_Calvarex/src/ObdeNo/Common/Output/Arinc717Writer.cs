@@ -218,18 +218,16 @@ namespace Calvarex.ObdeNo.Common.Output
         {
             // The time is converted to whole seconds, and those bits are split into three words:
             // the first byte, the next 12 bits, and the final 12 bits.
-            int hourlyQuarterSeconds = (int)(time_t / 1000);
-            byte[] bytesArr = BitConverter.GetBytes(hourlyQuarterSeconds);
+            int unixSeconds = (int)(time_t / 1000);
+            byte[] bytesArr = BitConverter.GetBytes(unixSeconds);
             bytesArr = SwapBytes(bytesArr);
-            int hourEncoded = bytesArr[0];
-            int minuteEncoded = (bytesArr[1] << 4) + (bytesArr[2] >> 4);
-            // IMUHeadingINDEX equals 15 (0x0F), so this masks the low nibble. The same pattern is
-            // used in AddGps.
-            int secondsEncoded = ((bytesArr[2] & IMUHeadingINDEX) << 8) + bytesArr[3];
+            int highByte = bytesArr[0];
+            int middleBits = (bytesArr[1] << 4) + (bytesArr[2] >> 4);
+            int lowBits = ((bytesArr[2] & 0x0F) << 8) + bytesArr[3];
 
-            frame.SetWord(TimeINDEX, (ushort)hourEncoded);
-            frame.SetWord(TimeINDEX + 1, (ushort)minuteEncoded);
-            frame.SetWord(TimeINDEX + 2, (ushort)secondsEncoded);
+            frame.SetWord(TimeINDEX, (ushort)highByte);
+            frame.SetWord(TimeINDEX + 1, (ushort)middleBits);
+            frame.SetWord(TimeINDEX + 2, (ushort)lowBits);
         }
 
         public void AddDigital(Arinc717Frame frame, DigitalUpdate digital)
@@ -300,23 +298,23 @@ namespace Calvarex.ObdeNo.Common.Output
             // same way as the timestamp: 8 + 12 + 12 bits over three words.
             byte[] buffer = BitConverter.GetBytes((float)gps.calbefen);
             buffer = SwapBytes(buffer);
-            int encoded9to0 = buffer[0];
-            int encoded19to10 = (buffer[1] << 4) + (buffer[2] >> 4);
-            int encoded28to20 = ((buffer[2] & IMUHeadingINDEX) << 8) + buffer[3];
+            int highByte = buffer[0];
+            int middleBits = (buffer[1] << 4) + (buffer[2] >> 4);
+            int lowBits = ((buffer[2] & 0x0F) << 8) + buffer[3];
 
-            frame.SetWord(GpsCalvarexINDEX, Arinc717Helper.EncodeSigned((short)encoded9to0));
-            frame.SetWord(GpsCalvarexINDEX + 1, Arinc717Helper.EncodeSigned((short)encoded19to10));
-            frame.SetWord(GpsCalvarexINDEX + 2, Arinc717Helper.EncodeSigned((short)encoded28to20));
+            frame.SetWord(GpsCalvarexINDEX, Arinc717Helper.EncodeSigned((short)highByte));
+            frame.SetWord(GpsCalvarexINDEX + 1, Arinc717Helper.EncodeSigned((short)middleBits));
+            frame.SetWord(GpsCalvarexINDEX + 2, Arinc717Helper.EncodeSigned((short)lowBits));
 
             buffer = BitConverter.GetBytes((float)gps.longitude);
             buffer = SwapBytes(buffer);
-            encoded9to0 = buffer[0];
-            encoded19to10 = (buffer[1] << 4) + (buffer[2] >> 4);
-            encoded28to20 = ((buffer[2] & IMUHeadingINDEX) << 8) + buffer[3];
+            highByte = buffer[0];
+            middleBits = (buffer[1] << 4) + (buffer[2] >> 4);
+            lowBits = ((buffer[2] & 0x0F) << 8) + buffer[3];
 
-            frame.SetWord(GpsLongINDEX, Arinc717Helper.EncodeSigned((short)encoded9to0));
-            frame.SetWord(GpsLongINDEX + 1, Arinc717Helper.EncodeSigned((short)encoded19to10));
-            frame.SetWord(GpsLongINDEX + 2, Arinc717Helper.EncodeSigned((short)encoded28to20));
+            frame.SetWord(GpsLongINDEX, Arinc717Helper.EncodeSigned((short)highByte));
+            frame.SetWord(GpsLongINDEX + 1, Arinc717Helper.EncodeSigned((short)middleBits));
+            frame.SetWord(GpsLongINDEX + 2, Arinc717Helper.EncodeSigned((short)lowBits));
 
             var altitudeEncoded = Arinc717EUC.EncodeAltitude(gps.altitude);
             var hdopEncoded = Arinc717EUC.EncodeHdop(gps.hdop);
