@@ -20,16 +20,16 @@ namespace Calvarex.ObdeNo.Common.Utilities
         /// <returns>airspeed in knots</returns>
         public static double PitotPressureToKnots(double psi)
         {
-            double maxMeasureablePressure = 14.7;   // Standard sea level pressure in PSI
-            double constant = 661;                  // Speed of sound at sea level in knots
+            double seaLevelPressure = 14.7;         // Standard sea level pressure in PSI
+            double speedOfSound = 661;              // Speed of sound at sea level in knots
             double exp = 2.0 / 7.0;                 // Compressible formula V = a0 * sqrt [ 5{ [(Pt / Ps) + 1]^(2/7) - 1 } ]
 
             // Example: 1 psi gives a ratio of about 1.068, which works out to roughly 59 knots. 0
             // psi gives 0.
-            double ratio = (psi / maxMeasureablePressure) + 1;
+            double ratio = (psi / seaLevelPressure) + 1;
             ratio = Math.Pow(ratio, exp) - 1;
             ratio *= 5;
-            ratio = constant * Math.Sqrt(ratio);
+            ratio = speedOfSound * Math.Sqrt(ratio);
             return ratio;
         }
 
