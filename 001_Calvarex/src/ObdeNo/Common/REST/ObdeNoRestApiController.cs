@@ -108,15 +108,15 @@ namespace Calvarex.ObdeNo.Common.REST
             {
                 RestApiResult result = server.Get(relativeUrl, null);
 
-                var file = JsonConvert.DeserializeObject<ProcessingInfo>(result.Response);
+                var processingInfo = JsonConvert.DeserializeObject<ProcessingInfo>(result.Response);
 
                 // The template comes as an embedded JSON string and needs its own deserialisation.
-                if(file.TemplateString != null)
+                if(processingInfo.TemplateString != null)
                 {
-                    file.Template = TranslationTemplate.Deserialize(file.TemplateString);
+                    processingInfo.Template = TranslationTemplate.Deserialize(processingInfo.TemplateString);
                 }
 
-                return file;
+                return processingInfo;
             }
             catch (Exception e)
             {

@@ -66,12 +66,12 @@ namespace Calvarex.ObdeNo.Common.Translations
 		/// <summary>
 		/// A label is exactly three octal digits, e.g. "203"; "208" and "20" are rejected.
 		/// </summary>
-		public static bool ValidateLabel(string nameCandidate)
+		public static bool ValidateLabel(string labelCandidate)
 		{
-			if (string.IsNullOrEmpty(nameCandidate) || nameCandidate.Length != 3)
+			if (string.IsNullOrEmpty(labelCandidate) || labelCandidate.Length != 3)
 				return false;
 
-			return Regex.IsMatch(nameCandidate, @"^[0-7]+$");
+			return Regex.IsMatch(labelCandidate, @"^[0-7]+$");
 		}
 	}
 }

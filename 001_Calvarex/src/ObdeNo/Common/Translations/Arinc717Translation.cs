@@ -75,12 +75,12 @@ namespace Calvarex.ObdeNo.Common.Translations
 		/// Accepts only decimal digits, so "-1", "+3" and "" fail; leading zeros such as "007"
 		/// pass.
 		/// </summary>
-		public static bool ValidateWordIndex(string nameCandidate)
+		public static bool ValidateWordIndex(string wordIndexCandidate)
 		{
-			if (string.IsNullOrEmpty(nameCandidate))
+			if (string.IsNullOrEmpty(wordIndexCandidate))
 				return false;
 
-			return Regex.IsMatch(nameCandidate, @"^[0-9]+$");
+			return Regex.IsMatch(wordIndexCandidate, @"^[0-9]+$");
 		}
 	}
 }

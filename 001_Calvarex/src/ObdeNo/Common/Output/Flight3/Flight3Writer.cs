@@ -104,10 +104,10 @@ namespace Calvarex.ObdeNo.Common.Output.Flight3
 
             mHeaderInit = true;
 
-            int z = 0;
+            int nextId = 0;
             foreach (string headerkey in Template.Translations.Keys)
             {
-                mHeader.IdLookup.Add(headerkey, z++);
+                mHeader.IdLookup.Add(headerkey, nextId++);
             }
 
             mJsonHeaderBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(mHeader));
