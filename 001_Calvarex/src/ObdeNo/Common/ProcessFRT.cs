@@ -229,14 +229,14 @@ namespace Calvarex.ObdeNo.Common
 				long deltaTime = (iodata_[i].normFrt - frt) * 10;
 				iodata_[i].time_tMs += deltaTime;					
 			}
-			long tTemp = iodata_[rtcIndex].time_tMs;
+			long rtcTimeMs = iodata_[rtcIndex].time_tMs;
 			frt = iodata_[rtcIndex].normFrt;
 			// Entries before the RTC entry are overwritten by back-dating from it at 10 ms per
 			// tick.
 			for (int i = rtcIndex - 1; i >= 0 ; i--)
 			{
 				long deltaTime = (frt - iodata_[i].normFrt) * 10;
-				iodata_[i].time_tMs = tTemp - deltaTime;
+				iodata_[i].time_tMs = rtcTimeMs - deltaTime;
 			}
 		
 			return true;

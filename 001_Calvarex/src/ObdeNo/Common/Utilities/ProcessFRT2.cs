@@ -163,11 +163,11 @@ namespace Calvarex.ObdeNo.Common.Utilities
 
             // Get the "Normalized FRT" all these log times are expressed in
             long srcFrt = mUnwrappedFRTList[timeSource];
-            long tgtFrt = mUnwrappedFRTList[timeDestination] - srcFrt;
+            long deltaFrt = mUnwrappedFRTList[timeDestination] - srcFrt;
 
             // FW2 execution cycle = 1 ms
             // FW3 execution cycle = 0.1 ms
-            return logs[timeSource].time_tMs + (this.mFW2 ? tgtFrt : tgtFrt / 10);
+            return logs[timeSource].time_tMs + (this.mFW2 ? deltaFrt : deltaFrt / 10);
         }
     }
 }

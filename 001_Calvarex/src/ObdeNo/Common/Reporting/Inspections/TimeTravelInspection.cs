@@ -13,15 +13,15 @@ namespace Calvarex.ObdeNo.Common.Reporting.Inspections
 
         public override void InspectLogs(List<ION100Log> logs)
         {
-            var currentTime = logs.Count > 0 ? logs[0].time_tMs : 0;
-            var explicitTimestamp = currentTime;
+            var firstTime = logs.Count > 0 ? logs[0].time_tMs : 0;
+            var explicitTimestamp = firstTime;
             var count = 0;
 
             foreach (var log in logs)
             {
                 // Compared against the first log's time only, never a running maximum, so a drop
                 // is measured from where the stream began.
-                if (log.time_tMs < (currentTime - MIN_TIME_TRAVELLED))
+                if (log.time_tMs < (firstTime - MIN_TIME_TRAVELLED))
                 {
                     count++;
                 }
