@@ -13,7 +13,7 @@ namespace ObdeNo.IMUCalibration
     public class CalibrationQuality
     {
         private List<double> mMeasurements;
-        private int mGoodPointCount;
+        private int mMeasurementCount;
         private double[,] mCalibrationMatrix;
         private double[] mCalibrationVector;
 
@@ -28,7 +28,7 @@ namespace ObdeNo.IMUCalibration
             mMeasurements = measurements;
             // Records are 12 values: rotated mag, accel and rates, then yaw/pitch/roll; only the
             // first three (mag) are used here.
-            mGoodPointCount = measurements.Count / 12;
+            mMeasurementCount = measurements.Count / 12;
             mCalibrationMatrix = calibrationMatrix;
             mCalibrationVector = calibrationVector;
 
@@ -65,7 +65,7 @@ namespace ObdeNo.IMUCalibration
 
             // Calculate the mean magnitude
 
-            for (int i = 0; i < mGoodPointCount; i++)
+            for (int i = 0; i < mMeasurementCount; i++)
             {
                 DenseVector A = new DenseVector(new double[] { mMeasurements[i * 12], mMeasurements[i * 12 + 1], mMeasurements[i * 12 + 2] });
                 // Corrected field is C times (measurement minus offset); this sums its length over
@@ -73,13 +73,13 @@ namespace ObdeNo.IMUCalibration
                 avgMag += C.Multiply(A.Subtract(caliV)).Norm(2);
             }
 
-            avgMag /= mGoodPointCount;
+            avgMag /= mMeasurementCount;
 
 
             // Get the normalized quality factors
 
             List<double> q = new List<double>();
-            for (int i = 0; i < mGoodPointCount; i++)
+            for (int i = 0; i < mMeasurementCount; i++)
             {
                 DenseVector A = new DenseVector(new double[] { mMeasurements[i * 12], mMeasurements[i * 12 + 1], mMeasurements[i * 12 + 2] });
                 Vector<double> mM = C.Multiply(A.Subtract(caliV));

@@ -616,7 +616,7 @@ namespace Calvarex.ObdeNo.WinService
 
 		#endregion
 
-		internal void ImportThumbnail(string folder)
+		internal void ImportThumbDrive(string folder)
 		{
 			// Only one importer exists at a time; starting a new import disposes the previous one.
 			if (mThumbDriveImporter != null)

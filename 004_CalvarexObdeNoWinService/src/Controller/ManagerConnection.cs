@@ -207,7 +207,7 @@ namespace Calvarex.ObdeNo.WinService.Controller
         {
             try
             {
-                BaseStationService.ImportThumbnail(folder);
+                BaseStationService.ImportThumbDrive(folder);
             }
             catch (Exception e)
             {

@@ -18,14 +18,14 @@ namespace Calvarex.UI.Dialogs
         /// <summary>
         /// Gap between the window's right edge and the primary screen's right edge.
         /// </summary>
-        private const int heightMargin = 50;
+        private const int rightMargin = 50;
 
         private OnlineHelp()
         {
             InitializeComponent();
             // Placed at the right of the primary screen and centred vertically, using the size set
             // in XAML.
-            Left = SystemParameters.PrimaryScreenWidth - (Width + heightMargin);
+            Left = SystemParameters.PrimaryScreenWidth - (Width + rightMargin);
             Top = (SystemParameters.PrimaryScreenHeight - Height) / 2;
         }
 
