@@ -42,8 +42,8 @@ namespace Calvarex.ObdeNo.Common
         /// </summary>
         public double Decode(byte[] data, int bits, double scale, bool heading = false)
         {
-            string bab = Convert.ToString((int)data[0], 2).PadLeft(8, '0').Substring(0, 4);
-            bool sign = bab[3] == '1';
+            string topNibble = Convert.ToString((int)data[0], 2).PadLeft(8, '0').Substring(0, 4);
+            bool sign = topNibble[3] == '1';
 
             int buffer = (data[0] << 16) + (data[1] << 8) + data[2];
             buffer &= 0xFFFFF;
