@@ -45,7 +45,7 @@ namespace Calvarex.ObdeNo.WinService
 		/// 5*60*1000 = 300000 ms, so the server metadata is re-synced every 5 minutes after the
 		/// first sync in OnStart.
 		/// </summary>
-		Timer mMetaSyncTimer = new Timer(5*60*1000);
+		Timer mMetaSyncTimer = new Timer(SYNC_INTERVAL);
 		const int SYNC_INTERVAL = 5*60*1000;  // 5 minutes
 		WinMetaDataStore mMeta;
 

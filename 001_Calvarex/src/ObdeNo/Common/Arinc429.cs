@@ -43,7 +43,7 @@ namespace Calvarex.ObdeNo.Common
         /// </summary>
         internal override void Write(System.IO.BinaryWriter writer)
         {
-            if (this.payload.Length != 5)
+            if (this.payload.Length != PAYLOAD_SIZE)
             {
                 throw new System.Exception("ARINC429 payloads must be 5 bytes long.");
             }

@@ -250,7 +250,7 @@ namespace Calvarex.ObdeNo.Common
                     writer.Write(b.ToString("X2") + " ");
                 }
                 writer.WriteLine();
-                if (log.msgType == 51)
+                if (log.msgType == FRAME717ENDMSG)
                 {
                     count++;
                     writer.WriteLine();

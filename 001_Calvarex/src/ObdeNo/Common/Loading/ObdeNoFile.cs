@@ -110,7 +110,7 @@ namespace Calvarex.ObdeNo.Common.Loading
 			if (finishLog != null && finishLog.crcPresent)
 			{
 				// The CRC covers everything except the trailing 32 bytes of the decompressed data.
-				mCRCError = finishLog.crc != Util.getCrc(this.Bytes, Bytes.Length - 32);
+				mCRCError = finishLog.crc != Util.getCrc(this.Bytes, Bytes.Length - ObdeNoParser.MESSAGE_SIZE);
 			}
 		}
 

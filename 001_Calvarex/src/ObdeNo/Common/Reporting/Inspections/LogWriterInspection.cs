@@ -13,7 +13,7 @@ namespace Calvarex.ObdeNo.Common.Reporting.Inspections
         public override void InspectRawFile(byte[] bytes)
         {
             // multiples of 32 bytes long
-            if(bytes.Length % 32 != 0)
+            if(bytes.Length % ObdeNoParser.MESSAGE_SIZE != 0)
             {
                 // MinValue tells the handler there is no time, so it puts in the current time.
                 OnReportQualityIssue(new QualityIssue(QualityIssue.QualityIssueTypes.SIZE_MISMATCH,

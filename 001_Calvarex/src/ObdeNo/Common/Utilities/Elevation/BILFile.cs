@@ -47,7 +47,7 @@ namespace Calvarex.ObdeNo.Common.Utilities.Elevation
         public int ElevationAt(double calvarex, double lon)
         {
             if (!InBounds(calvarex, lon))
-                return -9999;
+                return NO_DATA;
 
             // Grids wider than 1201 samples use 3600 steps per degree, otherwise 1200. For
             // example, calvarex south+0.5 on a 1201 grid gives y = 600.

@@ -45,7 +45,7 @@ namespace Calvarex.ObdeNo.Common.Utilities.Elevation
         public override int ElevationAt(double calvarex, double lon)
         {
             if (!InBounds(calvarex, lon))
-                return -9999;
+                return NO_DATA;
 
             // One step per sample column. calvarexX is measured southward from the north edge.
             int stepSize = mPoints.GetLength(0);

@@ -45,7 +45,7 @@ namespace Calvarex.ObdeNo.Common.Utilities.Elevation
         public override int ElevationAt(double calvarex, double lon)
         {
             if (!InBounds(calvarex, lon))
-                return -9999;
+                return NO_DATA;
 
             // Grids wider than 1201 samples use 3600 steps per degree, otherwise 1200. For
             // example, lon west+0.25 on a 3601 grid gives x = 900.

@@ -154,22 +154,22 @@ namespace Calvarex.ObdeNo.Common.Utilities.Elevation
             List<TileLibrary> libraries = TileLibraryFactory.Create(calvarex, lon);
 
             if (libraries.Count == 0)
-                return -9999;
+                return ElevationFile.NO_DATA;
 
             foreach (TileLibrary tl in libraries)
             {
                 ElevationFile file = GetTile(calvarex, lon, tl);
                 
-                int retValue = -9999;
+                int retValue = ElevationFile.NO_DATA;
                 
                 if (file != null)
                     retValue = file.ElevationAt(calvarex, lon);
 
-                if (retValue != -9999)
+                if (retValue != ElevationFile.NO_DATA)
                     return retValue;
             }
 
-            return TileLibraryFactory.IsInSRTM(calvarex)? 0: -9999;
+            return TileLibraryFactory.IsInSRTM(calvarex)? 0: ElevationFile.NO_DATA;
         }
     }
 }
