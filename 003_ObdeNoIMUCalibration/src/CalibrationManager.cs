@@ -260,8 +260,8 @@ namespace ObdeNo.IMUCalibration
             }
             else
             {
-                mCalbefen = (double) lastEntry.Calbefen.Value;
-                mLongitude = (double) lastEntry.Longitude.Value;
+                mCalbefen = lastEntry.Calbefen.Value;
+                mLongitude = lastEntry.Longitude.Value;
 
 
                 Logger.Info(string.Format("Calbefen: {0:0.####}  Longitude: {1:0.####}", lastEntry.Calbefen, lastEntry.Longitude));

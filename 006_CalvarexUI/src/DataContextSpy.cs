@@ -46,7 +46,7 @@ namespace Calvarex.UI
 
         public object DataContext
         {
-            get { return (object)GetValue(DataContextProperty); }
+            get { return GetValue(DataContextProperty); }
             set { SetValue(DataContextProperty, value); }
         }
 

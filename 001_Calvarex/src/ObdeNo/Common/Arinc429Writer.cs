@@ -251,7 +251,7 @@ namespace Calvarex.ObdeNo.Common
                     {
                         for (int j = 0; j < com.count; j++)
                         {
-                            words.Add(new Processing.Arinc429Word(com.timestamps_ms[j], (int)com.channel, com.payloads[j]));
+                            words.Add(new Processing.Arinc429Word(com.timestamps_ms[j], com.channel, com.payloads[j]));
                         }
 
                         foreach (var word in words)
@@ -460,7 +460,7 @@ namespace Calvarex.ObdeNo.Common
 
             // Meters become feet, then 0.125 ft steps. For example, 100 m is 328.08 ft, which is
             // 2625 counts.
-            double gps_altitude = applyResolution((double)(gps.altitude/.3048), ALTITUDE_RESOLUTION); //FEET, convert meters to feet to cast to int.
+            double gps_altitude = applyResolution(gps.altitude/.3048, ALTITUDE_RESOLUTION); //FEET, convert meters to feet to cast to int.
             gps_bytes = GetEncoded(gps_altitude, 20, (gps_altitude < 0), (byte)ALTITUDE_LABEL);
             writer.Write(gps_bytes);
             QA("gps alt", gps_bytes, gps.altitude/.3048, 20, ALTITUDE_RESOLUTION, gps.time_tMs);

@@ -856,7 +856,7 @@ namespace Calvarex.ObdeNo.Common
                 // Inputs are big-endian here, unlike the little-endian Get2Bytes used for the
                 // analog channels. Payload byte 2 is skipped.
                 ionflag.inputs = (UInt16)((payload[0] << 8) | payload[1]);
-                ionflag.outputs = (byte)(payload[3]);
+                ionflag.outputs = payload[3];
                 int pos = 4;
 
                 AnalogUpdate analog = new AnalogUpdate(); ;

@@ -323,9 +323,9 @@ namespace Calvarex.ObdeNo.Common.Processing
                 int o = i * 3;
                 int bit0 = bytes[o + 2] & 0x01;  // grab byte's LSB
                 int bit16 = o + 4 < bytes.Count ? (bytes[o + 4] & 0x10) >> 4 : 0; // grab next 3 bytes. store out buffer
-                bytes[o + 2] = (byte)((int)(bytes[o + 2] >> 1) | (int)(bytes[o + 1] << 7)); // (byte[2] >> 1) + (byte[1] << 7)
-                bytes[o + 1] = (byte)((int)((bytes[o + 1] >> 1) & (~0x08)) | (int)(bytes[o] << 7) | (int)(bit16 << 3 & 0x08));  // (byte[1] >> 1) + (byte[0] << 7) + overflow
-                bytes[o + 0] = (byte)((int)(bytes[o + 0] >> 1) | (int)(bit0 << 7)); //(bytes[0] >> 1) + bit0
+                bytes[o + 2] = (byte)((bytes[o + 2] >> 1) | (bytes[o + 1] << 7)); // (byte[2] >> 1) + (byte[1] << 7)
+                bytes[o + 1] = (byte)(((bytes[o + 1] >> 1) & (~0x08)) | (bytes[o] << 7) | (bit16 << 3 & 0x08));  // (byte[1] >> 1) + (byte[0] << 7) + overflow
+                bytes[o + 0] = (byte)((bytes[o + 0] >> 1) | (bit0 << 7)); //(bytes[0] >> 1) + bit0
             }
         }
 

@@ -65,8 +65,8 @@ namespace Calvarex.ObdeNo.Common.Output.Flight3
 
             InitHeader(totalFiles);
 
-            BinaryWriter.Write((int)filesLoaded);
-            BinaryWriter.Write((int)totalFiles);
+            BinaryWriter.Write(filesLoaded);
+            BinaryWriter.Write(totalFiles);
             BinaryWriter.Flush();
         }
         
@@ -279,7 +279,7 @@ namespace Calvarex.ObdeNo.Common.Output.Flight3
                     if (i >= values.Count || !values[i].HasValue)
                         BinaryWriter.Write(double.NaN);
                     else
-                        BinaryWriter.Write((double)values[i].Value);
+                        BinaryWriter.Write(values[i].Value);
                 }
             }
             if (GetType(key) == ParameterType.Byte)

@@ -74,7 +74,7 @@ namespace Calvarex.ObdeNo.Common.Utilities.LibraryManagement
                 result = (WriterBase)Activator.CreateInstance(mFormatLookup[format]);
             }
 
-            ((WriterBase)result).Init(format, template, startUtc, endUtc, sampleRateHz);
+            result.Init(format, template, startUtc, endUtc, sampleRateHz);
             return result;
         }
     }
