@@ -60,8 +60,7 @@ namespace Calvarex.UI.ViewModels
         {
             // Takes a fresh snapshot of the port names each call; assigning the property raises
             // the change so the combo box rebinds.
-            string[] comPorts = SerialPort.GetPortNames();
-            AvailableComPorts = comPorts;
+            AvailableComPorts = SerialPort.GetPortNames();
         }
     }
 }

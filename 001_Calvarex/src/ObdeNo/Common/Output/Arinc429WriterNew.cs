@@ -496,8 +496,7 @@ namespace Calvarex.ObdeNo.Common.Output
         #endregion
         private String GetBits(byte value, int count)
         {
-            String b = Convert.ToString(value, 2).PadLeft(count, '0');
-            return b;
+            return Convert.ToString(value, 2).PadLeft(count, '0');
         }
 
         private String TwosComp(String bval)

@@ -222,8 +222,7 @@ namespace Calvarex.ObdeNo.Common.Output
             }
             else
             {
-                var value_string = Convert.ToString(RoundToSignificantDigits(pair.value, pair.significant_figures), mNumberFormat);
-                writer.Write(value_string);
+                writer.Write(Convert.ToString(RoundToSignificantDigits(pair.value, pair.significant_figures), mNumberFormat));
             }
 
 

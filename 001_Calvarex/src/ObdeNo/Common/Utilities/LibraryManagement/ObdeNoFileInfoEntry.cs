@@ -63,8 +63,7 @@ namespace Calvarex.ObdeNo.Common.Utilities.LibraryManagement
                     filenameNoGz = filenameNoGz.Substring(0, filenameNoGz.Length - 3);
                 }
 
-                string result = filenameNoGz.Substring(filenameNoGz.LastIndexOf('.') + 1);
-                return result;
+                return filenameNoGz.Substring(filenameNoGz.LastIndexOf('.') + 1);
             }
         }
 

@@ -202,8 +202,7 @@ namespace Calvarex.ObdeNo.Common.Utilities.LibraryManagement
                 }
             }
             Logger.Debug("Done loading ObdeNo log files.");
-            ObdeNoData data = new ObdeNoData(mLogs);
-            return data;
+            return new ObdeNoData(mLogs);
 
         }
 
