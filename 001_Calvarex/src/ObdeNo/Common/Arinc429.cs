@@ -23,7 +23,6 @@ namespace Calvarex.ObdeNo.Common
         public Arinc429(BinaryReader reader)
             : base(reader)
         {
-            this.logType = IONODEMESSAGES.ARINCARINC429_UPDATE;
             // Field order must match Write: channel byte, four-byte label, then the five payload
             // bytes.
             this.channel = reader.ReadByte();

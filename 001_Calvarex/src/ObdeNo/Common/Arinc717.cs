@@ -25,7 +25,6 @@ namespace Calvarex.ObdeNo.Common
         public Arinc717(BinaryReader reader)
             : base(reader)
         {
-            this.logType = IONODEMESSAGES.ARINCARINC717_UPDATE;
             // data must be allocated before the loop, since its length drives how many bytes are
             // read.
             data = new byte[PAYLOAD_SIZE];

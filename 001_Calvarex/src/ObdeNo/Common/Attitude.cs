@@ -28,7 +28,6 @@ namespace Calvarex.ObdeNo.Common
         public Attitude(BinaryReader reader)
             : base(reader)
         {
-            this.logType = IONODEMESSAGES.ATTITUDE_UPDATE;
             // Each value is four bytes read as a float, in the order Write emits them.
             this.yaw = BitConverter.ToSingle(reader.ReadBytes(4), 0);
             this.pitch = BitConverter.ToSingle(reader.ReadBytes(4), 0);

@@ -101,6 +101,8 @@ namespace Calvarex.ObdeNo.Common
 							olist=null;
 							throw new Exception("Reading flight file " + filename + " unexpected log type " + type);
 					}
+					// Each record keeps the type code it was read under, so writing it again keeps it.
+					olist[olist.Count - 1].logType = (IONODEMESSAGES)type;
 				}
 			}
 			catch(Exception ex)
@@ -242,7 +244,6 @@ namespace Calvarex.ObdeNo.Common
 		public AnalogUpdate(){}
 		public AnalogUpdate(System.IO.BinaryReader reader) : base(reader)
 		{
-			logType = IONODEMESSAGES.ANALOG_UPDATE;
 			for(int i=0; i<raw.Length; ++i)
 				raw[i] = reader.ReadUInt16();
 			for(int i=0; i<analogs.Length; ++i)
@@ -299,7 +300,6 @@ namespace Calvarex.ObdeNo.Common
 		public AccelUpdate(){}
 		public AccelUpdate(System.IO.BinaryReader reader) : base(reader)
 		{
-			logType = IONODEMESSAGES.ACCEL_UPDATE;
 			hertz = (HzEnum)reader.ReadByte();
 			for(int i=0; i<values.Length; ++i)
 				values[i] = reader.ReadInt16();
@@ -418,7 +418,6 @@ namespace Calvarex.ObdeNo.Common
 
 		public IONStartLog(System.IO.BinaryReader reader, byte version) : base(reader)
 		{
-			logType = IONODEMESSAGES.IONSTARTUP_UPDATE;
 			serial = reader.ReadUInt16();
 			serial += (ushort)(serial < 40000 ? 40000 : 0);	// legacy
 			

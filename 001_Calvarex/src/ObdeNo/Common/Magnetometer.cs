@@ -39,7 +39,6 @@ namespace Calvarex.ObdeNo.Common
         internal Magnetometer(BinaryReader reader)
             : base(reader)
         {
-            this.logType = IONODEMESSAGES.MAG_UPDATE;
             this.magnetometer_x = reader.ReadSingle();
             this.magnetometer_y = reader.ReadSingle();
             this.magnetometer_z = reader.ReadSingle();

@@ -31,7 +31,6 @@ namespace Calvarex.ObdeNo.Common
         public PitotPressure(BinaryReader reader)
             : base(reader)
         {
-            this.logType = IONODEMESSAGES.PITOT_UPDATE;
             // filtered is read first although it is declared second; the stream order is the one
             // Write uses.
             this.filtered = reader.ReadInt16();

@@ -31,7 +31,6 @@ namespace Calvarex.ObdeNo.Common
         public StaticPressure(BinaryReader reader)
             : base(reader)
         {
-            this.logType = IONODEMESSAGES.STATIC_UPDATE;
             this.filtered = reader.ReadInt16();
             this.instantaneous = reader.ReadInt16();
             this.temperature = reader.ReadInt16();
