@@ -593,7 +593,7 @@ namespace Calvarex.ObdeNo.Common
 
         private static long MaxValidTime_t()
         {
-            return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds + 86400;
+            return Calvarex.Common.Utilities.DateUtil.DateTimeToUnixTimeStamp(DateTime.UtcNow) / 1000 + 86400;
         }
 
         public string DebugString { get { return DebugBuilder.ToString(); } }
