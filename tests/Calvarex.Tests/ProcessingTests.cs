@@ -24,8 +24,7 @@ namespace Calvarex.Tests
             Array.Copy(p, 0, r, 5, p.Length);
             r[5 + 13] = (byte)(seconds >> 24); r[5 + 14] = (byte)(seconds >> 16); r[5 + 15] = (byte)(seconds >> 8); r[5 + 16] = (byte)seconds;
             r[4 + 24] = ObdeNoParser.GOODGPS;
-            r[31] = (byte)r.Take(31).Sum(b => b);
-            return r;
+            return WithChecksum(r);
         }
 
         [Fact]
@@ -51,14 +50,20 @@ namespace Calvarex.Tests
             Assert.Contains("Alt (m): 500", report);
         }
 
+        // The record with its last byte set to the checksum of the others.
+        private static byte[] WithChecksum(byte[] r)
+        {
+            r[31] = (byte)r.Take(31).Sum(b => b);
+            return r;
+        }
+
         // A raw RTC record: old and new seconds, most significant byte first.
         private static byte[] RtcRecord(int t)
         {
             var r = new byte[32];
             r[1] = (byte)IONODEMESSAGES.RTC_UPDATE;
             for (int i = 0; i < 8; i++) r[4 + i] = (byte)(t >> (24 - 8 * (i % 4)));
-            r[31] = (byte)r.Take(31).Sum(b => b);
-            return r;
+            return WithChecksum(r);
         }
 
         // The record with its running-clock ticks (bytes 2 and 3) set and its checksum redone.
@@ -66,8 +71,7 @@ namespace Calvarex.Tests
         {
             r[2] = (byte)ticks;
             r[3] = (byte)(ticks >> 8);
-            r[31] = (byte)r.Take(31).Sum(b => b);
-            return r;
+            return WithChecksum(r);
         }
 
         [Fact]
@@ -110,9 +114,8 @@ namespace Calvarex.Tests
                 finish[4 + 5] = 1;
                 finish[4 + 6] = (byte)sent;
                 finish[4 + 7] = (byte)(sent >> 8);
-                finish[31] = (byte)finish.Take(31).Sum(b => b);
 
-                var file = new ObdeNoFile("12340001.L01", gps.Concat(finish).ToArray());
+                var file = new ObdeNoFile("12340001.L01", gps.Concat(WithChecksum(finish)).ToArray());
 
                 Assert.Equal(error, file.CRCError);
             }
