@@ -59,13 +59,13 @@ namespace Calvarex.Tests
             return logs;
         }
 
-        public static string Export(ExporterFactory.ExportFormat format, string dir)
+        public static string Export(ExporterFactory.ExportFormat format, string dir, List<ION100Log> logs = null)
         {
             var template = TranslationTemplate.Deserialize(TemplateJson);
             TranslationTemplate.AddMissingDefaults(template);
             var info = new ProcessingInfo { Template = template, Vehicle = new VehicleInfo { Name = "N1" } };
             var job = new ObdeNoProcessJob(info, T0, T0 + 5000) { OutputFileStem = "out" };
-            job.SetLogs(Logs());
+            job.SetLogs(logs ?? Logs());
             job.ExportToFile(format, dir, true);
             return Directory.GetFiles(dir, "out.*").Single();
         }
@@ -95,14 +95,31 @@ namespace Calvarex.Tests
         }
 
         [Fact]
+        public void StreamedPortExportKeepsTheRawBytes()
+        {
+            // A port A record (type 57: length, then the bytes), bytes above 127 among them, between two fixes.
+            byte[] bytes = { 0x41, 0x80, 0xFF, 0x0A };
+            var port = new byte[32];
+            port[1] = (byte)IONODEMESSAGES.PORT_A_INPUT;
+            port[4] = (byte)bytes.Length;
+            bytes.CopyTo(port, 5);
+            byte[] raw = ProcessingTests.GpsRecord(1700000000).Concat(ProcessingTests.WithChecksum(port)).Concat(ProcessingTests.GpsRecord(1700000001)).ToArray();
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+
+            Assert.Equal(bytes, File.ReadAllBytes(Export(ExporterFactory.ExportFormat.PORT_A, dir, new ObdeNoParser().ParseFile(raw))));
+        }
+
+        [Fact]
         public void FactoryJobExportsTheUploadedLogWithTheVehiclesTemplateAndPostsItsQualityIssues()
         {
-            // Unit 41234's raw log (file 1234xxxx): GPS at T0, T0 + 1 s with a bad checksum, T0 + 2 s.
+            // Unit 41234's raw log (file 1234xxxx): GPS at T0, T0 + 1 s with a bad checksum, T0 + 2 s,
+            // then 16 bytes of a cut-off record.
             byte[] bad = ProcessingTests.GpsRecord(1700000001);
             bad[31]++;
             RestApi.Instance.SetCredentials("pilot", "secret", false);
             RestApi.Instance.UploadLogFile("41234", "12340001.L01",
-                ProcessingTests.GpsRecord(1700000000).Concat(bad).Concat(ProcessingTests.GpsRecord(1700000002)).ToArray());
+                ProcessingTests.GpsRecord(1700000000).Concat(bad).Concat(ProcessingTests.GpsRecord(1700000002)).Concat(new byte[16]).ToArray());
             FDMFile.BasePath = Path.Combine(server.Data, "raw_logs");
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
@@ -116,9 +133,9 @@ namespace Calvarex.Tests
             var rows = File.ReadAllLines(Path.Combine(dir, "out.csv")).Skip(1).Select(l => l.Split(',')).ToList();
             Assert.Equal(2, rows.Count);
             Assert.All(rows, r => Assert.Equal(new[] { "47.50000", "8.25000", "1640" }, r.Skip(1).Take(3)));
-            // The file's checksum errors, then the data's missing startup record, each with its type id.
+            // The file's size and checksum errors, then the data's missing startup record, each with its type id.
             var issues = JArray.Parse(File.ReadAllText(Path.Combine(server.Data, "quality_issues.json")));
-            Assert.Equal(new[] { 7, 4 }, issues.Select(i => (int)i["quality_issue_type_id"]).Take(2));
+            Assert.Equal(new[] { 9, 7, 4 }, issues.Select(i => (int)i["quality_issue_type_id"]).Take(3));
             Assert.All(issues, i => Assert.Equal("41234", (string)i["obdeno_serial"]));
         }
 

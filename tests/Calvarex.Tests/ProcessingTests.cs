@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Calvarex.ObdeNo.Common;
 using Calvarex.ObdeNo.Common.Loading;
+using Calvarex.ObdeNo.Common.Processing;
 using Calvarex.ObdeNo.Common.Reporting;
 using Calvarex.ObdeNo.Common.Reporting.Inspections;
 using Calvarex.ObdeNo.Common.Translations;
@@ -51,7 +52,7 @@ namespace Calvarex.Tests
         }
 
         // The record with its last byte set to the checksum of the others.
-        private static byte[] WithChecksum(byte[] r)
+        internal static byte[] WithChecksum(byte[] r)
         {
             r[31] = (byte)r.Take(31).Sum(b => b);
             return r;
@@ -155,6 +156,38 @@ namespace Calvarex.Tests
             new TimeTravelInspection().InspectLogs(new List<ION100Log>());
 
             Assert.Equal(new[] { QualityIssue.QualityIssueTypes.NO_START_LOG, QualityIssue.QualityIssueTypes.NO_START_LOG }, issues.Select(i => i.Type).ToArray());
+        }
+
+        [Fact]
+        public void GpsDropoutIsReportedFromProcessedData()
+        {
+            // Ground speed 100, 100, 20, 20, 95 kt a second apart: a drop that recovers 2 s later.
+            var data = new FlightData2 { BaseTime = 1700000000000, StartTime = 1700000000000, EndTime = 1700000010000 };
+            double[] speeds = { 100, 100, 20, 20, 95 };
+            for (int i = 0; i < speeds.Length; i++)
+            {
+                data.AddValue("gps", "GPS_SPD", 1700000000000 + i * 1000, speeds[i]);
+                data.AddValue("gps", "GPS_ALT", 1700000000000 + i * 1000, 1640);
+            }
+            var issues = new List<QualityIssue>();
+            var inspection = new GpsDropoutInspection();
+            inspection.ReportQualityIssue += (sender, issue) => issues.Add(issue);
+
+            inspection.InspectData(data);
+
+            Assert.Equal("GPS dropout for 2000ms.", Assert.Single(issues).Summary);
+        }
+
+        [Fact]
+        public void BurstAlignmentTimesChannelAWordsByTheirIndexWord()
+        {
+            // Index label 201 (octal) on bus A; label 203 follows it on bus A and on bus B.
+            var template = TranslationTemplate.Deserialize(@"{""name"":""T"",""arinc429_cha"":{""burst_alignment"":[{""index_label"":129}]},""translations"":{}}");
+            var words = new List<Arinc429Word> { new Arinc429Word(1000, 1, 0x81u), new Arinc429Word(1040, 1, 0xC1u), new Arinc429Word(1060, 2, 0xC1u) };
+
+            new Arinc429BurstAligner(template).Align(words);
+
+            Assert.Equal(new long[] { 1000, 1000, 1060 }, words.Select(w => w.Timestamp).ToArray());
         }
 
         private const string ProcessJobTemplate = @"{""name"":""T"",""translations"":{

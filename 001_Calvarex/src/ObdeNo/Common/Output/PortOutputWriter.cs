@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using Calvarex.ObdeNo.Common.Utilities.LibraryManagement;
 using Calvarex.ObdeNo.Common.Processing;
 using Calvarex.ObdeNo.Common.Translations;
@@ -38,8 +37,7 @@ namespace Calvarex.ObdeNo.Common.Output
         public override string PreferredExtension { get { return "port" + mPort; } }
 
         /// <summary>
-        /// Appends each matching entry's bytes as ASCII text, so non-ASCII bytes do not survive
-        /// unchanged in this stream.
+        /// Appends each matching entry's raw bytes, as WritePortData does.
         /// </summary>
         public override void Write(FlightData2 data)
         {
@@ -49,7 +47,7 @@ namespace Calvarex.ObdeNo.Common.Output
                 // Logs that are not port data, or belong to another port, are skipped silently.
                 if (entry != null && entry.logType == GetFilter(mPort))
                 {
-                    StreamWriter.Write(Encoding.ASCII.GetString(entry.data));
+                    BinaryWriter.Write(entry.data);
                 }
             }
         }

@@ -13,20 +13,20 @@ namespace Calvarex.ObdeNo.Common.Processing
 		}
 
 		/// <summary>
-		/// Channel A is handled as channel 0 and channel B as channel 1, one pass per alignment
-		/// option.
+		/// Channel A is handled as channel 1 and channel B as channel 2, as the words number their
+		/// buses, one pass per alignment option.
 		/// </summary>
 		public void Align(List<Arinc429Word> words)
 		{
 
 			foreach(var setting in mTemplate.Arinc429ChannelA.BurstAlignmentOptions)
 			{
-				AlignForChannel(words, 0, setting);
+				AlignForChannel(words, 1, setting);
 			}
 
 			foreach(var setting in mTemplate.Arinc429ChannelB.BurstAlignmentOptions)
 			{
-				AlignForChannel(words, 1, setting);
+				AlignForChannel(words, 2, setting);
 			}
 		}
 

@@ -43,6 +43,10 @@ namespace Calvarex.ObdeNo.Common.Reporting
         {
             // Must run before the FlightData2 checks, because the issue handler reads this file.
             mObdeNoFile = file;
+            foreach (var inspection in QualityInspections)
+            {
+                inspection.InspectRawFile(file.Bytes);
+            }
             // A null Logs list means an empty file; the time it happened is unknown, so the
             // current time is used.
             if(file.Logs == null)

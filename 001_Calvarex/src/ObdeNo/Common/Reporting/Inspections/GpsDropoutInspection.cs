@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Calvarex.ObdeNo.Common.Logging;
 using Calvarex.ObdeNo.Common.Output;
@@ -54,6 +55,24 @@ namespace Calvarex.ObdeNo.Common.Reporting.Inspections
                 // recovered.
                 lastValue = currVal.value;
             }
+        }
+
+        /// <summary>
+        /// FlightData2 version: runs the check above over the GPS speed and altitude samples of
+        /// the data given.
+        /// </summary>
+        public override void InspectData(FlightData2 data)
+        {
+            FlightData samples = new FlightData();
+            foreach (string key in new[] { "GPS_SPD", "GPS_ALT" })
+            {
+                samples.Data[key] = new List<DataPair>();
+                data.ForEachValue(key, delegate (long timestamp, double value)
+                {
+                    samples.Data[key].Add(new DataPair(timestamp, value));
+                });
+            }
+            InspectData(samples);
         }
 
         /// <summary>
