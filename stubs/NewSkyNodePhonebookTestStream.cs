@@ -59,7 +59,7 @@ namespace Calvarex.Common.Testing
         private static byte[] Field(string text, int length)
         {
             byte[] field = new byte[length];
-            Encoding.ASCII.GetBytes(text.Substring(0, System.Math.Min(text.Length, length - 1))).CopyTo(field, 0);
+            Encoding.ASCII.GetBytes(text.Substring(0, System.Math.Min(text.Length, length))).CopyTo(field, 0);
             return field;
         }
 

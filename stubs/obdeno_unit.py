@@ -5,7 +5,8 @@ It connects to the base station's WiFi port as a unit does (or sits on one end o
 pair for the USB path; Mono's SerialPort cannot open a pseudo-terminal, so the pair must be a
 real one) and answers the unit's frame protocol from its own folder:
 
-    FOLDER/unit.json   identity: serial, firmware, hardware, protocol, config_id, disk_kb
+    FOLDER/unit.json   identity: serial, firmware, hardware, protocol, config_id, disk_kb;
+                       not_ready: names of files whose reads it answers "not ready" (status 1)
     FOLDER/log/        log files, listed, read (downloaded) and deleted by the host
     FOLDER/trace/      trace files, listed and read
     FOLDER/config/     config files written by the host (config.txt sets the config identifier)
@@ -196,6 +197,8 @@ class Unit:
         if not self.open_file or self.open_file[2]:
             return [frame(0xCD, 0x02, b"\3\xff\xff")]
         d, name, _, position, _ = self.open_file
+        if name in self.ident().get("not_ready", []):
+            return [frame(0xCD, 0x02, b"\1\xff\xff")]
         with open(self.path(d, name), "rb") as f:
             f.seek(position)
             data = f.read(size)

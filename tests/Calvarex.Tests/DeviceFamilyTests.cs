@@ -70,12 +70,16 @@ namespace Calvarex.Tests
         [Fact]
         public void BrowsesTheNewSkyNodePhonebook()
         {
-            var manager = (NewSkyNodeConnectionManager)Open(new NewSkyNodePhonebookTestStream()).DeviceConnectionManager;
+            var unit = new NewSkyNodePhonebookTestStream();
+            // A number that fills its 16-byte field, with no NUL after it.
+            unit.Directories[2].Children.Add(new NewSkyNodePhonebookTestStream.Node { Name = "Oakland Oceanic", Number = "+123456789012345", Priority = 2, Airport = "KZAK" });
+            var manager = (NewSkyNodeConnectionManager)Open(unit).DeviceConnectionManager;
             var done = new ManualResetEventSlim();
             manager.RequestPhonebook(op => done.Set());
             Assert.True(done.Wait(5000));
-            Assert.Equal(new[] { "Dispatch", "Maintenance", "Denver Center" }, manager.GetPhonebookEntries().Select(e => e.Name));
+            Assert.Equal(new[] { "Dispatch", "Maintenance", "Denver Center", "Oakland Oceanic" }, manager.GetPhonebookEntries().Select(e => e.Name));
             Assert.Equal("+15559870000", manager.GetPhonebookEntries()[2].PhoneNumber);
+            Assert.Equal("+123456789012345", manager.GetPhonebookEntries()[3].PhoneNumber);
             manager.CloseConnection();
         }
 
@@ -182,6 +186,17 @@ namespace Calvarex.Tests
             vm.FirmwareFilePath = file;
             Assert.Equal(expected, vm.ValidateFirmwareFile(out string message));
             vm.DisconnectDevice();
+        }
+
+        [Fact]
+        public void EmptyConfigFileIsValidatedAsNotForThisUnit()
+        {
+            var vm = (ObdeNoViewModel)Open(new ObdeNoTestStream());
+            vm.ConfigFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".cfg");
+            File.WriteAllBytes(vm.ConfigFilePath, new byte[0]);
+            Assert.Equal(DeviceViewModel.FileValid.Warning, vm.ValidateConfigFile(out string message));
+            vm.DisconnectDevice();
+            File.Delete(vm.ConfigFilePath);
         }
     }
 }

@@ -12,6 +12,7 @@ using Calvarex.Common.Utilities;
 using Calvarex.Common.ViewModels;
 using Calvarex.ObdeNo.DaldaTix.MetaCache;
 using Calvarex.ObdeNo.Win;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Calvarex.Tests
@@ -135,6 +136,19 @@ namespace Calvarex.Tests
                 BaseStation.Until(() => !manager.GetDetails().Busy, 10);
                 manager.Disconnect();
                 Assert.True(File.Exists(log));
+            }
+        }
+
+        [Fact]
+        public void DownloadGivesUpOnALogTheUnitKeepsAnsweringNotReady()
+        {
+            using (var unit = new ImuUnit(DeviceConstants.ConnectionMethod.WiFi, json => json["not_ready"] = new JArray("47110401.L00")))
+            {
+                File.WriteAllBytes(Path.Combine(unit.Folder, "log", "47110401.L00"), new byte[64]);
+                var download = new DownloadAllFilesConversation();
+
+                Assert.True(System.Threading.Tasks.Task.Run(() => download.Run(unit.Connection)).Wait(30000));
+                Assert.False(download.AllDownloaded);
             }
         }
 

@@ -26,6 +26,7 @@ namespace Calvarex.Common.LFA
         }
 
         private const int READ_TIMEOUT = 10000;
+        private const int MAX_DOWNLOAD_RETRIES = 5;
         private List<string> mFilesToIgnore = new List<string>();
         public List<string> FilesToIgnore
         {
@@ -115,8 +116,9 @@ namespace Calvarex.Common.LFA
             {
                 mProgressLabel = "File " + fileNumber.ToString() + " of " + dlc.Files.Count.ToString();
                 DownloadFileConversation.FailStates failState = DownloadFileConversation.FailStates.OK;
-                // CRC errors and NOT_READY are retried with no limit, so a file that keeps failing
-                // this way repeats indefinitely.
+                // CRC errors and NOT_READY are retried up to MAX_DOWNLOAD_RETRIES times; a file that
+                // still fails stays on the unit for a later download.
+                int retries = 0;
                 do
                 {
                     if ((failState == DownloadFileConversation.FailStates.CRC_ERRROR || failState == DownloadFileConversation.FailStates.NOT_READY))
@@ -125,7 +127,7 @@ namespace Calvarex.Common.LFA
                     }
                     failState = DownloadFile(file);
                 }
-                while ((failState == DownloadFileConversation.FailStates.CRC_ERRROR || failState == DownloadFileConversation.FailStates.NOT_READY));
+                while ((failState == DownloadFileConversation.FailStates.CRC_ERRROR || failState == DownloadFileConversation.FailStates.NOT_READY) && retries++ < MAX_DOWNLOAD_RETRIES);
                 if (failState == DownloadFileConversation.FailStates.OK && !Connection.Cancel)
                 {
                     // Only files downloaded OK are queued for deletion, so failed, partial or

@@ -55,20 +55,20 @@ namespace Calvarex.Common.NewSkyNode
             rval.Identifier  = (ushort) (bytes[offset++] << 8);
             rval.Identifier += bytes[offset++];
             rval.Name = Encoding.ASCII.GetString(bytes, offset, MAX_NAME_LENGTH);
-            // Each text field must contain a NUL. Without one, IndexOf returns -1 and Substring
-            // throws. Spaces are trimmed after the cut at the NUL.
-            rval.Name = rval.Name.Substring(0, rval.Name.IndexOf('\0')).Trim(' ');
+            // A field ends at its first NUL or fills its whole length. Spaces are trimmed after the
+            // cut at the NUL.
+            rval.Name = rval.Name.Split('\0')[0].Trim(' ');
             offset += MAX_NAME_LENGTH;
 
             rval.Number = Encoding.ASCII.GetString(bytes, offset, MAX_NUMBER_LENGTH);
-            rval.Number = rval.Number.Substring(0, rval.Number.IndexOf('\0')).Trim(' ');
+            rval.Number = rval.Number.Split('\0')[0].Trim(' ');
             offset += MAX_NUMBER_LENGTH;
 
             // The priority byte is cast unchecked, so values outside the enum pass through as they
             // are.
             rval.Priority = (priority) bytes[offset++];
             rval.AirportCode = Encoding.ASCII.GetString(bytes, offset, MAX_AIRPORT_CODE_LENGTH);
-            rval.AirportCode = rval.AirportCode.Substring(0, rval.AirportCode.IndexOf('\0')).Trim(' ');
+            rval.AirportCode = rval.AirportCode.Split('\0')[0].Trim(' ');
             offset += MAX_AIRPORT_CODE_LENGTH;
 
             return rval;

@@ -354,9 +354,8 @@ namespace Calvarex.Common.ViewModels
 				// For example, "A12345" gives "1234". The first line of the config file must
 				// contain it.
 				var SerialNumEnd = this.DeviceConnectionManager.Serial.Length <= 4 ? this.DeviceConnectionManager.Serial : this.DeviceConnectionManager.Serial.Substring(1, 4);
-				// An empty config file makes header null, and this line throws
-				// NullReferenceException.
-				if (!header.Contains(SerialNumEnd))
+				// An empty config file has no first line, so it holds no serial either.
+				if (header == null || !header.Contains(SerialNumEnd))
 				{
 					message = "\uE117 Warning: Chosen Config file is not intended for this device. The serial number in the Config file must match the serial number of the ObdeNo, or the configuration will not be applied.";
 					return FileValid.Warning;
