@@ -131,11 +131,14 @@ namespace Calvarex.ObdeNo.WinService
 		List<string> GetConnectedSerialNumbers()
 		{
 			List<string> serials = new List<string>();
-			foreach (var connection in mIONodes.Values)
+			lock (mIONodes)
 			{
-				if (connection.isConnected)
+				foreach (var connection in mIONodes.Values)
 				{
-					serials.Add(connection.Serial);
+					if (connection.isConnected)
+					{
+						serials.Add(connection.Serial);
+					}
 				}
 			}
 			return serials;
@@ -250,14 +253,17 @@ namespace Calvarex.ObdeNo.WinService
 
 			// Now what? We need to get the serial number.  How?  Well, the connection manager will get it.
 			string serial = connection.Serial;
-			if (mIONodes.ContainsKey(serial))
+			lock (mIONodes)
 			{
-				mIONodes[serial].SetConnection(connection);				
-			}
-			else
-			{
-				mIONodes[serial] = CreateObdeNoConnectionManager(serial);
-				mIONodes[serial].SetConnection(connection);
+				if (mIONodes.ContainsKey(serial))
+				{
+					mIONodes[serial].SetConnection(connection);				
+				}
+				else
+				{
+					mIONodes[serial] = CreateObdeNoConnectionManager(serial);
+					mIONodes[serial].SetConnection(connection);
+				}
 			}
 		}
 
@@ -285,30 +291,33 @@ namespace Calvarex.ObdeNo.WinService
 		/// </summary>
 		void ResyncMetaAndIONodes()
 		{
-			List<string> serialsToRemove = new List<string>();
-			serialsToRemove.AddRange(mIONodes.Keys);
+			lock (mIONodes)
+			{
+				List<string> serialsToRemove = new List<string>();
+				serialsToRemove.AddRange(mIONodes.Keys);
 			
-			foreach (string serial in mMeta.GetSerials())
-			{
-				if (!mIONodes.ContainsKey(serial))
+				foreach (string serial in mMeta.GetSerials())
 				{
-					// Need I/O MaNode Conneciton manager for this.
-					mIONodes[serial] = CreateObdeNoConnectionManager(serial);
-					SendObdeNoDetails(serial);
+					if (!mIONodes.ContainsKey(serial))
+					{
+						// Need I/O MaNode Conneciton manager for this.
+						mIONodes[serial] = CreateObdeNoConnectionManager(serial);
+						SendObdeNoDetails(serial);
+					}
+					else
+					{
+						serialsToRemove.Remove(serial);
+					}
 				}
-				else
-				{
-					serialsToRemove.Remove(serial);
-				}
-			}
 
-			foreach (string serial in serialsToRemove)
-			{
-				if (mIONodes.ContainsKey(serial) && !mIONodes[serial].isConnected)
+				foreach (string serial in serialsToRemove)
 				{
-					Logger.Info("Removing deleted ObdeNo: " + serial);
-					mIONodes[serial].SetDeleted();
-					mIONodes.Remove(serial);
+					if (mIONodes.ContainsKey(serial) && !mIONodes[serial].isConnected)
+					{
+						Logger.Info("Removing deleted ObdeNo: " + serial);
+						mIONodes[serial].SetDeleted();
+						mIONodes.Remove(serial);
+					}
 				}
 			}
 		}
@@ -432,11 +441,14 @@ namespace Calvarex.ObdeNo.WinService
 		{
 			List<ObdeNoDetails> details = new List<ObdeNoDetails>();
 
-			foreach (var cm in mIONodes.Values)
+			lock (mIONodes)
 			{
-				if (serial == null || (serial != null && cm.Serial == serial))
+				foreach (var cm in mIONodes.Values)
 				{
-					details.Add(cm.GetDetails());
+					if (serial == null || (serial != null && cm.Serial == serial))
+					{
+						details.Add(cm.GetDetails());
+					}
 				}
 			}
 
@@ -663,11 +675,14 @@ namespace Calvarex.ObdeNo.WinService
 		/// </summary>
 		internal ObdeNoConnectionManager GetConnectionManager(string serial)
 		{
-			foreach (var cm in mIONodes.Values)
+			lock (mIONodes)
 			{
-				if (serial == null || (serial != null && cm.Serial == serial))
+				foreach (var cm in mIONodes.Values)
 				{
-					return cm;
+					if (serial == null || (serial != null && cm.Serial == serial))
+					{
+						return cm;
+					}
 				}
 			}
 			return null;
